@@ -323,7 +323,7 @@ namespace GungeonOnline
                 Vector2 pos = new Vector2(r.ReadSingle(), r.ReadSingle());
                 float angle = r.ReadSingle();
                 float speed = r.ReadSingle();
-                Projectile p;
+                Projectile p = null;
                 bool accepted = ok &&
                     theirs.TryGetValue(TheirKey(id), out p) && p != null && p.isActiveAndEnabled;
                 if (!accepted)

@@ -237,7 +237,7 @@ public static class EnemySync
         }
         else if (dealt > 0 && LocalBulletHitting)
         {
-            session!.SendReliable(MsgType.EnemyHit, w => { w.Write(level); w.Write(id); w.Write(guid); w.Write(dealt); });
+            session!.SendReliable(MsgType.EnemyDamage, w => { w.Write(level); w.Write(id); w.Write(guid); w.Write(dealt); });
         }
     }
 

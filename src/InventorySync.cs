@@ -404,7 +404,7 @@ public static class InventorySync
             if (hasGhost)
             {
                 if (Vector2.Distance(me.transform.position, ghostHome) > 1f) me.WarpToPoint(ghostHome);
-                Autopilot.Start();   // our stand-in was playing for us: the bot carries on from here
+                Autopilot.Start(false);   // our stand-in was playing for us: the bot carries on from here
                 Toast.Show("Welcome back! Your bot is still playing - move to take over.", 6f);
             }
             else

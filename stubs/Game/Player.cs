@@ -1,0 +1,518 @@
+// Stand-in for the game's player classes: PlayerController with its inventory, consumables and
+// stats, guns and the other pickups, projectiles, beams and their modifiers.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Dungeonator;
+using UnityEngine;
+
+public enum PlayableCharacters { Pilot, Convict, Robot, Ninja, Cosmonaut, Soldier, Guide, CoopCultist, Bullet, Eevee, Gunslinger }
+public enum PlayerInputState { AllInput, OnlyMovement, NoMovement, NoInput }
+
+public class PlayerConsumables
+{
+    public int Currency;
+    public int KeyBullets;
+}
+
+public class PlayerStats : MonoBehaviour
+{
+    public GameActorFireEffect OnFireSourceEffect = new GameActorFireEffect();
+}
+
+public class OverridableBool
+{
+    private readonly bool baseValue;
+    private readonly HashSet<string> overrides = new HashSet<string>();
+    public OverridableBool(bool value) { baseValue = value; }
+    public bool Value => baseValue || overrides.Count > 0;
+    public void SetOverride(string key, bool value) { if (value) overrides.Add(key); else overrides.Remove(key); }
+    public void RemoveOverride(string key) { overrides.Remove(key); }
+}
+
+public class GunInventory
+{
+    private readonly PlayerController owner;
+    public readonly List<Gun> AllGuns = new List<Gun>();
+    public bool ForceNoGun;
+    public OverridableBool GunLocked = new OverridableBool(false);
+    public int CurrentIndex;
+    public GunInventory(PlayerController owner) { this.owner = owner; }
+    public Gun CurrentGun => ForceNoGun || AllGuns.Count == 0 ? null : AllGuns[Mathf.Clamp(CurrentIndex, 0, AllGuns.Count - 1)];
+    public Gun AddGunToInventory(Gun gun, bool makeActive = false)
+    {
+        if (gun == null) return null;
+        Gun g = gun.gameObject.IsPrefab ? UnityEngine.Object.Instantiate(gun) : gun;
+        g.CurrentOwner = owner;
+        g.HasEverBeenAcquiredByPlayer = true;
+        if (owner != null) g.transform.SetParent(owner.transform, false);
+        AllGuns.Add(g);
+        if (makeActive) CurrentIndex = AllGuns.Count - 1;
+        return g;
+    }
+    public void RemoveGunFromInventory(Gun g) { AllGuns.Remove(g); CurrentIndex = Mathf.Clamp(CurrentIndex, 0, Math.Max(0, AllGuns.Count - 1)); }
+}
+
+public class PlayerController : GameActor
+{
+    public PlayableCharacters characterIdentity;
+    public int PlayerIDX;
+    public bool IsGhost;
+    public bool IsDodgeRolling;
+    public bool IsInCombat => CurrentRoom != null && CurrentRoom.IsSealed;
+    public bool IsOnFire;
+    public bool IsPetting;
+    public bool IsUsingAlternateCostume;
+    public bool IsCurrentlyCoopReviving;
+    public tk2dSpriteAnimation AlternateCostumeLibrary;
+    public int Blanks = 2;
+    public string LevelToLoadOnPitfall = "";
+    protected string m_cachedLevelToLoadOnPitfall = "";
+    protected bool m_handlingQueuedAnimation;
+    protected GungeonActions m_activeActions;
+    public PlayerInputState CurrentInputState = PlayerInputState.AllInput;
+    private readonly HashSet<string> inputOverrides = new HashSet<string>();
+    /// <summary>Where the mouse aims in the world (the host's `aim`).</summary>
+    public static Vector2? MouseAim;
+    public Vector2? forceAimPoint;
+    public Vector2 unadjustedAimPoint;
+    public GameObject ShadowObject;
+    public GameObject minimapIconPrefab;
+    public GunInventory inventory;
+    public PlayerConsumables carriedConsumables = new PlayerConsumables();
+    public PlayerStats stats;
+    public List<PlayerItem> activeItems = new List<PlayerItem>();
+    public List<PassiveItem> passiveItems = new List<PassiveItem>();
+    public List<AIActor> companions = new List<AIActor>();
+    public List<IPlayerOrbital> orbitals = new List<IPlayerOrbital>();
+    public List<PlayerOrbitalFollower> trailOrbitals = new List<PlayerOrbitalFollower>();
+    public List<int> ActiveExtraSynergies = new List<int>();
+
+    public void ReinitializeMovementRestrictors() { }
+    public void ResurrectFromChest(Vector2 chestBottomCenter)
+    {
+        WarpToPoint(chestBottomCenter + Vector2.down);
+        StartCoroutine(CoopResurrectInternal(chestBottomCenter));
+    }
+
+    public PlayerController() { inventory = new GunInventory(this); }
+
+    public Gun CurrentGun => inventory?.CurrentGun;
+    public RoomHandler CurrentRoom
+    {
+        get
+        {
+            var d = GameManager.HasInstance ? GameManager.Instance.Dungeon : null;
+            if (d == null || d.data == null) return null;
+            Vector2 c = CenterPosition;
+            return d.data.GetAbsoluteRoomFromPosition(new IntVector2(Mathf.FloorToInt(c.x), Mathf.FloorToInt(c.y)));
+        }
+    }
+    public Vector2 LockedApproximateSpriteCenter => CenterPosition;
+    public bool AcceptingAnyInput => CurrentInputState == PlayerInputState.AllInput && inputOverrides.Count == 0;
+
+    public bool IgnoredByCamera
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => false;
+    }
+
+    public void SetInputOverride(string reason) { inputOverrides.Add(reason); }
+    public void ClearInputOverride(string reason) { inputOverrides.Remove(reason); }
+    public void ChangeToGunSlot(int index, bool overrideGunLock = false)
+    {
+        if (inventory.GunLocked.Value && !overrideGunLock) return;
+        if (index >= 0 && index < inventory.AllGuns.Count) { inventory.CurrentIndex = index; inventory.ForceNoGun = false; }
+    }
+    public void ProcessHandAttachment() { }
+    public void WarpToPoint(Vector2 targetPoint, bool useDefaultVFX = false, bool doFollowers = false)
+    {
+        transform.position = new Vector3(targetPoint.x, targetPoint.y, transform.position.z);
+        specRigidbody?.Reinitialize();
+    }
+
+    internal void OnDamaged(float damage, CoreDamageTypes types, DamageCategory category, Vector2 direction)
+    {
+        Damaged(damage, healthHaver.GetMaxHealth(), types, category, direction);
+        if (healthHaver.IsDead) Die(direction);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void Damaged(float resultValue, float maxValue, CoreDamageTypes damageTypes, DamageCategory damageCategory, Vector2 damageDirection) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void Die(Vector2 finalDamageDirection)
+    {
+        CurrentInputState = PlayerInputState.NoInput;
+        StartCoroutine(HandleDeath_CR());
+    }
+
+    private IEnumerator HandleDeath_CR()
+    {
+        yield return new WaitForSeconds(0.5f);
+        GameManager.Instance.OnPlayerDied(this);
+    }
+
+    public IEnumerator HandleCoopDeath(bool ignoreCorpse = false)
+    {
+        IsGhost = true;
+        CurrentInputState = PlayerInputState.AllInput;
+        yield break;
+    }
+
+    public void ResurrectFromBossKill() { StartCoroutine(CoopResurrectInternal(transform.position)); }
+    private IEnumerator CoopResurrectInternal(Vector3 position)
+    {
+        IsCurrentlyCoopReviving = true;
+        yield return new WaitForSeconds(0.5f);
+        IsGhost = false;
+        healthHaver.ForceSetCurrentHealth(Mathf.Max(1f, healthHaver.GetMaxHealth() / 2f));
+        IsCurrentlyCoopReviving = false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReuniteWithOtherPlayer(PlayerController other, bool useDefaultVFX = false)
+    {
+        if (other != null) WarpToPoint(other.transform.position, useDefaultVFX);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleItemPurchased(ShopItemController item) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleItemStolen(ShopItemController item) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PitRespawn(Vector2? overrideSpot = null)
+    {
+        if (overrideSpot.HasValue) WarpToPoint(overrideSpot.Value);
+    }
+}
+
+public interface IPlayerOrbital { }
+public class PlayerOrbital : BraveBehaviour, IPlayerOrbital { }
+public class PlayerOrbitalFollower : BraveBehaviour { }
+
+public class PickupObject : BraveBehaviour
+{
+    public enum ItemQuality { EXCLUDED = -100, SPECIAL = -50, COMMON = 0, D = 1, C = 2, B = 3, A = 4, S = 5 }
+    public int PickupObjectId = -1;
+    public ItemQuality quality = ItemQuality.D;
+    public bool IsBeingSold;
+    public string itemName = "";
+    public string DisplayName => EncounterNameOrDisplayName;
+    public string EncounterNameOrDisplayName => string.IsNullOrEmpty(itemName) ? name : itemName;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ShouldBeTakenByRat(Vector2 point) => false;
+}
+
+public class PassiveItem : PickupObject
+{
+    public bool PickedUp;
+    public PlayerController Owner;
+    protected bool m_pickedUpThisRun;
+}
+
+public class PlayerItem : PickupObject
+{
+    public bool PickedUp;
+    public PlayerController LastOwner;
+    protected bool m_pickedUpThisRun;
+    public virtual bool CanBeUsed(PlayerController user) => true;
+    protected virtual void DoEffect(PlayerController user) { }
+    public void Use(PlayerController user) { if (CanBeUsed(user)) DoEffect(user); }
+}
+
+public class HealPlayerItem : PlayerItem
+{
+    public bool DoesRevive;
+    public float healingAmount = 1f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override bool CanBeUsed(PlayerController user) => user != null && user.healthHaver != null && user.healthHaver.GetCurrentHealth() < user.healthHaver.GetMaxHealth();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void DoEffect(PlayerController user) { user.healthHaver.ForceSetCurrentHealth(user.healthHaver.GetCurrentHealth() + healingAmount); }
+}
+
+public class SpawnObjectPlayerItem : PlayerItem
+{
+    public GameObject objectToSpawn;
+    public GameObject SynergyObjectToSpawn;
+    public GameObject spawnedPlayerObject;
+    public string enemyGuidToSpawn = "";
+    public bool IsCigarettes;
+    public bool IsKageBunshinItem;
+    public bool canBounce = true;
+    public float tossForce = 10f;
+    protected override void DoEffect(PlayerController user) { DoSpawn(user, 0f); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void DoSpawn(PlayerController user, float angleFromAim)
+    {
+        if (objectToSpawn == null) return;
+        spawnedPlayerObject = (GameObject)Instantiate(objectToSpawn, user.CenterPosition, Quaternion.identity);
+    }
+}
+
+public class CurrencyPickup : PickupObject { public bool PreventPickup; protected bool m_hasBeenPickedUp; public int currencyValue = 1; }
+public class HealthPickup : PickupObject { public float healAmount = 1f; protected bool m_pickedUp; }
+public class AmmoPickup : PickupObject { public bool pickedUp; }
+public class KeyBulletPickup : PickupObject { }
+
+public class ProjectileData
+{
+    public float damage = 5f;
+    public float speed = 20f;
+    public float range = 60f;
+}
+
+public class ProjectileModule
+{
+    [Serializable]
+    public class ChargeProjectile { public float ChargeTime; public Projectile Projectile; }
+    public List<Projectile> projectiles = new List<Projectile>();
+    public List<ChargeProjectile> chargeProjectiles = new List<ChargeProjectile>();
+    public float cooldownTime = 0.2f;
+    public int numberOfShotsInClip = 6;
+}
+
+public class ProjectileVolleyData : ScriptableObject
+{
+    public List<ProjectileModule> projectiles = new List<ProjectileModule>();
+}
+
+public class ModuleShootData
+{
+    public BeamController beam;
+}
+
+public class Gun : PickupObject
+{
+    public ProjectileModule singleModule = new ProjectileModule();
+    public ProjectileVolleyData RawSourceVolley;
+    public ProjectileVolleyData alternateVolley;
+    public ProjectileVolleyData rawOptionalReloadVolley;
+    public Projectile CriticalReplacementProjectile;
+    public PlayerController CurrentOwner;
+    public bool HasBeenPickedUp;
+    public bool HasEverBeenAcquiredByPlayer;
+    public bool InfiniteAmmo;
+    public int ammo = 100;
+    public int maxAmmo = 100;
+    public int AdjustedMaxAmmo => maxAmmo;
+    public int CurrentAmmo { get => ammo; set => ammo = value; }
+    public int ClipShotsRemaining = 6;
+    public bool IsReloading;
+    public Projectile LastProjectile;
+    public string OverrideNormalFireAudioEvent = "";
+    public string gunSwitchGroup = "";
+    public VFXPool muzzleFlashEffects = new VFXPool();
+    public VFXPool reloadEffects = new VFXPool();
+    public GameObject shellCasing;
+    protected Dictionary<ProjectileModule, ModuleShootData> m_moduleData = new Dictionary<ProjectileModule, ModuleShootData>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Reload()
+    {
+        if (IsReloading || ClipShotsRemaining == singleModule.numberOfShotsInClip || ammo <= 0) return false;
+        ClipShotsRemaining = Math.Min(singleModule.numberOfShotsInClip, ammo);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private Projectile ShootSingleProjectile(ProjectileModule mod, ProjectileData overrideProjectileData = null, GameObject overrideBulletObject = null)
+    {
+        Projectile prefab = mod.projectiles.FirstOrDefault();
+        if (prefab == null) return null;
+        Vector2 aim = CurrentOwner != null ? CurrentOwner.unadjustedAimPoint - CurrentOwner.CenterPosition : Vector2.right;
+        float angle = BraveMathCollege.Atan2Degrees(aim);
+        Vector3 at = CurrentOwner != null ? (Vector3)CurrentOwner.CenterPosition : transform.position;
+        GameObject go = SpawnManager.SpawnProjectile(prefab.gameObject, at, Quaternion.Euler(0f, 0f, angle), true);
+        Projectile p = go.GetComponent<Projectile>();
+        p.Owner = CurrentOwner;
+        p.Shooter = CurrentOwner != null ? CurrentOwner.specRigidbody : null;
+        p.SendInDirection(aim, true, true);
+        LastProjectile = p;
+        return p;
+    }
+
+    /// <summary>Fires one shot as the trigger does: a clip and ammo permitting.</summary>
+    public bool Attack()
+    {
+        if (IsReloading || ammo <= 0 || ClipShotsRemaining <= 0) return false;
+        ClipShotsRemaining--;
+        if (!InfiniteAmmo) ammo--;
+        ShootSingleProjectile(singleModule);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public DebrisObject DropGun(float dropHeight = 0.5f)
+    {
+        PlayerController owner = CurrentOwner;
+        owner?.inventory.RemoveGunFromInventory(this);
+        CurrentOwner = null;
+        transform.SetParent(null);
+        if (owner != null) transform.position = owner.CenterPosition;
+        return LootEngine.DropItemWithoutInstantiating(gameObject, transform.position, Vector2.down, 1f, false, false, true, false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Pickup(PlayerController player)
+    {
+        HasBeenPickedUp = true;
+        var d = GetComponent<DebrisObject>();
+        if (d != null) Destroy(d);
+        player.inventory.AddGunToInventory(this, true);
+    }
+}
+
+public class Projectile : BraveBehaviour
+{
+    public ProjectileData baseData = new ProjectileData();
+    public bool collidesWithEnemies = true;
+    public bool collidesWithPlayer = true;
+    public float AdditionalScaleMultiplier = 1f;
+    public Vector2 Direction = Vector2.right;
+    public Vector2 LastVelocity;
+    public float Speed => baseData.speed;
+    public Renderer TrailRenderer;
+    public Renderer CustomTrailRenderer;
+    public ParticleSystem ParticleTrail;
+    public ProjectileMotionModule OverrideMotionModule;
+    protected GameActor m_owner;
+    protected SpeculativeRigidbody m_shooter;
+    private float travelled;
+
+    public GameActor Owner
+    {
+        get => m_owner;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        set => m_owner = value;
+    }
+    public SpeculativeRigidbody Shooter { get => m_shooter; set => m_shooter = value; }
+
+    public void SendInDirection(Vector2 dirVec, bool resetDistance, bool updateRotation = true)
+    {
+        Direction = dirVec.normalized;
+        if (resetDistance) travelled = 0f;
+        if (updateRotation) transform.rotation = Quaternion.Euler(0f, 0f, BraveMathCollege.Atan2Degrees(Direction));
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChangeTintColorShader(float time, Color color) { }
+
+    public void RuntimeUpdateScale(float multiplier) { AdditionalScaleMultiplier *= multiplier; }
+
+    public void DieInAir(bool suppressInAirEffects = false, bool allowActorSpawns = true, bool allowProjectileSpawns = true, bool killedEarly = false)
+    {
+        Destroy(gameObject);
+    }
+
+    protected virtual void Update()
+    {
+        if (OverrideMotionModule != null) { OverrideMotionModule.Move(this); return; }
+        Vector2 step = Direction * baseData.speed * Time.deltaTime;
+        LastVelocity = Direction * baseData.speed;
+        transform.position += (Vector3)step;
+        travelled += step.magnitude;
+        if (travelled > baseData.range) { DieInAir(); return; }
+        CheckHits();
+    }
+
+    private void CheckHits()
+    {
+        Vector2 at = transform.position;
+        var d = GameManager.HasInstance ? GameManager.Instance.Dungeon : null;
+        if (d != null && d.data != null && d.data.isWall(Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.y))) { DieInAir(); return; }
+        foreach (SpeculativeRigidbody body in FindObjectsOfType<SpeculativeRigidbody>())
+        {
+            if (body == null || body == m_shooter || body.gameObject == gameObject) continue;
+            var owner = body.GetComponent<GameActor>();
+            bool isPlayer = owner is PlayerController, isEnemy = owner is AIActor;
+            if ((isPlayer && !collidesWithPlayer) || (isEnemy && !collidesWithEnemies)) continue;
+            if (owner != null && owner == m_owner) continue;
+            if (!isPlayer && !isEnemy && body.GetComponent<MinorBreakable>() == null && body.GetComponent<MajorBreakable>() == null && body.GetComponent<FlippableCover>() == null) continue;
+            if (Vector2.Distance(body.UnitCenter, at) > 0.6f) continue;
+            var data = new CollisionData { collisionType = CollisionData.CollisionType.Rigidbody, MyRigidbody = specRigidbody, OtherRigidbody = body };
+            OnRigidbodyCollision(data);
+            return;
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual void OnRigidbodyCollision(CollisionData rigidbodyCollision)
+    {
+        SpeculativeRigidbody other = rigidbodyCollision.OtherRigidbody;
+        HandleDamage(other, rigidbodyCollision.OtherPixelCollider, out bool killed, null, false);
+        DieInAir();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void HandleDamage(SpeculativeRigidbody rigidbody, PixelCollider hitPixelCollider, out bool killedTarget, PlayerController player, bool alreadyPlayerDelayed = false)
+    {
+        killedTarget = false;
+        if (rigidbody == null) return;
+        HealthHaver h = rigidbody.healthHaver;
+        if (h != null)
+        {
+            h.ApplyDamage(baseData.damage, Direction, m_owner != null ? m_owner.ActorName : "projectile", CoreDamageTypes.None, DamageCategory.Normal);
+            killedTarget = h.IsDead;
+        }
+        rigidbody.minorBreakable?.Break(Direction);
+        rigidbody.majorBreakable?.ApplyDamage(baseData.damage, Direction);
+        rigidbody.GetComponent<FlippableCover>()?.Hit(baseData.damage);
+    }
+}
+
+public abstract class ProjectileMotionModule
+{
+    public abstract void Move(Projectile p);
+}
+public class OrbitProjectileMotionModule : ProjectileMotionModule
+{
+    public float MinRadius = 2f, MaxRadius = 3f, lifespan = 10f;
+    public bool ForceInvert;
+    public int OrbitGroup = -1;
+    public bool usesAlternateOrbitTarget;
+    public SpeculativeRigidbody alternateOrbitTarget;
+    private float angle;
+    public override void Move(Projectile p)
+    {
+        Vector2 center = usesAlternateOrbitTarget && alternateOrbitTarget != null ? alternateOrbitTarget.UnitCenter : (Vector2)p.transform.position;
+        angle += (ForceInvert ? -1f : 1f) * p.baseData.speed / Mathf.Max(MinRadius, 0.1f) * Time.deltaTime;
+        p.transform.position = center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * MinRadius;
+    }
+}
+public class HelixProjectileMotionModule : ProjectileMotionModule
+{
+    public float helixWavelength = 8f, helixAmplitude = 1f;
+    public bool ForceInvert;
+    public override void Move(Projectile p) { p.transform.position += (Vector3)(p.Direction * p.baseData.speed * Time.deltaTime); }
+}
+
+public class BounceProjModifier : BraveBehaviour { public int numberOfBounces = 1; }
+public class PierceProjModifier : BraveBehaviour { public int penetration = 1; }
+public class ChainLightningModifier : BraveBehaviour
+{
+    public GameObject LinkVFXPrefab;
+    public bool CanChainToAnyProjectile;
+    public bool DamagesEnemies = true;
+    public bool DamagesPlayers;
+    public float damagePerHit = 5f;
+    public float maximumLinkDistance = 8f;
+}
+public class ComplexProjectileModifier : PassiveItem { public GameObject ChainLightningVFX; }
+
+public class BeamController : BraveBehaviour
+{
+    public GameActor Owner;
+    public Vector2 Origin;
+    public Vector2 Direction;
+    public bool HitsPlayers = true;
+    public bool HitsEnemies = true;
+    public float DamageModifier = 1f;
+    public void LateUpdatePosition(Vector3 origin) { Origin = origin; }
+    public void CeaseAttack() { Destroy(gameObject); }
+}

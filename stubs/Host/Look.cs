@@ -1,0 +1,34 @@
+// What `look` prints: the world as a screen would show it, as text.
+using System.Linq;
+using System.Text;
+using Dungeonator;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class Look
+{
+    private static string At(Component c) => ((Vector2)c.transform.position).ToString("F1");
+
+    public static string Describe()
+    {
+        var sb = new StringBuilder();
+        GameManager gm = GameManager.Instance;
+        sb.Append("scene: ").Append(SceneManager.GetActiveScene().name)
+          .Append(gm != null && gm.IsFoyer ? " (Breach)" : "").Append(gm != null && gm.IsLoadingLevel ? " (loading)" : "").Append('\n');
+        foreach (PlayerController p in Object.FindObjectsOfType<PlayerController>())
+            sb.Append("player: ").Append(p.name).Append(" at ").Append(At(p)).Append(" health ").Append(p.healthHaver != null ? p.healthHaver.GetCurrentHealth() : 0f)
+              .Append(p.IsGhost ? " ghost" : "").Append(p.CurrentGun != null ? " gun " + p.CurrentGun.name : "").Append('\n');
+        foreach (AIActor a in Object.FindObjectsOfType<AIActor>())
+            sb.Append("enemy: ").Append(a.name).Append(" at ").Append(At(a)).Append(" health ").Append(a.healthHaver != null ? a.healthHaver.GetCurrentHealth() : 0f).Append('\n');
+        foreach (Projectile p in Object.FindObjectsOfType<Projectile>()) sb.Append("bullet: ").Append(p.name).Append(" at ").Append(At(p)).Append('\n');
+        foreach (PickupObject p in Object.FindObjectsOfType<PickupObject>())
+            if (p.transform.parent == null) sb.Append("pickup: ").Append(p.name).Append(" at ").Append(At(p)).Append('\n');
+        foreach (Chest c in Object.FindObjectsOfType<Chest>()) sb.Append("chest: ").Append(c.name).Append(" at ").Append(At(c)).Append(c.IsOpen ? " open" : " closed").Append('\n');
+        foreach (FlippableCover t in Object.FindObjectsOfType<FlippableCover>()) sb.Append("table: ").Append(t.name).Append(" at ").Append(At(t)).Append(t.IsFlipped ? " flipped" : "").Append(t.IsBroken ? " broken" : "").Append('\n');
+        foreach (MinorBreakable b in Object.FindObjectsOfType<MinorBreakable>()) sb.Append("breakable: ").Append(b.name).Append(" at ").Append(At(b)).Append('\n');
+        foreach (MajorBreakable b in Object.FindObjectsOfType<MajorBreakable>()) sb.Append("breakable: ").Append(b.name).Append(" at ").Append(At(b)).Append('\n');
+        if (gm != null && gm.Dungeon != null && gm.Dungeon.data != null)
+            foreach (RoomHandler r in gm.Dungeon.data.rooms) sb.Append("room: ").Append(r.GetRoomName()).Append(r.IsSealed ? " sealed" : " open").Append('\n');
+        return sb.ToString();
+    }
+}
