@@ -55,8 +55,8 @@ public static class Program
             if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
             else if (sleep < -1) next = clock.Elapsed.TotalSeconds;
         }
-        Engine.Quit();
-        Print("Host: quit.");
+        int n = Engine.Quit();
+        Print("Host: quit (OnApplicationQuit run on " + n + " behaviours).");
         return 0;
     }
 

@@ -156,9 +156,13 @@ namespace UnityEngine
             SceneLoaded?.Invoke(name);
         }
 
-        public static void Quit()
+        /// <summary>Sends OnApplicationQuit; returns how many behaviours have one.</summary>
+        public static int Quit()
         {
-            foreach (MonoBehaviour mb in Behaviours().ToList()) Send(mb, "OnApplicationQuit");
+            int n = 0;
+            foreach (MonoBehaviour mb in Behaviours().ToList())
+                if (Message(mb.GetType(), "OnApplicationQuit") != null) { Send(mb, "OnApplicationQuit"); n++; }
+            return n;
         }
     }
 }

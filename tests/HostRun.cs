@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace GungeonOnline.Tests
+{
+    /// <summary>One host program, run in a game folder of its own, driven through standard input.</summary>
+    public sealed class HostRun : IDisposable
+    {
+        private readonly Process process;
+        private readonly List<string> lines = new List<string>();
+        public string Folder { get; }
+
+        public HostRun(params string[] args)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "gungeon-online-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+            foreach (string a in args) info.ArgumentList.Add(a);
+            process = new Process { StartInfo = info };
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add("stderr: " + e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public List<string> Lines { get { lock (lines) return lines.ToList(); } }
+        public string Output => string.Join("\n", Lines);
+
+        public void Send(string command) { process.StandardInput.WriteLine(command); process.StandardInput.Flush(); }
+
+        /// <summary>Waits until a line contains the text; returns its index, or fails with the output so far.</summary>
+        public int WaitFor(string text, int seconds = 30, int from = 0)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                var now = Lines;
+                for (int i = from; i < now.Count; i++) if (now[i].Contains(text)) return i;
+                if (process.HasExited && clock.Elapsed.TotalSeconds > 1) break;
+                Thread.Sleep(50);
+            }
+            throw new Xunit.Sdk.XunitException("Never saw '" + text + "'. Output:\n" + Output);
+        }
+
+        /// <summary>Prints the GUI with `screen` and returns its lines.</summary>
+        public List<string> Screen()
+        {
+            int from = Lines.Count;
+            Send("screen");
+            int start = WaitFor("--- screen ---", 10, from);
+            int end = WaitFor("--- end screen ---", 10, start);
+            return Lines.Skip(start + 1).Take(end - start - 1).ToList();
+        }
+
+        public bool Exited(int seconds) => process.WaitForExit(seconds * 1000);
+
+        public void Dispose()
+        {
+            try { if (!process.HasExited) process.Kill(true); } catch (Exception) { }
+            process.Dispose();
+            try { Directory.Delete(Folder, true); } catch (Exception) { }
+        }
+    }
+}
