@@ -44,7 +44,7 @@ public class LanDiscovery
             LanLink.IgnoreConnectionResets(udp);
             byte[] probe = LanLink.Wrap(LanLink.PacketKind.Discover, null, null, 0);
             // Broadcast covers other machines, loopback covers hosting on this very machine
-            udp.Send(probe, probe.Length, new IPEndPoint(IPAddress.Broadcast, port));
+            udp.Send(probe, probe.Length, new IPEndPoint(IPAddress.Parse(Plugin.LanSearchAddress.Value), port));
             udp.Send(probe, probe.Length, new IPEndPoint(IPAddress.Loopback, port));
         }
         catch (SocketException e)

@@ -21,6 +21,7 @@ namespace GungeonOnline
 
         public static ConfigEntry<string> PlayerName;
         public static ConfigEntry<int> LanPort;
+        public static ConfigEntry<string> LanSearchAddress;
         public static ConfigEntry<string> LastLanAddress;
         public static ConfigEntry<bool> Pvp;
         public static ConfigEntry<bool> HalfMoney;
@@ -68,6 +69,7 @@ namespace GungeonOnline
             PlayerName = Config.Bind("General", "PlayerName", "", "Name other players see. Leave empty to use your Steam name.");
             toggleWindowKey = Config.Bind("General", "ToggleWindowKey", KeyCode.F8, "Key that shows/hides the multiplayer window.");
             LanPort = Config.Bind("LAN", "Port", 27460, "UDP port used for LAN games. Host and players must use the same port.");
+            LanSearchAddress = Config.Bind("LAN", "SearchAddress", "255.255.255.255", "Where \"Find LAN games\" sends its probe: the broadcast address, or one machine's address.");
             LastLanAddress = Config.Bind("LAN", "LastAddress", "", "The last LAN address you joined (filled in automatically).");
             Pvp = Config.Bind("Rules", "PvP", false, "When you host: players' bullets can hurt each other. Joiners follow the host's setting.");
             ShowPartnerName = Config.Bind("Display", "ShowPartnerName", true, "Show your partner's name above their character. Only changes your own screen.");

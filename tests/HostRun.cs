@@ -14,10 +14,16 @@ namespace GungeonOnline.Tests
         private readonly List<string> lines = new List<string>();
         public string Folder { get; }
 
-        public HostRun(params string[] args)
+        public HostRun(params string[] args) : this(0, null, args) { }
+
+        /// <summary>Runs in the given game folder (a new one when null); a port sets LAN/Port, with LAN search kept on this machine.</summary>
+        public HostRun(int port, string folder, params string[] args)
         {
-            Folder = Path.Combine(Path.GetTempPath(), "gungeon-online-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
+            Folder = folder ?? Path.Combine(Path.GetTempPath(), "gungeon-online-" + Guid.NewGuid().ToString("N"));
+            string config = Path.Combine(Folder, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            if (port > 0 && folder == null)
+                File.WriteAllText(Path.Combine(config, Plugin.Guid + ".cfg"), "[LAN]\nPort = " + port + "\nSearchAddress = 127.0.0.1\n");
             var info = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
             foreach (string a in args) info.ArgumentList.Add(a);
@@ -60,11 +66,19 @@ namespace GungeonOnline.Tests
 
         public bool Exited(int seconds) => process.WaitForExit(seconds * 1000);
 
+        /// <summary>Stops the process dead, with no goodbye; the folder stays for a restart.</summary>
+        public void Kill() { keepFolder = true; try { process.Kill(true); process.WaitForExit(5000); } catch (Exception) { } }
+
+        /// <summary>Freezes or thaws the whole process (SIGSTOP / SIGCONT).</summary>
+        public void Signal(string name) => Process.Start("kill", "-" + name + " " + process.Id).WaitForExit();
+
+        private bool keepFolder;
+
         public void Dispose()
         {
             try { if (!process.HasExited) process.Kill(true); } catch (Exception) { }
             process.Dispose();
-            try { Directory.Delete(Folder, true); } catch (Exception) { }
+            if (!keepFolder) try { Directory.Delete(Folder, true); } catch (Exception) { }
         }
     }
 }

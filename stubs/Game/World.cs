@@ -8,6 +8,7 @@ using UnityEngine;
 public static class World
 {
     public const string TitleScene = "tt_title";
+    public const string BreachScene = "tt_foyer";
 
     public static void Boot()
     {
@@ -27,13 +28,15 @@ public static class World
     private static void OnLevelRequested(GameManager gm, string what)
     {
         if (what == "title") Engine.Later(0.1f, () => Engine.LoadScene(TitleScene));
+        else if (what == "foyer") Engine.Later(0.1f, () => Engine.LoadScene(BreachScene));
     }
 
     private static void OnSceneLoaded(string scene)
     {
         GameManager gm = GameManager.Instance;
         if (scene == TitleScene) BuildTitle();
-        gm.LevelLoaded(scene, false);
+        if (scene == BreachScene) BuildBreach();
+        gm.LevelLoaded(scene, scene == BreachScene);
     }
 
     private static dfButton Button(dfControl parent, string text, float y)
@@ -59,5 +62,12 @@ public static class World
         title.QuitGameButton = Button(panel, "QUIT", 160f);
         title.NewGameButton.Click += (c, e) => GameManager.Instance.LoadCharacterSelect();
         title.QuitGameButton.Click += (c, e) => Application.Quit();
+    }
+
+    private static void BuildBreach()
+    {
+        GameManager.Instance.Dungeon = null;
+        GameManager.Instance.IsSelectingCharacter = true;
+        new GameObject("Foyer").AddComponent<Foyer>();
     }
 }

@@ -1,0 +1,166 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace GungeonOnline.Tests
+{
+    public class LanTests
+    {
+        [Fact]
+        public void HostsFromTheFlagTheTitleMenuAndTheWindowAndRefusesATakenPort()
+        {
+            using var flag = new HostRun(27611, null, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana");
+            flag.WaitFor("Hosting LAN game on port 27611");
+            flag.WaitFor("Started multiplayer from the title screen: entering the Breach.");
+
+            using var menu = new HostRun(27612, null, "--gungeon-online-name", "Ben");
+            menu.WaitFor("loaded.");
+            menu.Send("wait 0.5");
+            menu.Send("click MULTIPLAYER");
+            menu.Send("wait 0.3");
+            menu.Send("click Host on LAN");
+            menu.WaitFor("Hosting LAN game on port 27612");
+            menu.WaitFor("entering the Breach.");
+
+            using var window = new HostRun(27611, null, "--gungeon-online-name", "Cy");
+            window.WaitFor("loaded.");
+            window.Send("key F8");
+            window.Send("wait 0.3");
+            window.Send("click Host on LAN (port 27611)");
+            window.WaitFor("Could not host on LAN port 27611");
+            window.Send("wait 0.3");
+            Assert.Contains("label: Couldn't host. Is the port already in use? See the log.", window.Screen());
+            Assert.DoesNotContain("Exception", window.Output);
+        }
+
+        [Fact]
+        public void FindsHostsMarksAnotherVersionAndJoinsOnClick()
+        {
+            using var seeker = new HostRun(27621, null, "--gungeon-online-name", "Ben");
+            seeker.WaitFor("loaded.");
+            using (var old = new UdpClient(new IPEndPoint(IPAddress.Loopback, 27621)))
+            {
+                seeker.Send("key F8");
+                seeker.Send("click Find LAN games");
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                old.Client.ReceiveTimeout = 10000;
+                byte[] probe = old.Receive(ref from);
+                Assert.Equal((byte)LanLink.PacketKind.Discover, probe[2]);
+                var reply = new MemoryStream();
+                var w = new BinaryWriter(reply);
+                w.Write(LanLink.Magic0); w.Write(LanLink.Magic1); w.Write((byte)LanLink.PacketKind.DiscoverReply);
+                w.Write(45); w.Write("Old"); w.Write(27621);
+                old.Send(reply.ToArray(), (int)reply.Length, from);
+                Thread.Sleep(300);
+                Assert.Contains("button: Old  (127.0.0.1:27621)  [different version]", seeker.Screen());
+            }
+
+            using var host = new HostRun(27621, null, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana");
+            host.WaitFor("Hosting LAN game");
+            seeker.Send("click Find LAN games");
+            seeker.Send("wait 0.5");
+            Assert.Contains("button: Ana  (127.0.0.1:27621)", seeker.Screen());
+            seeker.Send("click Ana  (127.0.0.1:27621)");
+            seeker.WaitFor("Connected to Ana over LAN as player 2!");
+        }
+
+        [Fact]
+        public void JoinsByTypedAddressSavesItAndRejectsABadOne()
+        {
+            using var host = new HostRun(27631, null, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana");
+            host.WaitFor("Hosting LAN game");
+            using var guest = new HostRun(27639, null, "--gungeon-online-name", "Ben");
+            guest.WaitFor("loaded.");
+            guest.Send("key F8");
+            guest.Send("type 2 not-an-address");
+            guest.Send("wait 0.2");
+            guest.Send("click Join");
+            guest.Send("wait 0.3");
+            Assert.Contains("label: That isn't an IP address (like 192.168.1.20).", guest.Screen());
+            guest.Send("type 2 127.0.0.1:27631");
+            guest.Send("wait 0.2");
+            guest.Send("click Join");
+            guest.WaitFor("Connected to Ana over LAN as player 2!");
+            Assert.Contains("LastAddress = 127.0.0.1:27631", File.ReadAllText(Path.Combine(guest.Folder, "BepInEx", "config", Plugin.Guid + ".cfg")));
+
+            using var third = new HostRun(27631, null, "--gungeon-online-name", "Cy");
+            third.WaitFor("loaded.");
+            third.Send("click MULTIPLAYER");
+            third.Send("type 2 127.0.0.1");
+            third.Send("wait 0.2");
+            third.Send("click Join");
+            third.WaitFor("Connected to Ana over LAN as player 3!");
+        }
+
+        [Fact]
+        public void HandshakeWelcomesTwoGuestsAndRefusesAnotherProtocol()
+        {
+            using var host = new HostRun(27641, null, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana");
+            host.WaitFor("Hosting LAN game");
+            using var ben = new HostRun(27641, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Ben");
+            ben.WaitFor("Connected to Ana over LAN as player 2!");
+            host.WaitFor("[on screen] Ben joined the game.");
+            ben.WaitFor("Host rules: PvP off, split money on, teleport to fights on");
+            using var cy = new HostRun(27641, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Cy");
+            cy.WaitFor("Connected to Ana over LAN as player 3!");
+            host.WaitFor("[on screen] Cy joined the game.");
+
+            using var old = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            Protocol.LocalSlot = Protocol.NoSlot;
+            byte[] hello = Protocol.Build(MsgType.Hello, w => { w.Write(45); w.Write("Old"); w.Write(Protocol.NoSlot); w.Write(false); });
+            Protocol.LocalSlot = 0;
+            byte[] packet = LanLink.Wrap(LanLink.PacketKind.Reliable, 0, hello, 7);
+            old.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, 27641));
+            host.WaitFor("Old runs protocol 45, we run 46.");
+            Assert.DoesNotContain("Old joined", host.Output);
+        }
+
+        [Fact]
+        public void ConnectedPlayersSeePingsEachOtherAndTheHostsRules()
+        {
+            using var host = new HostRun(27651, null, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana");
+            host.WaitFor("Hosting LAN game");
+            using var ben = new HostRun(27651, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Ben");
+            ben.WaitFor("Connected to Ana");
+            using var cy = new HostRun(27651, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Cy");
+            cy.WaitFor("Connected to Ana");
+            cy.Send("key F8");
+            cy.Send("wait 2");
+            var screen = cy.Screen();
+            Assert.Contains(screen, l => l.StartsWith("label: -- Player 1: Ana  (") && l.EndsWith(" ms)"));
+            // Ben's own state reaches Cy only through the host.
+            Assert.Contains("label: -- Player 2: Ben", screen);
+            Assert.Contains("label: In menus (tt_foyer)", screen);
+
+            host.Send("key F8");
+            host.Send("wait 0.2");
+            host.Send("click PvP: bullets hurt each other");
+            ben.WaitFor("Host rules: PvP on");
+            cy.WaitFor("Host rules: PvP on");
+            cy.Send("wait 0.3");
+            Assert.Contains("label: PvP: ON (host's choice)", cy.Screen());
+        }
+
+        [Fact]
+        public void LeavingIsToldAndASilentHostTimesOut()
+        {
+            using var host = new HostRun(27661, null, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana");
+            host.WaitFor("Hosting LAN game");
+            using var ben = new HostRun(27661, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Ben");
+            ben.WaitFor("Connected to Ana");
+            ben.Send("key F8");
+            ben.Send("wait 0.2");
+            ben.Send("click Leave");
+            host.WaitFor("[on screen] Ben left the game.");
+
+            using var cy = new HostRun(27661, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Cy");
+            cy.WaitFor("Connected to Ana");
+            host.Signal("STOP");
+            try { cy.WaitFor("Disconnected: timed out", 40); }
+            finally { host.Signal("CONT"); }
+        }
+    }
+}
