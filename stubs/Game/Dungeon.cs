@@ -55,7 +55,11 @@ namespace Dungeonator
         public RoomHandler GetAbsoluteRoomFromPosition(IntVector2 p) => this[p]?.parentRoom;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public IEnumerator Apply(int seed) { yield break; }
+        public IEnumerator Apply()
+        {
+            IEnumerator carve = World.Carve(this);
+            while (carve.MoveNext()) yield return carve.Current;
+        }
     }
 
     public class RoomHandler
@@ -123,7 +127,8 @@ namespace Dungeonator
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void PlaceObjectsFromLayer(int layerIndex) { }
+        private void PlaceObjectsFromLayer(int layerIndex) { World.Populate(this); }
+        public void PlaceObjects() { PlaceObjectsFromLayer(0); }
 
         public void OnEntered(PlayerController p)
         {
@@ -138,8 +143,35 @@ namespace Dungeonator
         public string DungeonFloorName = "";
         public string tileIndices = "";
 
+        /// <summary>Builds the floor over several frames: layout, cells, room contents, decorations, containers.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public IEnumerator Regenerate(bool cleanup) { yield break; }
+        public IEnumerator Regenerate(bool cleanup)
+        {
+            IEnumerator layout = World.Layout(this);
+            while (layout.MoveNext()) yield return layout.Current;
+            IEnumerator apply = data.Apply();
+            while (apply.MoveNext()) yield return apply.Current;
+            foreach (RoomHandler room in data.rooms)
+            {
+                room.PlaceObjects();
+                var deco = new GameObject("Decorator " + room.GetRoomName()).AddComponent<SurfaceDecorator>();
+                deco.transform.position = room.area.basePosition.ToVector2();
+                deco.Decorate(room);
+                yield return null;
+            }
+            foreach (RoomHandler room in data.rooms)
+            {
+                if (room.area.PrototypeRoomCategory != PrototypeDungeonRoom.RoomCategory.NORMAL) continue;
+                var go = new GameObject("Container " + room.GetRoomName());
+                go.SetActive(false);
+                go.transform.position = room.GetCenterCell().ToCenterVector2() + new Vector2(0f, 2f);
+                var container = go.AddComponent<DungeonPlaceableContainer>();
+                container.options.Add((GameObject)World.Prefabs["Pot"]);
+                container.options.Add((GameObject)World.Prefabs["Barrel"]);
+                go.SetActive(true);
+            }
+            yield return null;
+        }
     }
 }
 
@@ -324,6 +356,7 @@ public class BaseShopController : DungeonPlaceableBehaviour
     public enum ShopState { Default, Hostile, RefuseService, PreTeleportAway, TeleportAway, Gone }
     private ShopState state;
     protected TalkDoerLite m_shopkeep;
+    public void SetShopkeep(TalkDoerLite keeper) { m_shopkeep = keeper; }
     public ShopState State
     {
         get => state;
@@ -343,6 +376,7 @@ public class ShopItemController : BraveBehaviour
     public int CurrentPrice = 10;
     public bool Acquired;
     protected BaseShopController m_baseParentShop;
+    public void SetShop(BaseShopController shop) { m_baseParentShop = shop; }
     public void ForceOutOfStock() { Acquired = true; gameObject.SetActive(false); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(PlayerController player)
@@ -384,13 +418,14 @@ public class DungeonPlaceableContainer : MonoBehaviour
 public class SurfaceDecorator : BraveBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Decorate(RoomHandler room) { }
+    public void Decorate(RoomHandler room) { World.Decorate(room); }
 }
 
 public class Minimap : MonoBehaviour
 {
     public static Minimap Instance { get; private set; }
     private void Awake() { Instance = this; }
+    public static void Ensure() { if (Instance == null) new GameObject("Minimap").AddComponent<Minimap>(); }
 }
 
 namespace Pathfinding

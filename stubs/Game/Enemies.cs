@@ -53,6 +53,7 @@ public class BehaviorSpeculator : BraveBehaviour
     {
         AIActor a = aiActor;
         if (a == null || a.healthHaver == null || a.healthHaver.IsDead || a.CompanionOwner != null) return;
+        if (a.ParentRoom != null && !a.ParentRoom.IsSealed) return;
         if (m_activeContinuousBehavior != null)
         {
             if (m_activeContinuousBehavior.Update() != BehaviorResult.RunContinuous) EndContinuousBehavior();
@@ -128,6 +129,8 @@ public class AIActor : GameActor
     private void Update()
     {
         if (healthHaver == null || healthHaver.IsDead || CompanionOwner != null) return;
+        if (ParentRoom != null && !ParentRoom.IsSealed) return;
+        BehaviorVelocity += UnityEngine.Random.insideUnitCircle * 0.01f;
         Vector2 velocity = BehaviorOverridesVelocity ? BehaviorVelocity : Vector2.zero;
         if (!BehaviorOverridesVelocity && (behaviorSpeculator == null || !behaviorSpeculator.PreventMovement))
         {

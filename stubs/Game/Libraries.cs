@@ -195,10 +195,10 @@ public class GungeonActions : PlayerActionSet
         Down = CreatePlayerAction("Down", KeyCode.S);
         ShootAction = CreatePlayerAction("Shoot", KeyCode.Mouse0);
         DodgeRollAction = CreatePlayerAction("Dodge Roll", KeyCode.Space);
-        ReloadAction = CreatePlayerAction("Reload", KeyCode.R);
+        ReloadAction = CreatePlayerAction("Reload", KeyCode.T);
         InteractAction = CreatePlayerAction("Interact", KeyCode.E);
         BlankAction = CreatePlayerAction("Blank", KeyCode.Q);
-        UseItemAction = CreatePlayerAction("Use Item", KeyCode.Space);
+        UseItemAction = CreatePlayerAction("Use Item", KeyCode.F);
         PauseAction = CreatePlayerAction("Pause", KeyCode.Escape);
         Move = CreateTwoAxisPlayerAction(Left, Right, Down, Up);
     }
@@ -309,6 +309,13 @@ namespace InControl
 public class PlayMakerFSM : MonoBehaviour
 {
     public HutongGames.PlayMaker.Fsm Fsm = new HutongGames.PlayMaker.Fsm();
+    /// <summary>The actions of the conversation, entered in order when the owner is talked to.</summary>
+    public List<HutongGames.PlayMaker.FsmStateAction> Actions = new List<HutongGames.PlayMaker.FsmStateAction>();
+    private void Awake()
+    {
+        var talk = GetComponent<TalkDoerLite>();
+        if (talk != null) talk.Talked += p => { Fsm.ActiveState = Fsm.States.FirstOrDefault(); foreach (var a in Actions) a.OnEnter(); };
+    }
 }
 
 namespace HutongGames.PlayMaker

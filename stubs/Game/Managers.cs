@@ -22,6 +22,11 @@ public class QuickRestartOptions
 
 public class CameraController : MonoBehaviour
 {
+    private void LateUpdate()
+    {
+        PlayerController p = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
+        if (p != null) transform.position = new Vector3(p.transform.position.x, p.transform.position.y, -10f);
+    }
     public Camera Camera => GetComponent<Camera>();
     public void ClearPlayerCache() { }
 }
@@ -79,19 +84,44 @@ public class GameManager : BraveBehaviour
         IsFoyer = foyer;
     }
 
+    private void EnsureSeed() { if (CurrentRunSeed == 0) InitializeForRunWithSeed(new System.Random().Next(1, 1000000000)); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void LoadNextLevel() { Request("next:" + nextLevelIndex); nextLevelIndex++; }
+    public void LoadNextLevel()
+    {
+        EnsureSeed();
+        string floor = string.IsNullOrEmpty(InjectedLevelName) ? World.FloorName(nextLevelIndex) : InjectedLevelName;
+        InjectedLevelName = "";
+        nextLevelIndex++;
+        Request(floor);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void LoadCustomLevel(string custom) { Request("custom:" + custom); }
+    public void LoadCustomLevel(string custom) { EnsureSeed(); Request(custom); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void QuickRestart(QuickRestartOptions options = null) { CurrentRunSeed = 0; nextLevelIndex = 1; Request("restart"); nextLevelIndex = 2; }
+    public void QuickRestart(QuickRestartOptions options = null)
+    {
+        foreach (PlayerController p in AllPlayers) p.ResetForNewRun();
+        CurrentRunSeed = 0;
+        nextLevelIndex = 1;
+        InjectedLevelName = "";
+        LoadNextLevel();
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ReturnToFoyer() { nextLevelIndex = 1; CurrentRunSeed = 0; Request("foyer"); }
+    public void ReturnToFoyer()
+    {
+        foreach (PlayerController p in AllPlayers) p.ResetForNewRun();
+        nextLevelIndex = 1; CurrentRunSeed = 0; Request("foyer");
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void LoadCharacterSelect(bool flag = false, bool delay = false) { nextLevelIndex = 1; CurrentRunSeed = 0; Request("foyer"); }
+    public void LoadCharacterSelect(bool flag = false, bool delay = false)
+    {
+        foreach (PlayerController p in AllPlayers) Destroy(p.gameObject);
+        PrimaryPlayer = null; SecondaryPlayer = null;
+        nextLevelIndex = 1; CurrentRunSeed = 0; Request("foyer");
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Unpause() { IsPaused = false; }
-    public void Pause() { IsPaused = true; }
+    public void Unpause() { IsPaused = false; PauseMenuController.Instance?.Show(false); }
+    public void Pause() { if (IsPaused || IsFoyer && PrimaryPlayer == null) return; IsPaused = true; PauseMenuController.Instance?.Show(true); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClearActiveGameData(bool destroyGameManager, bool endSession) { PrimaryPlayer = null; SecondaryPlayer = null; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -195,7 +225,7 @@ public class CharacterSelectIdleDoer : BraveBehaviour
 
 public static class CharacterSelectController
 {
-    public static string GetCharacterPathFromIdentity(PlayableCharacters character) => "PlayerCoopCultist";
+    public static string GetCharacterPathFromIdentity(PlayableCharacters character) => "Player" + character;
 }
 
 public class FoyerInfoPanelController : MonoBehaviour
@@ -268,15 +298,27 @@ public class MainMenuFoyerController : MonoBehaviour
 
 public class PauseMenuController : MonoBehaviour
 {
+    public static PauseMenuController Instance;
+    /// <summary>Shows or hides the menu. Its object wakes on the first show (so Start runs once, the next frame); OnVisibilityChanged runs on each.</summary>
+    public void Show(bool visible)
+    {
+        dfControl panel = GetComponent<dfControl>();
+        if (visible) gameObject.SetActive(true);
+        if (panel.IsVisible == visible) return;
+        panel.IsVisible = visible;
+        OnVisibilityChanged(panel, visible);
+    }
     public dfButton ExitToMainMenuButton;
     public dfButton OptionsButton;
     public dfButton ExitCoopButton;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
+ 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ToggleExitCoopButtonOnCoopChange() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnVisibilityChanged(dfControl control, bool value) { }
+    public void ExitClicked(dfControl control, dfMouseEventArgs mouseEvent) => DoExitToMainMenu(control, mouseEvent);
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoExitToMainMenu(dfControl control, dfMouseEventArgs mouseEvent)
     {

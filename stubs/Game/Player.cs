@@ -119,6 +119,105 @@ public class PlayerController : GameActor
         get => false;
     }
 
+    // ---- the character played: moving, aiming, shooting, rolling, blanks, items, interacting, pits, rooms
+
+    private RoomHandler lastRoom;
+    private float dodgeUntil, nextShotAt, fallAt = -1f;
+    public Vector2 Facing = Vector2.right;
+
+    private GungeonActions Actions => BraveInput.GetInstanceForPlayer(PlayerIDX)?.ActiveActions;
+
+    private void Update()
+    {
+        if (healthHaver == null || !GameManager.HasInstance || GameManager.Instance.IsLoadingLevel) return;
+        GungeonActions a = Actions;
+        bool alive = !healthHaver.IsDead || IsGhost;
+        IsDodgeRolling = Time.time < dodgeUntil;
+        if (a != null && alive && AcceptingAnyInput)
+        {
+            Vector2 move = a.Move.Vector;
+            if (a.DodgeRollAction.WasPressed && !IsDodgeRolling && move.sqrMagnitude > 0.01f && !IsGhost) { dodgeUntil = Time.time + 0.6f; IsDodgeRolling = true; }
+            float speed = IsDodgeRolling ? 10f : 7f;
+            Vector2 step = move * speed * Time.deltaTime;
+            Vector2 to = (Vector2)transform.position + step;
+            if (Walkable(to)) transform.position = new Vector3(to.x, to.y, transform.position.z);
+            if (specRigidbody != null) specRigidbody.Velocity = move * speed;
+            if (move.sqrMagnitude > 0.01f) Facing = move.normalized;
+            unadjustedAimPoint = forceAimPoint ?? MouseAim ?? CenterPosition + Facing * 4f;
+            Gun gun = CurrentGun;
+            if (gun != null && !IsGhost && !IsDodgeRolling)
+            {
+                if (a.ShootAction.IsPressed && Time.time >= nextShotAt && gun.Attack()) nextShotAt = Time.time + gun.singleModule.cooldownTime;
+                if (a.ReloadAction.WasPressed || (gun.ClipShotsRemaining == 0 && gun.ammo > 0 && a.ShootAction.WasPressed)) gun.Reload();
+            }
+            if (a.InteractAction.WasPressed) World.Interact(this);
+            if (a.UseItemAction.WasPressed && activeItems.Count > 0 && !IsGhost) activeItems[0].Use(this);
+            if (a.BlankAction.WasPressed && Blanks > 0 && !IsGhost)
+            {
+                Blanks--;
+                new GameObject("silencer").AddComponent<SilencerInstance>().TriggerSilencer(CenterPosition, 50f, 10f, null, 0.15f, 0.2f, 50f, 10f, 30f, 7.5f, 0.5f, this, false, false);
+            }
+            if (a.PauseAction.WasPressed && this == GameManager.Instance.PrimaryPlayer) GameManager.Instance.Pause();
+            spriteAnimator?.Play(IsGhost ? "ghost_idle" : IsDodgeRolling ? "dodge" : move.sqrMagnitude > 0.01f ? "run_down" : "idle_front");
+        }
+        UpdateRoom();
+        UpdatePit();
+    }
+
+    private static Dungeonator.DungeonData Grid => GameManager.Instance.Dungeon != null ? GameManager.Instance.Dungeon.data : null;
+    private static bool Walkable(Vector2 p) { var d = Grid; return d == null || !d.isWall(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y)); }
+
+    private void UpdateRoom()
+    {
+        RoomHandler room = CurrentRoom;
+        if (room == lastRoom) return;
+        lastRoom = room;
+        room?.OnEntered(this);
+    }
+
+    private void UpdatePit()
+    {
+        var d = Grid;
+        Vector2 feet = transform.position;
+        bool overPit = d != null && d.isPit(Mathf.FloorToInt(feet.x), Mathf.FloorToInt(feet.y));
+        if (!overPit || IsDodgeRolling || IsGhost || healthHaver.IsDead) { m_isFalling = false; fallAt = -1f; return; }
+        if (!m_isFalling) { m_isFalling = true; fallAt = Time.time + 0.5f; return; }
+        if (Time.time < fallAt) return;
+        m_isFalling = false;
+        fallAt = -1f;
+        if (!string.IsNullOrEmpty(LevelToLoadOnPitfall))
+        {
+            m_cachedLevelToLoadOnPitfall = LevelToLoadOnPitfall;
+            LevelToLoadOnPitfall = "";
+            if (this == GameManager.Instance.PrimaryPlayer) GameManager.Instance.DelayedLoadCustomLevel(0.5f, m_cachedLevelToLoadOnPitfall);
+            return;
+        }
+        PitRespawn(null);
+        if (!IsPitSafe()) WarpToPoint(CurrentRoom != null ? CurrentRoom.GetCenterCell().ToCenterVector2() : (Vector2)transform.position + Vector2.down * 2f);
+        healthHaver.ApplyDamage(0.5f, Vector2.zero, "pit", CoreDamageTypes.None, DamageCategory.Environment, true);
+    }
+
+    private bool IsPitSafe() { var d = Grid; Vector2 f = transform.position; return d == null || !d.isPit(Mathf.FloorToInt(f.x), Mathf.FloorToInt(f.y)); }
+
+    /// <summary>Back to a fresh run: full health, the starting gun, nothing else carried.</summary>
+    public void ResetForNewRun()
+    {
+        IsGhost = false;
+        CurrentInputState = PlayerInputState.AllInput;
+        inputOverrides.Clear();
+        healthHaver.SetHealthMaximum(3f);
+        healthHaver.ForceSetCurrentHealth(3f);
+        healthHaver.Armor = 0f;
+        Blanks = 2;
+        carriedConsumables = new PlayerConsumables();
+        foreach (Gun g in inventory.AllGuns.ToList()) Destroy(g.gameObject);
+        inventory.AllGuns.Clear();
+        activeItems.Clear();
+        passiveItems.Clear();
+        Gun start = GetComponent<PlayerStartingGun>()?.Gun;
+        if (start != null) inventory.AddGunToInventory(start, true);
+    }
+
     public void SetInputOverride(string reason) { inputOverrides.Add(reason); }
     public void ClearInputOverride(string reason) { inputOverrides.Remove(reason); }
     public void ChangeToGunSlot(int index, bool overrideGunLock = false)
