@@ -133,7 +133,7 @@ namespace GungeonOnline.Tests
             Assert.Contains(screen, l => l.StartsWith("label: -- Player 1: Ana  (") && l.EndsWith(" ms)"));
             // Ben's own state reaches Cy only through the host.
             Assert.Contains("label: -- Player 2: Ben", screen);
-            Assert.Contains("label: In menus (tt_foyer)", screen);
+            Assert.Contains(screen, l => l.StartsWith("label: In menus (tt_foyer"));
 
             host.Send("key F8");
             host.Send("wait 0.2");

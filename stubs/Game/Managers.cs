@@ -22,8 +22,11 @@ public class QuickRestartOptions
 
 public class CameraController : MonoBehaviour
 {
+    public float Sway;
     private void LateUpdate()
     {
+        // The idle sway draws from the game's shared random numbers every frame, as effects do.
+        Sway = UnityEngine.Random.Range(-0.01f, 0.01f);
         PlayerController p = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
         if (p != null) transform.position = new Vector3(p.transform.position.x, p.transform.position.y, -10f);
     }
@@ -59,6 +62,7 @@ public class GameManager : BraveBehaviour
     public PlayerController[] AllPlayers => new[] { PrimaryPlayer, SecondaryPlayer }.Where(p => p != null).ToArray();
 
     private void Awake() { instance = this; DontDestroyOnLoad(gameObject); }
+    private void Update() { if (IsPaused && Input.GetKeyDown(KeyCode.Escape)) Unpause(); }
 
     public PlayerController BestActivePlayer
     {
@@ -120,8 +124,15 @@ public class GameManager : BraveBehaviour
         nextLevelIndex = 1; CurrentRunSeed = 0; Request("foyer");
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Unpause() { IsPaused = false; PauseMenuController.Instance?.Show(false); }
-    public void Pause() { if (IsPaused || IsFoyer && PrimaryPlayer == null) return; IsPaused = true; PauseMenuController.Instance?.Show(true); }
+    public void Unpause() { IsPaused = false; unpausedAt = Time.frameCount; BraveTime.ClearMultiplier(gameObject); PauseMenuController.Instance?.Show(false); }
+    private int unpausedAt = -1;
+    public void Pause()
+    {
+        if (IsPaused || PrimaryPlayer == null || unpausedAt == Time.frameCount) return;
+        IsPaused = true;
+        BraveTime.RegisterTimeScaleMultiplier(0f, gameObject);
+        PauseMenuController.Instance?.Show(true);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClearActiveGameData(bool destroyGameManager, bool endSession) { PrimaryPlayer = null; SecondaryPlayer = null; }
     [MethodImpl(MethodImplOptions.NoInlining)]

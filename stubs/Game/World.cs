@@ -19,6 +19,8 @@ public static class World
     public static readonly Dictionary<string, UnityEngine.Object> Prefabs = new Dictionary<string, UnityEngine.Object>();
     public static readonly List<PickupObject> Items = new List<PickupObject>();
     private static string pendingFloor;
+    /// <summary>Where a character picked in the Breach stands: just below the Cultist.</summary>
+    private static readonly Vector3 BreachSpawn = new Vector3(12f, 8f, 0f);
 
     public static string FloorName(int index) => Floors[Mathf.Clamp(index - 1, 0, Floors.Length - 1)];
 
@@ -55,8 +57,8 @@ public static class World
 
     private static tk2dSprite AddSprite(GameObject owner, string name)
     {
-        var child = new GameObject(name);
-        child.transform.SetParent(owner.transform, false);
+        var child = name == null ? owner : new GameObject(name);
+        if (name != null) child.transform.SetParent(owner.transform, false);
         var s = child.AddComponent<tk2dSprite>();
         child.AddComponent<MeshRenderer>().material = new Material(Shader.Find("tk2d/BlendVertexColor")) { mainTexture = new Texture2D(1, 1) };
         s.Collection = collection;
@@ -92,7 +94,7 @@ public static class World
         item.quality = quality;
         item.PickupObjectId = Items.Count;
         item.gameObject.AddComponent<SpeculativeRigidbody>();
-        AddSprite(item.gameObject, name + " Sprite");
+        AddSprite(item.gameObject, null).spriteId = Items.Count;
         Items.Add(item);
         return item;
     }
@@ -207,7 +209,7 @@ public static class World
     {
         var prefab = BraveResources.Load(flag.CharacterPrefabPath, ".prefab") as GameObject;
         if (prefab == null) return null;
-        var go = (GameObject)UnityEngine.Object.Instantiate(prefab, flag.transform.position + Vector3.down * 2f, Quaternion.identity);
+        var go = (GameObject)UnityEngine.Object.Instantiate(prefab, BreachSpawn, Quaternion.identity);
         UnityEngine.Object.DontDestroyOnLoad(go);
         PlayerController p = go.GetComponent<PlayerController>();
         Gun start = go.GetComponent<PlayerStartingGun>()?.Gun;
@@ -313,7 +315,7 @@ public static class World
     {
         GameManager gm = GameManager.Instance;
         if (gm.PrimaryPlayer == null) gm.IsSelectingCharacter = true;
-        else gm.PrimaryPlayer.WarpToPoint(new Vector2(10f, 6f));
+        else gm.PrimaryPlayer.WarpToPoint(BreachSpawn);
         var data = new DungeonData(24, 16);
         var area = new CellArea { basePosition = new IntVector2(1, 1), dimensions = new IntVector2(22, 14), PrototypeRoomName = "Breach" };
         var room = new RoomHandler(area, "Breach");
@@ -328,7 +330,7 @@ public static class World
         {
             bool cultist = who == PlayableCharacters.CoopCultist;
             var go = new GameObject(cultist ? "FoyerCharacter_Cultist" : "FoyerCharacter_" + who);
-            go.transform.position = new Vector3(x, 12f, 0f);
+            go.transform.position = cultist ? BreachSpawn + new Vector3(0.5f, 1.5f, 0f) : new Vector3(x, 12f, 0f);
             x += 4;
             var flag = go.AddComponent<FoyerCharacterSelectFlag>();
             flag.CharacterPrefabPath = CharacterSelectController.GetCharacterPathFromIdentity(who);
@@ -390,7 +392,7 @@ public static class World
         foreach (RoomHandler room in data.rooms)
         {
             foreach (IntVector2 c in room.Cells) { data[c].type = CellType.FLOOR; data[c].parentRoom = room; }
-            if (room.area.PrototypeRoomCategory == PrototypeDungeonRoom.RoomCategory.NORMAL)
+            if (room.area.PrototypeRoomCategory == PrototypeDungeonRoom.RoomCategory.NORMAL || room.area.PrototypeRoomCategory == PrototypeDungeonRoom.RoomCategory.ENTRANCE)
             {
                 IntVector2 pit = room.area.basePosition + new IntVector2(UnityEngine.Random.Range(1, room.area.dimensions.x - 1), room.area.dimensions.y - 2);
                 data[pit].type = CellType.PIT;

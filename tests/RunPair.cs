@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GungeonOnline.Tests
+{
+    /// <summary>A host and a guest on one port, each picking a character with the test-run flag, until both stand on the first floor.</summary>
+    public sealed class RunPair : IDisposable
+    {
+        public readonly HostRun Host, Guest;
+
+        public RunPair(int port, string hostCharacter = "Pilot", string guestCharacter = "Convict", string[] hostExtra = null, bool waitForFloor = true)
+        {
+            Host = new HostRun(port, null, new[] { "--gungeon-online-test", "host", "--gungeon-online-name", "Ana", "--gungeon-online-test-run", hostCharacter }.Concat(hostExtra ?? new string[0]).ToArray());
+            Host.WaitFor("Hosting LAN game");
+            Guest = new HostRun(port, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Ben", "--gungeon-online-test-run", guestCharacter);
+            if (!waitForFloor) return;
+            Guest.WaitFor("Floor matches the host's", 60);
+        }
+
+        /// <summary>The lines of a `look` that start with the prefix.</summary>
+        public static List<string> Look(HostRun run, string prefix)
+        {
+            int from = run.Lines.Count;
+            run.Send("look");
+            int start = run.WaitFor("--- look ---", 10, from);
+            int end = run.WaitFor("--- end look ---", 10, start);
+            return run.Lines.Skip(start + 1).Take(end - start - 1).Where(l => l.StartsWith(prefix)).ToList();
+        }
+
+        public void Dispose() { Guest.Dispose(); Host.Dispose(); }
+    }
+}
