@@ -54,6 +54,9 @@ namespace GungeonOnline.Tests
             throw new Xunit.Sdk.XunitException("Never saw '" + text + "'. Output:\n" + Output);
         }
 
+        /// <summary>The first line that contains the text, once it is there.</summary>
+        public string Line(string text, int seconds = 30) { int i = WaitFor(text, seconds); return Lines[i]; }
+
         /// <summary>Prints the GUI with `screen` and returns its lines.</summary>
         public List<string> Screen()
         {

@@ -162,5 +162,53 @@ namespace GungeonOnline.Tests
             try { cy.WaitFor("Disconnected: timed out", 40); }
             finally { host.Signal("CONT"); }
         }
+
+        [Fact]
+        public void ARestartedHostAsksAGuestStillPlayingToSayHelloAgain()
+        {
+            var run = new RunPair(27671);
+            string folder = run.Host.Folder;
+            run.Host.Kill();
+            // The guest plays on: its changed health goes out as a reliable backup of its items.
+            run.Guest.Send("key H");
+            using var again = new HostRun(27671, folder, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana");
+            again.WaitFor("Player 2 is talking to us without having said hello: asking them to reconnect.");
+            again.WaitFor("[on screen] Ben joined the game.");
+            run.Guest.WaitFor("Connected to Ana over LAN as player 2!", 30, run.Guest.WaitFor("Floor matches the host's"));
+            run.Dispose();
+        }
+
+        [Fact]
+        public void BookkeepingSessionLogTrafficStatsFreezeWatchAllocationsAndToasts()
+        {
+            using var run = new RunPair(27681, hostExtra: new[] { "--gungeon-online-allocprof" }, waitForFloor: false);
+            run.Host.WaitFor("Allocation profiler on.");
+            run.Host.WaitFor("[on screen] Ben joined the game.");
+            Assert.Contains("label: Ben joined the game.", run.Host.Screen());
+            run.Host.WaitFor("Alloc report (last 30 s): heap ", 60);
+            string stats = run.Host.Line("Network last minute: out ", 90);
+            // Player state goes out about 30 times a second.
+            int at = stats.IndexOf("PlayerState out ");
+            Assert.True(at >= 0, stats);
+            string rate = stats.Substring(at).Split('/')[1];
+            int perSecond = int.Parse(rate.Substring(0, rate.IndexOf("msg")));
+            Assert.InRange(perSecond, 25, 35);
+
+            run.Host.Send("key O");
+            run.Host.WaitFor("Test: freezing the game for 15 s.");
+            string log = System.IO.Directory.GetFiles(System.IO.Path.Combine(run.Host.Folder, "BepInEx", "GungeonOnline-logs"), "session-*.log").Single();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            string text = "";
+            while (clock.Elapsed.TotalSeconds < 30 && !text.Contains("The game is running again"))
+            {
+                System.Threading.Thread.Sleep(500);
+                using var f = new System.IO.FileStream(log, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+                text = new System.IO.StreamReader(f).ReadToEnd();
+            }
+            Assert.Contains("[FreezeWatch] THE GAME HAS NOT DRAWN A FRAME FOR 10 s.", text);
+            Assert.Contains("[FreezeWatch] The game is running again", text);
+            Assert.Contains("Hosting LAN game on port 27681", text);
+            Assert.DoesNotContain("timed out", run.Guest.Output);
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace GungeonOnline.Tests
             seed = seed.Substring(seed.IndexOf("seed "));
             run.Guest.WaitFor("Following host to level (index 1, custom '', " + seed);
             run.Guest.WaitFor("Starting a run while the host is in one: joining the host's floor");
-            string print = run.Host.Lines[run.Host.WaitFor("Floor fingerprint:")];
+            string print = run.Host.Line("Floor fingerprint:");
             Assert.Contains(print.Substring(print.IndexOf("Floor fingerprint:")), run.Guest.Output);
             // Rooms, enemies and the contents placed, decorated and picked from containers with the
             // game's random numbers all come out the same on both sides.
@@ -107,23 +107,27 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
-        public void TeleportToPartnerAndTheFightPull()
+        public void TeleportToPartnerTheFightPullAndItsRefusalInALockedFight()
         {
             using var run = new RunPair(27761);
             run.Guest.Send("key F8");
             run.Guest.Send("wait 0.3");
             Assert.Contains("label: Ana", run.Guest.Screen());
-            run.Host.Send("down D");
-            run.Host.Send("wait 0.8");
-            run.Host.Send("up D");
+            run.Host.Send("down A");
+            run.Host.Send("wait 0.4");
+            run.Host.Send("up A");
             run.Guest.Send("wait 1");
             run.Guest.Send("click Teleport to partner");
             run.Guest.WaitFor("Teleporting to Ana.");
 
             run.Host.Send("down D");
-            run.Host.Send("wait 3");
+            run.Host.Send("wait 2.5");
             run.Host.Send("up D");
             run.Guest.WaitFor("Ana started a fight; joining them.", 20);
+            run.Host.Send("down D");
+            run.Host.Send("wait 3");
+            run.Host.Send("up D");
+            run.Guest.WaitFor("Couldn't join the fight: you're in a locked fight.", 20);
         }
 
         [Fact]

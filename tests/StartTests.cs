@@ -28,7 +28,7 @@ namespace GungeonOnline.Tests
             Assert.Contains("button: Find LAN games", screen);
 
             host.Send("quit");
-            host.WaitFor("Host: quit (OnApplicationQuit run on 1 behaviours).");
+            host.WaitFor("Host: quit (OnApplicationQuit run on 1 behaviours)");
             Assert.True(host.Exited(10));
         }
     }

@@ -36,7 +36,9 @@ public static class Program
         }) { IsBackground = true };
         reader.Start();
 
-        const float frame = 1f / 60f;
+        // About 60 frames a second, paced closely so that work done every other frame (such as
+        // sending 30 states a second) really happens every other frame.
+        const float frame = 0.017f;
         var clock = Stopwatch.StartNew();
         double next = 0;
         double waitUntil = 0;
@@ -52,11 +54,12 @@ public static class Program
             Engine.RunFrame(frame);
             next += frame;
             double sleep = next - clock.Elapsed.TotalSeconds;
-            if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
-            else if (sleep < -1) next = clock.Elapsed.TotalSeconds;
+            if (sleep > 0.002) Thread.Sleep(TimeSpan.FromSeconds(sleep - 0.002));
+            while (clock.Elapsed.TotalSeconds < next) Thread.Yield();
+            if (sleep < -1) next = clock.Elapsed.TotalSeconds;
         }
         int n = Engine.Quit();
-        Print("Host: quit (OnApplicationQuit run on " + n + " behaviours).");
+        Print("Host: quit (OnApplicationQuit run on " + n + " behaviours) after " + Time.frameCount + " frames in " + clock.Elapsed.TotalSeconds.ToString("F1") + " s.");
         return 0;
     }
 
