@@ -28,6 +28,20 @@ namespace GungeonOnline.Tests
             return run.Lines.Skip(start + 1).Take(end - start - 1).Where(l => l.StartsWith(prefix)).ToList();
         }
 
+        /// <summary>Looks again until the lines that start with the prefix satisfy the test; fails after the time.</summary>
+        public static List<string> LookUntil(HostRun run, string prefix, Func<List<string>, bool> test, int seconds = 30)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            List<string> lines;
+            do
+            {
+                lines = Look(run, prefix);
+                if (test(lines)) return lines;
+                System.Threading.Thread.Sleep(200);
+            } while (clock.Elapsed.TotalSeconds < seconds);
+            throw new Xunit.Sdk.XunitException("Never saw the looked-for '" + prefix + "' lines. Last:\n" + string.Join("\n", lines) + "\nOutput:\n" + run.Output);
+        }
+
         public void Dispose() { Guest.Dispose(); Host.Dispose(); }
     }
 }

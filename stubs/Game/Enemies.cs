@@ -35,7 +35,9 @@ public class ShootGunBehavior : AttackBehaviorBase
         cooldownLeft -= Time.deltaTime;
         if (!IsReady() || m_aiActor == null || m_aiActor.TargetRigidbody == null) return BehaviorResult.Continue;
         cooldownLeft = Cooldown;
-        m_aiActor.ShootAt(m_aiActor.TargetRigidbody.UnitCenter);
+        // The dice: a little spread on each shot.
+        Vector2 at = m_aiActor.TargetRigidbody.UnitCenter + UnityEngine.Random.insideUnitCircle * 0.5f;
+        m_aiActor.ShootAt(at);
         return BehaviorResult.SkipAllRemainingBehaviors;
     }
 }

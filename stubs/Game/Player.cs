@@ -147,8 +147,9 @@ public class PlayerController : GameActor
             Gun gun = CurrentGun;
             if (gun != null && !IsGhost && !IsDodgeRolling)
             {
+
                 if (a.ShootAction.IsPressed && Time.time >= nextShotAt && gun.Attack()) nextShotAt = Time.time + gun.singleModule.cooldownTime;
-                if (a.ReloadAction.WasPressed || (gun.ClipShotsRemaining == 0 && gun.ammo > 0 && a.ShootAction.WasPressed)) gun.Reload();
+                if (a.ReloadAction.WasPressed || (gun.ClipShotsRemaining == 0 && gun.ammo > 0 && a.ShootAction.IsPressed)) gun.Reload();
             }
             if (a.InteractAction.WasPressed) World.Interact(this);
             if (a.UseItemAction.WasPressed && activeItems.Count > 0 && !IsGhost) activeItems[0].Use(this);

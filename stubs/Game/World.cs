@@ -121,7 +121,7 @@ public static class World
             Projectile pellet = Bullet("Pellet", 3f, 16f);
             Projectile orbiter = Bullet("OrbitBullet", 4f, 10f);
             Projectile helix = Bullet("HelixBullet", 4f, 14f);
-            Projectile enemyBullet = Bullet("EnemyBullet", 1f, 9f);
+            Projectile enemyBullet = Bullet("EnemyBullet", 0.5f, 8f);
             Projectile beam = Bullet("BeamBullet", 1f, 30f);
             beam.gameObject.AddComponent<BeamController>();
 
@@ -174,7 +174,7 @@ public static class World
         h.IsBoss = boss;
         a.gameObject.AddComponent<AIAnimator>();
         var spec = a.gameObject.AddComponent<BehaviorSpeculator>();
-        if (bullet != null) spec.AttackBehaviors.Add(new ShootGunBehavior { Cooldown = boss ? 0.6f : 1.5f });
+        if (bullet != null) spec.AttackBehaviors.Add(new ShootGunBehavior { Cooldown = boss ? 1f : 3f });
         AddSprite(a.gameObject, name + " Sprite");
         a.gameObject.AddComponent<tk2dSpriteAnimator>().Library = Library(name, "idle", "run", "pet", "attack");
         EnemyDatabase.Entries[guid] = a;

@@ -176,15 +176,57 @@ namespace UnityEngine
                 CopyNode(child.gameObject, map).transform.SetParent(go.transform, false);
             return go;
         }
+        /// <summary>Points the copy's references at the copied hierarchy and copies its own lists and plain objects, as Unity's serializer does.</summary>
         private static void Remap(Component c, Dictionary<object, object> map)
         {
             for (Type t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly) continue;
                     object v = f.GetValue(c);
-                    if (v != null && map.TryGetValue(v, out object mapped)) f.SetValue(c, mapped);
+                    object copy = CopyValue(v, map, 0);
+                    if (!ReferenceEquals(copy, v)) f.SetValue(c, copy);
                 }
+        }
+
+        private static object CopyValue(object v, Dictionary<object, object> map, int depth)
+        {
+            if (v == null || v is string || v is Type || v.GetType().IsPrimitive || v.GetType().IsEnum) return v;
+            if (map.TryGetValue(v, out object mapped)) return mapped;
+            if (v is Object || v is Delegate || v.GetType().IsValueType || depth > 6) return v;
+            Type type = v.GetType();
+            object copy;
+            if (v is Array array)
+            {
+                var a = Array.CreateInstance(type.GetElementType(), array.Length);
+                map[v] = a;
+                for (int i = 0; i < array.Length; i++) a.SetValue(CopyValue(array.GetValue(i), map, depth + 1), i);
+                return a;
+            }
+            if (v is IList list && type.IsGenericType)
+            {
+                var l = (IList)Activator.CreateInstance(type);
+                map[v] = l;
+                foreach (object e in list) l.Add(CopyValue(e, map, depth + 1));
+                return l;
+            }
+            if (v is IDictionary dict && type.IsGenericType)
+            {
+                var d = (IDictionary)Activator.CreateInstance(type);
+                map[v] = d;
+                foreach (DictionaryEntry e in dict) d[CopyValue(e.Key, map, depth + 1)] = CopyValue(e.Value, map, depth + 1);
+                return d;
+            }
+            if (type.Assembly == typeof(Object).Assembly || type.Assembly.GetName().Name == "System.Private.CoreLib") return v;
+            copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(v, null);
+            map[v] = copy;
+            for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object fv = f.GetValue(copy);
+                    object fc = CopyValue(fv, map, depth + 1);
+                    if (!ReferenceEquals(fc, fv)) f.SetValue(copy, fc);
+                }
+            return copy;
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));

@@ -1,0 +1,67 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace GungeonOnline.Tests
+{
+    public class FightTests
+    {
+        /// <summary>The x, y and name of a `look` line such as "enemy: BulletKin(Clone) at (20.0, 5.8) health 22.5".</summary>
+        internal static (float x, float y) At(string line)
+        {
+            int open = line.IndexOf(" at (") + 5, close = line.IndexOf(')', open);
+            string[] xy = line.Substring(open, close - open).Split(',');
+            return (float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
+        }
+
+        internal static float Health(string line) => float.Parse(line.Substring(line.IndexOf(" health ") + 8).Split(' ')[0], CultureInfo.InvariantCulture);
+
+        /// <summary>Walks the host into the first fighting room and returns the enemy nearest to it.</summary>
+        internal static (float x, float y) IntoTheFirstFight(RunPair run)
+        {
+            run.Host.Send("down D");
+            run.Host.Send("wait 2");
+            run.Host.Send("up D");
+            run.Host.WaitFor("Fight started in");
+            var me = At(RunPair.Look(run.Host, "player:").Single());
+            return RunPair.Look(run.Host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).First();
+        }
+
+        /// <summary>Keeps aiming at the nearest enemy of the room while the trigger is held, until none is left near.</summary>
+        internal static void ShootItOut(HostRun host, int seconds = 45)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                var me = At(RunPair.Look(host, "player:").First());
+                var near = RunPair.Look(host, "enemy:").Select(At).Where(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y) < 10)
+                    .OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).ToList();
+                if (near.Count == 0) return;
+                host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", near[0].x + 0.5f, near[0].y + 0.5f));
+                Thread.Sleep(150);
+            }
+            throw new Xunit.Sdk.XunitException("The enemies near the player never died.\n" + host.Output);
+        }
+
+        [Fact]
+        public void ShotsFlyOnBothScreensAndKillsAndClearedRoomsReachTheGuest()
+        {
+            using var run = new RunPair(27811);
+            var target = IntoTheFirstFight(run);
+            // The host's bullets are drawn on the guest's screen as well: first a few into the air.
+            var me = At(RunPair.Look(run.Host, "player:").Single());
+            run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", me.x, me.y + 30));
+            run.Host.Send("down Mouse0");
+            RunPair.LookUntil(run.Guest, "bullet: BasicBullet", l => l.Count > 0, 10);
+            ShootItOut(run.Host);
+            RunPair.LookUntil(run.Host, "room: tt_castle_NORMAL_1", l => l.Contains("room: tt_castle_NORMAL_1 open"), 10);
+            run.Host.Send("up Mouse0");
+            RunPair.LookUntil(run.Guest, "room: tt_castle_NORMAL_1", l => l.Contains("room: tt_castle_NORMAL_1 open"), 10);
+            // Every enemy of that room died on the guest's screen too.
+            var left = RunPair.Look(run.Guest, "enemy:").Select(At).Where(e => Math.Abs(e.x - target.x) < 6).ToList();
+            Assert.Empty(left);
+        }
+    }
+}
