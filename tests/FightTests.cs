@@ -63,5 +63,34 @@ namespace GungeonOnline.Tests
             var left = RunPair.Look(run.Guest, "enemy:").Select(At).Where(e => Math.Abs(e.x - target.x) < 6).ToList();
             Assert.Empty(left);
         }
+
+        [Fact]
+        public void BlanksThrowsBeamsAndOrbitalsAreDrawnOnTheOtherScreen()
+        {
+            using var run = new RunPair(27821);
+            run.Host.Send("key Q");
+            RunPair.LookUntil(run.Guest, "blank:", l => l.Count == 1, 10);
+
+            // The first chest holds a decoy; using it throws one on both screens.
+            RunPair.LookUntil(run.Host, "player:", l => { run.Host.Send("key E"); run.Host.Send("wait 0.3"); return l.Single().Contains("items [Decoy"); }, 10);
+            run.Host.Send("key F");
+            run.Host.WaitFor("Threw Decoy(Clone); copying it to the partner.");
+            RunPair.LookUntil(run.Guest, "thrown: Decoy Object", l => l.Count == 1, 10);
+
+            // Gun 15 is a beam gun: its beam shows while it fires and goes when it stops.
+            run.Host.Send("key G");
+            run.Host.WaitFor("Test: got Beam Gun.");
+            run.Host.Send("aim 6 30");
+            run.Host.Send("down Mouse0");
+            RunPair.LookUntil(run.Guest, "beam:", l => l.Count == 1, 10);
+            run.Host.Send("up Mouse0");
+            RunPair.LookUntil(run.Guest, "beam:", l => l.Count == 0, 10);
+
+            // The test loadout: guns and an item whose follower trails the partner too.
+            run.Host.Send("key I");
+            run.Host.WaitFor("Test loadout for player 1: Orbiter (random), Helix Gun (random), Junk Buddy (random).");
+            RunPair.LookUntil(run.Host, "player:", l => l.Single().Contains("guns [Sidearm(Clone), Beam Gun(Clone), Orbiter(Clone), Helix Gun(Clone)] items [Junk Buddy(Clone), Decoy(Clone)]"), 10);
+            run.Guest.WaitFor("Drawing 1 orbital(s) of player 1: trailing.");
+        }
     }
 }

@@ -284,6 +284,7 @@ public class SilencerInstance : BraveBehaviour
         float pushForce, float pushRadius, float knockbackForce, float knockbackRadius, float additionalTimeAtMaxRadius, PlayerController user,
         bool breaksWalls = true, bool skipBreakables = true)
     {
+        transform.position = centerPoint;
         foreach (Projectile p in StaticReferenceManager.AllProjectiles)
             if (p.Owner is AIActor && Vector2.Distance(p.transform.position, centerPoint) <= maxRadius) p.DieInAir(false, true, true, false);
         Destroy(gameObject, 1f);

@@ -220,7 +220,7 @@ public class Chest : DungeonPlaceableBehaviour
         spriteAnimator?.Play(openAnimName);
         if (contents == null) contents = GenerateContents(player, 0, new System.Random(UnityEngine.Random.Range(0, int.MaxValue)));
         foreach (PickupObject item in contents)
-            if (item != null) LootEngine.SpawnItem(item.gameObject, (Vector2)transform.position + Vector2.down, Vector2.down, 1f, true, false, false);
+            if (item != null) LootEngine.SpawnItem(item.gameObject, transform.position, Vector2.zero, 0f, true, false, false);
     }
 }
 
@@ -338,7 +338,7 @@ public static class LootEngine
         var clone = item.IsPrefab ? (GameObject)UnityEngine.Object.Instantiate(item) : item;
         clone.transform.SetParent(player.transform, false);
         PassiveItem passive = clone.GetComponent<PassiveItem>();
-        if (passive != null) { passive.PickedUp = true; passive.Owner = player; player.passiveItems.Add(passive); return true; }
+        if (passive != null) { passive.PickedUp = true; passive.Owner = player; player.passiveItems.Add(passive); clone.GetComponent<OrbitalItem>()?.GiveTo(player); clone.GetComponent<CompanionItem>()?.GiveTo(player); return true; }
         PlayerItem active = clone.GetComponent<PlayerItem>();
         if (active != null) { active.PickedUp = true; active.LastOwner = player; player.activeItems.Add(active); return true; }
         return false;

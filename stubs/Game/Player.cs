@@ -145,9 +145,10 @@ public class PlayerController : GameActor
             if (move.sqrMagnitude > 0.01f) Facing = move.normalized;
             unadjustedAimPoint = forceAimPoint ?? MouseAim ?? CenterPosition + Facing * 4f;
             Gun gun = CurrentGun;
-            if (gun != null && !IsGhost && !IsDodgeRolling)
+            foreach (Gun other in inventory.AllGuns) if (other != gun && other.IsBeamGun) other.HoldBeam(false);
+            if (gun != null && gun.IsBeamGun) gun.HoldBeam(a.ShootAction.IsPressed && !IsGhost && !IsDodgeRolling);
+            else if (gun != null && !IsGhost && !IsDodgeRolling)
             {
-
                 if (a.ShootAction.IsPressed && Time.time >= nextShotAt && gun.Attack()) nextShotAt = Time.time + gun.singleModule.cooldownTime;
                 if (a.ReloadAction.WasPressed || (gun.ClipShotsRemaining == 0 && gun.ammo > 0 && a.ShootAction.IsPressed)) gun.Reload();
             }
@@ -292,8 +293,41 @@ public class PlayerController : GameActor
 }
 
 public interface IPlayerOrbital { }
-public class PlayerOrbital : BraveBehaviour, IPlayerOrbital { }
-public class PlayerOrbitalFollower : BraveBehaviour { }
+/// <summary>Circles its owner.</summary>
+public class PlayerOrbital : BraveBehaviour, IPlayerOrbital
+{
+    public PlayerController Owner;
+    public float Radius = 2f, Angle;
+    private void Update()
+    {
+        if (Owner == null) { Destroy(gameObject); return; }
+        Angle += 120f * Time.deltaTime;
+        transform.position = Owner.CenterPosition + new Vector2(Mathf.Cos(Angle * Mathf.Deg2Rad), Mathf.Sin(Angle * Mathf.Deg2Rad)) * Radius;
+    }
+}
+/// <summary>Trails behind its owner.</summary>
+public class PlayerOrbitalFollower : BraveBehaviour
+{
+    public PlayerController Owner;
+    private void Update()
+    {
+        if (Owner == null) { Destroy(gameObject); return; }
+        transform.position = Vector2.Lerp(transform.position, Owner.CenterPosition - Owner.Facing * 1.5f, Time.deltaTime * 5f);
+    }
+}
+/// <summary>A passive item that gives its owner orbitals or followers.</summary>
+public class OrbitalItem : MonoBehaviour
+{
+    public GameObject OrbitalPrefab;
+    public bool Follower;
+    public void GiveTo(PlayerController owner)
+    {
+        var go = (GameObject)Instantiate(OrbitalPrefab, owner.CenterPosition, Quaternion.identity);
+        DontDestroyOnLoad(go);
+        if (Follower) { var f = go.AddComponent<PlayerOrbitalFollower>(); f.Owner = owner; owner.trailOrbitals.Add(f); }
+        else { var o = go.AddComponent<PlayerOrbital>(); o.Owner = owner; owner.orbitals.Add(o); }
+    }
+}
 
 public class PickupObject : BraveBehaviour
 {
@@ -437,6 +471,31 @@ public class Gun : PickupObject
         return p;
     }
 
+    /// <summary>A beam gun keeps one beam going while the trigger is held (in its module's shoot data).</summary>
+    public bool IsBeamGun => singleModule.projectiles.Count > 0 && singleModule.projectiles[0] != null && singleModule.projectiles[0].GetComponent<BeamController>() != null;
+
+    public void HoldBeam(bool held)
+    {
+        m_moduleData.TryGetValue(singleModule, out ModuleShootData data);
+        if (!held)
+        {
+            if (data != null && data.beam != null) { data.beam.CeaseAttack(); data.beam = null; }
+            return;
+        }
+        if (data == null) m_moduleData[singleModule] = data = new ModuleShootData();
+        Vector2 from = CurrentOwner.CenterPosition, dir = (CurrentOwner.unadjustedAimPoint - from).normalized;
+        if (data.beam == null)
+        {
+            GameObject go = SpawnManager.SpawnProjectile(singleModule.projectiles[0].gameObject, from, Quaternion.identity, true);
+            Destroy(go.GetComponent<Projectile>());
+            data.beam = go.GetComponent<BeamController>();
+            data.beam.Owner = CurrentOwner;
+        }
+        data.beam.Origin = from;
+        data.beam.Direction = dir;
+        data.beam.transform.position = from;
+    }
+
     /// <summary>Fires one shot as the trigger does: a clip and ammo permitting.</summary>
     public bool Attack()
     {
@@ -471,6 +530,7 @@ public class Gun : PickupObject
 public class Projectile : BraveBehaviour
 {
     public ProjectileData baseData = new ProjectileData();
+    public List<GameActorEffect> statusEffectsToApply = new List<GameActorEffect>();
     public bool collidesWithEnemies = true;
     public bool collidesWithPlayer = true;
     public float AdditionalScaleMultiplier = 1f;
@@ -559,6 +619,7 @@ public class Projectile : BraveBehaviour
         {
             h.ApplyDamage(baseData.damage, Direction, m_owner != null ? m_owner.ActorName : "projectile", CoreDamageTypes.None, DamageCategory.Normal);
             killedTarget = h.IsDead;
+            if (!killedTarget && h.aiActor != null) foreach (GameActorEffect e in statusEffectsToApply) h.aiActor.ApplyEffect(e, 1f, this);
         }
         rigidbody.minorBreakable?.Break(Direction);
         rigidbody.majorBreakable?.ApplyDamage(baseData.damage, Direction);

@@ -130,7 +130,9 @@ public static class World
             Gun("Shotgun", pellet, 4, 0.6f).gameObject.AddComponent<PierceProjModifier>();
             Gun("Orbiter", orbiter, 10, 0.3f).gameObject.AddComponent<BounceProjModifier>();
             Gun("Helix Gun", helix, 12, 0.2f);
-            Gun("Beam Gun", beam, 100, 0.05f);
+            Projectile fire = Bullet("FireBullet", 3f, 14f);
+            fire.statusEffectsToApply.Add(new GameActorFireEffect { effectIdentifier = "fire", duration = 3f });
+            Gun("Flare Gun", fire, 6, 0.3f);
             var cookie = Item<HealPlayerItem>("Heal Cookie", PickupObject.ItemQuality.C);
             cookie.DoesRevive = true;
             var decoy = Item<SpawnObjectPlayerItem>("Decoy", PickupObject.ItemQuality.C);
@@ -141,7 +143,14 @@ public static class World
             Item<CurrencyPickup>("Casing", PickupObject.ItemQuality.SPECIAL);
             Item<HealthPickup>("Heart", PickupObject.ItemQuality.SPECIAL);
             Item<AmmoPickup>("Ammo", PickupObject.ItemQuality.SPECIAL);
-            PickupObjectDatabase.Create(Items);
+            var stone = Engine.Prefab("Guon Stone Orbital");
+            AddSprite(stone, null);
+            Item<PassiveItem>("Guon Stone", PickupObject.ItemQuality.D).gameObject.AddComponent<OrbitalItem>().OrbitalPrefab = stone;
+            var follower = Engine.Prefab("Junk Follower");
+            AddSprite(follower, null);
+            var junk = Item<PassiveItem>("Junk Buddy", PickupObject.ItemQuality.C).gameObject.AddComponent<OrbitalItem>();
+            junk.OrbitalPrefab = follower;
+            junk.Follower = true;
 
             MakeEnemy("BulletKin", "e0000001", 15f, enemyBullet, false);
             MakeEnemy("Gatling Boss", "b0000001", 120f, enemyBullet, true);
@@ -149,6 +158,9 @@ public static class World
             dog.IsNormalEnemy = false;
             dog.gameObject.AddComponent<CompanionController>().CanBePet = true;
             Item<PassiveItem>("Dog Whistle", PickupObject.ItemQuality.C).gameObject.AddComponent<CompanionItem>().CompanionGuid = dog.EnemyGuid;
+            while (Items.Count < 15) Gun("Revolver " + Items.Count, basic, 6, 0.3f);
+            Gun("Beam Gun", beam, 100, 0.05f);
+            PickupObjectDatabase.Create(Items);
 
             foreach (PlayableCharacters c in new[] { PlayableCharacters.Pilot, PlayableCharacters.Convict, PlayableCharacters.Soldier, PlayableCharacters.Guide, PlayableCharacters.CoopCultist })
                 MakeCharacter(c, sidearm);
@@ -439,9 +451,12 @@ public static class World
         }
         if (category == PrototypeDungeonRoom.RoomCategory.ENTRANCE || category == PrototypeDungeonRoom.RoomCategory.EXIT)
         {
-            var chest = Place<Chest>("Chest", room, Spot(room));
+            bool entrance = category == PrototypeDungeonRoom.RoomCategory.ENTRANCE;
+            var chest = Place<Chest>("Chest", room, entrance ? room.GetCenterCell().ToCenterVector2() + new Vector2(1.5f, 0f) : Spot(room));
             chest.gameObject.AddComponent<tk2dSpriteAnimator>();
-            chest.lootTable.AddRange(Items.Where(i => i.quality >= PickupObject.ItemQuality.COMMON));
+            // The first chest always holds the decoy; the others anything.
+            if (entrance) chest.lootTable.Add(Items.First(i => i.name == "Decoy"));
+            else chest.lootTable.AddRange(Items.Where(i => i.quality >= PickupObject.ItemQuality.COMMON));
         }
         if (category == PrototypeDungeonRoom.RoomCategory.ENTRANCE && room.Index == 0)
         {
@@ -525,4 +540,31 @@ public static class World
 }
 
 public class PlayerStartingGun : MonoBehaviour { public Gun Gun; }
-public class CompanionItem : MonoBehaviour { public string CompanionGuid; }
+/// <summary>A passive item that brings its owner a companion that follows them.</summary>
+public class CompanionItem : MonoBehaviour
+{
+    public string CompanionGuid;
+    public void GiveTo(PlayerController owner)
+    {
+        AIActor prefab = EnemyDatabase.GetOrLoadByGuid(CompanionGuid);
+        if (prefab == null) return;
+        var go = (GameObject)UnityEngine.Object.Instantiate(prefab.gameObject, owner.CenterPosition + Vector2.left, Quaternion.identity);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        AIActor pet = go.GetComponent<AIActor>();
+        pet.CompanionOwner = owner;
+        owner.companions.Add(pet);
+        go.AddComponent<CompanionFollow>();
+    }
+}
+
+/// <summary>Keeps a companion near its owner.</summary>
+public class CompanionFollow : MonoBehaviour
+{
+    private void Update()
+    {
+        AIActor pet = GetComponent<AIActor>();
+        if (pet == null || pet.CompanionOwner == null) return;
+        Vector2 to = pet.CompanionOwner.CenterPosition + Vector2.left * 1.5f;
+        transform.position = Vector2.MoveTowards(transform.position, to, 6f * Time.deltaTime);
+    }
+}

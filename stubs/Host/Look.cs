@@ -17,12 +17,21 @@ public static class Look
           .Append(gm != null && gm.IsFoyer ? " (Breach)" : "").Append(gm != null && gm.IsLoadingLevel ? " (loading)" : "").Append('\n');
         foreach (PlayerController p in Object.FindObjectsOfType<PlayerController>())
             sb.Append("player: ").Append(p.name).Append(" at ").Append(At(p)).Append(" health ").Append(p.healthHaver != null ? p.healthHaver.GetCurrentHealth() : 0f)
-              .Append(p.IsGhost ? " ghost" : "").Append(p.CurrentGun != null ? " gun " + p.CurrentGun.name : "").Append('\n');
+              .Append(p.IsGhost ? " ghost" : "").Append(p.CurrentGun != null ? " gun " + p.CurrentGun.name : "")
+              .Append(" guns [").Append(string.Join(", ", p.inventory.AllGuns.Select(g => g.name))).Append("] items [")
+              .Append(string.Join(", ", p.passiveItems.Concat<PickupObject>(p.activeItems).Select(i => i.name))).Append("] money ").Append(p.carriedConsumables.Currency)
+              .Append(" keys ").Append(p.carriedConsumables.KeyBullets).Append(" blanks ").Append(p.Blanks).Append('\n');
         foreach (AIActor a in Object.FindObjectsOfType<AIActor>())
-            sb.Append("enemy: ").Append(a.name).Append(" at ").Append(At(a)).Append(" health ").Append(a.healthHaver != null ? a.healthHaver.GetCurrentHealth() : 0f).Append('\n');
+            sb.Append(a.CompanionOwner != null ? "companion: " : "enemy: ").Append(a.name).Append(" at ").Append(At(a)).Append(" health ").Append(a.healthHaver != null ? a.healthHaver.GetCurrentHealth() : 0f)
+              .Append(a.ActiveEffects.Count > 0 ? " effects " + string.Join(",", a.ActiveEffects.Select(e => e.effectIdentifier)) : "")
+              .Append(a.CompanionOwner == null && a.TargetRigidbody != null ? " targets " + a.TargetRigidbody.name : "").Append('\n');
         foreach (Projectile p in Object.FindObjectsOfType<Projectile>()) sb.Append("bullet: ").Append(p.name).Append(" at ").Append(At(p)).Append('\n');
         foreach (PickupObject p in Object.FindObjectsOfType<PickupObject>())
             if (p.transform.parent == null) sb.Append("pickup: ").Append(p.name).Append(" at ").Append(At(p)).Append('\n');
+        foreach (BeamController b in Object.FindObjectsOfType<BeamController>()) sb.Append("beam: ").Append(b.name).Append(" from ").Append(b.Origin.ToString("F1")).Append('\n');
+        foreach (SilencerInstance s in Object.FindObjectsOfType<SilencerInstance>()) sb.Append("blank: at ").Append(At(s)).Append('\n');
+        foreach (DebrisObject d in Object.FindObjectsOfType<DebrisObject>()) if (d.GetComponent<PickupObject>() == null) sb.Append("thrown: ").Append(d.name).Append(" at ").Append(At(d)).Append('\n');
+        foreach (PlayerOrbital o in Object.FindObjectsOfType<PlayerOrbital>()) sb.Append("orbital: ").Append(o.name).Append('\n');
         foreach (Chest c in Object.FindObjectsOfType<Chest>()) sb.Append("chest: ").Append(c.name).Append(" at ").Append(At(c)).Append(c.IsOpen ? " open" : " closed").Append('\n');
         foreach (FlippableCover t in Object.FindObjectsOfType<FlippableCover>()) sb.Append("table: ").Append(t.name).Append(" at ").Append(At(t)).Append(t.IsFlipped ? " flipped" : "").Append(t.IsBroken ? " broken" : "").Append('\n');
         foreach (MinorBreakable b in Object.FindObjectsOfType<MinorBreakable>()) sb.Append("breakable: ").Append(b.name).Append(" at ").Append(At(b)).Append('\n');
