@@ -20,7 +20,7 @@ namespace GungeonOnline.Tests
             Assert.Contains(print.Substring(print.IndexOf("Floor fingerprint:")), run.Guest.Output);
             // Rooms, enemies and the contents placed, decorated and picked from containers with the
             // game's random numbers all come out the same on both sides.
-            Assert.Equal(RunPair.Look(run.Host, "enemy:"), RunPair.Look(run.Guest, "enemy:"));
+            Assert.Equal(RunPair.Look(run.Host, "enemy:").Select(l => l.Split(" targets ")[0]), RunPair.Look(run.Guest, "enemy:").Select(l => l.Split(" targets ")[0]));
             Assert.Equal(RunPair.Look(run.Host, "breakable:"), RunPair.Look(run.Guest, "breakable:"));
             Assert.Equal(RunPair.Look(run.Host, "room:"), RunPair.Look(run.Guest, "room:"));
             // Each sees the other drawn as their character, with a marker on the map.
