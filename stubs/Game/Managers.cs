@@ -382,6 +382,17 @@ public class AmmonomiconDeathPageController : MonoBehaviour
     private bool m_doingSomething;
     public dfButton QuickRestartButton;
     public dfButton MainMenuButton;
+    private void Awake()
+    {
+        gameObject.AddComponent<dfGUIManager>();
+        dfControl panel = gameObject.AddComponent<dfControl>();
+        QuickRestartButton = panel.AddControl<dfButton>();
+        QuickRestartButton.Text = "QUICK RESTART";
+        QuickRestartButton.Click += DoQuickRestart;
+        MainMenuButton = panel.AddControl<dfButton>();
+        MainMenuButton.Text = "MAIN MENU";
+        MainMenuButton.Click += DoMainMenu;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoQuickRestart(dfControl control, dfMouseEventArgs mouseEvent)
     {
@@ -396,8 +407,7 @@ public class AmmonomiconDeathPageController : MonoBehaviour
         if (m_doingSomething) return;
         m_doingSomething = true;
         AmmonomiconController.Instance.Close();
-        GameManager.Instance.ClearActiveGameData(false, true);
-        GameManager.LevelRequestTitle();
+        GameManager.Instance.LoadCharacterSelect(true, false);
     }
 }
 

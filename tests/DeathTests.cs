@@ -1,0 +1,69 @@
+using System.Linq;
+using Xunit;
+
+namespace GungeonOnline.Tests
+{
+    public class DeathTests
+    {
+        /// <summary>Presses interact until the host has opened the first chest.</summary>
+        internal static void OpenTheFirstChest(HostRun host)
+            => RunPair.LookUntil(host, "chest:", l => { host.Send("key E"); host.Send("wait 0.3"); return l.Any(c => c.EndsWith(" open")); }, 10);
+
+        [Fact]
+        public void AGhostComesBackFromAChestAndATeamWipeRestartsTogether()
+        {
+            using var run = new RunPair(27911);
+            run.Guest.Send("key X");
+            run.Guest.WaitFor("We died; another player is alive, so we become a ghost until they open a chest.");
+            run.Host.WaitFor("Ben died and is a ghost. Open a chest to bring them back.");
+            RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(" ghost "), 10);
+            OpenTheFirstChest(run.Host);
+            run.Guest.WaitFor("Ana opened a chest: coming back to life.");
+            run.Guest.WaitFor("Revive finished: control restored.");
+            RunPair.LookUntil(run.Guest, "player:", l => !l.Single().Contains(" ghost "), 10);
+
+            run.Guest.Send("key X");
+            run.Guest.WaitFor("We died;", 10, run.Guest.WaitFor("Revive finished"));
+            run.Host.Send("key X");
+            run.Host.WaitFor("Every player is down: game over for all.");
+            run.Guest.WaitFor("The host says every player is down: game over.");
+            run.Host.Send("wait 1");
+            Assert.Contains("df button: QUICK RESTART", run.Host.Screen());
+            run.Host.Send("key R");
+            run.Host.WaitFor("Test: pressing Quick Restart.");
+            run.Guest.WaitFor("Restarting onto the host's new run.");
+            int restarted = run.Guest.WaitFor("Restarting onto the host's new run.");
+            run.Guest.WaitFor("Floor matches the host's", 30, restarted);
+            RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(" health 3 "), 10);
+        }
+
+        [Fact]
+        public void AGuestsQuickRestartAsksTheHostAndMainMenuEndsTheRunForEveryone()
+        {
+            using var run = new RunPair(27921);
+            run.Guest.Send("key X");
+            run.Guest.WaitFor("We died;");
+            run.Host.Send("key X");
+            run.Guest.WaitFor("The host says every player is down: game over.");
+            run.Guest.Send("wait 1");
+            run.Guest.Send("key R");
+            run.Guest.WaitFor("Quick Restart: asking the host to restart, waiting for them.");
+            run.Host.WaitFor("Ben asks to restart the run.");
+            run.Host.Send("wait 1");
+            run.Host.Send("click MAIN MENU");
+            run.Guest.WaitFor("Host ended the run; ending ours too.", 20);
+            RunPair.LookUntil(run.Guest, "scene:", l => l.Single().StartsWith("scene: tt_foyer"), 20);
+        }
+
+        [Fact]
+        public void TheBotHostRestartsByItselfFromTheDeathPage()
+        {
+            using var run = new RunPair(27931, hostExtra: new[] { "--gungeon-online-bot" });
+            run.Guest.Send("key X");
+            run.Host.Send("key X");
+            run.Host.WaitFor("Every player is down: game over for all.", 30);
+            run.Host.WaitFor("Test: game over - quick restarting.", 20);
+            run.Guest.WaitFor("Restarting onto the host's new run.", 20);
+        }
+    }
+}
