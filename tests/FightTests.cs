@@ -62,6 +62,10 @@ namespace GungeonOnline.Tests
             // Every enemy of that room died on the guest's screen too.
             var left = RunPair.Look(run.Guest, "enemy:").Select(At).Where(e => Math.Abs(e.x - target.x) < 6).ToList();
             Assert.Empty(left);
+            // The enemies' money goes into the one shared purse, the same on both screens.
+            string purse = RunPair.LookUntil(run.Host, "player:", l => !l.Single().Contains(" money 0 "), 10).Single();
+            purse = purse.Substring(purse.IndexOf(" money "));
+            RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(purse), 10);
         }
 
         [Fact]

@@ -159,7 +159,8 @@ public class AIActor : GameActor
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void HandleLootPinata(int additionalMetas)
     {
-        if (healthHaver != null && healthHaver.IsBoss) LootEngine.SpawnCurrency(CenterPosition, 20, false, null, null, 4f, 0.05f);
+        // Casings are collected at once by the player here.
+        if (IsNormalEnemy) LootEngine.SpawnCurrency(CenterPosition, healthHaver != null && healthHaver.IsBoss ? 20 : 5, false, null, null, 4f, 0.05f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,0 +1,42 @@
+using System.Linq;
+using Xunit;
+
+namespace GungeonOnline.Tests
+{
+    public class BotTests
+    {
+        [Fact]
+        public void TakeABreakPlaysForUsUntilWeMoveAndTheOthersSeeTheBot()
+        {
+            using var run = new RunPair(28111);
+            string before = RunPair.Look(run.Host, "player:").Single();
+            run.Host.Send("key F6");
+            run.Host.WaitFor("Take a Break: the bot plays for us; moving takes control back.");
+            // The bot follows its partner by itself, and the others see it marked as a bot.
+            run.Guest.Send("down D");
+            run.Guest.Send("wait 1.5");
+            run.Guest.Send("up D");
+            RunPair.LookUntil(run.Host, "player:", l => FightTests.At(l.Single()) != FightTests.At(before), 20);
+            run.Guest.Send("key F8");
+            RunPair.LookUntil(run.Guest, "player:", l => run.Guest.Screen().Contains("label: Ana (bot)"), 10);
+            run.Host.Send("wait 1.5");
+            run.Host.Send("key D");
+            run.Host.WaitFor("Take a Break off (");
+        }
+
+        [Fact]
+        public void AGuestWhoLeavesMidRunIsPlayedByAStandInUntilTheyReturn()
+        {
+            using var run = new RunPair(28121);
+            run.Guest.Send("key F8");
+            run.Guest.Send("wait 0.2");
+            run.Guest.Send("click Leave");
+            run.Host.WaitFor("Ben left: their character keeps playing as a bot (stand-in in player 2's place).");
+            RunPair.LookUntil(run.Host, "player:", l => l.Count == 2 && l.Any(p => p.StartsWith("player: PlayerConvict")), 10);
+            run.Guest.Send("type 2 127.0.0.1:28121");
+            run.Guest.Send("wait 0.2");
+            run.Guest.Send("click Join");
+            run.Host.WaitFor("Ben is back: their stand-in hands over.", 40);
+        }
+    }
+}

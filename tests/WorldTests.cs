@@ -1,0 +1,38 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using Xunit;
+
+namespace GungeonOnline.Tests
+{
+    public class WorldTests
+    {
+        [Fact]
+        public void PotsBreakAndTablesFlipOnEveryScreen()
+        {
+            using var run = new RunPair(28011);
+            // A pot of the first room, shot by the host, breaks on the guest's screen too.
+            var me = FightTests.At(RunPair.Look(run.Host, "player:").Single());
+            string pot = RunPair.Look(run.Host, "breakable: Pot").OrderBy(l => Math.Abs(FightTests.At(l).x - me.x)).First();
+            var at = FightTests.At(pot);
+            Assert.Contains(pot, RunPair.Look(run.Guest, "breakable: Pot"));
+            run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", at.x + 0.5f, at.y + 0.5f));
+            run.Host.Send("down Mouse0");
+            RunPair.LookUntil(run.Host, "breakable: Pot", l => !l.Contains(pot), 10);
+            run.Host.Send("up Mouse0");
+            RunPair.LookUntil(run.Guest, "breakable: Pot", l => !l.Contains(pot), 10);
+
+            // K takes the host below the nearest table; walking up to it and interacting flips it there and here.
+            run.Host.Send("key K");
+            string table = run.Host.Line("Test: warping 2 tiles below table 'Table' at ");
+            run.Host.Send("down W");
+            run.Host.Send("wait 0.2");
+            run.Host.Send("up W");
+            RunPair.LookUntil(run.Host, "table:", l => { run.Host.Send("key E"); run.Host.Send("wait 0.3"); return l.Any(t => t.EndsWith(" flipped")); }, 10);
+            string flipped = RunPair.Look(run.Host, "table:").First(t => t.EndsWith(" flipped"));
+            RunPair.LookUntil(run.Guest, "table:", l => l.Contains(flipped), 10);
+            run.Host.Send("key L");
+            run.Host.WaitFor("flipped True, tracked home");
+        }
+    }
+}
