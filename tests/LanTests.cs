@@ -166,7 +166,7 @@ namespace GungeonOnline.Tests
         [Fact]
         public void ARestartedHostAsksAGuestStillPlayingToSayHelloAgain()
         {
-            var run = new RunPair(27671);
+            using var run = new RunPair(27671);
             string folder = run.Host.Folder;
             run.Host.Kill();
             // The guest plays on: its changed health goes out as a reliable backup of its items.
@@ -175,7 +175,6 @@ namespace GungeonOnline.Tests
             again.WaitFor("Player 2 is talking to us without having said hello: asking them to reconnect.");
             again.WaitFor("[on screen] Ben joined the game.");
             run.Guest.WaitFor("Connected to Ana over LAN as player 2!", 30, run.Guest.WaitFor("Floor matches the host's"));
-            run.Dispose();
         }
 
         [Fact]

@@ -40,7 +40,7 @@ public static class Program
         // sending 30 states a second) really happens every other frame.
         const float frame = 0.017f;
         var clock = Stopwatch.StartNew();
-        double next = 0;
+        double next = 0, lastFrame = -frame;
         double waitUntil = 0;
         while (!Engine.QuitRequested)
         {
@@ -51,10 +51,13 @@ public static class Program
                 if (Engine.QuitRequested) break;
             }
             if (Engine.QuitRequested) break;
-            Engine.RunFrame(frame);
+            // A frame's time is the real time since the last one, as in Unity (at most a tenth of a second).
+            double started = clock.Elapsed.TotalSeconds;
+            Engine.RunFrame((float)Math.Min(0.1, Math.Max(0.001, started - lastFrame)));
+            lastFrame = started;
             next += frame;
             double sleep = next - clock.Elapsed.TotalSeconds;
-            if (sleep > 0.002) Thread.Sleep(TimeSpan.FromSeconds(sleep - 0.002));
+            if (sleep > 0.0015) Thread.Sleep(TimeSpan.FromSeconds(sleep - 0.0015));
             while (clock.Elapsed.TotalSeconds < next) Thread.Yield();
             if (sleep < -1) next = clock.Elapsed.TotalSeconds;
         }
