@@ -7,7 +7,7 @@ namespace GungeonOnline.Tests
     {
         /// <summary>Presses interact until the host has opened the first chest.</summary>
         internal static void OpenTheFirstChest(HostRun host)
-            => RunPair.LookUntil(host, "chest:", l => { host.Send("key E"); host.Send("wait 0.3"); return l.Any(c => c.EndsWith(" open")); }, 10);
+            => RunPair.LookUntil(host, "chest:", l => { bool open = l.Any(c => c.EndsWith(" open")); if (!open) { host.Send("key E"); host.Send("wait 0.3"); } return open; }, 10);
 
         [Fact]
         public void AGhostComesBackFromAChestAndATeamWipeRestartsTogether()

@@ -76,7 +76,7 @@ namespace GungeonOnline.Tests
             RunPair.LookUntil(run.Guest, "blank:", l => l.Count == 1, 10);
 
             // The first chest holds a decoy; using it throws one on both screens.
-            RunPair.LookUntil(run.Host, "player:", l => { run.Host.Send("key E"); run.Host.Send("wait 0.3"); return l.Single().Contains("items [Decoy"); }, 10);
+            RunPair.LookUntil(run.Host, "player:", l => { bool got = l.Single().Contains("items [Decoy"); if (!got) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return got; }, 10);
             run.Host.Send("key F");
             run.Host.WaitFor("Threw Decoy(Clone); copying it to the partner.");
             RunPair.LookUntil(run.Guest, "thrown: Decoy Object", l => l.Count == 1, 10);
@@ -95,6 +95,24 @@ namespace GungeonOnline.Tests
             run.Host.WaitFor("Test loadout for player 1: Orbiter (random), Helix Gun (random), Junk Buddy (random).");
             RunPair.LookUntil(run.Host, "player:", l => l.Single().Contains("guns [Sidearm(Clone), Beam Gun(Clone), Orbiter(Clone), Helix Gun(Clone)] items [Junk Buddy(Clone), Decoy(Clone)]"), 10);
             run.Guest.WaitFor("Drawing 1 orbital(s) of player 1: trailing.");
+        }
+
+        [Fact]
+        public void TougherEnemiesTargetsAndAnEffectFromOnePlayersBulletReachEveryScreen()
+        {
+            using var run = new RunPair(27831);
+            // Two players: enemies have 1 + 0.5 of their health (15) on both screens.
+            Assert.All(RunPair.Look(run.Host, "enemy: BulletKin"), l => Assert.Contains(" health 22.5", l));
+            Assert.All(RunPair.Look(run.Guest, "enemy: BulletKin"), l => Assert.Contains(" health 22.5", l));
+            run.Host.Send("key I");
+            RunPair.LookUntil(run.Host, "player:", l => { bool held = l.Single().Contains("gun Helix Gun(Clone)"); if (!held) { run.Host.Send("key Tab"); run.Host.Send("wait 0.2"); } return held; }, 10);
+            var target = IntoTheFirstFight(run);
+            // On the guest's screen an enemy of that room goes for the host's body there.
+            RunPair.LookUntil(run.Guest, "enemy:", l => l.Any(e => e.Contains("targets GungeonOnline Partner Target 1")), 10);
+            run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", target.x + 0.5f, target.y + 0.5f));
+            run.Host.Send("down Mouse0");
+            RunPair.LookUntil(run.Guest, "enemy:", l => l.Any(e => e.Contains(" effects fire")), 20);
+            run.Host.Send("up Mouse0");
         }
     }
 }

@@ -28,7 +28,7 @@ namespace GungeonOnline.Tests
             run.Host.Send("down W");
             run.Host.Send("wait 0.2");
             run.Host.Send("up W");
-            RunPair.LookUntil(run.Host, "table:", l => { run.Host.Send("key E"); run.Host.Send("wait 0.3"); return l.Any(t => t.EndsWith(" flipped")); }, 10);
+            RunPair.LookUntil(run.Host, "table:", l => { bool done = l.Any(t => t.EndsWith(" flipped")); if (!done) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return done; }, 10);
             string flipped = RunPair.Look(run.Host, "table:").First(t => t.EndsWith(" flipped"));
             RunPair.LookUntil(run.Guest, "table:", l => l.Contains(flipped), 10);
             run.Host.Send("key L");

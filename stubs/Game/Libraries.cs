@@ -185,7 +185,7 @@ public class UIKeyControls : MonoBehaviour
 
 public class GungeonActions : PlayerActionSet
 {
-    public PlayerAction Left, Right, Up, Down, ShootAction, DodgeRollAction, ReloadAction, InteractAction, BlankAction, UseItemAction, PauseAction;
+    public PlayerAction Left, Right, Up, Down, ShootAction, DodgeRollAction, ReloadAction, InteractAction, BlankAction, UseItemAction, PauseAction, GunUpAction;
     public PlayerTwoAxisAction Move;
     public GungeonActions()
     {
@@ -200,6 +200,7 @@ public class GungeonActions : PlayerActionSet
         BlankAction = CreatePlayerAction("Blank", KeyCode.Q);
         UseItemAction = CreatePlayerAction("Use Item", KeyCode.F);
         PauseAction = CreatePlayerAction("Pause", KeyCode.Escape);
+        GunUpAction = CreatePlayerAction("Next Gun", KeyCode.Tab);
         Move = CreateTwoAxisPlayerAction(Left, Right, Down, Up);
     }
 }

@@ -153,6 +153,7 @@ public class PlayerController : GameActor
                 if (a.ReloadAction.WasPressed || (gun.ClipShotsRemaining == 0 && gun.ammo > 0 && a.ShootAction.IsPressed)) gun.Reload();
             }
             if (a.InteractAction.WasPressed) World.Interact(this);
+            if (a.GunUpAction.WasPressed && inventory.AllGuns.Count > 0) ChangeToGunSlot((inventory.CurrentIndex + 1) % inventory.AllGuns.Count);
             if (a.UseItemAction.WasPressed && activeItems.Count > 0 && !IsGhost) activeItems[0].Use(this);
             if (a.BlankAction.WasPressed && Blanks > 0 && !IsGhost)
             {
@@ -572,10 +573,10 @@ public class Projectile : BraveBehaviour
 
     protected virtual void Update()
     {
-        if (OverrideMotionModule != null) { OverrideMotionModule.Move(this); return; }
         Vector2 step = Direction * baseData.speed * Time.deltaTime;
         LastVelocity = Direction * baseData.speed;
-        transform.position += (Vector3)step;
+        if (OverrideMotionModule != null) OverrideMotionModule.Move(this);
+        else transform.position += (Vector3)step;
         travelled += step.magnitude;
         if (travelled > baseData.range) { DieInAir(); return; }
         CheckHits();
@@ -650,7 +651,16 @@ public class HelixProjectileMotionModule : ProjectileMotionModule
 {
     public float helixWavelength = 8f, helixAmplitude = 1f;
     public bool ForceInvert;
-    public override void Move(Projectile p) { p.transform.position += (Vector3)(p.Direction * p.baseData.speed * Time.deltaTime); }
+    private float travelled;
+    public override void Move(Projectile p)
+    {
+        // Along its direction, weaving from side to side.
+        Vector2 side = new Vector2(-p.Direction.y, p.Direction.x);
+        float before = Mathf.Sin(travelled / helixWavelength * 2f * Mathf.PI) * helixAmplitude;
+        travelled += p.baseData.speed * Time.deltaTime;
+        float after = Mathf.Sin(travelled / helixWavelength * 2f * Mathf.PI) * helixAmplitude * (ForceInvert ? -1f : 1f);
+        p.transform.position += (Vector3)(p.Direction * p.baseData.speed * Time.deltaTime + side * (after - before));
+    }
 }
 
 public class BounceProjModifier : BraveBehaviour { public int numberOfBounces = 1; }

@@ -120,7 +120,10 @@ public static class World
             Projectile basic = Bullet("BasicBullet", 5f, 18f);
             Projectile pellet = Bullet("Pellet", 3f, 16f);
             Projectile orbiter = Bullet("OrbitBullet", 4f, 10f);
+            orbiter.gameObject.AddComponent<BounceProjModifier>().numberOfBounces = 2;
             Projectile helix = Bullet("HelixBullet", 4f, 14f);
+            helix.OverrideMotionModule = new HelixProjectileMotionModule();
+            helix.statusEffectsToApply.Add(new GameActorFireEffect { effectIdentifier = "fire", duration = 3f });
             Projectile enemyBullet = Bullet("EnemyBullet", 0.5f, 8f);
             Projectile beam = Bullet("BeamBullet", 1f, 30f);
             beam.gameObject.AddComponent<BeamController>();
