@@ -17,7 +17,10 @@ namespace GungeonOnline.Tests
         public HostRun(params string[] args) : this(0, null, args) { }
 
         /// <summary>Runs in the given game folder (a new one when null); a port sets LAN/Port, with LAN search kept on this machine.</summary>
-        public HostRun(int port, string folder, params string[] args)
+        public HostRun(int port, string folder, params string[] args) : this(null, port, folder, args) { }
+
+        /// <summary>With environment variables of its own (such as the Steam stand-in's user).</summary>
+        public HostRun(Dictionary<string, string> env, int port, string folder, params string[] args)
         {
             Folder = folder ?? Path.Combine(Path.GetTempPath(), "gungeon-online-" + Guid.NewGuid().ToString("N"));
             string config = Path.Combine(Folder, "BepInEx", "config");
@@ -27,6 +30,7 @@ namespace GungeonOnline.Tests
             var info = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
             foreach (string a in args) info.ArgumentList.Add(a);
+            if (env != null) foreach (var e in env) info.Environment[e.Key] = e.Value;
             process = new Process { StartInfo = info };
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add("stderr: " + e.Data); };

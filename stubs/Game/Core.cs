@@ -260,6 +260,7 @@ public class ShellCasing : MonoBehaviour
 public class SteamManager : MonoBehaviour
 {
     public static bool Initialized => Steamworks.SteamAPI.Init();
+    private void Update() { if (Initialized) Steamworks.SteamAPI.RunCallbacks(); }
 }
 
 /// <summary>The sound engine: nothing is played.</summary>

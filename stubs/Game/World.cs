@@ -32,7 +32,7 @@ public static class World
         MakePrefabs();
         var root = new GameObject("_GameManager");
         root.AddComponent<GameManager>();
-        foreach (Type t in new[] { typeof(Pixelator), typeof(PhysicsEngine), typeof(InControlInputAdapter), typeof(BraveInput), typeof(GameCursorController), typeof(AmmonomiconController), typeof(GameUIRoot) })
+        foreach (Type t in new[] { typeof(Pixelator), typeof(PhysicsEngine), typeof(InControlInputAdapter), typeof(BraveInput), typeof(GameCursorController), typeof(AmmonomiconController), typeof(GameUIRoot), typeof(SteamManager) })
             new GameObject(t.Name, t).transform.SetParent(root.transform, false);
         var camera = new GameObject("Main Camera", typeof(Camera), typeof(CameraController));
         camera.transform.SetParent(root.transform, false);
