@@ -209,5 +209,25 @@ namespace GungeonOnline.Tests
             Assert.Contains("Hosting LAN game on port 27681", text);
             Assert.DoesNotContain("timed out", run.Guest.Output);
         }
+
+        [Fact]
+        public void TheMenuWorksFromTheKeyboardAndStoppingHostingTellsTheGuest()
+        {
+            using var host = new HostRun(27691, null, "--gungeon-online-name", "Ana");
+            host.WaitFor("loaded.");
+            host.Send("click MULTIPLAYER");
+            host.Send("wait 0.5");
+            for (int i = 0; i < 20 && !host.Screen().Contains("button: > Host on LAN <"); i++) { host.Send("key DownArrow"); host.Send("wait 0.1"); }
+            Assert.Contains("button: > Host on LAN <", host.Screen());
+            host.Send("key Return");
+            host.WaitFor("Hosting LAN game on port 27691");
+            host.WaitFor("Started multiplayer from the title screen: entering the Breach.");
+            using var guest = new HostRun(27691, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Ben");
+            guest.WaitFor("Connected to Ana over LAN as player 2!");
+            host.Send("key F8");
+            host.Send("wait 0.3");
+            host.Send("click Leave");
+            guest.WaitFor("Disconnected: Ana left");
+        }
     }
 }

@@ -42,6 +42,24 @@ namespace GungeonOnline.Tests
             run.Guest.WaitFor("Showing partner as PlayerCoopCultist", 40);
             Assert.DoesNotContain("local co-op", run.Host.Output);
         }
+
+        [Fact]
+        public void AGuestWhoseFloorComesOutDifferentReloadsTheHostsFloor()
+        {
+            using var host = new HostRun(27781, null, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana", "--gungeon-online-test-run", "Pilot");
+            host.WaitFor("Hosting LAN game");
+            // The guest's own save runs in turbo mode, which its floors are built with.
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gungeon-online-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, "BepInEx", "config"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "BepInEx", "config", Plugin.Guid + ".cfg"), "[LAN]\nPort = 27781\n");
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, "Saves", "SlotData"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "Saves", "SlotData", "StatsSlot1.save"), "{\"isTurboMode\":true}");
+            using var guest = new HostRun(27781, folder, "--gungeon-online-test", "join", "--gungeon-online-name", "Ben", "--gungeon-online-test-run", "Convict");
+            guest.WaitFor("Floor does NOT match the host's", 60);
+            guest.WaitFor("Reloading the host's floor (index 1, seed ");
+            guest.WaitFor("[on screen] This floor didn't match the host's. Reloading it (try 1 of 2)...");
+            guest.WaitFor("[on screen] This floor still doesn't match the host's.", 60);
+        }
     }
 
     public class FloorChangeTests
@@ -140,6 +158,23 @@ namespace GungeonOnline.Tests
             run.Host.WaitFor("Test: max health now 8.");
             run.Host.Send("key F9");
             run.Host.WaitFor("=== Puppet debug (shown");
+        }
+
+        [Fact]
+        public void ThePartnersNameShowsAboveTheirHeadAndInThePartyList()
+        {
+            using var run = new RunPair(27791);
+            run.Guest.Send("wait 0.5");
+            // The name plate and the party list each draw the name twice (shadow, then text).
+            Assert.Equal(4, run.Guest.Screen().Count(l => l == "label: Ana"));
+            run.Guest.Send("key F8");
+            run.Guest.Send("wait 0.3");
+            run.Guest.Send("click Show other players' names");
+            run.Guest.Send("wait 0.3");
+            run.Guest.Send("key F8");
+            run.Guest.Send("wait 0.3");
+            Assert.Equal(2, run.Guest.Screen().Count(l => l == "label: Ana"));
+            Assert.Contains("ShowPartnerName = false", System.IO.File.ReadAllText(System.IO.Path.Combine(run.Guest.Folder, "BepInEx", "config", Plugin.Guid + ".cfg")));
         }
     }
 }

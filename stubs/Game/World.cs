@@ -379,6 +379,8 @@ public static class World
         int rooms = UnityEngine.Random.Range(4, 7);
         // A floor the player has seen its secret of gets one more room (read from the save, as the game's own floors do).
         if (GameStatsManager.Instance.GetFlag(GungeonFlags.SHOP_HAS_MET_BEETLE)) rooms++;
+        // A turbo-mode run has one room more.
+        if (GameStatsManager.Instance.isTurboMode) rooms++;
         var areas = new List<CellArea>();
         int x = 2;
         for (int i = 0; i < rooms + 2; i++)
