@@ -34,5 +34,15 @@ namespace GungeonOnline.Tests
             run.Host.Send("key L");
             run.Host.WaitFor("flipped True, tracked home");
         }
+
+        [Fact]
+        public void ThePartnersDogIsDrawnAndCanBePetOnBothScreens()
+        {
+            using var run = new RunPair(28021, hostCharacter: "Guide");
+            run.Guest.WaitFor("Showing partner's pet Dog");
+            Assert.Single(RunPair.Look(run.Host, "companion: Dog"));
+            RunPair.LookUntil(run.Guest, "player:", l => { run.Guest.Send("key E"); run.Guest.Send("wait 0.5"); return run.Guest.Output.Contains("Petting Ana's dog."); }, 15);
+            run.Host.WaitFor("Ben is petting our dog.");
+        }
     }
 }

@@ -125,7 +125,7 @@ public class PlayerController : GameActor
     private float dodgeUntil, nextShotAt, fallAt = -1f;
     public Vector2 Facing = Vector2.right;
 
-    private GungeonActions Actions => BraveInput.GetInstanceForPlayer(PlayerIDX)?.ActiveActions;
+    private GungeonActions Actions => m_activeActions = BraveInput.GetInstanceForPlayer(PlayerIDX)?.ActiveActions;
 
     private void Update()
     {
@@ -217,8 +217,11 @@ public class PlayerController : GameActor
         inventory.AllGuns.Clear();
         activeItems.Clear();
         passiveItems.Clear();
-        Gun start = GetComponent<PlayerStartingGun>()?.Gun;
-        if (start != null) inventory.AddGunToInventory(start, true);
+        foreach (AIActor pet in companions) if (pet != null) Destroy(pet.gameObject);
+        companions.Clear();
+        var starting = GetComponent<PlayerStartingGun>();
+        if (starting != null && starting.Gun != null) inventory.AddGunToInventory(starting.Gun, true);
+        if (starting != null && starting.Item != null) LootEngine.TryGivePrefabToPlayer(starting.Item.gameObject, this);
     }
 
     public void SetInputOverride(string reason) { inputOverrides.Add(reason); }
@@ -594,6 +597,7 @@ public class Projectile : BraveBehaviour
             bool isPlayer = owner is PlayerController, isEnemy = owner is AIActor;
             if ((isPlayer && !collidesWithPlayer) || (isEnemy && !collidesWithEnemies)) continue;
             if (owner != null && owner == m_owner) continue;
+            if (owner is AIActor companion && companion.CompanionOwner != null) continue;
             if (!isPlayer && !isEnemy && body.GetComponent<MinorBreakable>() == null && body.GetComponent<MajorBreakable>() == null && body.GetComponent<FlippableCover>() == null) continue;
             if (Vector2.Distance(body.UnitCenter, at) > 0.6f) continue;
             var data = new CollisionData { collisionType = CollisionData.CollisionType.Rigidbody, MyRigidbody = specRigidbody, OtherRigidbody = body };

@@ -207,7 +207,10 @@ public static class World
         h.SetHealthMaximum(3f);
         h.ForceSetCurrentHealth(3f);
         p.stats = p.gameObject.AddComponent<PlayerStats>();
-        p.gameObject.AddComponent<PlayerStartingGun>().Gun = startingGun;
+        var start = p.gameObject.AddComponent<PlayerStartingGun>();
+        start.Gun = startingGun;
+        // The Guide comes with his dog.
+        if (who == PlayableCharacters.Guide) start.Item = Items.First(i => i.name == "Dog Whistle");
         tk2dSprite sprite = AddSprite(p.gameObject, "PlayerSprite");
         sprite.gameObject.AddComponent<tk2dSpriteAnimator>().Library = Library(who + "Animation", "idle_front", "idle", "run_down", "run_up", "dodge", "pet", "ghost_idle", "ghost_revive", "death");
         p.AlternateCostumeLibrary = Library(who + "AltAnimation", "idle_front", "idle", "run_down", "run_up", "dodge");
@@ -227,8 +230,7 @@ public static class World
         var go = (GameObject)UnityEngine.Object.Instantiate(prefab, BreachSpawn, Quaternion.identity);
         UnityEngine.Object.DontDestroyOnLoad(go);
         PlayerController p = go.GetComponent<PlayerController>();
-        Gun start = go.GetComponent<PlayerStartingGun>()?.Gun;
-        if (start != null) p.inventory.AddGunToInventory(start, true);
+        p.ResetForNewRun();
         return p;
     }
 
@@ -278,6 +280,7 @@ public static class World
         foreach (PlayerController p in gm.AllPlayers)
         {
             p.WarpToPoint(start + new Vector2(p.PlayerIDX, 0f));
+            foreach (AIActor pet in p.companions) if (pet != null) pet.transform.position = p.CenterPosition + Vector2.left * 1.5f;
             p.LevelToLoadOnPitfall = "";
         }
         gm.LevelLoaded(scene, false);
@@ -544,7 +547,8 @@ public static class World
     }
 }
 
-public class PlayerStartingGun : MonoBehaviour { public Gun Gun; }
+/// <summary>What a character starts a run with.</summary>
+public class PlayerStartingGun : MonoBehaviour { public Gun Gun; public PickupObject Item; }
 /// <summary>A passive item that brings its owner a companion that follows them.</summary>
 public class CompanionItem : MonoBehaviour
 {
@@ -570,6 +574,10 @@ public class CompanionFollow : MonoBehaviour
         AIActor pet = GetComponent<AIActor>();
         if (pet == null || pet.CompanionOwner == null) return;
         Vector2 to = pet.CompanionOwner.CenterPosition + Vector2.left * 1.5f;
+        bool moving = Vector2.Distance(transform.position, to) > 0.05f;
         transform.position = Vector2.MoveTowards(transform.position, to, 6f * Time.deltaTime);
+        if (pet.aiAnimator != null && pet.aiAnimator.IsPlaying("pet")) return;
+        string clip = moving ? "run" : "idle";
+        if (pet.spriteAnimator != null && !pet.spriteAnimator.IsPlaying(clip)) pet.spriteAnimator.Play(clip);
     }
 }
