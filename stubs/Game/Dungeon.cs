@@ -363,6 +363,7 @@ public class BaseShopController : DungeonPlaceableBehaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         set => state = value;
     }
+    public void SeeProjectile(Projectile p) => OnProjectileCreated(p);
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void OnProjectileCreated(Projectile p)
     {

@@ -185,7 +185,7 @@ public class UIKeyControls : MonoBehaviour
 
 public class GungeonActions : PlayerActionSet
 {
-    public PlayerAction Left, Right, Up, Down, ShootAction, DodgeRollAction, ReloadAction, InteractAction, BlankAction, UseItemAction, PauseAction, GunUpAction;
+    public PlayerAction Left, Right, Up, Down, ShootAction, DodgeRollAction, ReloadAction, InteractAction, BlankAction, UseItemAction, PauseAction, GunUpAction, DropGunAction;
     public PlayerTwoAxisAction Move;
     public GungeonActions()
     {
@@ -201,6 +201,7 @@ public class GungeonActions : PlayerActionSet
         UseItemAction = CreatePlayerAction("Use Item", KeyCode.F);
         PauseAction = CreatePlayerAction("Pause", KeyCode.Escape);
         GunUpAction = CreatePlayerAction("Next Gun", KeyCode.Tab);
+        DropGunAction = CreatePlayerAction("Drop Gun", KeyCode.V);
         Move = CreateTwoAxisPlayerAction(Left, Right, Down, Up);
     }
 }

@@ -153,6 +153,7 @@ public class PlayerController : GameActor
                 if (a.ReloadAction.WasPressed || (gun.ClipShotsRemaining == 0 && gun.ammo > 0 && a.ShootAction.IsPressed)) gun.Reload();
             }
             if (a.InteractAction.WasPressed) World.Interact(this);
+            if (a.DropGunAction.WasPressed && CurrentGun != null && inventory.AllGuns.Count > 1) CurrentGun.DropGun();
             if (a.GunUpAction.WasPressed && inventory.AllGuns.Count > 0) ChangeToGunSlot((inventory.CurrentIndex + 1) % inventory.AllGuns.Count);
             if (a.UseItemAction.WasPressed && activeItems.Count > 0 && !IsGhost) activeItems[0].Use(this);
             if (a.BlankAction.WasPressed && Blanks > 0 && !IsGhost)
@@ -472,6 +473,7 @@ public class Gun : PickupObject
         p.Shooter = CurrentOwner != null ? CurrentOwner.specRigidbody : null;
         p.SendInDirection(aim, true, true);
         LastProjectile = p;
+        foreach (BaseShopController shop in FindObjectsOfType<BaseShopController>()) shop.SeeProjectile(p);
         return p;
     }
 

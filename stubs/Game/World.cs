@@ -249,6 +249,12 @@ public static class World
         gm.Dungeon = null;
         if (scene == TitleScene)
         {
+            if (SaveManager.TargetSaveSlot.HasValue)
+            {
+                SaveManager.CurrentSaveSlot = SaveManager.TargetSaveSlot.Value;
+                SaveManager.TargetSaveSlot = null;
+                GameStatsManager.Load();
+            }
             foreach (PlayerController p in gm.AllPlayers) UnityEngine.Object.Destroy(p.gameObject);
             gm.PrimaryPlayer = null;
             gm.SecondaryPlayer = null;
@@ -499,7 +505,7 @@ public static class World
         foreach (var t in UnityEngine.Object.FindObjectsOfType<TalkDoerLite>()) Consider(t);
         foreach (var s in UnityEngine.Object.FindObjectsOfType<ShopItemController>()) if (!s.Acquired) Consider(s);
         foreach (var e in UnityEngine.Object.FindObjectsOfType<ElevatorDepartureController>()) Consider(e);
-        foreach (var i in UnityEngine.Object.FindObjectsOfType<PickupObject>()) if (i.transform.parent == null && !(i is Gun g && g.CurrentOwner != null)) Consider(i);
+        foreach (var i in UnityEngine.Object.FindObjectsOfType<PickupObject>()) if (i.transform.parent == null && !(i is Gun g && g.CurrentOwner != null) && !i.IsBeingSold) Consider(i);
         switch (best)
         {
             case Chest c: c.ForceOpen(p); break;

@@ -1,0 +1,55 @@
+using System.Linq;
+using Xunit;
+
+namespace GungeonOnline.Tests
+{
+    public class LootTests
+    {
+        [Fact]
+        public void ADroppedGunLiesOnBothScreensUntilOneTakesItAndOnlyTheShooterIsBannedFromTheShop()
+        {
+            using var run = new RunPair(28311);
+            run.Host.Send("key G");
+            run.Host.WaitFor("Test: got Beam Gun.");
+            run.Host.Send("key V");
+            run.Host.WaitFor("Dropped gun 15: partner gets a copy to grab.");
+            RunPair.LookUntil(run.Guest, "pickup: Beam Gun", l => l.Count == 1, 10);
+            RunPair.LookUntil(run.Guest, "player:", l => { bool got = l.Single().Contains("gun Beam Gun(Clone)"); if (!got) { run.Guest.Send("key E"); run.Guest.Send("wait 0.4"); } return got; }, 15);
+            run.Host.WaitFor("Partner picked up a dropped gun: removing our copy.");
+            RunPair.LookUntil(run.Host, "pickup: Beam Gun", l => l.Count == 0, 10);
+
+            // Shooting beside the shop angers its keeper: the shooter is banned, the shop stays open.
+            run.Host.Send("aim 9 2");
+            run.Host.Send("down Mouse0");
+            run.Host.WaitFor("We angered the shopkeeper (Hostile): banned from this shop (the partner can still buy).");
+            run.Host.Send("up Mouse0");
+            run.Guest.Send("wait 1");
+            Assert.DoesNotContain("angered the shopkeeper", run.Guest.Output);
+        }
+
+        [Fact]
+        public void TheSaveSlotSwitchReloadsTheTitleAndIsOffWhileInMultiplayer()
+        {
+            using var host = new HostRun(28321, null, "--gungeon-online-name", "Ana");
+            host.WaitFor("loaded.");
+            host.Send("wait 0.3");
+            var title = host.Screen();
+            Assert.Contains("label: Gungeon Online v" + Plugin.ModVersion, title);
+            host.Send("click SAVE SLOT SLOT_0");
+            host.Send("wait 0.3");
+            host.Send("click Slot SLOT_2");
+            host.WaitFor("Switching to save slot SLOT_2 (reloading the main menu).");
+            host.Send("wait 1");
+            Assert.Contains("button: SAVE SLOT SLOT_2  ▼", host.Screen());
+
+            host.Send("key F8");
+            host.Send("click Host on LAN");
+            host.WaitFor("Hosting LAN game");
+            host.Send("key F8");
+            host.Send("wait 0.5");
+            host.Send("click SAVE SLOT SLOT_2");
+            host.Send("wait 0.3");
+            Assert.Contains("label: Leave multiplayer first", host.Screen());
+        }
+    }
+}
