@@ -29,20 +29,19 @@ namespace GungeonOnline.Tests
             return RunPair.Look(run.Host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).First();
         }
 
-        /// <summary>Keeps aiming at the nearest enemy of the room while the trigger is held, until none is left near.</summary>
-        internal static void ShootItOut(HostRun host, int seconds = 45)
+        /// <summary>Keeps aiming at the nearest enemy while the trigger is held, until the room the fight is in opens again.</summary>
+        internal static void ShootItOut(HostRun host, int seconds = 60)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < seconds)
             {
+                if (!RunPair.Look(host, "room:").Any(r => r.EndsWith(" sealed"))) return;
                 var me = At(RunPair.Look(host, "player:").First());
-                var near = RunPair.Look(host, "enemy:").Select(At).Where(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y) < 10)
-                    .OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).ToList();
-                if (near.Count == 0) return;
-                host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", near[0].x + 0.5f, near[0].y + 0.5f));
+                var near = RunPair.Look(host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).First();
+                host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", near.x + 0.5f, near.y + 0.5f));
                 Thread.Sleep(150);
             }
-            throw new Xunit.Sdk.XunitException("The enemies near the player never died.\n" + host.Output);
+            throw new Xunit.Sdk.XunitException("The room never opened again.\n" + host.Output);
         }
 
         [Fact]

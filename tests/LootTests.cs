@@ -51,5 +51,40 @@ namespace GungeonOnline.Tests
             host.Send("wait 0.3");
             Assert.Contains("label: Leave multiplayer first", host.Screen());
         }
+
+        /// <summary>Walks the player to a point with the movement keys, checking where it got to.</summary>
+        internal static void WalkTo(HostRun run, float x, float y)
+        {
+            for (int i = 0; i < 6; i++)
+            {
+                var me = FightTests.At(RunPair.Look(run, "player:").First());
+                float dx = x - me.x, dy = y - me.y;
+                if (System.Math.Abs(dx) < 0.3f && System.Math.Abs(dy) < 0.3f) return;
+                if (System.Math.Abs(dy) >= 0.3f) { string k = dy > 0 ? "W" : "S"; run.Send("down " + k); run.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", System.Math.Abs(dy) / 7f)); run.Send("up " + k); }
+                if (System.Math.Abs(dx) >= 0.3f) { string k = dx > 0 ? "D" : "A"; run.Send("down " + k); run.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", System.Math.Abs(dx) / 7f)); run.Send("up " + k); }
+                run.Send("wait 0.3");
+            }
+        }
+
+        [Fact]
+        public void EnemyMoneyBuysFromTheShopAndTheItemIsSoldOutOnEveryScreen()
+        {
+            using var run = new RunPair(28331);
+            FightTests.IntoTheFirstFight(run);
+            run.Host.Send("down Mouse0");
+            FightTests.ShootItOut(run.Host);
+            run.Host.Send("up Mouse0");
+            string rich = RunPair.LookUntil(run.Host, "player:", l => !l.Single().Contains(" money 0 "), 10).Single();
+            int money = int.Parse(rich.Substring(rich.IndexOf(" money ") + 7).Split(' ')[0]);
+            Assert.True(money >= 10, rich);
+            string item = RunPair.Look(run.Host, "shop item: Shotgun").Single();
+            var at = FightTests.At(item);
+            WalkTo(run.Host, at.x - 1f, at.y - 1f);
+            RunPair.LookUntil(run.Host, "shop item: Shotgun", l => { bool sold = l.Single().EndsWith(" sold out"); if (!sold) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return sold; }, 15);
+            string left = " money " + (money - 10) + " ";
+            RunPair.LookUntil(run.Host, "player:", l => l.Single().Contains("Shotgun(Clone)") && l.Single().Contains(left), 10);
+            RunPair.LookUntil(run.Guest, "shop item: Shotgun", l => l.Single().EndsWith(" sold out"), 10);
+            RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(left), 10);
+        }
     }
 }

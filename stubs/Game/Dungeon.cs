@@ -378,7 +378,7 @@ public class ShopItemController : BraveBehaviour
     public bool Acquired;
     protected BaseShopController m_baseParentShop;
     public void SetShop(BaseShopController shop) { m_baseParentShop = shop; }
-    public void ForceOutOfStock() { Acquired = true; gameObject.SetActive(false); }
+    public void ForceOutOfStock() { Acquired = true; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(PlayerController player)
     {
@@ -387,7 +387,6 @@ public class ShopItemController : BraveBehaviour
         Acquired = true;
         if (item != null) LootEngine.TryGivePrefabToPlayer(item.gameObject, player);
         player.HandleItemPurchased(this);
-        gameObject.SetActive(false);
     }
 }
 

@@ -475,7 +475,7 @@ public static class World
         if (category == PrototypeDungeonRoom.RoomCategory.ENTRANCE && room.Index == 0)
         {
             var shop = Place<BaseShopController>("Shop", room, room.area.basePosition.ToVector2() + new Vector2(2.5f, room.area.dimensions.y - 2.5f));
-            var keeper = Place<TalkDoerLite>("Shopkeep", room, shop.transform.position + Vector3.right);
+            var keeper = Place<TalkDoerLite>("Shopkeep", room, shop.transform.position + Vector3.up);
             shop.SetShopkeep(keeper);
             for (int i = 0; i < 2; i++)
             {

@@ -32,6 +32,7 @@ public static class Look
         foreach (SilencerInstance s in Object.FindObjectsOfType<SilencerInstance>()) sb.Append("blank: at ").Append(At(s)).Append('\n');
         foreach (DebrisObject d in Object.FindObjectsOfType<DebrisObject>()) if (d.GetComponent<PickupObject>() == null) sb.Append("thrown: ").Append(d.name).Append(" at ").Append(At(d)).Append('\n');
         foreach (PlayerOrbital o in Object.FindObjectsOfType<PlayerOrbital>()) sb.Append("orbital: ").Append(o.name).Append('\n');
+        foreach (ShopItemController i in Object.FindObjectsOfType<ShopItemController>()) sb.Append("shop item: ").Append(i.item != null ? i.item.name : "?").Append(" price ").Append(i.CurrentPrice).Append(" at ").Append(At(i)).Append(i.Acquired ? " sold out" : "").Append('\n');
         foreach (Chest c in Object.FindObjectsOfType<Chest>()) sb.Append("chest: ").Append(c.name).Append(" at ").Append(At(c)).Append(c.IsOpen ? " open" : " closed").Append('\n');
         foreach (FlippableCover t in Object.FindObjectsOfType<FlippableCover>()) sb.Append("table: ").Append(t.name).Append(" at ").Append(At(t)).Append(t.IsFlipped ? " flipped" : "").Append(t.IsBroken ? " broken" : "").Append('\n');
         foreach (MinorBreakable b in Object.FindObjectsOfType<MinorBreakable>()) sb.Append("breakable: ").Append(b.name).Append(" at ").Append(At(b)).Append('\n');
