@@ -34,7 +34,7 @@ namespace GungeonOnline.Tests
             run.Guest.WaitFor("Restarting onto the host's new run.");
             int restarted = run.Guest.WaitFor("Restarting onto the host's new run.");
             run.Guest.WaitFor("Floor matches the host's", 30, restarted);
-            RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(" health 3 "), 10);
+            RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(" health 6 "), 10);
         }
 
         [Fact]

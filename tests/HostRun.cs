@@ -50,25 +50,33 @@ namespace GungeonOnline.Tests
             var clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < seconds)
             {
-                var now = Lines;
-                for (int i = from; i < now.Count; i++) if (now[i].Contains(text)) return i;
+                lock (lines)
+                {
+                    for (int i = from; i < lines.Count; i++) if (lines[i].Contains(text)) return i;
+                    from = Math.Max(from, lines.Count);
+                }
                 if (process.HasExited && clock.Elapsed.TotalSeconds > 1) break;
                 Thread.Sleep(50);
             }
             throw new Xunit.Sdk.XunitException("Never saw '" + text + "'. Output:\n" + Output);
         }
 
+        /// <summary>The lines between two indexes (both excluded).</summary>
+        public List<string> Between(int start, int end) { lock (lines) return lines.GetRange(start + 1, end - start - 1); }
+
+        public int Count { get { lock (lines) return lines.Count; } }
+
         /// <summary>The first line that contains the text, once it is there.</summary>
-        public string Line(string text, int seconds = 30) { int i = WaitFor(text, seconds); return Lines[i]; }
+        public string Line(string text, int seconds = 30) { int i = WaitFor(text, seconds); lock (lines) return lines[i]; }
 
         /// <summary>Prints the GUI with `screen` and returns its lines.</summary>
         public List<string> Screen()
         {
-            int from = Lines.Count;
+            int from = Count;
             Send("screen");
             int start = WaitFor("--- screen ---", 10, from);
             int end = WaitFor("--- end screen ---", 10, start);
-            return Lines.Skip(start + 1).Take(end - start - 1).ToList();
+            return Between(start, end);
         }
 
         public bool Exited(int seconds) => process.WaitForExit(seconds * 1000);

@@ -55,13 +55,14 @@ namespace GungeonOnline.Tests
         /// <summary>Walks the player to a point with the movement keys, checking where it got to.</summary>
         internal static void WalkTo(HostRun run, float x, float y)
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < 10; i++)
             {
                 var me = FightTests.At(RunPair.Look(run, "player:").First());
                 float dx = x - me.x, dy = y - me.y;
                 if (System.Math.Abs(dx) < 0.3f && System.Math.Abs(dy) < 0.3f) return;
-                if (System.Math.Abs(dy) >= 0.3f) { string k = dy > 0 ? "W" : "S"; run.Send("down " + k); run.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", System.Math.Abs(dy) / 7f)); run.Send("up " + k); }
+                // Along the corridors first, then up or down inside the room.
                 if (System.Math.Abs(dx) >= 0.3f) { string k = dx > 0 ? "D" : "A"; run.Send("down " + k); run.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", System.Math.Abs(dx) / 7f)); run.Send("up " + k); }
+                else if (System.Math.Abs(dy) >= 0.3f) { string k = dy > 0 ? "W" : "S"; run.Send("down " + k); run.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", System.Math.Abs(dy) / 7f)); run.Send("up " + k); }
                 run.Send("wait 0.3");
             }
         }

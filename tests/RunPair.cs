@@ -21,11 +21,11 @@ namespace GungeonOnline.Tests
         /// <summary>The lines of a `look` that start with the prefix.</summary>
         public static List<string> Look(HostRun run, string prefix)
         {
-            int from = run.Lines.Count;
+            int from = run.Count;
             run.Send("look");
             int start = run.WaitFor("--- look ---", 10, from);
             int end = run.WaitFor("--- end look ---", 10, start);
-            return run.Lines.Skip(start + 1).Take(end - start - 1).Where(l => l.StartsWith(prefix)).ToList();
+            return run.Between(start, end).Where(l => l.StartsWith(prefix)).ToList();
         }
 
         /// <summary>Looks again until the lines that start with the prefix satisfy the test; fails after the time.</summary>

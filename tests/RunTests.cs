@@ -145,7 +145,8 @@ namespace GungeonOnline.Tests
             run.Host.Send("down D");
             run.Host.Send("wait 3");
             run.Host.Send("up D");
-            run.Guest.WaitFor("Couldn't join the fight: you're in a locked fight.", 20);
+            try { run.Guest.WaitFor("Couldn't join the fight: you're in a locked fight.", 20); }
+            catch (Xunit.Sdk.XunitException) { throw new Xunit.Sdk.XunitException("HOST:\n" + run.Host.Output); }
         }
 
         [Fact]
@@ -153,9 +154,9 @@ namespace GungeonOnline.Tests
         {
             using var run = new RunPair(27771);
             run.Host.Send("key L");
-            run.Host.WaitFor("Test: Pilot health 3/3");
+            run.Host.WaitFor("Test: Pilot health 6/6");
             run.Host.Send("key H");
-            run.Host.WaitFor("Test: max health now 8.");
+            run.Host.WaitFor("Test: max health now 11.");
             run.Host.Send("key F9");
             run.Host.WaitFor("=== Puppet debug (shown");
         }

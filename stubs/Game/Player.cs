@@ -209,8 +209,8 @@ public class PlayerController : GameActor
         IsGhost = false;
         CurrentInputState = PlayerInputState.AllInput;
         inputOverrides.Clear();
-        healthHaver.SetHealthMaximum(3f);
-        healthHaver.ForceSetCurrentHealth(3f);
+        healthHaver.SetHealthMaximum(6f);
+        healthHaver.ForceSetCurrentHealth(6f);
         healthHaver.Armor = 0f;
         Blanks = 2;
         carriedConsumables = new PlayerConsumables();

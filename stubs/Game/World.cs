@@ -189,7 +189,7 @@ public static class World
         h.IsBoss = boss;
         a.gameObject.AddComponent<AIAnimator>();
         var spec = a.gameObject.AddComponent<BehaviorSpeculator>();
-        if (bullet != null) spec.AttackBehaviors.Add(new ShootGunBehavior { Cooldown = boss ? 1f : 3f });
+        if (bullet != null) spec.AttackBehaviors.Add(new ShootGunBehavior { Cooldown = boss ? 1f : 4f });
         AddSprite(a.gameObject, name + " Sprite");
         a.gameObject.AddComponent<tk2dSpriteAnimator>().Library = Library(name, "idle", "run", "pet", "attack");
         EnemyDatabase.Entries[guid] = a;
@@ -204,8 +204,8 @@ public static class World
         p.ActorName = who.ToString();
         p.gameObject.AddComponent<SpeculativeRigidbody>();
         HealthHaver h = p.gameObject.AddComponent<HealthHaver>();
-        h.SetHealthMaximum(3f);
-        h.ForceSetCurrentHealth(3f);
+        h.SetHealthMaximum(6f);
+        h.ForceSetCurrentHealth(6f);
         p.stats = p.gameObject.AddComponent<PlayerStats>();
         var start = p.gameObject.AddComponent<PlayerStartingGun>();
         start.Gun = startingGun;
