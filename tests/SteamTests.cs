@@ -61,5 +61,36 @@ namespace GungeonOnline.Tests
             cy.WaitFor("Joining lobby from command line: " + lobby);
             cy.WaitFor("Connected to Ana over Steam as player 3!");
         }
+
+        [Fact]
+        public void ALeavingMemberIsDroppedAnotherProtocolIsRefusedAndATimedOutGuestReconnectsInTheLobby()
+        {
+            using var ana = User("1001", "Ana", 28231);
+            ana.WaitFor("loaded.");
+            ana.Send("key F8");
+            ana.Send("click Host on Steam");
+            string created = ana.Line("Lobby created: ");
+            string lobby = created.Substring(created.IndexOf("Lobby created: ") + 15).Trim();
+            using var ben = User("1002", "Ben", 28232, "+connect_lobby", lobby);
+            ben.WaitFor("Connected to Ana over Steam as player 2!");
+
+            // Silence: the guest times out, stays in the lobby and says hello again once the host is back.
+            ana.Signal("STOP");
+            try { ben.WaitFor("Staying in the lobby and trying to reconnect...", 40); }
+            finally { ana.Signal("CONT"); }
+            int again = ben.WaitFor("Staying in the lobby");
+            ben.WaitFor("Connected to Ana over Steam as player 2!", 30, again);
+
+            ben.Send("key F8");
+            ben.Send("wait 0.3");
+            ben.Send("click Leave");
+            ana.WaitFor("Player 2 (Ben) disconnected: a player left the lobby");
+
+            // A lobby of another protocol: the joiner leaves it.
+            string old = Path.Combine(folder, "lobbies", "1152921504606846999.txt");
+            File.WriteAllLines(old, new[] { "owner=1009", "max=4", "members=1009", "data.protocol=45" });
+            using var cy = User("1003", "Cy", 28233, "+connect_lobby", "1152921504606846999");
+            cy.WaitFor("Host runs a different Gungeon Online version (protocol 45, ours 46). Leaving.");
+        }
     }
 }
