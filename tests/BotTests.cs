@@ -38,5 +38,24 @@ namespace GungeonOnline.Tests
             run.Guest.Send("click Join");
             run.Host.WaitFor("Ben is back: their stand-in hands over.", 40);
         }
+
+        [Fact]
+        public void WhileTheMultiplayerMenuIsOpenTheGamesOwnKeysDoNotActOnIt()
+        {
+            using var run = new RunPair(28141);
+            run.Host.Send("key Escape");
+            run.Guest.WaitFor("Ana paused the game.");
+            run.Host.Send("wait 0.5");
+            run.Host.Send("click MULTIPLAYER");
+            run.Host.Send("wait 0.5");
+            Assert.Contains("label: MULTIPLAYER", run.Host.Screen());
+            // Escape closes the menu; the game stays paused under it.
+            run.Host.Send("key Escape");
+            run.Host.Send("wait 0.5");
+            var screen = run.Host.Screen();
+            Assert.DoesNotContain("label: MULTIPLAYER", screen);
+            Assert.Contains("df button: TAKE A BREAK", screen);
+            Assert.DoesNotContain("Ana unpaused the game.", run.Guest.Output);
+        }
     }
 }
