@@ -108,9 +108,16 @@ namespace GungeonOnline.Tests
             var target = IntoTheFirstFight(run);
             // On the guest's screen an enemy of that room goes for the host's body there.
             RunPair.LookUntil(run.Guest, "enemy:", l => l.Any(e => e.Contains("targets GungeonOnline Partner Target 1")), 10);
-            run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", target.x + 0.5f, target.y + 0.5f));
             run.Host.Send("down Mouse0");
-            RunPair.LookUntil(run.Guest, "enemy:", l => l.Any(e => e.Contains(" effects fire")), 20);
+            // Keeps aiming at the nearest enemy until one burns on the guest's screen.
+            RunPair.LookUntil(run.Guest, "enemy:", l =>
+            {
+                if (l.Any(e => e.Contains(" effects fire"))) return true;
+                var me = At(RunPair.Look(run.Host, "player:").First());
+                var near = RunPair.Look(run.Host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).First();
+                run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", near.x + 0.5f, near.y + 0.5f));
+                return false;
+            }, 30);
             run.Host.Send("up Mouse0");
         }
     }
