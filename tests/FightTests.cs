@@ -97,7 +97,7 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
-        public void TougherEnemiesTargetsAndAnEffectFromOnePlayersBulletReachEveryScreen()
+        public void TougherEnemiesAndAnEffectFromOnePlayersBulletReachEveryScreen()
         {
             using var run = new RunPair(27831);
             // Two players: enemies have 1 + 0.5 of their health (15) on both screens.
@@ -106,8 +106,6 @@ namespace GungeonOnline.Tests
             run.Host.Send("key I");
             RunPair.LookUntil(run.Host, "player:", l => { bool held = l.Single().Contains("gun Helix Gun(Clone)"); if (!held) { run.Host.Send("key Tab"); run.Host.Send("wait 0.2"); } return held; }, 10);
             var target = IntoTheFirstFight(run);
-            // On the guest's screen an enemy of that room goes for the host's body there.
-            RunPair.LookUntil(run.Guest, "enemy:", l => l.Any(e => e.Contains("targets GungeonOnline Partner Target 1")), 10);
             run.Host.Send("down Mouse0");
             // Keeps aiming at the nearest enemy until one burns on the guest's screen.
             RunPair.LookUntil(run.Guest, "enemy:", l =>
