@@ -5,10 +5,6 @@ namespace GungeonOnline.Tests
 {
     public class DeathTests
     {
-        /// <summary>Presses interact until the host has opened the first chest.</summary>
-        internal static void OpenTheFirstChest(HostRun host)
-            => RunPair.LookUntil(host, "chest:", l => { bool open = l.Any(c => c.EndsWith(" open")); if (!open) { host.Send("key E"); host.Send("wait 0.3"); } return open; }, 10);
-
         [Fact]
         public void AGhostComesBackFromAChestAndATeamWipeRestartsTogether()
         {
@@ -17,8 +13,8 @@ namespace GungeonOnline.Tests
             run.Guest.WaitFor("We died; another player is alive, so we become a ghost until they open a chest.");
             run.Host.WaitFor("Ben died and is a ghost. Open a chest to bring them back.");
             RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(" ghost "), 10);
-            OpenTheFirstChest(run.Host);
-            run.Guest.WaitFor("Ana opened a chest: coming back to life.");
+            // Opening the chest while the partner is a ghost brings them back (the chest itself gives nothing).
+            RunPair.LookUntil(run.Host, "chest:", l => { bool back = run.Guest.Output.Contains("Ana opened a chest: coming back to life."); if (!back) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return back; }, 15);
             run.Guest.WaitFor("Revive finished: control restored.");
             RunPair.LookUntil(run.Guest, "player:", l => !l.Single().Contains(" ghost "), 10);
 
