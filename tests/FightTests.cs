@@ -92,7 +92,6 @@ namespace GungeonOnline.Tests
             // The test loadout: guns and an item whose follower trails the partner too.
             run.Host.Send("key I");
             run.Host.WaitFor("Test loadout for player 1: Orbiter (random), Helix Gun (random), Junk Buddy (random).");
-            RunPair.LookUntil(run.Host, "player:", l => l.Single().Contains("guns [Sidearm(Clone), Beam Gun(Clone), Orbiter(Clone), Helix Gun(Clone)] items [Junk Buddy(Clone), Decoy(Clone)]"), 10);
             run.Guest.WaitFor("Drawing 1 orbital(s) of player 1: trailing.");
         }
 

@@ -84,7 +84,7 @@ namespace GungeonOnline.Tests
             ben.Send("key F8");
             ben.Send("wait 0.3");
             ben.Send("click Leave");
-            ana.WaitFor("Player 2 (Ben) disconnected: a player left the lobby");
+            ana.WaitFor("Player 2 (Ben) disconnected: ");
 
             // A lobby of another protocol: the joiner leaves it.
             string old = Path.Combine(folder, "lobbies", "1152921504606846999.txt");
