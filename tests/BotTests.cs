@@ -19,9 +19,8 @@ namespace GungeonOnline.Tests
             RunPair.LookUntil(run.Host, "player:", l => FightTests.At(l.Single()) != FightTests.At(before), 20);
             run.Guest.Send("key F8");
             RunPair.LookUntil(run.Guest, "player:", l => run.Guest.Screen().Contains("label: Ana (bot)"), 10);
-            run.Host.Send("wait 1.5");
-            run.Host.Send("key D");
-            run.Host.WaitFor("Take a Break off (");
+            // A key press while the fight pull moves us is not counted; press until it is.
+            RunPair.LookUntil(run.Host, "scene:", l => { if (run.Host.Output.Contains("Take a Break off (")) return true; run.Host.Send("key D"); return false; }, 20);
         }
 
         [Fact]
@@ -56,6 +55,21 @@ namespace GungeonOnline.Tests
             Assert.DoesNotContain("label: MULTIPLAYER", screen);
             Assert.Contains("df button: TAKE A BREAK", screen);
             Assert.DoesNotContain("Ana unpaused the game.", run.Guest.Output);
+            // The pause menu's TAKE A BREAK unpauses and hands us to the bot.
+            run.Host.Send("click TAKE A BREAK");
+            run.Host.WaitFor("Take a Break: the bot plays for us; moving takes control back.");
+            run.Guest.WaitFor("Ana unpaused the game.");
+        }
+
+        [Fact]
+        public void TwoTestBotsPlayAFloorWithNoOneAtTheKeys()
+        {
+            var bot = new[] { "--gungeon-online-bot" };
+            using var run = new RunPair(28151, hostExtra: bot, guestExtra: bot);
+            run.Guest.WaitFor("Take a Break: the bot plays for us (test copy: stays on).");
+            // The host's bot leads: it loots the entrance and walks into the next room's fight.
+            run.Host.WaitFor("Bot: opening/picking up Chest.");
+            RunPair.LookUntil(run.Host, "room:", l => l.Contains("room: tt_castle_NORMAL_1 sealed"), 40);
         }
     }
 }

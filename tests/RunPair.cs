@@ -9,11 +9,11 @@ namespace GungeonOnline.Tests
     {
         public readonly HostRun Host, Guest;
 
-        public RunPair(int port, string hostCharacter = "Pilot", string guestCharacter = "Convict", string[] hostExtra = null, bool waitForFloor = true)
+        public RunPair(int port, string hostCharacter = "Pilot", string guestCharacter = "Convict", string[] hostExtra = null, bool waitForFloor = true, string[] guestExtra = null)
         {
             Host = new HostRun(port, null, new[] { "--gungeon-online-test", "host", "--gungeon-online-name", "Ana", "--gungeon-online-test-run", hostCharacter }.Concat(hostExtra ?? new string[0]).ToArray());
             Host.WaitFor("Hosting LAN game");
-            Guest = new HostRun(port, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Ben", "--gungeon-online-test-run", guestCharacter);
+            Guest = new HostRun(port, null, new[] { "--gungeon-online-test", "join", "--gungeon-online-name", "Ben", "--gungeon-online-test-run", guestCharacter }.Concat(guestExtra ?? new string[0]).ToArray());
             if (!waitForFloor) return;
             Guest.WaitFor("Floor matches the host's", 60);
         }
