@@ -52,6 +52,34 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void TheHostAcceptsAGuestsRestartWithTheKey()
+        {
+            using var run = new RunPair(27941);
+            run.Guest.Send("key X");
+            run.Guest.WaitFor("We died;");
+            run.Host.Send("key X");
+            run.Guest.WaitFor("The host says every player is down: game over.");
+            run.Guest.Send("wait 1");
+            run.Guest.Send("key R");
+            run.Host.WaitFor("Ben asks to restart the run.");
+            run.Host.Send("key F7");
+            run.Host.WaitFor("Restarting the run for Ben.");
+            run.Guest.WaitFor("Restarting onto the host's new run.", 20);
+        }
+
+        [Fact]
+        public void TheCultistsCookieBringsBackAGhost()
+        {
+            using var run = new RunPair(27951, hostCharacter: "CoopCultist");
+            run.Guest.Send("key X");
+            run.Host.WaitFor("Ben died and is a ghost.");
+            run.Host.Send("key F");
+            run.Host.WaitFor("Used Heal Cookie(Clone): bringing back Ben.");
+            run.Guest.WaitFor("Ana beat the boss or used a revive: coming back to life.");
+            run.Guest.WaitFor("Revive finished: control restored.");
+        }
+
+        [Fact]
         public void TheBotHostRestartsByItselfFromTheDeathPage()
         {
             using var run = new RunPair(27931, hostExtra: new[] { "--gungeon-online-bot" });

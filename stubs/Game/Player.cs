@@ -370,7 +370,7 @@ public class HealPlayerItem : PlayerItem
     public bool DoesRevive;
     public float healingAmount = 1f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool CanBeUsed(PlayerController user) => user != null && user.healthHaver != null && user.healthHaver.GetCurrentHealth() < user.healthHaver.GetMaxHealth();
+    public override bool CanBeUsed(PlayerController user) => user != null && user.healthHaver != null && (DoesRevive || user.healthHaver.GetCurrentHealth() < user.healthHaver.GetMaxHealth());
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void DoEffect(PlayerController user) { user.healthHaver.ForceSetCurrentHealth(user.healthHaver.GetCurrentHealth() + healingAmount); }
 }

@@ -211,6 +211,8 @@ public static class World
         start.Gun = startingGun;
         // The Guide comes with his dog.
         if (who == PlayableCharacters.Guide) start.Item = Items.First(i => i.name == "Dog Whistle");
+        // The co-op Cultist brings a cookie that revives a fallen partner.
+        if (who == PlayableCharacters.CoopCultist) start.Item = Items.First(i => i.name == "Heal Cookie");
         tk2dSprite sprite = AddSprite(p.gameObject, "PlayerSprite");
         sprite.gameObject.AddComponent<tk2dSpriteAnimator>().Library = Library(who + "Animation", "idle_front", "idle", "run_down", "run_up", "dodge", "pet", "ghost_idle", "ghost_revive", "death");
         p.AlternateCostumeLibrary = Library(who + "AltAnimation", "idle_front", "idle", "run_down", "run_up", "dodge");
