@@ -67,9 +67,9 @@ namespace GungeonOnline.Tests
             var bot = new[] { "--gungeon-online-bot" };
             using var run = new RunPair(28151, hostExtra: bot, guestExtra: bot);
             run.Guest.WaitFor("Take a Break: the bot plays for us (test copy: stays on).");
-            // The host's bot leads: it loots the entrance and walks into the next room's fight.
+            // The host's bot leads: it loots the entrance and fights its way room by room.
             run.Host.WaitFor("Bot: opening/picking up Chest.");
-            RunPair.LookUntil(run.Host, "room:", l => l.Contains("room: tt_castle_NORMAL_1 sealed"), 40);
+            run.Host.WaitFor("Fight started in tt_castle_NORMAL_2", 90);
         }
     }
 }

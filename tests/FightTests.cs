@@ -96,6 +96,28 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void APartnersBulletHurtsOnlyWithPvPAndTheHitAndTheBurnShowOnTheirBody()
+        {
+            using var run = new RunPair(27841);
+            run.Host.Send("key I");
+            RunPair.LookUntil(run.Host, "player:", l => { bool held = l.Single().Contains("gun Helix Gun(Clone)"); if (!held) { run.Host.Send("key Tab"); run.Host.Send("wait 0.2"); } return held; }, 10);
+            // Both stand on the entrance's spot, so the copy of the host's shot starts inside the guest.
+            run.Host.Send("key Mouse0");
+            run.Guest.Send("wait 1");
+            Assert.Contains(" health 6 ", RunPair.Look(run.Guest, "player:").Single());
+            run.Host.Send("key F8");
+            run.Host.Send("wait 0.3");
+            run.Host.Send("click PvP: bullets hurt each other");
+            run.Host.Send("wait 0.3");
+            run.Host.Send("key F8");
+            run.Guest.WaitFor("Host rules: PvP on");
+            run.Host.Send("key Mouse0");
+            RunPair.LookUntil(run.Guest, "player:", l => Health(l.Single()) < 6, 10);
+            // The hit's tint and the helix bullet's fire are drawn on the guest's body on the host's screen.
+            RunPair.LookUntil(run.Host, "", l => l.Any(x => x.StartsWith("tinted: GungeonOnline Partner at ")) && l.Count(x => x == "flame: on GungeonOnline Partner") == 3, 10);
+        }
+
+        [Fact]
         public void TougherEnemiesAndAnEffectFromOnePlayersBulletReachEveryScreen()
         {
             using var run = new RunPair(27831);

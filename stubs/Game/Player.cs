@@ -140,7 +140,7 @@ public class PlayerController : GameActor
             float speed = IsDodgeRolling ? 10f : 7f;
             Vector2 step = move * speed * Time.deltaTime;
             Vector2 to = (Vector2)transform.position + step;
-            if (Walkable(to)) transform.position = new Vector3(to.x, to.y, transform.position.z);
+            if (BodyFits(to)) transform.position = new Vector3(to.x, to.y, transform.position.z);
             if (specRigidbody != null) specRigidbody.Velocity = move * speed;
             if (move.sqrMagnitude > 0.01f) Facing = move.normalized;
             unadjustedAimPoint = forceAimPoint ?? MouseAim ?? CenterPosition + Facing * 4f;
@@ -164,12 +164,22 @@ public class PlayerController : GameActor
             if (a.PauseAction.WasPressed && this == GameManager.Instance.PrimaryPlayer) GameManager.Instance.Pause();
             spriteAnimator?.Play(IsGhost ? "ghost_idle" : IsDodgeRolling ? "dodge" : move.sqrMagnitude > 0.01f ? "run_down" : "idle_front");
         }
+        // A fire effect that reached us burns for its duration.
+        foreach (GameActorEffect e in ActiveEffects) if (e is GameActorFireEffect) burningUntil = Time.time + e.duration;
+        ActiveEffects.Clear();
+        IsOnFire = Time.time < burningUntil;
         UpdateRoom();
         UpdatePit();
     }
 
     private static Dungeonator.DungeonData Grid => GameManager.Instance.Dungeon != null ? GameManager.Instance.Dungeon.data : null;
     private static bool Walkable(Vector2 p) { var d = Grid; return d == null || !d.isWall(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y)); }
+    /// <summary>The whole body (its collider box, bottom-left at the position) stays out of walls.</summary>
+    private bool BodyFits(Vector2 p)
+    {
+        Vector2 size = specRigidbody != null && specRigidbody.PrimaryPixelCollider != null ? specRigidbody.PrimaryPixelCollider.UnitDimensions - new Vector2(0.02f, 0.02f) : Vector2.zero;
+        return Walkable(p) && Walkable(p + new Vector2(size.x, 0f)) && Walkable(p + new Vector2(0f, size.y)) && Walkable(p + size);
+    }
 
     private void UpdateRoom()
     {
@@ -239,11 +249,25 @@ public class PlayerController : GameActor
         specRigidbody?.Reinitialize();
     }
 
+    private float burningUntil;
+
     internal void OnDamaged(float damage, CoreDamageTypes types, DamageCategory category, Vector2 direction)
     {
+        if (sprite != null && sprite.renderer != null) StartCoroutine(HitFlash(sprite.renderer));
         Damaged(damage, healthHaver.GetMaxHealth(), types, category, direction);
         if (healthHaver.IsDead) Die(direction);
     }
+
+    /// <summary>A hit tints the body red for a second, through the player shader's override colour.</summary>
+    private IEnumerator HitFlash(Renderer r)
+    {
+        // Our own copy of the material, so other bodies of the same character keep their colour.
+        if (!ownMaterial) { r.sharedMaterial = new Material(r.sharedMaterial); ownMaterial = true; }
+        r.sharedMaterial.SetColor("_OverrideColor", new Color(1f, 0f, 0f, 0.6f));
+        yield return new WaitForSeconds(1f);
+        r.sharedMaterial.SetColor("_OverrideColor", new Color(0f, 0f, 0f, 0f));
+    }
+    private bool ownMaterial;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void Damaged(float resultValue, float maxValue, CoreDamageTypes damageTypes, DamageCategory damageCategory, Vector2 damageDirection) { }
@@ -627,6 +651,7 @@ public class Projectile : BraveBehaviour
             h.ApplyDamage(baseData.damage, Direction, m_owner != null ? m_owner.ActorName : "projectile", CoreDamageTypes.None, DamageCategory.Normal);
             killedTarget = h.IsDead;
             if (!killedTarget && h.aiActor != null) foreach (GameActorEffect e in statusEffectsToApply) h.aiActor.ApplyEffect(e, 1f, this);
+            if (!killedTarget && h.GetComponent<PlayerController>() is PlayerController hitPlayer) foreach (GameActorEffect e in statusEffectsToApply) hitPlayer.ApplyEffect(e, 1f, this);
         }
         rigidbody.minorBreakable?.Break(Direction);
         rigidbody.majorBreakable?.ApplyDamage(baseData.damage, Direction);

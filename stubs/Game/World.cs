@@ -214,6 +214,13 @@ public static class World
         // The co-op Cultist brings a cookie that revives a fallen partner.
         if (who == PlayableCharacters.CoopCultist) start.Item = Items.First(i => i.name == "Heal Cookie");
         tk2dSprite sprite = AddSprite(p.gameObject, "PlayerSprite");
+        // The player shader's tint properties, at rest.
+        sprite.renderer.sharedMaterial.SetVector("_SpecialFlags", Vector4.zero);
+        sprite.renderer.sharedMaterial.SetColor("_FlatColor", new Color(0f, 0f, 0f, 0f));
+        sprite.renderer.sharedMaterial.SetColor("_OverrideColor", new Color(0f, 0f, 0f, 0f));
+        var flame = Engine.Prefab("Flame");
+        AddSprite(flame, null);
+        p.stats.OnFireSourceEffect.FlameVfx.Add(flame);
         sprite.gameObject.AddComponent<tk2dSpriteAnimator>().Library = Library(who + "Animation", "idle_front", "idle", "run_down", "run_up", "dodge", "pet", "ghost_idle", "ghost_revive", "death");
         p.AlternateCostumeLibrary = Library(who + "AltAnimation", "idle_front", "idle", "run_down", "run_up", "dodge");
         var shadow = new GameObject("PlayerShadow");
@@ -431,7 +438,7 @@ public static class World
         {
             CellArea a = data.rooms[i - 1].area, b = data.rooms[i].area;
             for (int cx = a.basePosition.x + a.dimensions.x; cx < b.basePosition.x; cx++)
-                for (int cy = 5; cy < 8; cy++) { data[cx, cy].type = CellType.FLOOR; data[cx, cy].parentRoom = data.rooms[i]; }
+                for (int cy = 5; cy < 9; cy++) { data[cx, cy].type = CellType.FLOOR; data[cx, cy].parentRoom = data.rooms[i]; }
         }
     }
 

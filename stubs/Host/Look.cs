@@ -37,6 +37,11 @@ public static class Look
         foreach (FlippableCover t in Object.FindObjectsOfType<FlippableCover>()) sb.Append("table: ").Append(t.name).Append(" at ").Append(At(t)).Append(t.IsFlipped ? " flipped" : "").Append(t.IsBroken ? " broken" : "").Append('\n');
         foreach (MinorBreakable b in Object.FindObjectsOfType<MinorBreakable>()) sb.Append("breakable: ").Append(b.name).Append(" at ").Append(At(b)).Append('\n');
         foreach (MajorBreakable b in Object.FindObjectsOfType<MajorBreakable>()) sb.Append("breakable: ").Append(b.name).Append(" at ").Append(At(b)).Append('\n');
+        foreach (tk2dBaseSprite s in Object.FindObjectsOfType<tk2dBaseSprite>())
+            if (s.renderer != null && s.renderer.sharedMaterial != null && s.renderer.sharedMaterial.HasProperty("_OverrideColor") && s.renderer.sharedMaterial.GetColor("_OverrideColor").a > 0f)
+                sb.Append("tinted: ").Append(s.name).Append(" at ").Append(At(s)).Append('\n');
+        foreach (Transform t in Object.FindObjectsOfType<Transform>())
+            if (t.name == "Flame(Clone)" && t.parent != null) sb.Append("flame: on ").Append(t.parent.name).Append('\n');
         if (gm != null && gm.Dungeon != null && gm.Dungeon.data != null)
             foreach (RoomHandler r in gm.Dungeon.data.rooms) sb.Append("room: ").Append(r.GetRoomName()).Append(r.IsSealed ? " sealed" : " open").Append('\n');
         return sb.ToString();
