@@ -118,6 +118,22 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void AnEnemysAttackIsReplayedOnTheGuestsCopyAndAReloadIsHeard()
+        {
+            using var run = new RunPair(27851);
+            // A reload after a shot is heard from the partner on the guest's screen.
+            run.Host.Send("aim 6 30");
+            run.Host.Send("key Mouse0");
+            run.Host.Send("wait 0.5");
+            run.Host.Send("key T");
+            RunPair.LookUntil(run.Guest, "sound:", l => l.Contains("sound: Play_WPN_gun_reload_01"), 5);
+            // The host leads the room's enemies; the guest's copies never start an attack of their
+            // own, so their bullets on the guest's screen are the host's attacks replayed.
+            IntoTheFirstFight(run);
+            RunPair.LookUntil(run.Guest, "bullet: EnemyBullet", l => l.Count > 0, 15);
+        }
+
+        [Fact]
         public void TougherEnemiesAndAnEffectFromOnePlayersBulletReachEveryScreen()
         {
             using var run = new RunPair(27831);

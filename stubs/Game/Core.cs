@@ -266,7 +266,14 @@ public class SteamManager : MonoBehaviour
 /// <summary>The sound engine: nothing is played.</summary>
 public static class AkSoundEngine
 {
-    public static uint PostEvent(string eventName, GameObject gameObject) => 0;
+    /// <summary>What was played lately and when (real time), for `look`; nothing is heard.</summary>
+    public static readonly List<KeyValuePair<string, float>> Played = new List<KeyValuePair<string, float>>();
+    public static uint PostEvent(string eventName, GameObject gameObject)
+    {
+        Played.RemoveAll(e => Time.realtimeSinceStartup - e.Value > 3f);
+        Played.Add(new KeyValuePair<string, float>(eventName, Time.realtimeSinceStartup));
+        return 0;
+    }
     public static int SetSwitch(string group, string state, GameObject gameObject) => 0;
 }
 

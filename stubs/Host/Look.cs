@@ -42,6 +42,7 @@ public static class Look
                 sb.Append("tinted: ").Append(s.name).Append(" at ").Append(At(s)).Append('\n');
         foreach (Transform t in Object.FindObjectsOfType<Transform>())
             if (t.name == "Flame(Clone)" && t.parent != null) sb.Append("flame: on ").Append(t.parent.name).Append('\n');
+        foreach (var e in AkSoundEngine.Played) if (Time.realtimeSinceStartup - e.Value < 3f) sb.Append("sound: ").Append(e.Key).Append('\n');
         if (gm != null && gm.Dungeon != null && gm.Dungeon.data != null)
             foreach (RoomHandler r in gm.Dungeon.data.rooms) sb.Append("room: ").Append(r.GetRoomName()).Append(r.IsSealed ? " sealed" : " open").Append('\n');
         return sb.ToString();
