@@ -175,6 +175,8 @@ namespace GungeonOnline.Tests
             run.Host.WaitFor("Test: max health now 11.");
             run.Host.Send("key F9");
             run.Host.WaitFor("=== Puppet debug (shown");
+            run.Host.Send("key J");
+            run.Host.WaitFor("Test: Loop The Gungeon isn't installed.");
         }
 
         [Fact]

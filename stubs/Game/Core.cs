@@ -187,6 +187,7 @@ public static class BraveTime
 
 public static class BraveResources
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static UnityEngine.Object Load(string path, string extension = ".prefab") => Resources.Load(path);
 }
 

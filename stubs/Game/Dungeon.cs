@@ -130,6 +130,7 @@ namespace Dungeonator
         private void PlaceObjectsFromLayer(int layerIndex) { World.Populate(this); }
         public void PlaceObjects() { PlaceObjectsFromLayer(0); }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnEntered(PlayerController p)
         {
             hasEverBeenVisited = true;

@@ -1,5 +1,5 @@
 // The host program: stands in for the game's executable with BepInEx in it. Boots the stand-in
-// game at its title screen, adds the plug-in to BepInEx's manager object, runs frames at about
+// game at its title screen, adds the plug-in (and those in BepInEx/plugins) to BepInEx's manager object, runs frames at about
 // 60 a second and reads commands from standard input (see README.md).
 using System;
 using System.Collections.Concurrent;
@@ -27,7 +27,12 @@ public static class Program
         Engine.OnException = e => unity.LogError(e.ToString());
 
         World.Boot();
-        Chainloader.Start(new[] { typeof(GungeonOnline.Plugin) });
+        // Other plug-ins lie in the game folder's BepInEx/plugins, as BepInEx finds them.
+        var plugins = new List<Type> { typeof(GungeonOnline.Plugin) };
+        if (System.IO.Directory.Exists(BepInEx.Paths.PluginPath))
+            foreach (string dll in System.IO.Directory.GetFiles(BepInEx.Paths.PluginPath, "*.dll"))
+                plugins.AddRange(System.Reflection.Assembly.LoadFrom(dll).GetTypes());
+        Chainloader.Start(plugins);
 
         var reader = new Thread(() =>
         {
