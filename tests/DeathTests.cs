@@ -73,8 +73,8 @@ namespace GungeonOnline.Tests
             using var run = new RunPair(27951, hostCharacter: "CoopCultist");
             run.Guest.Send("key X");
             run.Host.WaitFor("Ben died and is a ghost.");
-            run.Host.Send("key F");
-            run.Host.WaitFor("Used Heal Cookie(Clone): bringing back Ben.");
+            // The cookie is usable once the partner's state shows the ghost here.
+            RunPair.LookUntil(run.Host, "scene:", l => { if (run.Host.Output.Contains("Used Heal Cookie(Clone): bringing back Ben.")) return true; run.Host.Send("key F"); return false; }, 10);
             run.Guest.WaitFor("Ana beat the boss or used a revive: coming back to life.");
             run.Guest.WaitFor("Revive finished: control restored.");
         }

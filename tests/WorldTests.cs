@@ -33,6 +33,18 @@ namespace GungeonOnline.Tests
             RunPair.LookUntil(run.Guest, "table:", l => l.Contains(flipped), 10);
             run.Host.Send("key L");
             run.Host.WaitFor("flipped True, tracked home");
+
+            // Walking on into it shoves it: the guest's copy is pushed there by the host's body and
+            // ends where the host reports it.
+            run.Host.Send("down W");
+            run.Host.Send("wait 0.3");
+            run.Host.Send("up W");
+            run.Host.WaitFor("moved by us; reporting its position.");
+            run.Guest.WaitFor("Player 1's body touched table 'Table'");
+            run.Host.Send("wait 1.5");
+            string pushed = RunPair.Look(run.Host, "table:").First(t => t.EndsWith(" flipped"));
+            Assert.NotEqual(flipped, pushed);
+            RunPair.LookUntil(run.Guest, "table:", l => l.Contains(pushed), 10);
         }
 
         [Fact]

@@ -154,6 +154,39 @@ public class PhysicsEngine : MonoBehaviour
     public static bool HasInstance => Instance != null;
     public static bool SkipCollision;
     private void Awake() { Instance = this; }
+    private readonly Dictionary<SpeculativeRigidbody, Vector2> lastAt = new Dictionary<SpeculativeRigidbody, Vector2>();
+
+    /// <summary>The physics step: a plain body (not an actor or a bullet, which move themselves) moves
+    /// by its velocity; a body that moved into another tells both, unless a pre-collision handler
+    /// sets SkipCollision, and shoves it along when it can push and the other can be pushed.</summary>
+    private void Update()
+    {
+        SpeculativeRigidbody[] bodies = FindObjectsOfType<SpeculativeRigidbody>();
+        foreach (SpeculativeRigidbody b in bodies)
+            if (b.Velocity.sqrMagnitude > 0f && b.GetComponent<GameActor>() == null && b.GetComponent<Projectile>() == null)
+                b.transform.position += (Vector3)(b.Velocity * Time.deltaTime);
+        foreach (SpeculativeRigidbody b in bodies)
+        {
+            Vector2 now = b.transform.position;
+            bool moved = lastAt.TryGetValue(b, out Vector2 was) && now != was && (now - was).sqrMagnitude < 4f;
+            lastAt[b] = now;
+            PixelCollider mine = b.PrimaryPixelCollider;
+            if (!moved || !b.CollideWithOthers || mine == null) continue;
+            foreach (SpeculativeRigidbody o in bodies)
+            {
+                PixelCollider theirs = o.PrimaryPixelCollider;
+                if (o == b || !o.CollideWithOthers || theirs == null || !mine.Overlaps(theirs)) continue;
+                SkipCollision = false;
+                b.OnPreRigidbodyCollision?.Invoke(b, mine, o, theirs);
+                if (!SkipCollision) o.OnPreRigidbodyCollision?.Invoke(o, theirs, b, mine);
+                if (SkipCollision) { SkipCollision = false; continue; }
+                b.OnRigidbodyCollision?.Invoke(new CollisionData { collisionType = CollisionData.CollisionType.Rigidbody, MyRigidbody = b, OtherRigidbody = o, MyPixelCollider = mine, OtherPixelCollider = theirs });
+                if (b.CanPush && o.CanBePushed) o.transform.position += (Vector3)(now - was);
+            }
+        }
+        if (lastAt.Count > bodies.Length * 2) foreach (SpeculativeRigidbody gone in lastAt.Keys.Where(k => k == null).ToList()) lastAt.Remove(gone);
+    }
+
     public void RegisterOverlappingGhostCollisionExceptions(SpeculativeRigidbody body, int? overrideMask = null, bool includeTriggers = false) { }
     /// <summary>True when moving the body by the given pixels would hit a wall or another body.</summary>
     public bool RigidbodyCastWithIgnores(SpeculativeRigidbody rigidbody, IntVector2 pixelsToMove, ref CollisionData result,

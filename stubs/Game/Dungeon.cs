@@ -276,6 +276,8 @@ public class FlippableCover : BraveBehaviour
         if (IsFlipped || IsBroken) return;
         IsFlipped = true;
         FlipDirection = flipDirection;
+        // A flipped table can be shoved along.
+        if (specRigidbody != null) specRigidbody.CanBePushed = true;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyCover(bool fgVFX = false, IntVector2? preferredDirection = null)

@@ -624,7 +624,9 @@ public class Projectile : BraveBehaviour
             if ((isPlayer && !collidesWithPlayer) || (isEnemy && !collidesWithEnemies)) continue;
             if (owner != null && owner == m_owner) continue;
             if (owner is AIActor companion && companion.CompanionOwner != null) continue;
-            if (!isPlayer && !isEnemy && body.GetComponent<MinorBreakable>() == null && body.GetComponent<MajorBreakable>() == null && body.GetComponent<FlippableCover>() == null) continue;
+            FlippableCover table = body.GetComponent<FlippableCover>();
+            // Bullets fly over a table standing on its legs; a flipped one stops them.
+            if (!isPlayer && !isEnemy && body.GetComponent<MinorBreakable>() == null && body.GetComponent<MajorBreakable>() == null && (table == null || !table.IsFlipped)) continue;
             if (Vector2.Distance(body.UnitCenter, at) > 0.6f) continue;
             var data = new CollisionData { collisionType = CollisionData.CollisionType.Rigidbody, MyRigidbody = specRigidbody, OtherRigidbody = body };
             OnRigidbodyCollision(data);

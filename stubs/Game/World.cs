@@ -202,7 +202,8 @@ public static class World
         PlayerController p = Prefab<PlayerController>(path);
         p.characterIdentity = who;
         p.ActorName = who.ToString();
-        p.gameObject.AddComponent<SpeculativeRigidbody>();
+        // A player shoves flipped tables.
+        p.gameObject.AddComponent<SpeculativeRigidbody>().CanPush = true;
         HealthHaver h = p.gameObject.AddComponent<HealthHaver>();
         h.SetHealthMaximum(6f);
         h.ForceSetCurrentHealth(6f);
