@@ -48,6 +48,21 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void ABarrelKickedOnOneScreenRollsOnTheOther()
+        {
+            using var run = new RunPair(28031);
+            run.Host.Send("key K");
+            run.Host.WaitFor("Test: warping 2 tiles below table");
+            run.Host.Send("wait 0.3");
+            var me = FightTests.At(RunPair.Look(run.Host, "player:").Single());
+            string barrel = RunPair.Look(run.Host, "kickable:").OrderBy(l => Math.Abs(FightTests.At(l).x - me.x) + Math.Abs(FightTests.At(l).y - me.y)).First();
+            var at = FightTests.At(barrel);
+            LootTests.WalkTo(run.Host, at.x - 1f, at.y);
+            RunPair.LookUntil(run.Host, "kickable:", l => { bool kicked = !l.Contains(barrel); if (!kicked) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return kicked; }, 10);
+            RunPair.LookUntil(run.Guest, "kickable:", l => !l.Contains(barrel), 10);
+        }
+
+        [Fact]
         public void ThePartnersDogIsDrawnAndCanBePetOnBothScreens()
         {
             using var run = new RunPair(28021, hostCharacter: "Guide");

@@ -37,6 +37,7 @@ public static class Look
         foreach (FlippableCover t in Object.FindObjectsOfType<FlippableCover>()) sb.Append("table: ").Append(t.name).Append(" at ").Append(At(t)).Append(t.IsFlipped ? " flipped" : "").Append(t.IsBroken ? " broken" : "").Append('\n');
         foreach (MinorBreakable b in Object.FindObjectsOfType<MinorBreakable>()) sb.Append("breakable: ").Append(b.name).Append(" at ").Append(At(b)).Append('\n');
         foreach (MajorBreakable b in Object.FindObjectsOfType<MajorBreakable>()) sb.Append("breakable: ").Append(b.name).Append(" at ").Append(At(b)).Append('\n');
+        foreach (KickableObject k in Object.FindObjectsOfType<KickableObject>()) sb.Append("kickable: ").Append(k.name).Append(" at ").Append(At(k)).Append('\n');
         foreach (tk2dBaseSprite s in Object.FindObjectsOfType<tk2dBaseSprite>())
             if (s.renderer != null && s.renderer.sharedMaterial != null && s.renderer.sharedMaterial.HasProperty("_OverrideColor") && s.renderer.sharedMaterial.GetColor("_OverrideColor").a > 0f)
                 sb.Append("tinted: ").Append(s.name).Append(" at ").Append(At(s)).Append('\n');
