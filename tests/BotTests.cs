@@ -21,6 +21,12 @@ namespace GungeonOnline.Tests
             RunPair.LookUntil(run.Guest, "player:", l => run.Guest.Screen().Contains("label: Ana (bot)"), 10);
             // A key press while the fight pull moves us is not counted; press until it is.
             RunPair.LookUntil(run.Host, "scene:", l => { if (run.Host.Output.Contains("Take a Break off (")) return true; run.Host.Send("key D"); return false; }, 20);
+            // The multiplayer window's toggle starts it too.
+            int off = run.Host.WaitFor("Take a Break off (");
+            run.Host.Send("key F8");
+            run.Host.Send("wait 0.3");
+            run.Host.Send("click Take a Break (the bot plays for you");
+            run.Host.WaitFor("Take a Break: the bot plays for us; moving takes control back.", 10, off);
         }
 
         [Fact]
@@ -48,6 +54,9 @@ namespace GungeonOnline.Tests
             run.Host.Send("click MULTIPLAYER");
             run.Host.Send("wait 0.5");
             Assert.Contains("label: MULTIPLAYER", run.Host.Screen());
+            // The menu's own toggle starts Take a Break.
+            run.Host.Send("click Take a Break: the bot plays until you move");
+            run.Host.WaitFor("Take a Break: the bot plays for us; moving takes control back.");
             // Escape closes the menu; the game stays paused under it.
             run.Host.Send("key Escape");
             run.Host.Send("wait 0.5");
@@ -57,7 +66,7 @@ namespace GungeonOnline.Tests
             Assert.DoesNotContain("Ana unpaused the game.", run.Guest.Output);
             // The pause menu's TAKE A BREAK unpauses and hands us to the bot.
             run.Host.Send("click TAKE A BREAK");
-            run.Host.WaitFor("Take a Break: the bot plays for us; moving takes control back.");
+            run.Host.WaitFor("Pause menu: Take a Break.");
             run.Guest.WaitFor("Ana unpaused the game.");
         }
 
