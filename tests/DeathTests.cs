@@ -14,6 +14,8 @@ namespace GungeonOnline.Tests
             run.Host.WaitFor("Ben died and is a ghost. Open a chest to bring them back.");
             RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(" ghost "), 10);
             // Opening the chest while the partner is a ghost brings them back (the chest itself gives nothing).
+            // Standing on it, so no shop item beside the start is nearer.
+            LootTests.WalkToNearest(run.Host, "chest:");
             RunPair.LookUntil(run.Host, "chest:", l => { bool back = run.Guest.Output.Contains("Ana opened a chest: coming back to life."); if (!back) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return back; }, 15);
             run.Guest.WaitFor("Revive finished: control restored.");
             RunPair.LookUntil(run.Guest, "player:", l => !l.Single().Contains(" ghost "), 10);

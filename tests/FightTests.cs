@@ -75,6 +75,7 @@ namespace GungeonOnline.Tests
             RunPair.LookUntil(run.Guest, "blank:", l => l.Count == 1, 10);
 
             // The first chest holds a decoy; using it throws one on both screens.
+            LootTests.WalkToNearest(run.Host, "chest:");
             RunPair.LookUntil(run.Host, "player:", l => { bool got = l.Single().Contains("items [Decoy"); if (!got) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return got; }, 10);
             run.Host.Send("key F");
             run.Host.WaitFor("Threw Decoy(Clone); copying it to the partner.");

@@ -53,6 +53,14 @@ namespace GungeonOnline.Tests
         }
 
         /// <summary>Walks the player to a point with the movement keys, checking where it got to.</summary>
+        /// <summary>Walks onto the nearest thing whose `look` line starts with the prefix (its middle under our middle).</summary>
+        internal static void WalkToNearest(HostRun run, string prefix)
+        {
+            var me = FightTests.At(RunPair.Look(run, "player:").First());
+            var at = RunPair.Look(run, prefix).Select(FightTests.At).OrderBy(c => System.Math.Abs(c.x - me.x) + System.Math.Abs(c.y - me.y)).First();
+            WalkTo(run, at.x - 0.5f, at.y - 0.5f);
+        }
+
         internal static void WalkTo(HostRun run, float x, float y)
         {
             for (int i = 0; i < 10; i++)
