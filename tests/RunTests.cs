@@ -166,6 +166,26 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void AGuestWhoFallsIntoAPitClimbsOutBesideTheHostAndTheMenuTeleportsToo()
+        {
+            using var run = new RunPair(27801);
+            // The game brings a fallen player back to the other player; with none here, to the online partner.
+            var pit = RunPair.Look(run.Guest, "pit:").Select(FightTests.At).OrderBy(p => p.x).First();
+            LootTests.WalkTo(run.Guest, pit.x, pit.y);
+            run.Guest.WaitFor("Teleporting to Ana.", 10);
+            var host = FightTests.At(RunPair.Look(run.Host, "player:").Single());
+            RunPair.LookUntil(run.Guest, "player:", l => System.Math.Abs(FightTests.At(l.Single()).x - host.x) < 1f && System.Math.Abs(FightTests.At(l.Single()).y - host.y) < 1f, 10);
+            // The MULTIPLAYER menu's button teleports too.
+            int fell = run.Guest.WaitFor("Teleporting to Ana.");
+            run.Guest.Send("key Escape");
+            run.Guest.Send("wait 0.5");
+            run.Guest.Send("click MULTIPLAYER");
+            run.Guest.Send("wait 0.5");
+            run.Guest.Send("click Teleport to partner");
+            run.Guest.WaitFor("Teleporting to Ana.", 10, fell + 1);
+        }
+
+        [Fact]
         public void TestKeysReportAndRaiseHealthAndDumpThePuppets()
         {
             using var run = new RunPair(27771);

@@ -207,6 +207,8 @@ public class PlayerController : GameActor
             return;
         }
         PitRespawn(null);
+        // A fallen player climbs out beside the other player when there is one.
+        if (!IsPitSafe()) ReuniteWithOtherPlayer(GameManager.Instance.GetOtherPlayer(this));
         if (!IsPitSafe()) WarpToPoint(CurrentRoom != null ? CurrentRoom.GetCenterCell().ToCenterVector2() : (Vector2)transform.position + Vector2.down * 2f);
         healthHaver.ApplyDamage(0.5f, Vector2.zero, "pit", CoreDamageTypes.None, DamageCategory.Environment, true);
     }

@@ -45,6 +45,10 @@ public static class Look
             if (t.name == "Flame(Clone)" && t.parent != null) sb.Append("flame: on ").Append(t.parent.name).Append('\n');
         foreach (var e in AkSoundEngine.Played) if (Time.realtimeSinceStartup - e.Value < 3f) sb.Append("sound: ").Append(e.Key).Append('\n');
         if (gm != null && gm.Dungeon != null && gm.Dungeon.data != null)
+            foreach (RoomHandler r in gm.Dungeon.data.rooms)
+                foreach (IntVector2 c in r.Cells)
+                    if (gm.Dungeon.data[c].type == CellType.PIT) sb.Append("pit: at ").Append(c.ToCenterVector2().ToString("F1")).Append('\n');
+        if (gm != null && gm.Dungeon != null && gm.Dungeon.data != null)
             foreach (RoomHandler r in gm.Dungeon.data.rooms) sb.Append("room: ").Append(r.GetRoomName()).Append(r.IsSealed ? " sealed" : " open").Append('\n');
         return sb.ToString();
     }
