@@ -135,6 +135,24 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void EnemiesOnTheHostsScreenAimAtTheGuestsBodyWhenOnlyTheGuestIsInTheRoom()
+        {
+            using var run = new RunPair(27861);
+            // No fight pull: the host stays in the entrance while the guest walks into a fight.
+            run.Host.Send("key F8");
+            run.Host.Send("wait 0.3");
+            run.Host.Send("click Teleport everyone into fights");
+            run.Host.Send("wait 0.3");
+            run.Host.Send("key F8");
+            run.Guest.WaitFor("teleport to fights off");
+            run.Guest.Send("down D");
+            run.Guest.Send("wait 2");
+            run.Guest.Send("up D");
+            RunPair.LookUntil(run.Guest, "room:", l => l.Any(r => r.EndsWith(" sealed")), 10);
+            RunPair.LookUntil(run.Host, "enemy:", l => l.Any(e => e.Contains(" targets GungeonOnline Partner Target 2")), 15);
+        }
+
+        [Fact]
         public void TougherEnemiesAndAnEffectFromOnePlayersBulletReachEveryScreen()
         {
             using var run = new RunPair(27831);
