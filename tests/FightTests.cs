@@ -153,6 +153,18 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void APartnersDodgeRollIsDrawnOnTheOtherScreen()
+        {
+            using var run = new RunPair(27871);
+            // The roll is the fifth clip of the character's library: sprites 16 to 19. The guest's F9
+            // dump names the sprite the partner's body shows.
+            var rolling = new System.Text.RegularExpressions.Regex(@"Partner: obj 'GungeonOnline Partner' .* id 1[6-9] coll");
+            run.Host.Send("down A");
+            RunPair.LookUntil(run.Guest, "scene:", l => { if (run.Guest.Lines.Any(x => rolling.IsMatch(x))) return true; run.Host.Send("key Space"); run.Guest.Send("wait 0.1"); run.Guest.Send("key F9"); return false; }, 15);
+            run.Host.Send("up A");
+        }
+
+        [Fact]
         public void TougherEnemiesAndAnEffectFromOnePlayersBulletReachEveryScreen()
         {
             using var run = new RunPair(27831);
