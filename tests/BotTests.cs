@@ -20,7 +20,7 @@ namespace GungeonOnline.Tests
             run.Guest.Send("key F8");
             RunPair.LookUntil(run.Guest, "player:", l => run.Guest.Screen().Contains("label: Ana (bot)"), 10);
             // A key press while the fight pull moves us is not counted; press until it is.
-            RunPair.LookUntil(run.Host, "scene:", l => { if (run.Host.Output.Contains("Take a Break off (")) return true; run.Host.Send("key D"); return false; }, 20);
+            run.Host.PressUntil("D", "Take a Break off (", 20);
             // The multiplayer window's toggle starts it too.
             int off = run.Host.WaitFor("Take a Break off (");
             run.Host.Send("key F8");

@@ -5,6 +5,19 @@ namespace GungeonOnline.Tests
 {
     public class DeathTests
     {
+        /// <summary>Both players die; on the death page the guest's Quick Restart asks the host.</summary>
+        private static void GuestAsksToRestartAfterAWipe(RunPair run)
+        {
+            run.Guest.Send("key X");
+            run.Guest.WaitFor("We died;");
+            run.Host.Send("key X");
+            run.Guest.WaitFor("The host says every player is down: game over.");
+            run.Guest.Send("wait 1");
+            run.Guest.Send("key R");
+            run.Guest.WaitFor("Quick Restart: asking the host to restart, waiting for them.");
+            run.Host.WaitFor("Ben asks to restart the run.");
+        }
+
         [Fact]
         public void AGhostComesBackFromAChestAndATeamWipeRestartsTogether()
         {
@@ -39,14 +52,7 @@ namespace GungeonOnline.Tests
         public void AGuestsQuickRestartAsksTheHostAndMainMenuEndsTheRunForEveryone()
         {
             using var run = new RunPair(27921);
-            run.Guest.Send("key X");
-            run.Guest.WaitFor("We died;");
-            run.Host.Send("key X");
-            run.Guest.WaitFor("The host says every player is down: game over.");
-            run.Guest.Send("wait 1");
-            run.Guest.Send("key R");
-            run.Guest.WaitFor("Quick Restart: asking the host to restart, waiting for them.");
-            run.Host.WaitFor("Ben asks to restart the run.");
+            GuestAsksToRestartAfterAWipe(run);
             run.Host.Send("wait 1");
             run.Host.Send("click MAIN MENU");
             run.Guest.WaitFor("Host ended the run; ending ours too.", 20);
@@ -57,13 +63,7 @@ namespace GungeonOnline.Tests
         public void TheHostAcceptsAGuestsRestartWithTheKey()
         {
             using var run = new RunPair(27941);
-            run.Guest.Send("key X");
-            run.Guest.WaitFor("We died;");
-            run.Host.Send("key X");
-            run.Guest.WaitFor("The host says every player is down: game over.");
-            run.Guest.Send("wait 1");
-            run.Guest.Send("key R");
-            run.Host.WaitFor("Ben asks to restart the run.");
+            GuestAsksToRestartAfterAWipe(run);
             run.Host.Send("key F7");
             run.Host.WaitFor("Restarting the run for Ben.");
             run.Guest.WaitFor("Restarting onto the host's new run.", 20);
@@ -76,7 +76,7 @@ namespace GungeonOnline.Tests
             run.Guest.Send("key X");
             run.Host.WaitFor("Ben died and is a ghost.");
             // The cookie is usable once the partner's state shows the ghost here.
-            RunPair.LookUntil(run.Host, "scene:", l => { if (run.Host.Output.Contains("Used Heal Cookie(Clone): bringing back Ben.")) return true; run.Host.Send("key F"); return false; }, 10);
+            run.Host.PressUntil("F", "Used Heal Cookie(Clone): bringing back Ben.", 10);
             run.Guest.WaitFor("Ana beat the boss or used a revive: coming back to life.");
             run.Guest.WaitFor("Revive finished: control restored.");
         }

@@ -44,6 +44,13 @@ namespace GungeonOnline.Tests
             throw new Xunit.Sdk.XunitException("The room never opened again.\n" + host.Output);
         }
 
+        /// <summary>Takes the test loadout and switches guns until the helix gun (its bullets set fire) is in hand.</summary>
+        internal static void HoldTheHelixGun(HostRun host)
+        {
+            host.Send("key I");
+            RunPair.LookUntil(host, "player:", l => { bool held = l.Single().Contains("gun Helix Gun(Clone)"); if (!held) { host.Send("key Tab"); host.Send("wait 0.2"); } return held; }, 10);
+        }
+
         [Fact]
         public void ShotsFlyOnBothScreensAndKillsAndClearedRoomsReachTheGuest()
         {
@@ -100,8 +107,7 @@ namespace GungeonOnline.Tests
         public void APartnersBulletHurtsOnlyWithPvPAndTheHitAndTheBurnShowOnTheirBody()
         {
             using var run = new RunPair(27841);
-            run.Host.Send("key I");
-            RunPair.LookUntil(run.Host, "player:", l => { bool held = l.Single().Contains("gun Helix Gun(Clone)"); if (!held) { run.Host.Send("key Tab"); run.Host.Send("wait 0.2"); } return held; }, 10);
+            HoldTheHelixGun(run.Host);
             // Both stand on the entrance's spot, so the copy of the host's shot starts inside the guest.
             run.Host.Send("key Mouse0");
             run.Guest.Send("wait 1");
@@ -171,8 +177,7 @@ namespace GungeonOnline.Tests
             // Two players: enemies have 1 + 0.5 of their health (15) on both screens.
             Assert.All(RunPair.Look(run.Host, "enemy: BulletKin"), l => Assert.Contains(" health 22.5", l));
             Assert.All(RunPair.Look(run.Guest, "enemy: BulletKin"), l => Assert.Contains(" health 22.5", l));
-            run.Host.Send("key I");
-            RunPair.LookUntil(run.Host, "player:", l => { bool held = l.Single().Contains("gun Helix Gun(Clone)"); if (!held) { run.Host.Send("key Tab"); run.Host.Send("wait 0.2"); } return held; }, 10);
+            HoldTheHelixGun(run.Host);
             var target = IntoTheFirstFight(run);
             run.Host.Send("down Mouse0");
             // Keeps aiming at the nearest enemy until one burns on the guest's screen.

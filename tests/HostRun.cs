@@ -61,6 +61,18 @@ namespace GungeonOnline.Tests
             throw new Xunit.Sdk.XunitException("Never saw '" + text + "'. Output:\n" + Output);
         }
 
+        /// <summary>Presses the key until a line contains the text, for a press that can fall on a frame that doesn't count it; fails after the time.</summary>
+        public void PressUntil(string key, string text, int seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!Output.Contains(text))
+            {
+                if (clock.Elapsed.TotalSeconds > seconds) throw new Xunit.Sdk.XunitException("Pressing " + key + " never brought '" + text + "'. Output:\n" + Output);
+                Send("key " + key);
+                Thread.Sleep(250);
+            }
+        }
+
         /// <summary>The lines between two indexes (both excluded).</summary>
         public List<string> Between(int start, int end) { lock (lines) return lines.GetRange(start + 1, end - start - 1); }
 

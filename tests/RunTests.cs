@@ -114,7 +114,7 @@ namespace GungeonOnline.Tests
             run.Guest.Send("wait 2.5");
             run.Guest.Send("key B");
             run.Guest.WaitFor("Back in the Breach during the host's run: we'll rejoin as PlayerConvict.");
-            RunPair.LookUntil(run.Host, "scene:", l => { if (run.Host.Output.Contains("=== Puppet debug (hidden: partner is on another floor (")) return true; run.Host.Send("key F9"); return false; }, 10);
+            run.Host.PressUntil("F9", "=== Puppet debug (hidden: partner is on another floor (", 10);
             run.Guest.WaitFor("The host remembered our items: got 1 back.", 40);
             Assert.Contains("guns [Sidearm(Clone), Beam Gun(Clone)]", RunPair.Look(run.Guest, "player:").Single());
         }
