@@ -56,9 +56,10 @@ namespace GungeonOnline.Tests
         {
             using var run = new RunPair(27811);
             var target = IntoTheFirstFight(run);
-            // The host's bullets are drawn on the guest's screen as well: first a few into the air.
+            // The host's bullets are drawn on the guest's screen as well: first a few across the
+            // room (the longest flight there, so the guest's look catches one in the air).
             var me = At(RunPair.Look(run.Host, "player:").Single());
-            run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", me.x, me.y + 30));
+            run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", me.x + 30, me.y));
             run.Host.Send("down Mouse0");
             RunPair.LookUntil(run.Guest, "bullet: BasicBullet", l => l.Count > 0, 10);
             ShootItOut(run.Host);
