@@ -192,5 +192,35 @@ namespace GungeonOnline.Tests
             }, 30);
             run.Host.Send("up Mouse0");
         }
+
+        [Fact]
+        public void APartnersChangedBulletsLookTheSameAndFollowTheirTurnsOnTheOtherScreen()
+        {
+            using var run = new RunPair(27881);
+            // The guest's test loadout: homing bullets, irradiated lead (a tint and a picture of its
+            // own), bouncy bullets and, at random, ghost bullets (piercing).
+            run.Guest.Send("key I");
+            run.Guest.WaitFor("Test loadout for player 2: Homing Bullets, Irradiated Lead, Bouncy Bullets, Ghost Bullets (random)");
+            var enemy = IntoTheFirstFight(run);
+            var me = At(RunPair.LookUntil(run.Guest, "player:", l => { var at = At(l.Single()); return Math.Abs(at.x - enemy.x) + Math.Abs(at.y - enemy.y) < 12; }, 10).Single());
+            // The guest shoots along an axis 45 to 90 degrees off the enemy: its bullet turns toward
+            // the enemy, and the copy on the host's screen turns with it only through the course
+            // notices (a copy doesn't home, and bounces off a wall straight back along the axis).
+            double toEnemy = Math.Atan2(enemy.y - me.y, enemy.x - me.x) * 180 / Math.PI;
+            double axis = Math.Round(toEnemy / 90) * 90;
+            axis += toEnemy >= axis ? 90 : -90;
+            bool vertical = Math.Abs(Math.Sin(axis * Math.PI / 180)) > 0.5;
+            run.Guest.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", me.x + 20 * Math.Cos(axis * Math.PI / 180), me.y + 20 * Math.Sin(axis * Math.PI / 180)));
+            // The copies show the tint, the picture, the bounces and the piercing too.
+            RunPair.LookUntil(run.Host, "", l =>
+            {
+                var copies = l.Where(x => x.StartsWith("bullet: BasicBullet")).ToList();
+                if (copies.Any(x => { var at = At(x); return Math.Abs(vertical ? at.x - me.x : at.y - me.y) > 1.5; })
+                    && copies.Any(x => x.Contains(" picture 40 bounces ") && x.Contains(" pierces ")) && l.Any(x => x.StartsWith("tinted: BasicBullet Sprite at "))) return true;
+                run.Guest.Send("key Mouse0");
+                return false;
+            }, 20);
+            Assert.Contains("(tint 1, picture 1, colour 0, trails 0, bounces 1, piercing 1,", run.Host.Line("Copied bullets in the last minute: "));
+        }
     }
 }

@@ -498,6 +498,7 @@ public class Gun : PickupObject
         p.Owner = CurrentOwner;
         p.Shooter = CurrentOwner != null ? CurrentOwner.specRigidbody : null;
         p.SendInDirection(aim, true, true);
+        if (CurrentOwner != null) foreach (PassiveItem item in CurrentOwner.passiveItems) (item as BulletItem)?.Change(p);
         LastProjectile = p;
         foreach (BaseShopController shop in FindObjectsOfType<BaseShopController>()) shop.SeeProjectile(p);
         return p;
@@ -576,6 +577,7 @@ public class Projectile : BraveBehaviour
     protected GameActor m_owner;
     protected SpeculativeRigidbody m_shooter;
     private float travelled;
+    private readonly HashSet<SpeculativeRigidbody> pierced = new HashSet<SpeculativeRigidbody>();
 
     public GameActor Owner
     {
@@ -592,8 +594,15 @@ public class Projectile : BraveBehaviour
         if (updateRotation) transform.rotation = Quaternion.Euler(0f, 0f, BraveMathCollege.Atan2Degrees(Direction));
     }
 
+    /// <summary>The bullet's own copy of its material takes the tint, so its kin keep theirs.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeTintColorShader(float time, Color color) { }
+    public void ChangeTintColorShader(float time, Color color)
+    {
+        Renderer r = sprite != null ? sprite.renderer : null;
+        if (r == null) return;
+        r.material = new Material(r.material);
+        r.material.SetColor("_OverrideColor", color);
+    }
 
     public void RuntimeUpdateScale(float multiplier) { AdditionalScaleMultiplier *= multiplier; }
 
@@ -604,6 +613,8 @@ public class Projectile : BraveBehaviour
 
     protected virtual void Update()
     {
+        HomingModifier homing = GetComponent<HomingModifier>();
+        if (homing != null) homing.Steer(this);
         Vector2 step = Direction * baseData.speed * Time.deltaTime;
         LastVelocity = Direction * baseData.speed;
         if (OverrideMotionModule != null) OverrideMotionModule.Move(this);
@@ -617,10 +628,21 @@ public class Projectile : BraveBehaviour
     {
         Vector2 at = transform.position;
         var d = GameManager.HasInstance ? GameManager.Instance.Dungeon : null;
-        if (d != null && d.data != null && d.data.isWall(Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.y))) { DieInAir(); return; }
+        if (d != null && d.data != null && d.data.isWall(Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.y)))
+        {
+            // A bouncing bullet turns back off the wall's face it crossed; any other dies there.
+            BounceProjModifier bounce = GetComponent<BounceProjModifier>();
+            if (bounce == null || bounce.numberOfBounces <= 0) { DieInAir(); return; }
+            bounce.numberOfBounces--;
+            Vector2 from = at - LastVelocity * Time.deltaTime;
+            bool acrossX = d.data.isWall(Mathf.FloorToInt(at.x), Mathf.FloorToInt(from.y)), acrossY = d.data.isWall(Mathf.FloorToInt(from.x), Mathf.FloorToInt(at.y));
+            transform.position = from;
+            SendInDirection(new Vector2(acrossX || !acrossY ? -Direction.x : Direction.x, acrossY || !acrossX ? -Direction.y : Direction.y), false, true);
+            return;
+        }
         foreach (SpeculativeRigidbody body in FindObjectsOfType<SpeculativeRigidbody>())
         {
-            if (body == null || body == m_shooter || body.gameObject == gameObject) continue;
+            if (body == null || body == m_shooter || body.gameObject == gameObject || pierced.Contains(body)) continue;
             var owner = body.GetComponent<GameActor>();
             bool isPlayer = owner is PlayerController, isEnemy = owner is AIActor;
             if ((isPlayer && !collidesWithPlayer) || (isEnemy && !collidesWithEnemies)) continue;
@@ -641,6 +663,9 @@ public class Projectile : BraveBehaviour
     {
         SpeculativeRigidbody other = rigidbodyCollision.OtherRigidbody;
         HandleDamage(other, rigidbodyCollision.OtherPixelCollider, out bool killed, null, false);
+        // A piercing bullet goes on through as many bodies as it may.
+        PierceProjModifier pierce = GetComponent<PierceProjModifier>();
+        if (pierce != null && pierce.penetration > 0 && other != null && other.healthHaver != null) { pierce.penetration--; pierced.Add(other); return; }
         DieInAir();
     }
 
@@ -699,6 +724,38 @@ public class HelixProjectileMotionModule : ProjectileMotionModule
 }
 
 public class BounceProjModifier : BraveBehaviour { public int numberOfBounces = 1; }
+/// <summary>Turns its bullet toward the nearest enemy in reach.</summary>
+public class HomingModifier : BraveBehaviour
+{
+    public float HomingRadius = 16f;
+    public float AngularVelocity = 240f;
+    public void Steer(Projectile p)
+    {
+        Vector2 at = p.transform.position;
+        AIActor near = FindObjectsOfType<AIActor>().Where(a => a.CompanionOwner == null && a.IsNormalEnemy && a.healthHaver != null && !a.healthHaver.IsDead && Vector2.Distance(a.CenterPosition, at) < HomingRadius)
+            .OrderBy(a => Vector2.Distance(a.CenterPosition, at)).FirstOrDefault();
+        if (near == null) return;
+        float now = BraveMathCollege.Atan2Degrees(p.Direction), to = BraveMathCollege.Atan2Degrees(near.CenterPosition - at);
+        float turned = (now + Mathf.Clamp(Mathf.DeltaAngle(now, to), -AngularVelocity * Time.deltaTime, AngularVelocity * Time.deltaTime)) * Mathf.Deg2Rad;
+        p.SendInDirection(new Vector2(Mathf.Cos(turned), Mathf.Sin(turned)), false, true);
+    }
+}
+/// <summary>A passive item that changes every bullet its owner fires: homing, a tint and picture of its own, bounces, piercing.</summary>
+public class BulletItem : PassiveItem
+{
+    public bool Homing;
+    public Color Tint = Color.clear;
+    public int SpriteId = -1;
+    public int Bounces, Pierces;
+    public void Change(Projectile p)
+    {
+        if (Homing && p.GetComponent<HomingModifier>() == null) p.gameObject.AddComponent<HomingModifier>();
+        if (Tint.a > 0f) p.ChangeTintColorShader(0f, Tint);
+        if (SpriteId >= 0 && p.sprite != null) p.sprite.SetSprite(p.sprite.Collection, SpriteId);
+        if (Bounces > 0) { BounceProjModifier b = p.GetComponent<BounceProjModifier>(); if (b == null) { b = p.gameObject.AddComponent<BounceProjModifier>(); b.numberOfBounces = 0; } b.numberOfBounces += Bounces; }
+        if (Pierces > 0) { PierceProjModifier x = p.GetComponent<PierceProjModifier>(); if (x == null) { x = p.gameObject.AddComponent<PierceProjModifier>(); x.penetration = 0; } x.penetration += Pierces; }
+    }
+}
 public class PierceProjModifier : BraveBehaviour { public int penetration = 1; }
 public class ChainLightningModifier : BraveBehaviour
 {

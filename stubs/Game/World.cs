@@ -133,18 +133,18 @@ public static class World
             Gun("Shotgun", pellet, 4, 0.6f).gameObject.AddComponent<PierceProjModifier>();
             Gun("Orbiter", orbiter, 10, 0.3f).gameObject.AddComponent<BounceProjModifier>();
             Gun("Helix Gun", helix, 12, 0.2f);
-            Projectile fire = Bullet("FireBullet", 3f, 14f);
-            fire.statusEffectsToApply.Add(new GameActorFireEffect { effectIdentifier = "fire", duration = 3f });
-            Gun("Flare Gun", fire, 6, 0.3f);
+            Item<BulletItem>("Homing Bullets", PickupObject.ItemQuality.C).Homing = true;
             var cookie = Item<HealPlayerItem>("Heal Cookie", PickupObject.ItemQuality.C);
             cookie.DoesRevive = true;
             var decoy = Item<SpawnObjectPlayerItem>("Decoy", PickupObject.ItemQuality.C);
             decoy.objectToSpawn = Engine.Prefab("Decoy Object");
             decoy.objectToSpawn.AddComponent<DebrisObject>();
             AddSprite(decoy.objectToSpawn, "Decoy Sprite");
-            Item<PassiveItem>("Armor Plate", PickupObject.ItemQuality.D);
+            Item<BulletItem>("Ghost Bullets", PickupObject.ItemQuality.D).Pierces = 1;
             Item<CurrencyPickup>("Casing", PickupObject.ItemQuality.SPECIAL);
-            Item<HealthPickup>("Heart", PickupObject.ItemQuality.SPECIAL);
+            var lead = Item<BulletItem>("Irradiated Lead", PickupObject.ItemQuality.D);
+            lead.Tint = new Color(0.2f, 1f, 0.2f, 0.6f);
+            lead.SpriteId = 40;
             Item<AmmoPickup>("Ammo", PickupObject.ItemQuality.SPECIAL);
             var stone = Engine.Prefab("Guon Stone Orbital");
             AddSprite(stone, null);
@@ -161,7 +161,7 @@ public static class World
             dog.IsNormalEnemy = false;
             dog.gameObject.AddComponent<CompanionController>().CanBePet = true;
             Item<PassiveItem>("Dog Whistle", PickupObject.ItemQuality.C).gameObject.AddComponent<CompanionItem>().CompanionGuid = dog.EnemyGuid;
-            while (Items.Count < 15) Gun("Revolver " + Items.Count, basic, 6, 0.3f);
+            Item<BulletItem>("Bouncy Bullets", PickupObject.ItemQuality.D).Bounces = 1;
             Gun("Beam Gun", beam, 100, 0.05f);
             PickupObjectDatabase.Create(Items);
 

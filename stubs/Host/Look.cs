@@ -25,7 +25,10 @@ public static class Look
             sb.Append(a.CompanionOwner != null ? "companion: " : "enemy: ").Append(a.name).Append(" at ").Append(At(a)).Append(" health ").Append(a.healthHaver != null ? a.healthHaver.GetCurrentHealth() : 0f)
               .Append(a.ActiveEffects.Count > 0 ? " effects " + string.Join(",", a.ActiveEffects.Select(e => e.effectIdentifier)) : "")
               .Append(a.CompanionOwner == null && a.TargetRigidbody != null ? " targets " + a.TargetRigidbody.name : "").Append('\n');
-        foreach (Projectile p in Object.FindObjectsOfType<Projectile>()) sb.Append("bullet: ").Append(p.name).Append(" at ").Append(At(p)).Append('\n');
+        foreach (Projectile p in Object.FindObjectsOfType<Projectile>())
+            sb.Append("bullet: ").Append(p.name).Append(" at ").Append(At(p)).Append(p.sprite != null ? " picture " + p.sprite.spriteId : "")
+              .Append(p.GetComponent<BounceProjModifier>() is BounceProjModifier b ? " bounces " + b.numberOfBounces : "")
+              .Append(p.GetComponent<PierceProjModifier>() is PierceProjModifier x ? " pierces " + x.penetration : "").Append('\n');
         foreach (PickupObject p in Object.FindObjectsOfType<PickupObject>())
             if (p.transform.parent == null) sb.Append("pickup: ").Append(p.name).Append(" at ").Append(At(p)).Append('\n');
         foreach (BeamController b in Object.FindObjectsOfType<BeamController>()) sb.Append("beam: ").Append(b.name).Append(" from ").Append(b.Origin.ToString("F1")).Append('\n');
