@@ -102,6 +102,13 @@ namespace GungeonOnline.Tests
             run.Host.Send("key I");
             run.Host.WaitFor("Test loadout for player 1: Orbiter (random), Helix Gun (random), Junk Buddy (random).");
             run.Guest.WaitFor("Drawing 1 orbital(s) of player 1: trailing.");
+            // The orbiter's bullets circle the host, and their copies circle the host's body on the guest's screen.
+            RunPair.LookUntil(run.Host, "player:", l => { bool held = l.Single().Contains("gun Orbiter(Clone)"); if (!held) { run.Host.Send("key Tab"); run.Host.Send("wait 0.2"); } return held; }, 10);
+            var host = At(RunPair.Look(run.Host, "player:").Single());
+            run.Host.Send("key Mouse0");
+            Assert.Contains("circling 1 (no body to circle 0), spiral 0)", run.Guest.Line("Copied bullets in the last minute: "));
+            var copy = At(RunPair.LookUntil(run.Guest, "bullet: OrbitBullet", l => l.Count > 0, 5).Single());
+            Assert.InRange(Math.Sqrt((copy.x - host.x) * (copy.x - host.x) + (copy.y - host.y) * (copy.y - host.y)), 1, 3);
         }
 
         [Fact]
@@ -111,6 +118,8 @@ namespace GungeonOnline.Tests
             HoldTheHelixGun(run.Host);
             // Both stand on the entrance's spot, so the copy of the host's shot starts inside the guest.
             run.Host.Send("key Mouse0");
+            // Its copy weaves as the helix bullet does.
+            Assert.EndsWith("spiral 1)", run.Guest.Line("Copied bullets in the last minute: "));
             run.Guest.Send("wait 1");
             Assert.Contains(" health 6 ", RunPair.Look(run.Guest, "player:").Single());
             run.Host.Send("key F8");

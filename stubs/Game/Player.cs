@@ -702,7 +702,8 @@ public class OrbitProjectileMotionModule : ProjectileMotionModule
     private float angle;
     public override void Move(Projectile p)
     {
-        Vector2 center = usesAlternateOrbitTarget && alternateOrbitTarget != null ? alternateOrbitTarget.UnitCenter : (Vector2)p.transform.position;
+        // Around the body asked for, else around whoever fired it.
+        Vector2 center = usesAlternateOrbitTarget && alternateOrbitTarget != null ? alternateOrbitTarget.UnitCenter : p.Owner != null ? p.Owner.CenterPosition : (Vector2)p.transform.position;
         angle += (ForceInvert ? -1f : 1f) * p.baseData.speed / Mathf.Max(MinRadius, 0.1f) * Time.deltaTime;
         p.transform.position = center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * MinRadius;
     }

@@ -121,6 +121,7 @@ public static class World
             Projectile pellet = Bullet("Pellet", 3f, 16f);
             Projectile orbiter = Bullet("OrbitBullet", 4f, 10f);
             orbiter.gameObject.AddComponent<BounceProjModifier>().numberOfBounces = 2;
+            orbiter.OverrideMotionModule = new OrbitProjectileMotionModule();
             Projectile helix = Bullet("HelixBullet", 4f, 14f);
             helix.OverrideMotionModule = new HelixProjectileMotionModule();
             helix.statusEffectsToApply.Add(new GameActorFireEffect { effectIdentifier = "fire", duration = 3f });
