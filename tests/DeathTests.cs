@@ -22,10 +22,21 @@ namespace GungeonOnline.Tests
         public void AGhostComesBackFromAChestAndATeamWipeRestartsTogether()
         {
             using var run = new RunPair(27911);
+            // A gun the guest dropped isn't taken by the rat while the guest is down.
+            run.Guest.Send("key G");
+            run.Guest.WaitFor("Test: got Beam Gun.");
+            run.Guest.Send("key V");
+            RunPair.LookUntil(run.Guest, "pickup: Beam Gun", l => l.Count == 1, 10);
             run.Guest.Send("key X");
             run.Guest.WaitFor("We died; another player is alive, so we become a ghost until they open a chest.");
             run.Host.WaitFor("Ben died and is a ghost. Open a chest to bring them back.");
-            RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(" ghost "), 10);
+            var dead = FightTests.At(RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(" ghost "), 10).Single());
+            // The camera follows the ghost: our own player stays the best active one.
+            run.Guest.Send("down D");
+            run.Guest.Send("wait 0.5");
+            run.Guest.Send("up D");
+            RunPair.LookUntil(run.Guest, "", l => { var me = FightTests.At(l.Single(x => x.StartsWith("player:"))); return me.x > dead.x + 1 && FightTests.At(l.Single(x => x.StartsWith("camera:"))) == me; }, 10);
+            Assert.Single(RunPair.Look(run.Guest, "pickup: Beam Gun"));
             // Opening the chest while the partner is a ghost brings them back (the chest itself gives nothing).
             // Standing on it, so no shop item beside the start is nearer.
             LootTests.WalkToNearest(run.Host, "chest:");

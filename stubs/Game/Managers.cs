@@ -27,7 +27,8 @@ public class CameraController : MonoBehaviour
     {
         // The idle sway draws from the game's shared random numbers every frame, as effects do.
         Sway = UnityEngine.Random.Range(-0.01f, 0.01f);
-        PlayerController p = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
+        // The camera follows the best active player.
+        PlayerController p = GameManager.HasInstance ? GameManager.Instance.BestActivePlayer : null;
         if (p != null) transform.position = new Vector3(p.transform.position.x, p.transform.position.y, -10f);
     }
     public Camera Camera => GetComponent<Camera>();

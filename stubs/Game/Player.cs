@@ -299,6 +299,8 @@ public class PlayerController : GameActor
     {
         IsCurrentlyCoopReviving = true;
         yield return new WaitForSeconds(0.5f);
+        // Back beside the other player.
+        WarpToPoint(GameManager.Instance.GetOtherPlayer(this).transform.position);
         IsGhost = false;
         healthHaver.ForceSetCurrentHealth(Mathf.Max(1f, healthHaver.GetMaxHealth() / 2f));
         IsCurrentlyCoopReviving = false;
@@ -370,8 +372,20 @@ public class PickupObject : BraveBehaviour
     public string DisplayName => EncounterNameOrDisplayName;
     public string EncounterNameOrDisplayName => string.IsNullOrEmpty(itemName) ? name : itemName;
 
+    /// <summary>The rat takes an item left lying on the floor while the player is down.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool ShouldBeTakenByRat(Vector2 point) => false;
+    public bool ShouldBeTakenByRat(Vector2 point)
+    {
+        PlayerController p = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
+        return p != null && p.healthHaver != null && p.healthHaver.GetCurrentHealth() <= 0f;
+    }
+
+    private void Update()
+    {
+        if (transform.parent != null || IsBeingSold || !ShouldBeTakenByRat(transform.position)) return;
+        Debug.Log("The rat took " + name + ".");
+        Destroy(gameObject);
+    }
 }
 
 public class PassiveItem : PickupObject

@@ -15,6 +15,7 @@ public static class Look
         GameManager gm = GameManager.Instance;
         sb.Append("scene: ").Append(SceneManager.GetActiveScene().name)
           .Append(gm != null && gm.IsFoyer ? " (Breach)" : "").Append(gm != null && gm.IsLoadingLevel ? " (loading)" : "").Append('\n');
+        if (Camera.main != null) sb.Append("camera: at ").Append(At(Camera.main)).Append('\n');
         foreach (PlayerController p in Object.FindObjectsOfType<PlayerController>())
             sb.Append("player: ").Append(p.name).Append(" at ").Append(At(p)).Append(" health ").Append(p.healthHaver != null ? p.healthHaver.GetCurrentHealth() : 0f)
               .Append(p.IsGhost ? " ghost" : "").Append(p.CurrentGun != null ? " gun " + p.CurrentGun.name : "")
