@@ -102,5 +102,22 @@ namespace GungeonOnline.Tests
             run.Host.WaitFor("Test: game over - quick restarting.", 20);
             run.Guest.WaitFor("Restarting onto the host's new run.", 20);
         }
+
+        [Fact]
+        public void BeatingTheBossBringsBackAGhostAndItsMoneyIsSplit()
+        {
+            using var run = new RunPair(27961);
+            run.Guest.Send("key X");
+            run.Host.WaitFor("Ben died and is a ghost.");
+            FightTests.FightToTheBoss(run.Host);
+            int before = FightTests.Money(RunPair.Look(run.Host, "player:").Single());
+            run.Host.Send("down Mouse0");
+            FightTests.ShootItOut(run.Host);
+            run.Host.WaitFor("Boss beaten while our partner is a ghost: bringing them back.");
+            run.Guest.WaitFor("Ana beat the boss or used a revive: coming back to life.");
+            run.Guest.WaitFor("Revive finished: control restored.");
+            // The boss's 20 count half on each of the two screens, in the one shared purse.
+            RunPair.LookUntil(run.Host, "player:", l => FightTests.Money(l.Single()) == before + 20, 10);
+        }
     }
 }

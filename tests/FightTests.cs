@@ -29,20 +29,43 @@ namespace GungeonOnline.Tests
             return RunPair.Look(run.Host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).First();
         }
 
-        /// <summary>Keeps aiming at the nearest enemy while the trigger is held, until the room the fight is in opens again.</summary>
+        /// <summary>Keeps aiming at the nearest enemy while the trigger is held, stepping down and up out of the
+        /// enemies' aim, until the room the fight is in opens again.</summary>
         internal static void ShootItOut(HostRun host, int seconds = 60)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
+            for (int step = 0; clock.Elapsed.TotalSeconds < seconds; step++)
             {
+                host.Send("up " + (step % 2 == 0 ? "W" : "S"));
                 if (!RunPair.Look(host, "room:").Any(r => r.EndsWith(" sealed"))) return;
+                host.Send("down " + (step % 2 == 0 ? "S" : "W"));
                 var me = At(RunPair.Look(host, "player:").First());
-                var near = RunPair.Look(host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).First();
-                host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", near.x + 0.5f, near.y + 0.5f));
+                // The last enemy may be gone a moment before the room opens.
+                foreach (var near in RunPair.Look(host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).Take(1))
+                    host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", near.x + 0.5f, near.y + 0.5f));
                 Thread.Sleep(150);
             }
             throw new Xunit.Sdk.XunitException("The room never opened again.\n" + host.Output);
         }
+
+        /// <summary>Walks the host right through the floor, shooting out each fight, until the boss's fight starts.</summary>
+        internal static void FightToTheBoss(HostRun host)
+        {
+            for (int rooms = 0; rooms < 8; rooms++)
+            {
+                int from = host.Count;
+                host.Send("down D");
+                int fight = host.WaitFor("Fight started in", 20, from);
+                host.Send("up D");
+                if (host.Lines[fight].Contains("(boss)")) return;
+                host.Send("down Mouse0");
+                ShootItOut(host);
+                host.Send("up Mouse0");
+            }
+        }
+
+        /// <summary>The purse in a `look` player line.</summary>
+        internal static int Money(string line) => int.Parse(line.Substring(line.IndexOf(" money ") + 7).Split(' ')[0]);
 
         /// <summary>Takes the test loadout and switches guns until the helix gun (its bullets set fire) is in hand.</summary>
         internal static void HoldTheHelixGun(HostRun host)

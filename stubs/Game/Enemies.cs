@@ -161,6 +161,10 @@ public class AIActor : GameActor
     {
         // Casings are collected at once by the player here.
         if (IsNormalEnemy) LootEngine.SpawnCurrency(CenterPosition, healthHaver != null && healthHaver.IsBoss ? 20 : 5, false, null, null, 4f, 0.05f);
+        // A boss beaten without a hit in its room gives the Master Round.
+        PlayerController p = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
+        if (healthHaver != null && healthHaver.IsBoss && ParentRoom != null && !ParentRoom.PlayerHasTakenDamageInThisRoom && p != null)
+            LootEngine.GivePrefabToPlayer(World.Items.First(i => i.name == "Master Round").gameObject, p);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

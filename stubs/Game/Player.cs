@@ -256,6 +256,7 @@ public class PlayerController : GameActor
     internal void OnDamaged(float damage, CoreDamageTypes types, DamageCategory category, Vector2 direction)
     {
         if (sprite != null && sprite.renderer != null) StartCoroutine(HitFlash(sprite.renderer));
+        if (CurrentRoom != null) CurrentRoom.PlayerHasTakenDamageInThisRoom = true;
         Damaged(damage, healthHaver.GetMaxHealth(), types, category, direction);
         if (healthHaver.IsDead) Die(direction);
     }

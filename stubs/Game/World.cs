@@ -142,7 +142,7 @@ public static class World
             decoy.objectToSpawn.AddComponent<DebrisObject>();
             AddSprite(decoy.objectToSpawn, "Decoy Sprite");
             Item<BulletItem>("Ghost Bullets", PickupObject.ItemQuality.D).Pierces = 1;
-            Item<CurrencyPickup>("Casing", PickupObject.ItemQuality.SPECIAL);
+            Item<PassiveItem>("Master Round", PickupObject.ItemQuality.SPECIAL);
             var lead = Item<BulletItem>("Irradiated Lead", PickupObject.ItemQuality.D);
             lead.Tint = new Color(0.2f, 1f, 0.2f, 0.6f);
             lead.SpriteId = 40;
