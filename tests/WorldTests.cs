@@ -70,6 +70,14 @@ namespace GungeonOnline.Tests
             Assert.Single(RunPair.Look(run.Host, "companion: Dog"));
             RunPair.LookUntil(run.Guest, "player:", l => { run.Guest.Send("key E"); run.Guest.Send("wait 0.5"); return run.Guest.Output.Contains("Petting Ana's dog."); }, 15);
             run.Host.WaitFor("Ben is petting our dog.");
+
+            // Player 3, another Guide, gets a second dog with the test loadout: both of their dogs
+            // are drawn on the host's screen, the second among the other companions.
+            using var third = new HostRun(28021, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Cy", "--gungeon-online-test-run", "Guide");
+            third.WaitFor("Floor matches the host's", 60);
+            third.Send("key I");
+            third.WaitFor("Dog Whistle (random)");
+            RunPair.LookUntil(run.Host, "", l => run.Host.Lines.Count(x => x.Contains("Showing partner's pet Dog")) == 2, 15);
         }
     }
 }
