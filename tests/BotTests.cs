@@ -45,6 +45,24 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void AStandInsShotsReachTheOtherGuests()
+        {
+            using var run = new RunPair(28161);
+            using var third = new HostRun(28161, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Cy", "--gungeon-online-test-run", "Guide");
+            third.WaitFor("Floor matches the host's", 60);
+            run.Guest.Send("key F8");
+            run.Guest.Send("wait 0.2");
+            run.Guest.Send("click Leave");
+            run.Host.WaitFor("Ben left: their character keeps playing as a bot (stand-in in player 2's place).");
+            // Nobody else shoots: the sidearm bullets player 3 sees are the stand-in's, fighting beside the host.
+            run.Host.Send("down D");
+            run.Host.Send("wait 2");
+            run.Host.Send("up D");
+            run.Host.WaitFor("Fight started in");
+            RunPair.LookUntil(third, "bullet: BasicBullet", l => l.Count > 0, 20);
+        }
+
+        [Fact]
         public void WhileTheMultiplayerMenuIsOpenTheGamesOwnKeysDoNotActOnIt()
         {
             using var run = new RunPair(28141);

@@ -215,8 +215,8 @@ public class BraveInput : MonoBehaviour
     public static bool HasInstanceForPlayer(int index) => instances.TryGetValue(index, out var b) && b != null;
     public static BraveInput GetInstanceForPlayer(int index) => HasInstanceForPlayer(index) ? instances[index] : null;
     public static void ReassignAllControllers(InputDevice device = null) { }
-    private void Awake() { instances[PlayerIndex] = this; }
-    public void Register(int index) { instances.Remove(PlayerIndex); PlayerIndex = index; instances[index] = this; }
+    private void Awake() { if (!HasInstanceForPlayer(PlayerIndex)) instances[PlayerIndex] = this; }
+    public void Register(int index) { if (GetInstanceForPlayer(PlayerIndex) == this) instances.Remove(PlayerIndex); PlayerIndex = index; instances[index] = this; }
     private void Update() { ActiveActions.Update(++tick, Time.deltaTime); }
 }
 

@@ -34,6 +34,10 @@ public static class World
         root.AddComponent<GameManager>();
         foreach (Type t in new[] { typeof(Pixelator), typeof(PhysicsEngine), typeof(InControlInputAdapter), typeof(BraveInput), typeof(GameCursorController), typeof(AmmonomiconController), typeof(GameUIRoot), typeof(SteamManager) })
             new GameObject(t.Name, t).transform.SetParent(root.transform, false);
+        // The second local player's input, for a co-op partner.
+        var second = new GameObject("BraveInput 2", typeof(BraveInput));
+        second.transform.SetParent(root.transform, false);
+        second.GetComponent<BraveInput>().Register(1);
         var camera = new GameObject("Main Camera", typeof(Camera), typeof(CameraController));
         camera.transform.SetParent(root.transform, false);
         GameManager.Instance.MainCameraController = camera.GetComponent<CameraController>();
