@@ -48,6 +48,37 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void ATableShotToPiecesOnOneScreenIsDestroyedOnTheOther()
+        {
+            using var run = new RunPair(28041);
+            // With PvP on, the guest standing where the host shoots from stops the copies of the
+            // host's bullets: its table can only be destroyed by the host's word.
+            run.Host.Send("key F8");
+            run.Host.Send("wait 0.3");
+            run.Host.Send("click PvP: bullets hurt each other");
+            run.Host.Send("wait 0.3");
+            run.Host.Send("key F8");
+            run.Guest.WaitFor("Host rules: PvP on");
+            foreach (HostRun player in new[] { run.Host, run.Guest })
+            {
+                player.Send("key K");
+                player.WaitFor("Test: warping 2 tiles below table");
+                player.Send("down W");
+                player.Send("wait 0.2");
+                player.Send("up W");
+            }
+            RunPair.LookUntil(run.Host, "table:", l => { bool done = l.Any(t => t.EndsWith(" flipped")); if (!done) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return done; }, 10);
+            var at = FightTests.At(RunPair.Look(run.Host, "table:").First(t => t.EndsWith(" flipped")));
+            RunPair.LookUntil(run.Guest, "table:", l => l.Any(t => t.EndsWith(" flipped")), 10);
+            run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", at.x, at.y + 0.5f));
+            run.Host.Send("down Mouse0");
+            // A destroyed table is cleared away.
+            RunPair.LookUntil(run.Host, "table:", l => !l.Any(t => t.EndsWith(" flipped")), 15);
+            run.Host.Send("up Mouse0");
+            RunPair.LookUntil(run.Guest, "table:", l => !l.Any(t => t.EndsWith(" flipped")), 10);
+        }
+
+        [Fact]
         public void ABarrelKickedOnOneScreenRollsOnTheOther()
         {
             using var run = new RunPair(28031);

@@ -630,16 +630,17 @@ public class Projectile : BraveBehaviour
     {
         HomingModifier homing = GetComponent<HomingModifier>();
         if (homing != null) homing.Steer(this);
-        Vector2 step = Direction * baseData.speed * Time.deltaTime;
+        Vector2 step = Direction * baseData.speed * Time.deltaTime, was = transform.position;
         LastVelocity = Direction * baseData.speed;
         if (OverrideMotionModule != null) OverrideMotionModule.Move(this);
         else transform.position += (Vector3)step;
         travelled += step.magnitude;
         if (travelled > baseData.range) { DieInAir(); return; }
-        CheckHits();
+        CheckHits(was);
     }
 
-    private void CheckHits()
+    /// <summary>Hits along the whole way moved this frame, so a long frame doesn't carry a bullet through a body.</summary>
+    private void CheckHits(Vector2 was)
     {
         Vector2 at = transform.position;
         var d = GameManager.HasInstance ? GameManager.Instance.Dungeon : null;
@@ -666,7 +667,9 @@ public class Projectile : BraveBehaviour
             FlippableCover table = body.GetComponent<FlippableCover>();
             // Bullets fly over a table standing on its legs; a flipped one stops them.
             if (!isPlayer && !isEnemy && body.GetComponent<MinorBreakable>() == null && body.GetComponent<MajorBreakable>() == null && (table == null || !table.IsFlipped)) continue;
-            if (Vector2.Distance(body.UnitCenter, at) > 0.6f) continue;
+            Vector2 way = at - was;
+            float along = way.sqrMagnitude > 0f ? Mathf.Clamp01(Vector2.Dot(body.UnitCenter - was, way) / way.sqrMagnitude) : 0f;
+            if (Vector2.Distance(body.UnitCenter, was + way * along) > 0.6f) continue;
             var data = new CollisionData { collisionType = CollisionData.CollisionType.Rigidbody, MyRigidbody = specRigidbody, OtherRigidbody = body };
             OnRigidbodyCollision(data);
             return;
