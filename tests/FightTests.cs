@@ -145,12 +145,7 @@ namespace GungeonOnline.Tests
             Assert.EndsWith("spiral 1)", run.Guest.Line("Copied bullets in the last minute: "));
             run.Guest.Send("wait 1");
             Assert.Contains(" health 6 ", RunPair.Look(run.Guest, "player:").Single());
-            run.Host.Send("key F8");
-            run.Host.Send("wait 0.3");
-            run.Host.Send("click PvP: bullets hurt each other");
-            run.Host.Send("wait 0.3");
-            run.Host.Send("key F8");
-            run.Guest.WaitFor("Host rules: PvP on");
+            run.HostToggles("PvP: bullets hurt each other", "Host rules: PvP on");
             run.Host.Send("key Mouse0");
             RunPair.LookUntil(run.Guest, "player:", l => Health(l.Single()) < 6, 10);
             // The hit's tint and the helix bullet's fire are drawn on the guest's body on the host's screen.
@@ -178,12 +173,7 @@ namespace GungeonOnline.Tests
         {
             using var run = new RunPair(27861);
             // No fight pull: the host stays in the entrance while the guest walks into a fight.
-            run.Host.Send("key F8");
-            run.Host.Send("wait 0.3");
-            run.Host.Send("click Teleport everyone into fights");
-            run.Host.Send("wait 0.3");
-            run.Host.Send("key F8");
-            run.Guest.WaitFor("teleport to fights off");
+            run.HostToggles("Teleport everyone into fights", "teleport to fights off");
             run.Guest.Send("down D");
             run.Guest.Send("wait 2");
             run.Guest.Send("up D");

@@ -42,6 +42,17 @@ namespace GungeonOnline.Tests
             throw new Xunit.Sdk.XunitException("Never saw the looked-for '" + prefix + "' lines. Last:\n" + string.Join("\n", lines) + "\nOutput:\n" + run.Output);
         }
 
+        /// <summary>The host clicks one of its rules in the multiplayer window; the guest hears the new rules.</summary>
+        public void HostToggles(string rule, string guestHears)
+        {
+            Host.Send("key F8");
+            Host.Send("wait 0.3");
+            Host.Send("click " + rule);
+            Host.Send("wait 0.3");
+            Host.Send("key F8");
+            Guest.WaitFor(guestHears);
+        }
+
         public void Dispose() { Guest.Dispose(); Host.Dispose(); }
     }
 }

@@ -53,12 +53,7 @@ namespace GungeonOnline.Tests
             using var run = new RunPair(28041);
             // With PvP on, the guest standing where the host shoots from stops the copies of the
             // host's bullets: its table can only be destroyed by the host's word.
-            run.Host.Send("key F8");
-            run.Host.Send("wait 0.3");
-            run.Host.Send("click PvP: bullets hurt each other");
-            run.Host.Send("wait 0.3");
-            run.Host.Send("key F8");
-            run.Guest.WaitFor("Host rules: PvP on");
+            run.HostToggles("PvP: bullets hurt each other", "Host rules: PvP on");
             foreach (HostRun player in new[] { run.Host, run.Guest })
             {
                 player.Send("key K");
