@@ -466,16 +466,19 @@ namespace GungeonOnline
             PlayerController me = Me;
             if (me == null || !InRunNow() || level != LevelSync.CurrentLevelKey()) return;
             PlayerConsumables cons = me.carriedConsumables;
-            if (cons.Currency != money || cons.KeyBullets != keys)
+            // A change made here that the next update has yet to send (a boss's money dropped in the
+            // same batch of messages) stays on top of the host's value, so that update still sends it.
+            int dm = walletOwner == me ? cons.Currency - lastMoney : 0, dk = walletOwner == me ? cons.KeyBullets - lastKeys : 0;
+            if (cons.Currency != money + dm || cons.KeyBullets != keys + dk)
             {
-                cons.Currency = money;
-                cons.KeyBullets = keys;
+                cons.Currency = money + dm;
+                cons.KeyBullets = keys + dk;
             }
             // The baseline follows the host's value so the overwrite is not taken for a local
             // change and sent back as a delta.
             walletOwner = me;
-            lastMoney = cons.Currency;
-            lastKeys = cons.KeyBullets;
+            lastMoney = money;
+            lastKeys = keys;
         }
 
         // ---------- Money a boss drops: split between the players instead of multiplied ----------

@@ -30,15 +30,15 @@ namespace GungeonOnline.Tests
         }
 
         /// <summary>Keeps aiming at the nearest enemy while the trigger is held, stepping down and up out of the
-        /// enemies' aim, until the room the fight is in opens again.</summary>
-        internal static void ShootItOut(HostRun host, int seconds = 60)
+        /// enemies' aim unless told to stand, until the room the fight is in opens again.</summary>
+        internal static void ShootItOut(HostRun host, int seconds = 60, bool sidestep = true)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
             for (int step = 0; clock.Elapsed.TotalSeconds < seconds; step++)
             {
-                host.Send("up " + (step % 2 == 0 ? "W" : "S"));
+                if (sidestep) host.Send("up " + (step % 2 == 0 ? "W" : "S"));
                 if (!RunPair.Look(host, "room:").Any(r => r.EndsWith(" sealed"))) return;
-                host.Send("down " + (step % 2 == 0 ? "S" : "W"));
+                if (sidestep) host.Send("down " + (step % 2 == 0 ? "S" : "W"));
                 var me = At(RunPair.Look(host, "player:").First());
                 // The last enemy may be gone a moment before the room opens.
                 foreach (var near in RunPair.Look(host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).Take(1))
@@ -48,11 +48,14 @@ namespace GungeonOnline.Tests
             throw new Xunit.Sdk.XunitException("The room never opened again.\n" + host.Output);
         }
 
-        /// <summary>Walks the host right through the floor, shooting out each fight, until the boss's fight starts.</summary>
-        internal static void FightToTheBoss(HostRun host)
+        /// <summary>Walks the host right through the floor, shooting out each fight, until the boss's fight starts
+        /// (or, told to stay out, until the last room before the boss's is cleared).</summary>
+        internal static void FightToTheBoss(HostRun host, bool inside = true)
         {
+            int fights = RunPair.Look(host, "room:").Count(r => r.Contains("_NORMAL_"));
             for (int rooms = 0; rooms < 8; rooms++)
             {
+                if (!inside && rooms == fights) return;
                 int from = host.Count;
                 host.Send("down D");
                 int fight = host.WaitFor("Fight started in", 20, from);

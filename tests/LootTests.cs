@@ -68,8 +68,10 @@ namespace GungeonOnline.Tests
                 var me = FightTests.At(RunPair.Look(run, "player:").First());
                 float dx = x - me.x, dy = y - me.y;
                 if (System.Math.Abs(dx) < 0.3f && System.Math.Abs(dy) < 0.3f) return;
-                // Along the corridors first, then up or down inside the room.
-                if (System.Math.Abs(dx) >= 0.3f) { string k = dx > 0 ? "D" : "A"; run.Send("down " + k); run.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", System.Math.Abs(dx) / 7f)); run.Send("up " + k); }
+                // Along the corridors first, at their height when out of it, then up or down inside the room.
+                bool across = System.Math.Abs(dx) >= 3f && System.Math.Abs(me.y - 6.5f) > 1f;
+                if (across) dy = 6.5f - me.y;
+                if (!across && System.Math.Abs(dx) >= 0.3f) { string k = dx > 0 ? "D" : "A"; run.Send("down " + k); run.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", System.Math.Abs(dx) / 7f)); run.Send("up " + k); }
                 else if (System.Math.Abs(dy) >= 0.3f) { string k = dy > 0 ? "W" : "S"; run.Send("down " + k); run.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", System.Math.Abs(dy) / 7f)); run.Send("up " + k); }
                 run.Send("wait 0.3");
             }
@@ -94,6 +96,36 @@ namespace GungeonOnline.Tests
             RunPair.LookUntil(run.Host, "player:", l => l.Single().Contains("Shotgun(Clone)") && l.Single().Contains(left), 10);
             RunPair.LookUntil(run.Guest, "shop item: Shotgun", l => l.Single().EndsWith(" sold out"), 10);
             RunPair.LookUntil(run.Guest, "player:", l => l.Single().Contains(left), 10);
+        }
+
+        [Fact]
+        public void ABossBeatenWithoutAHitGivesThePartnerWhoWasHitTheMasterRoundToo()
+        {
+            using var run = new RunPair(28341);
+            FightTests.FightToTheBoss(run.Host, inside: false);
+            // The guest was pulled to the host in the last fight. Both walk in side by side, the host a
+            // step ahead, so neither is pulled onto the other: the host on the boss's side of the corridor,
+            // where the boss shoots it, the guest on the other, out of that line. The host shoots (through
+            // anything in the way), is hit, and shoots the boss down.
+            var boss = FightTests.At(RunPair.Look(run.Host, "enemy: Gatling Boss").Single());
+            var me = FightTests.At(RunPair.Look(run.Host, "player:").First());
+            bool high = boss.y > 6.5f;
+            WalkTo(run.Host, me.x, high ? 7.9f : 5.1f);
+            WalkTo(run.Guest, me.x, high ? 5.1f : 7.9f);
+            int from = run.Guest.Count;
+            run.Host.Send("down D");
+            run.Guest.Send("wait 0.1");
+            run.Guest.Send("down D");
+            run.Guest.WaitFor("(boss): calling the others here.", 10, from);
+            run.Guest.Send("up D");
+            run.Host.Send("up D");
+            string line = RunPair.Look(run.Host, "player:").First();
+            run.Host.Send(string.Format(System.Globalization.CultureInfo.InvariantCulture, "aim {0} {1}", boss.x + 0.5f, boss.y + 0.5f));
+            run.Host.Send("down Mouse0");
+            RunPair.LookUntil(run.Host, "player:", l => FightTests.Health(l.Single()) < FightTests.Health(line), 15);
+            FightTests.ShootItOut(run.Host, sidestep: false);
+            run.Host.WaitFor("Ben beat the boss without getting hit: we get the Master Round too.", 10);
+            RunPair.LookUntil(run.Host, "player:", l => l.Single().Contains("items [Master Round"), 10);
         }
     }
 }

@@ -129,7 +129,7 @@ public static class World
             Projectile helix = Bullet("HelixBullet", 4f, 14f);
             helix.OverrideMotionModule = new HelixProjectileMotionModule();
             helix.statusEffectsToApply.Add(new GameActorFireEffect { effectIdentifier = "fire", duration = 3f });
-            Projectile enemyBullet = Bullet("EnemyBullet", 0.5f, 8f);
+            Projectile enemyBullet = Bullet("EnemyBullet", 0.25f, 8f);
             Projectile beam = Bullet("BeamBullet", 1f, 30f);
             beam.gameObject.AddComponent<BeamController>();
 
@@ -161,7 +161,7 @@ public static class World
             junk.Follower = true;
 
             MakeEnemy("BulletKin", "e0000001", 15f, enemyBullet, false);
-            MakeEnemy("Gatling Boss", "b0000001", 120f, enemyBullet, true);
+            MakeEnemy("Gatling Boss", "b0000001", 60f, enemyBullet, true);
             AIActor dog = MakeEnemy("Dog", "c0000001", 10f, null, false);
             dog.IsNormalEnemy = false;
             dog.gameObject.AddComponent<CompanionController>().CanBePet = true;
