@@ -102,6 +102,15 @@ namespace GungeonOnline.Tests
         }
 
         [Fact]
+        public void ACompanionsShotsAreDrawnOnTheOtherScreen()
+        {
+            using var run = new RunPair(27891, hostCharacter: "Guide");
+            IntoTheFirstFight(run);
+            // The host holds its fire: the shots the guest sees are the Guide's dog's.
+            RunPair.LookUntil(run.Guest, "bullet: BasicBullet", l => l.Count > 0, 15);
+        }
+
+        [Fact]
         public void BlanksThrowsBeamsAndOrbitalsAreDrawnOnTheOtherScreen()
         {
             using var run = new RunPair(27821);

@@ -152,7 +152,8 @@ public class AIActor : GameActor
         Projectile p = go.GetComponent<Projectile>();
         p.Owner = this;
         p.Shooter = specRigidbody;
-        p.collidesWithEnemies = false;
+        // A companion's shots hit enemies; an enemy's don't.
+        p.collidesWithEnemies = CompanionOwner != null;
         p.SendInDirection(dir, true, true);
     }
 

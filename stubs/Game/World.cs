@@ -165,6 +165,7 @@ public static class World
             AIActor dog = MakeEnemy("Dog", "c0000001", 10f, null, false);
             dog.IsNormalEnemy = false;
             dog.gameObject.AddComponent<CompanionController>().CanBePet = true;
+            dog.BulletPrefab = basic.gameObject;
             Item<PassiveItem>("Dog Whistle", PickupObject.ItemQuality.C).gameObject.AddComponent<CompanionItem>().CompanionGuid = dog.EnemyGuid;
             Item<BulletItem>("Bouncy Bullets", PickupObject.ItemQuality.D).Bounces = 1;
             Gun("Beam Gun", beam, 100, 0.05f);
@@ -587,13 +588,21 @@ public class CompanionItem : MonoBehaviour
     }
 }
 
-/// <summary>Keeps a companion near its owner.</summary>
+/// <summary>Keeps a companion near its owner, shooting at the nearest enemy of the owner's fight.</summary>
 public class CompanionFollow : MonoBehaviour
 {
+    private float cooldown;
+
     private void Update()
     {
         AIActor pet = GetComponent<AIActor>();
         if (pet == null || pet.CompanionOwner == null) return;
+        if ((cooldown -= Time.deltaTime) <= 0f && pet.CompanionOwner.IsInCombat)
+        {
+            AIActor foe = UnityEngine.Object.FindObjectsOfType<AIActor>().Where(a => a.CompanionOwner == null && a.IsNormalEnemy && a.ParentRoom == pet.CompanionOwner.CurrentRoom && a.healthHaver != null && !a.healthHaver.IsDead)
+                .OrderBy(a => Vector2.Distance(a.CenterPosition, pet.CenterPosition)).FirstOrDefault();
+            if (foe != null) { cooldown = 1.5f; pet.ShootAt(foe.CenterPosition); }
+        }
         Vector2 to = pet.CompanionOwner.CenterPosition + Vector2.left * 1.5f;
         bool moving = Vector2.Distance(transform.position, to) > 0.05f;
         transform.position = Vector2.MoveTowards(transform.position, to, 6f * Time.deltaTime);
