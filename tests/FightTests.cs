@@ -106,8 +106,8 @@ namespace GungeonOnline.Tests
         {
             using var run = new RunPair(27891, hostCharacter: "Guide");
             IntoTheFirstFight(run);
-            // The host holds its fire: the shots the guest sees are the Guide's dog's.
-            RunPair.LookUntil(run.Guest, "bullet: BasicBullet", l => l.Count > 0, 15);
+            // The host holds its fire: the shots copied to the guest's screen are the Guide's dog's.
+            run.Guest.WaitFor("Copied bullets in the last minute: ", 15);
         }
 
         [Fact]
