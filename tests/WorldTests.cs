@@ -7,6 +7,23 @@ namespace GungeonOnline.Tests
 {
     public class WorldTests
     {
+        /// <summary>K takes the player 2 tiles below the nearest table; a step up brings it within reach.</summary>
+        static void StepUpToTheNearestTable(HostRun player)
+        {
+            player.Send("key K");
+            player.WaitFor("Test: warping 2 tiles below table 'Table' at ");
+            player.Send("down W");
+            player.Send("wait 0.2");
+            player.Send("up W");
+        }
+
+        /// <summary>Interacts until the host's table is flipped; the flipped table's `look` line.</summary>
+        static string FlipIt(HostRun host)
+        {
+            RunPair.LookUntil(host, "table:", l => { bool done = l.Any(t => t.EndsWith(" flipped")); if (!done) { host.Send("key E"); host.Send("wait 0.3"); } return done; }, 10);
+            return RunPair.Look(host, "table:").First(t => t.EndsWith(" flipped"));
+        }
+
         [Fact]
         public void PotsBreakAndTablesFlipOnEveryScreen()
         {
@@ -23,13 +40,8 @@ namespace GungeonOnline.Tests
             RunPair.LookUntil(run.Guest, "breakable: Pot", l => !l.Contains(pot), 10);
 
             // K takes the host below the nearest table; walking up to it and interacting flips it there and here.
-            run.Host.Send("key K");
-            string table = run.Host.Line("Test: warping 2 tiles below table 'Table' at ");
-            run.Host.Send("down W");
-            run.Host.Send("wait 0.2");
-            run.Host.Send("up W");
-            RunPair.LookUntil(run.Host, "table:", l => { bool done = l.Any(t => t.EndsWith(" flipped")); if (!done) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return done; }, 10);
-            string flipped = RunPair.Look(run.Host, "table:").First(t => t.EndsWith(" flipped"));
+            StepUpToTheNearestTable(run.Host);
+            string flipped = FlipIt(run.Host);
             RunPair.LookUntil(run.Guest, "table:", l => l.Contains(flipped), 10);
             run.Host.Send("key L");
             run.Host.WaitFor("flipped True, tracked home");
@@ -54,16 +66,8 @@ namespace GungeonOnline.Tests
             // With PvP on, the guest standing where the host shoots from stops the copies of the
             // host's bullets: its table can only be destroyed by the host's word.
             run.HostToggles("PvP: bullets hurt each other", "Host rules: PvP on");
-            foreach (HostRun player in new[] { run.Host, run.Guest })
-            {
-                player.Send("key K");
-                player.WaitFor("Test: warping 2 tiles below table");
-                player.Send("down W");
-                player.Send("wait 0.2");
-                player.Send("up W");
-            }
-            RunPair.LookUntil(run.Host, "table:", l => { bool done = l.Any(t => t.EndsWith(" flipped")); if (!done) { run.Host.Send("key E"); run.Host.Send("wait 0.3"); } return done; }, 10);
-            var at = FightTests.At(RunPair.Look(run.Host, "table:").First(t => t.EndsWith(" flipped")));
+            foreach (HostRun player in new[] { run.Host, run.Guest }) StepUpToTheNearestTable(player);
+            var at = FightTests.At(FlipIt(run.Host));
             RunPair.LookUntil(run.Guest, "table:", l => l.Any(t => t.EndsWith(" flipped")), 10);
             run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", at.x, at.y + 0.5f));
             run.Host.Send("down Mouse0");
