@@ -1,6 +1,6 @@
 // Stand-in for BepInEx 5, the plug-in loader: BaseUnityPlugin, the plug-in attributes, Paths under
 // the working folder, a ConfigFile that reads and writes a real .cfg, logging with listeners, and
-// the Chainloader's list of loaded plug-ins.
+// the Chainloader that loads the plug-ins.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -72,8 +72,6 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).ToList();
         public static GameObject ManagerObject { get; private set; }
 
         /// <summary>Adds each [BepInPlugin] class to the manager object, as BepInEx's chainloader does.</summary>
@@ -87,8 +85,7 @@ namespace BepInEx.Bootstrap
                 if (meta == null) continue;
                 try
                 {
-                    var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(t);
-                    PluginInfos[meta.GUID] = plugin.Info;
+                    ManagerObject.AddComponent(t);
                 }
                 catch (Exception e) { Logger.CreateLogSource("BepInEx").LogError("Could not load " + t + ": " + e); }
             }
@@ -144,8 +141,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }
 

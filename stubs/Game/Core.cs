@@ -145,7 +145,6 @@ public class SpeculativeRigidbody : BraveBehaviour
     public Vector2 UnitCenter { get { var c = PrimaryPixelCollider; return c != null ? c.UnitCenter : (Vector2)transform.position; } }
     public Vector2 UnitBottomCenter { get { var c = PrimaryPixelCollider; return c != null ? c.UnitBottomLeft + new Vector2(c.UnitDimensions.x / 2f, 0f) : (Vector2)transform.position; } }
     public void Reinitialize() { foreach (PixelCollider c in colliders) c.body = this; }
-    public void RegisterSpecificCollisionException(SpeculativeRigidbody other) { }
 }
 
 public class PhysicsEngine : MonoBehaviour

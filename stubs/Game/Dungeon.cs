@@ -142,7 +142,6 @@ namespace Dungeonator
     {
         public DungeonData data;
         public string DungeonFloorName = "";
-        public string tileIndices = "";
 
         /// <summary>Builds the floor over several frames: layout, cells, room contents, decorations, containers.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

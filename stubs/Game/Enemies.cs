@@ -88,7 +88,6 @@ public class AIAnimator : BraveBehaviour
 
 public class AIActor : GameActor
 {
-    public enum ActorState { Normal, Awakening }
     public string EnemyGuid = "";
     public bool IsNormalEnemy = true;
     public bool IsGone;

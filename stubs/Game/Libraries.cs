@@ -26,7 +26,6 @@ public class tk2dSpriteCollectionData : MonoBehaviour
 {
     public tk2dSpriteDefinition[] spriteDefinitions = new tk2dSpriteDefinition[0];
     public int Count => spriteDefinitions.Length;
-    public int GetSpriteIdByName(string n) => Array.FindIndex(spriteDefinitions, d => d.name == n);
 }
 
 public class tk2dBaseSprite : BraveBehaviour
@@ -155,7 +154,7 @@ public class dfControl : MonoBehaviour
 }
 
 public class dfLabel : dfControl { public string Text = ""; }
-public class dfSprite : dfControl { public string SpriteName = ""; }
+public class dfSprite : dfControl { }
 
 public class dfButton : dfControl
 {
@@ -263,7 +262,6 @@ namespace InControl
         public float Value => value;
         public bool IsPressed => value > 0.5f;
         public bool WasPressed => value > 0.5f && lastValue <= 0.5f;
-        public bool WasReleased => value <= 0.5f && lastValue > 0.5f;
         public void CommitWithValue(float v, ulong updateTick, float deltaTime) { lastValue = value; value = v; }
         internal void Sample(ulong tick, float dt) { CommitWithValue(Input.GetKey(Key) ? 1f : 0f, tick, dt); }
     }

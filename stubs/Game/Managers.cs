@@ -12,13 +12,7 @@ using UnityEngine;
 public class AdvancedSynergyEntry { public string NameKey = ""; }
 public class AdvancedSynergyDatabase { public AdvancedSynergyEntry[] synergies = new AdvancedSynergyEntry[0]; }
 
-public class QuickRestartOptions
-{
-    public bool GunGame;
-    public bool ChallengeMode;
-    public bool BossRush;
-    public int NumMetas;
-}
+public class QuickRestartOptions { }
 
 public class CameraController : MonoBehaviour
 {
@@ -53,7 +47,6 @@ public class GameManager : BraveBehaviour
     public bool IsFoyer;
     public bool IsSelectingCharacter;
     public bool IsPaused;
-    public int CurrentFloor;
     public AdvancedSynergyDatabase SynergyManager = new AdvancedSynergyDatabase();
     public void LoadMainMenu() { Request("title"); }
     protected bool m_loadingLevel;
@@ -322,7 +315,6 @@ public class PauseMenuController : MonoBehaviour
     }
     public dfButton ExitToMainMenuButton;
     public dfButton OptionsButton;
-    public dfButton ExitCoopButton;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
  

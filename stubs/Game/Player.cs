@@ -25,11 +25,8 @@ public class PlayerStats : MonoBehaviour
 public class OverridableBool
 {
     private readonly bool baseValue;
-    private readonly HashSet<string> overrides = new HashSet<string>();
     public OverridableBool(bool value) { baseValue = value; }
-    public bool Value => baseValue || overrides.Count > 0;
-    public void SetOverride(string key, bool value) { if (value) overrides.Add(key); else overrides.Remove(key); }
-    public void RemoveOverride(string key) { overrides.Remove(key); }
+    public bool Value => baseValue;
 }
 
 public class GunInventory
@@ -450,7 +447,7 @@ public class ProjectileData
 public class ProjectileModule
 {
     [Serializable]
-    public class ChargeProjectile { public float ChargeTime; public Projectile Projectile; }
+    public class ChargeProjectile { public Projectile Projectile; }
     public List<Projectile> projectiles = new List<Projectile>();
     public List<ChargeProjectile> chargeProjectiles = new List<ChargeProjectile>();
     public float cooldownTime = 0.2f;

@@ -9,8 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         private static int nextId;
@@ -18,8 +16,6 @@ namespace UnityEngine
         private readonly int id = ++nextId;
         private string objName = "";
         public virtual string name { get => objName; set => objName = value; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override int GetHashCode() => id;
         public override bool Equals(object o) => ReferenceEquals(this, o) || (o == null && destroyed);
         public static bool operator ==(Object a, Object b)
@@ -322,10 +318,8 @@ namespace UnityEngine
             set => localRotation = parentT == null ? value : Quaternion.Euler(0f, 0f, value.eulerAngles.z - parentT.rotation.eulerAngles.z);
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
         public Vector3 right => rotation * Vector3.right;
-        public void Translate(Vector3 d) { position += d; }
         public void Rotate(float x, float y, float z) { localRotation = Quaternion.Euler(0f, 0f, localRotation.eulerAngles.z + z); }
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
@@ -373,7 +367,6 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine co) { if (co != null) co.done = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (Coroutine co in Engine.coroutines) if (co.owner == this && co.stack.Contains(routine)) co.done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine co in Engine.coroutines) if (co.owner == this) co.done = true; }
         public void Invoke(string method, float delay) => Engine.Later(delay, () => GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null));
     }
 
@@ -393,12 +386,11 @@ namespace UnityEngine
     public class Mesh : Object { public Vector3[] vertices = new Vector3[0]; public Vector2[] uv = new Vector2[0]; public int vertexCount => vertices.Length; }
     public class MeshFilter : Component { public Mesh mesh; public Mesh sharedMesh { get => mesh; set => mesh = value; } }
     public class Animation : Behaviour { public void Play() { } public void Stop() { } }
-    public class Light : Behaviour { public Color color; public float intensity; }
+    public class Light : Behaviour { public Color color; }
     public class Camera : Behaviour
     {
         public static Camera main => FindObjectOfType<Camera>();
         public Vector3 WorldToScreenPoint(Vector3 p) => new Vector3((p.x - transform.position.x) * 16f + Screen.width / 2f, (p.y - transform.position.y) * 16f + Screen.height / 2f, 0f);
-        public Vector3 ScreenToWorldPoint(Vector3 p) => new Vector3((p.x - Screen.width / 2f) / 16f + transform.position.x, (p.y - Screen.height / 2f) / 16f + transform.position.y, 0f);
     }
 
     public struct Bounds
@@ -415,8 +407,6 @@ namespace UnityEngine
     {
         public int value;
         public static string LayerToName(int layer) => "Layer" + layer;
-        public static int NameToLayer(string n) => Math.Abs(n.GetHashCode()) % 32;
-        public static int GetMask(params string[] names) { int m = 0; foreach (string n in names) m |= 1 << NameToLayer(n); return m; }
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
@@ -440,8 +430,6 @@ namespace UnityEngine
         public Color GetColor(string n) => props.TryGetValue(n, out object v) ? (Color)v : Color.white;
         public void SetFloat(string n, float f) { props[n] = f; }
         public float GetFloat(string n) => props.TryGetValue(n, out object v) ? (float)v : 0f;
-        public void SetTexture(string n, Texture t) { props[n] = t; if (n == "_MainTex") mainTexture = t; }
-        public Texture GetTexture(string n) => props.TryGetValue(n, out object v) ? v as Texture : (n == "_MainTex" ? mainTexture : null);
         public bool HasProperty(string n) => props.ContainsKey(n);
         public void SetVector(string n, Vector4 v) { props[n] = v; }
         public Vector4 GetVector(string n) => props.TryGetValue(n, out object v) ? (Vector4)v : Vector4.zero;
@@ -468,9 +456,6 @@ namespace UnityEngine
         public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[Math.Max(1, width * height)]; }
         public Texture2D(int width, int height, TextureFormat format, bool mipmap) : this(width, height) { }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.clear;
-        public void SetPixels(Color[] c) { pixels = (Color[])c.Clone(); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
     }
     public class Sprite : Object
@@ -488,7 +473,6 @@ namespace UnityEngine
         public static void Log(object m) => Console.WriteLine(m);
         public static void LogWarning(object m) => Console.WriteLine(m);
         public static void LogError(object m) => Console.WriteLine(m);
-        public static void LogException(Exception e) => Console.WriteLine(e);
     }
 
     public static class Resources
@@ -504,7 +488,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float time { get; internal set; }
-        public static float unscaledTime => realtimeSinceStartup;
         public static int frameCount { get; internal set; }
         private static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
@@ -519,11 +502,8 @@ namespace UnityEngine
     public static class Application
     {
         public static bool runInBackground;
-        public static bool isPlaying => true;
         public static string version = "2.1.9";
-        public static string dataPath => System.IO.Path.Combine(Environment.CurrentDirectory, "EtG_Data");
         public static string persistentDataPath => System.IO.Path.Combine(Environment.CurrentDirectory, "Saves");
-        public static int targetFrameRate = 60;
         public static void Quit() { Engine.QuitRequested = true; }
     }
 }

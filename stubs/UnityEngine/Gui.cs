@@ -35,7 +35,7 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public TextAnchor alignment;
         public TextClipping clipping;
-        public bool wordWrap, richText, stretchWidth, stretchHeight;
+        public bool wordWrap, richText, stretchWidth;
         public float fixedHeight, fixedWidth;
         public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset();
         public Font font;
@@ -150,7 +150,6 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float w) => new GUILayoutOption { width = w };
         public static GUILayoutOption Height(float h) => new GUILayoutOption();
-        public static GUILayoutOption ExpandWidth(bool e) => new GUILayoutOption();
         public static Rect Window(int id, Rect r, GUI.WindowFunction func, string title, params GUILayoutOption[] options)
         {
             GUI.Note("window: " + title);
@@ -175,13 +174,10 @@ namespace UnityEngine
         public static void Space(float pixels) { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static void BeginArea(Rect r) { }
         public static void EndArea() { }
         public static Vector2 BeginScrollView(Vector2 scroll, params GUILayoutOption[] options) => scroll;
         public static void EndScrollView() { }
-        public static void FlexibleSpace() { }
     }
 
     public static class GUILayoutUtility
@@ -203,7 +199,7 @@ namespace UnityEngine
     /// <summary>Keys come from the host program: a press lasts one frame, a hold until released.</summary>
     public static class Input
     {
-        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         private static readonly List<(KeyCode key, int kind)> queued = new List<(KeyCode, int)>();
         private static readonly object gate = new object();
         public static Vector3 mousePosition;
@@ -211,13 +207,13 @@ namespace UnityEngine
         public static void Queue(KeyCode key, int kind) { lock (gate) queued.Add((key, kind)); }
         internal static void BeginFrame()
         {
-            down.Clear(); up.Clear();
+            down.Clear();
             lock (gate)
             {
                 foreach (var (key, kind) in queued)
                 {
                     if (kind != 2 && held.Add(key)) down.Add(key);
-                    if (kind == 2 && held.Remove(key)) up.Add(key);
+                    if (kind == 2) held.Remove(key);
                     if (kind == 0) pressedOnce.Add(key);
                 }
                 queued.Clear();
@@ -226,17 +222,12 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> pressedOnce = new HashSet<KeyCode>();
         internal static void EndFrame()
         {
-            foreach (KeyCode k in pressedOnce) if (held.Remove(k)) up.Add(k);
+            foreach (KeyCode k in pressedOnce) held.Remove(k);
             pressedOnce.Clear();
         }
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetKey(KeyCode k) => held.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => up.Contains(k);
         public static bool anyKeyDown => down.Count > 0;
-        public static bool anyKey => held.Count > 0;
         public static float GetAxis(string axis) => 0f;
-        public static float GetAxisRaw(string axis) => 0f;
-        public static bool GetMouseButtonDown(int b) => false;
-        public static bool GetMouseButton(int b) => false;
     }
 }
