@@ -599,7 +599,7 @@ public class CompanionFollow : MonoBehaviour
         if (pet == null || pet.CompanionOwner == null) return;
         if ((cooldown -= Time.deltaTime) <= 0f && pet.CompanionOwner.IsInCombat)
         {
-            AIActor foe = UnityEngine.Object.FindObjectsOfType<AIActor>().Where(a => a.CompanionOwner == null && a.IsNormalEnemy && a.ParentRoom == pet.CompanionOwner.CurrentRoom && a.healthHaver != null && !a.healthHaver.IsDead)
+            AIActor foe = pet.CompanionOwner.CurrentRoom.GetActiveEnemies(RoomHandler.ActiveEnemyType.RoomClear)
                 .OrderBy(a => Vector2.Distance(a.CenterPosition, pet.CenterPosition)).FirstOrDefault();
             if (foe != null) { cooldown = 1.5f; pet.ShootAt(foe.CenterPosition); }
         }
