@@ -260,8 +260,7 @@ namespace GungeonOnline
                 replaying = true;
                 BehaviorResult result;
                 try { result = attack.Update(); }
-                finally { replaying = false; }
-                UnityEngine.Random.state = roll;
+                finally { replaying = false; UnityEngine.Random.state = roll; }
                 // A continuous result is stored where the speculator keeps its running behaviour,
                 // so the attack goes on updating after this call.
                 if (result == BehaviorResult.RunContinuous)

@@ -46,7 +46,7 @@ namespace GungeonOnline
         public bool Active { get { return active; } }
 
         // Pathing
-        static readonly List<Vector2> waypoints = new List<Vector2>();
+        readonly List<Vector2> waypoints = new List<Vector2>();
         /// <summary>
         /// These collections are static, so every Brain shares them. explored and lootGivenUp reset
         /// when the floor changes.
@@ -230,6 +230,8 @@ namespace GungeonOnline
                 Gun gun = me.CurrentGun;
                 // Reload only once the clip is empty and spare ammo remains.
                 if (gun != null && !gun.IsReloading && gun.ClipShotsRemaining == 0 && gun.ammo > 0) reload = true;
+                // Time spent fighting doesn't count against getting nearer the room we explore.
+                progressAt = now;
             }
 
             if (bullet)

@@ -64,7 +64,8 @@ namespace GungeonOnline
                 // separately.
                 var body = TargetSync.BodyOf(shooter);
                 if (copy != null && body == null) OrbitsWithoutBody++;
-                if (copy == null || body == null) return;
+                // A pooled copy then flies plainly, without the last copy's module.
+                if (copy == null || body == null) { Reset(copy); return; }
                 Orbits++;
                 copy.OverrideMotionModule = new OrbitProjectileMotionModule
                 {

@@ -65,10 +65,11 @@ namespace GungeonOnline
                 prefabOf[__result] = __0;
             }
 
-            // A pooled object reused for one of our own shots is no longer remote.
+            // A pooled object reused for one of our own shots is no longer remote, nor sent yet.
             if (!spawningRemote && __result != null)
             {
                 Projectile p = __result.GetComponent<Projectile>();
+                if (p != null) sent.Remove(p);
                 if (p != null && remoteProjectiles.Remove(p))
                 {
                     BulletLook.Reset(p);

@@ -227,9 +227,9 @@ namespace GungeonOnline
         [HarmonyPatch(typeof(Chest), "Open")]
         static bool BeforeChestOpen(Chest __instance, PlayerController player)
         {
-            // Only a living player opening a chest while some remote player is a ghost takes this
-            // path.
-            if (!PartnerIsGhost || player == null || player.IsGhost || player.healthHaver.IsDead) return true;
+            // Only a living player opening a chest while some remote player on this level is a
+            // ghost takes this path.
+            if (ClosestGhost(player) == null || player == null || player.IsGhost || player.healthHaver.IsDead) return true;
             // Only ordinary chests bring anyone back.
             if (__instance.ChestIdentifier != Chest.SpecialChestIdentifier.NORMAL) return true;
             // Marked open and animated here but the game's Open, and with it the normal contents,
@@ -312,6 +312,8 @@ namespace GungeonOnline
             if (onlySlot != 255 && onlySlot != session.LocalSlot) return;   // meant for someone else
             var us = GameManager.Instance.PrimaryPlayer;
             if (us == null || !us.IsGhost) return;
+            // A revive from a player on another level would put us at a spot of theirs.
+            if (session.Remote.Scene != LevelSync.CurrentLevelKey()) return;
             Plugin.Log.LogInfo(fromBoss ? session.PeerName + " beat the boss or used a revive: coming back to life."
                                        : session.PeerName + " opened a chest: coming back to life.");
             if (!fromBoss)

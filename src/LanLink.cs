@@ -261,14 +261,15 @@ namespace GungeonOnline
                     if (data.Length < 7) break;
                     ushort seq = BitConverter.ToUInt16(data, 3);
                     ushort epoch = BitConverter.ToUInt16(data, 5);
-                    // A new epoch means the sender restarted its sequence, so the first packet
-                    // seen from it becomes the next expected one. RecvEpoch starts at -1, which no
-                    // ushort epoch equals, so the first reliable packet from a peer always takes
-                    // this path.
+                    // A changed epoch means the sender restarted its sequence at 0, so 0 becomes
+                    // the next expected one even when a later packet arrives first. RecvEpoch
+                    // starts at -1, which no ushort epoch equals, so the first reliable packet from
+                    // a peer always takes this path; such a sender may be mid-sequence (this side
+                    // restarted or dropped it), so the first packet seen becomes the next expected.
                     if (peer.RecvEpoch != epoch)
                     {
+                        peer.NextRecvSeq = peer.RecvEpoch < 0 ? seq : (ushort)0;
                         peer.RecvEpoch = epoch;
-                        peer.NextRecvSeq = seq;
                         peer.Early.Clear();
                     }
                     // Sequence numbers wrap at 65536, so the difference is taken as a signed

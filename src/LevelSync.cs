@@ -607,7 +607,8 @@ namespace GungeonOnline
 
         private static void UpdateExitWait()
         {
-            if (!waitingAtExit) return;
+            // A load missed mid-transition is followed here too, waiting at an exit or not.
+            if (!waitingAtExit && (missedLoad == null || !IsConnectedJoiner())) return;
             GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             // Reaching the Breach ends any exit wait; there is no floor left to follow.
             if (gm == null || gm.IsFoyer) { waitingAtExit = false; return; }
@@ -638,7 +639,7 @@ namespace GungeonOnline
                     return;
                 }
             }
-            if (Time.realtimeSinceStartup >= waitingToastAt)
+            if (waitingAtExit && Time.realtimeSinceStartup >= waitingToastAt)
             {
                 waitingToastAt = Time.realtimeSinceStartup + 5f;
                 Toast.Show(waitingForRunStart

@@ -417,8 +417,8 @@ namespace GungeonOnline
 
         static void BeforePick(out Random.State __state)
         {
-            // The game's own stream is saved before the seed is forced. AfterPick puts it back, so
-            // the game's later random draws are not shifted by the pick.
+            // The game's own stream is saved before the seed is forced. AfterPick puts it back when
+            // seeding, so the game's later random draws are not shifted by the pick.
             __state = Random.state;
             if (!seeding) return;
             // Each pick inside one spawn gets its own seed. With the base above, pick 0 uses
@@ -430,7 +430,7 @@ namespace GungeonOnline
 
         static void AfterPick(Random.State __state)
         {
-            Random.state = __state;
+            if (seeding) Random.state = __state;
         }
 
         public static void Update()
@@ -454,6 +454,7 @@ namespace GungeonOnline
             if (session == null || session.Link == null)
             {
                 knownHostLoops = -1;
+                hostSettings.Clear();
                 hostOptions.Clear();
             }
 
@@ -582,7 +583,7 @@ namespace GungeonOnline
                 }
                 // the option overrides, checked the same way on the main gunfig
                 bool optionRedirected = false;
-                object mainGunfig = gunfigField != null ? gunfigField.GetValue(null) : null;
+                object mainGunfig = gunfigField != null && optionsField != null ? gunfigField.GetValue(null) : null;
                 string mainMenu = mainGunfig != null ? MenuName(mainGunfig) : null;
                 if (mainMenu != null)
                 {

@@ -474,6 +474,7 @@ namespace GungeonOnline
 				host = text.Substring(0, colon);
 				// On a failed parse the message is set and nothing is joined or saved.
 				if (!int.TryParse(text.Substring(colon + 1), out port)) { message = "That port isn't a number."; return; }
+				if (port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort) { message = "That port is out of range."; return; }
 			}
 			IPAddress address;
 			if (!IPAddress.TryParse(host, out address)) { message = "That isn't an IP address (like 192.168.1.20)."; return; }

@@ -252,8 +252,9 @@ public class NetSession
         if (Link != null && Link != Steam) Link.Poll();
         Discovery.Poll();
 
-        // Timing, pings and state only run once a handshake has started.
-        if (Status != State.Connecting && Status != State.Connected) return;
+        // Timing, pings and state only run once a handshake has started; until then the clock is
+        // kept current, so the time before it is not taken for a stall.
+        if (Status != State.Connecting && Status != State.Connected) { lastUpdateAt = Time.realtimeSinceStartup; return; }
 
         var now = Time.realtimeSinceStartup;
         // While a scene is loading Unity stops calling us for seconds at a time, which would otherwise count against the link.

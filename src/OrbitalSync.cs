@@ -291,8 +291,9 @@ namespace GungeonOnline
             {
                 if (candidate ==null) continue;
                 int candidateCode =Protocol.Hash(candidate.name);
-                // On a name hash collision the first collection found keeps the code.
-                if (!collections.ContainsKey(candidateCode)) collections[candidateCode] =candidate;
+                // On a name hash collision the first collection found keeps the code, unless it
+                // has been destroyed since.
+                if (!collections.ContainsKey(candidateCode) || collections[candidateCode] ==null) collections[candidateCode] =candidate;
             }
             collections.TryGetValue(code, out data);
             return data;

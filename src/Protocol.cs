@@ -427,9 +427,6 @@ namespace GungeonOnline
                 failedToBuild = true;
                 return false;
             }
-            // Reset so the next failure after a success is logged again.
-            failedToBuild = false;
-
             libraries.Clear();
             missingClips.Clear();
             // The alternate costume library goes first so its clips are found before the base
@@ -444,7 +441,8 @@ namespace GungeonOnline
             // failed.
             if (libraries.Count == 0)
             {
-                Plugin.Log.LogError("Partner character '" + baseName + "' has no animations.");
+                if (!failedToBuild) Plugin.Log.LogError("Partner character '" + baseName + "' has no animations.");
+                failedToBuild = true;
                 return false;
             }
 
@@ -466,6 +464,8 @@ namespace GungeonOnline
             string libList = "";
             foreach (var lib in libraries) libList += (libList.Length > 0 ? ", " : "") + lib.name + " (" + (lib.clips != null ? lib.clips.Length : 0) + " clips)";
             Plugin.Log.LogInfo("Showing partner as " + baseName + (builtAltCostume ? " (alt costume)" : "") + " (cloned from " + src.name + "), animation libraries: " + libList);
+            // Reset so the next failure after a success is logged again.
+            failedToBuild = false;
             return true;
         }
 

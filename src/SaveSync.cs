@@ -136,6 +136,8 @@ namespace GungeonOnline
         static void SwapOut()
         {
             if (!Swapped) return;
+            // The run's session state set on the host's copy meanwhile is carried back to ours.
+            CopySession(hostCopy, realInstance);
             instanceField.SetValue(null, realInstance);
             realInstance = null;
         }

@@ -60,7 +60,8 @@ namespace GungeonOnline
             {
                 return false;
             }
-            feet = gos[slot].transform.position;
+            // The body stands at the root, RootOffset above the feet.
+            feet = (Vector2)gos[slot].transform.position - session.Players[slot].RootOffset;
             return true;
         }
 

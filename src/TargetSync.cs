@@ -275,8 +275,9 @@ namespace GungeonOnline
                     {
                         float dist = Vector2.Distance(ePos, centers[i]);
                         // Because MaxValue times 0.8 is still huge, the second test ensures the
-                        // first valid candidate is taken when nothing valid was held.
-                        if (dist < bestDist * SwitchBias
+                        // first valid candidate is taken when nothing valid was held. Only the held
+                        // target gets the bias; other candidates just have to be nearer.
+                        if (dist < (best == now ? bestDist * SwitchBias : bestDist)
                             || (bestDist == float.MaxValue && dist < bestDist))
                         {
                             best = i;
@@ -402,8 +403,9 @@ namespace GungeonOnline
                 // Only enemies that count toward clearing the room are listed.
                 me.CurrentRoom.GetActiveEnemies(RoomHandler.ActiveEnemyType.RoomClear, ref enemiesOut);
             }
-            // The game may null the ref list, hence the check before copying.
-            if (enemiesOut != null)
+            // The game may null the ref list, hence the check before copying; with no room it
+            // still holds the last room's enemies.
+            if (me.CurrentRoom != null && enemiesOut != null)
             {
                 enemies.AddRange(enemiesOut);
             }

@@ -147,6 +147,8 @@ namespace GungeonOnline.Tests
         [Fact]
         public void LeavingIsToldAndASilentHostTimesOut()
         {
+            // Dee sits at the title screen until the end.
+            using var dee = new HostRun(27669, null, "--gungeon-online-name", "Dee");
             using var host = new HostRun(27661, null, "--gungeon-online-test", "host", "--gungeon-online-name", "Ana");
             host.WaitFor("Hosting LAN game");
             using var ben = new HostRun(27661, null, "--gungeon-online-test", "join", "--gungeon-online-name", "Ben");
@@ -161,6 +163,15 @@ namespace GungeonOnline.Tests
             host.Signal("STOP");
             try { cy.WaitFor("Disconnected: timed out", 40); }
             finally { host.Signal("CONT"); }
+
+            // However long Dee waited before joining, a host that never answers is given up on
+            // after the usual 20 s.
+            dee.Send("key F8");
+            dee.Send("type 2 127.0.0.1:27669");
+            dee.Send("wait 0.2");
+            dee.Send("click Join");
+            dee.WaitFor("Joining LAN game at 127.0.0.1:27669");
+            dee.WaitFor("Disconnected: timed out", 28);
         }
 
         [Fact]

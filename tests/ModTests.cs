@@ -63,6 +63,16 @@ namespace GungeonOnline.Tests
             guest.Send("wait 0.2");
             guest.Send("click Leave");
             RunPair.LookUntil(host, "player:", l => l.Any(p => p.StartsWith("player: Ranger(Clone)")), 10);
+
+            // With nobody connected, the second loop's two extra enemies get spots of their own.
+            host.Send("key J");
+            host.WaitFor("Loop 2 begins.");
+            host.Send("down D");
+            string spots = host.Line("2 extra enemies in ");
+            host.Send("up D");
+            spots = spots.Substring(spots.IndexOf(" at ") + 4);
+            int split = spots.IndexOf("), (") + 1;
+            Assert.NotEqual(spots.Substring(0, split), spots.Substring(split + 2));
         }
 
         [Fact]

@@ -84,14 +84,18 @@ namespace GungeonOnline.Tests
             host.OnPacket = (slot, data, offset, length) => got.Add(data[offset]);
             using var raw = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             var to = new IPEndPoint(IPAddress.Loopback, port);
-            void Send(ushort seq, byte value) { byte[] p = LanLink.Wrap(LanLink.PacketKind.Reliable, seq, new[] { value }, 9); raw.Send(p, p.Length, to); }
+            void Send(ushort seq, byte value, ushort epoch = 9) { byte[] p = LanLink.Wrap(LanLink.PacketKind.Reliable, seq, new[] { value }, epoch); raw.Send(p, p.Length, to); }
             void Drain() { Thread.Sleep(50); host.Poll(); }
             Send(0, 10); Drain();
             Send(2, 12); Drain();
             Assert.Equal(new byte[] { 10 }, got);
             Send(1, 11); Send(1, 11); Send(0, 10); Drain();
-            host.Close();
             Assert.Equal(new byte[] { 10, 11, 12 }, got);
+            // A new epoch starts at 0, even when its second packet overtakes its first.
+            Send(1, 21, 10); Drain();
+            Send(0, 20, 10); Drain();
+            host.Close();
+            Assert.Equal(new byte[] { 10, 11, 12, 20, 21 }, got);
         }
     }
 }
