@@ -215,10 +215,14 @@ namespace GungeonOnline.Tests
             HoldTheHelixGun(run.Host);
             var target = IntoTheFirstFight(run);
             run.Host.Send("down Mouse0");
-            // Keeps aiming at the nearest enemy until one burns on the guest's screen.
+            // Keeps aiming at the nearest enemy until one burns on the guest's screen, stepping down
+            // and up: the helix's weave passes by an enemy that stands still a step or two away.
+            int step = 0;
             RunPair.LookUntil(run.Guest, "enemy:", l =>
             {
                 if (l.Any(e => e.Contains(" effects fire"))) return true;
+                run.Host.Send("up " + (step % 2 == 0 ? "W" : "S"));
+                run.Host.Send("down " + (step++ % 2 == 0 ? "S" : "W"));
                 var me = At(RunPair.Look(run.Host, "player:").First());
                 var near = RunPair.Look(run.Host, "enemy:").Select(At).OrderBy(e => Math.Abs(e.x - me.x) + Math.Abs(e.y - me.y)).First();
                 run.Host.Send(string.Format(CultureInfo.InvariantCulture, "aim {0} {1}", near.x + 0.5f, near.y + 0.5f));
