@@ -242,7 +242,7 @@ namespace GungeonOnline
                 if (hitIn < 0.3f && now >= nextDodge && !me.IsDodgeRolling)
                 {
                     dodge = true;
-                    nextDodge = now + 1.2f;
+                    nextDodge = now + DodgeCooldown;
                 }
             }
             else if (enemy != null)
@@ -362,7 +362,7 @@ namespace GungeonOnline
             {
                 move = roll;
                 dodge = true;
-                nextDodge = now + 1.2f;
+                nextDodge = now + DodgeCooldown;
                 pitRollDir = roll;
                 pitRollUntil = now + 1.2f;
                 Plugin.Log.LogInfo("Bot" + (PlayerIndex == 0 ? "" : " (" + Label + ")") + ": rolling over a gap.");
@@ -605,7 +605,6 @@ namespace GungeonOnline
 
         bool LootStep(PlayerController me, float now)
         {
-            // A sealed room still has enemies in it; anything it drops can wait.
             RoomHandler here = me.CurrentRoom;
             // A sealed room still has enemies in it, so no loot is collected there.
             if (here != null && here.IsSealed) return false;
@@ -776,11 +775,11 @@ namespace GungeonOnline
             {
                 var h = GameManager.Instance.PrimaryPlayer;
                 at = h.CenterPosition;
-                // Scoring is distance, minus 10000 for a real player, minus HostBonus, plus 50000
+                // Scoring is distance, minus RealBonus for a real player, minus HostBonus, plus GhostPenalty
                 // if dead. For example, a real player 30 away scores -9970, a bot in slot 0 at 5
                 // away scores -4995, and the real player wins. The local primary always gets
                 // HostBonus.
-                best = Vector2.Distance(pos, at) - (!Autopilot.Self.Active ? 10000f : 0f) - HostBonus + (h.IsGhost || h.healthHaver.IsDead ? 50000f : 0f);
+                best = Vector2.Distance(pos, at) - (!Autopilot.Self.Active ? RealBonus : 0f) - HostBonus + (h.IsGhost || h.healthHaver.IsDead ? GhostPenalty : 0f);
             }
             if (session != null && session.Status == NetSession.State.Connected)
             {
@@ -790,7 +789,7 @@ namespace GungeonOnline
                     if (!r.HasPlayer || r.Scene != myScene) continue;
                     // The lowest score wins, and it is compared against the local primary's score
                     // above.
-                    float score = Vector2.Distance(pos, r.Position) - (!r.OnBreak ? 10000f : 0f) - (r.Slot == 0 ? HostBonus : 0f) + (r.IsDead ? 50000f : 0f);
+                    float score = Vector2.Distance(pos, r.Position) - (!r.OnBreak ? RealBonus : 0f) - (r.Slot == 0 ? HostBonus : 0f) + (r.IsDead ? GhostPenalty : 0f);
                     if (score < best) { best = score; at = r.Position; }
                 }
             }
@@ -827,7 +826,7 @@ namespace GungeonOnline
                 // Counts consecutive pit cells. Three in a row fails, and so does a path whose
                 // last cell is a pit.
                 run = IsPit(cell) ? run + 1 : 0;
-                if (run > 2) return false;
+                if (run > MaxGap) return false;
             }
             return run == 0;
         }
@@ -893,7 +892,7 @@ namespace GungeonOnline
             // out.
             if (now >= nextRepath || goalCell != pathGoal || waypoints.Count == 0)
             {
-                nextRepath = now + 0.5f;
+                nextRepath = now + RepathInterval;
                 pathGoal = goalCell;
                 waypoints.Clear();
 
