@@ -28,8 +28,8 @@ namespace GungeonOnline
             // The button is treated as ours only while its text is exactly the localization key
             // (before relabelling) or our label (after). Any other text is left alone. A menu
             // made after a scene load starts with the key again, whatever the last one showed.
-            bool works = b.Text == Label || b.Text == ExitCoopKey;
-            if (!works) return;                                   // not a button we own, right now
+            bool ours = b.Text == Label || b.Text == ExitCoopKey;
+            if (!ours) return;                                   // not a button we own, right now
             relabeled = b.Text == Label;
 
             if (Online && !relabeled)

@@ -69,35 +69,35 @@ namespace GungeonOnline
             if (tints.TryGetValue(p, out var tint)) { tints.Remove(p); look.flags |= TintFlag; look.tint = tint; }
             // The prefab's own projectile is the baseline: only what differs from it is flagged,
             // so an unchanged bullet sends a single zero byte.
-            var shader = prefab == null ? null : prefab.GetComponent<Projectile>();
-            var sprite = ((BraveBehaviour) p).sprite;
-            var shaderSprite = shader == null ? null : shader.GetComponentInChildren<tk2dBaseSprite>(true);
+            var prefabBullet = prefab == null ? null : prefab.GetComponent<Projectile>();
+            var sprite = p.sprite;
+            var prefabSprite = prefabBullet == null ? null : prefabBullet.GetComponentInChildren<tk2dBaseSprite>(true);
             if (sprite != null && sprite.Collection != null)
             {
                 // With no prefab sprite to compare against, the picture is always sent.
-                bool changedPicture = shaderSprite == null || shaderSprite.Collection != sprite.Collection
-                                      || shaderSprite.spriteId != sprite.spriteId;
+                bool changedPicture = prefabSprite == null || prefabSprite.Collection != sprite.Collection
+                                      || prefabSprite.spriteId != sprite.spriteId;
                 if (changedPicture) { look.flags |= SpriteFlag; look.collection = sprite.Collection.name ?? ""; look.spriteId = sprite.spriteId; }
-                var baseline = shaderSprite != null ? shaderSprite.color : Color.white;
+                var baseline = prefabSprite != null ? prefabSprite.color : Color.white;
                 if (sprite.color != baseline) { look.flags |= ColorFlag; look.spriteColor = sprite.color; }
             }
-            byte now = TrailBits(p);
+            byte trailsNow = TrailBits(p);
             // Trails are sent whenever there is no baseline, even if every bit is off, so the copy
             // turns off trails its pooled object may have.
-            if (shader == null || now != TrailBits(shader)) { look.flags |= TrailFlag; look.trails = now; }
-            var pierceNow = ((Component) p).GetComponent<PierceProjModifier>();
-            var bounceNow = ((Component) p).GetComponent<BounceProjModifier>();
-            if (bounceNow != null && (shader == null || ((Component) shader).GetComponent<BounceProjModifier>() == null ||
-                ((Component) shader).GetComponent<BounceProjModifier>().numberOfBounces != bounceNow.numberOfBounces))
+            if (prefabBullet == null || trailsNow != TrailBits(prefabBullet)) { look.flags |= TrailFlag; look.trails = trailsNow; }
+            var pierceNow = p.GetComponent<PierceProjModifier>();
+            var bounceNow = p.GetComponent<BounceProjModifier>();
+            if (bounceNow != null && (prefabBullet == null || prefabBullet.GetComponent<BounceProjModifier>() == null ||
+                prefabBullet.GetComponent<BounceProjModifier>().numberOfBounces != bounceNow.numberOfBounces))
             { look.flags |= BounceFlag; look.bounces = bounceNow.numberOfBounces; }
-            if (pierceNow != null && (shader == null || ((Component) shader).GetComponent<PierceProjModifier>() == null ||
-                ((Component) shader).GetComponent<PierceProjModifier>().penetration != pierceNow.penetration))
+            if (pierceNow != null && (prefabBullet == null || prefabBullet.GetComponent<PierceProjModifier>() == null ||
+                prefabBullet.GetComponent<PierceProjModifier>().penetration != pierceNow.penetration))
             { look.flags |= PierceFlag; look.pierces = pierceNow.penetration; }
-            var chainNow = ((Component) p).GetComponent<ChainLightningModifier>();
+            var chainNow = p.GetComponent<ChainLightningModifier>();
             // Chain lightning is flagged only when the prefab lacks the modifier, since its
             // settings are not compared.
             if (chainNow != null && chainNow.LinkVFXPrefab != null &&
-                (shader == null || ((Component) shader).GetComponent<ChainLightningModifier>() == null))
+                (prefabBullet == null || prefabBullet.GetComponent<ChainLightningModifier>() == null))
             {
                 look.flags |= ChainFlag;
                 look.chainVfx  = chainNow.LinkVFXPrefab.name;
@@ -234,7 +234,7 @@ namespace GungeonOnline
                 if ((flags & TintFlag) != 0) { p.ChangeTintColorShader(0f, tint); tintedCopies.Add(p); }
                 else if (tintedCopies.Remove(p)) p.ChangeTintColorShader(0f, Color.clear);
 
-                var sprite = ((BraveBehaviour) p).sprite;
+                var sprite = p.sprite;
                 if (sprite != null)
                 {
                     if ((flags & SpriteFlag) != 0)
@@ -302,12 +302,12 @@ namespace GungeonOnline
                 addedParts.Remove(p);
                 foreach (var part in added) if (part != null) UnityEngine.Object.DestroyImmediate(part);
             }
-            var bounce = ((Component) p).GetComponent<BounceProjModifier>();
+            var bounce = p.GetComponent<BounceProjModifier>();
             // Original counts are put back before the new ones are set, so the stored value is
             // always the pooled one.
             if (bounce != null && changedBounces.TryGetValue(p, out var backBounce))
             { bounce.numberOfBounces = backBounce; changedBounces.Remove(p); }
-            var pierce = ((Component) p).GetComponent<PierceProjModifier>();
+            var pierce = p.GetComponent<PierceProjModifier>();
             if (pierce != null && changedPierces.TryGetValue(p, out var backPierce))
             { pierce.penetration = backPierce; changedPierces.Remove(p); }
             added = null;
@@ -315,13 +315,13 @@ namespace GungeonOnline
             {
                 // An added component is recorded for removal; an existing one has its old count
                 // saved to be put back.
-                if (bounce == null) { bounce = ((Component) p).gameObject.AddComponent<BounceProjModifier>(); (added ?? (added = new List<Component>())).Add(bounce); }
+                if (bounce == null) { bounce = p.gameObject.AddComponent<BounceProjModifier>(); (added ?? (added = new List<Component>())).Add(bounce); }
                 else changedBounces[p] = bounce.numberOfBounces;
                 bounce.numberOfBounces = bounces;
             }
             if ((flags & PierceFlag) != 0)
             {
-                if (pierce == null) { pierce = ((Component) p).gameObject.AddComponent<PierceProjModifier>(); (added ?? (added = new List<Component>())).Add(pierce); }
+                if (pierce == null) { pierce = p.gameObject.AddComponent<PierceProjModifier>(); (added ?? (added = new List<Component>())).Add(pierce); }
                 else changedPierces[p] = pierce.penetration;
                 pierce.penetration = pierces;
             }
@@ -329,9 +329,9 @@ namespace GungeonOnline
             {
                 var vfx = FindChainVfx(chainVfx);
                 // A missing effect or a chain already on the bullet means no chain is added.
-                if (vfx != null && ((Component) p).GetComponent<ChainLightningModifier>() == null)
+                if (vfx != null && p.GetComponent<ChainLightningModifier>() == null)
                 {
-                    var chain = ((Component) p).gameObject.AddComponent<ChainLightningModifier>();
+                    var chain = p.gameObject.AddComponent<ChainLightningModifier>();
                     chain.LinkVFXPrefab = vfx;
                     chain.maximumLinkDistance = chainDistance;
                     chain.CanChainToAnyProjectile = chainAny;
@@ -354,9 +354,9 @@ namespace GungeonOnline
             if (chainVfxByName == null)
             {
                 chainVfxByName = new Dictionary<string, GameObject>();
-                foreach (var gun in Resources.FindObjectsOfTypeAll<ComplexProjectileModifier>())
-                    if (gun != null && gun.ChainLightningVFX != null && !chainVfxByName.ContainsKey(gun.ChainLightningVFX.name))
-                        chainVfxByName[gun.ChainLightningVFX.name] = gun.ChainLightningVFX;
+                foreach (var item in Resources.FindObjectsOfTypeAll<ComplexProjectileModifier>())
+                    if (item != null && item.ChainLightningVFX != null && !chainVfxByName.ContainsKey(item.ChainLightningVFX.name))
+                        chainVfxByName[item.ChainLightningVFX.name] = item.ChainLightningVFX;
                 foreach (var link in Resources.FindObjectsOfTypeAll<ChainLightningModifier>())
                     if (link != null && link.LinkVFXPrefab != null && !chainVfxByName.ContainsKey(link.LinkVFXPrefab.name))
                         chainVfxByName[link.LinkVFXPrefab.name] = link.LinkVFXPrefab;

@@ -63,7 +63,7 @@ namespace GungeonOnline
             string s = (g.IsFoyer ? "Breach" : "run") + (g.IsLoadingLevel ? ", loading" : "") + (g.IsPaused ? ", paused" : "") + ", " + g.CurrentGameType;
             foreach (var p in g.AllPlayers)
                 if (p != null)
-                    s += " | " + (p == StandIn.Player ? "bot " : "") + p.name.Replace("(Clone)", "") + " at " + ((GameActor)p).CenterPosition + " room " + (p.CurrentRoom != null ? p.CurrentRoom.GetRoomName() : "none") + (((GameActor)p).IsFalling ? " FALLING" : "") + (p.IsGhost ? " ghost" : "") + (((BraveBehaviour)p).healthHaver != null && ((BraveBehaviour)p).healthHaver.IsDead ? " dead" : "") + " input " + p.CurrentInputState;
+                    s += " | " + (p == StandIn.Player ? "bot " : "") + p.name.Replace("(Clone)", "") + " at " + p.CenterPosition + " room " + (p.CurrentRoom != null ? p.CurrentRoom.GetRoomName() : "none") + (p.IsFalling ? " FALLING" : "") + (p.IsGhost ? " ghost" : "") + (p.healthHaver != null && p.healthHaver.IsDead ? " dead" : "") + " input " + p.CurrentInputState;
             return s;
         }
 

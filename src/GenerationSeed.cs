@@ -117,14 +117,14 @@ namespace GungeonOnline
         {
             __state = UnityEngine.Random.state;
             if (Online && GameManager.HasInstance && __instance != null)
-                SeedAt(((BraveBehaviour)__instance).transform.position, 9973);
+                SeedAt(__instance.transform.position, 9973);
         }
 
         private static void BeforeContainer(DungeonPlaceableContainer __instance, out UnityEngine.Random.State __state)
         {
             __state = UnityEngine.Random.state;
             if (Online && GameManager.HasInstance && __instance != null)
-                SeedAt(((Component)__instance).transform.position, 6007);
+                SeedAt(__instance.transform.position, 6007);
         }
 
         private static void SeedAt(Vector3 p, int salt)
