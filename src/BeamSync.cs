@@ -112,7 +112,7 @@ namespace GungeonOnline
         }
 
         // A gun can fire several beams at once, so it's a list per seat, not one.
-        static List<Shown>[] NewLists() { var a = new List<Shown>[4]; for (int i = 0; i < a.Length; i++) a[i] = new List<Shown>(); return a; }
+        static List<Shown>[] NewLists() { var a = new List<Shown>[Protocol.MaxPlayers]; for (int i = 0; i < a.Length; i++) a[i] = new List<Shown>(); return a; }
         static readonly List<Shown>[] shownBy = NewLists();
 
         public static void OnBeams(BinaryReader r)

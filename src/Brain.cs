@@ -941,7 +941,7 @@ namespace GungeonOnline
         {
             var list = ignoreScratch;
             list.Clear();
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < Protocol.MaxPlayers; slot++)
             {
                 SpeculativeRigidbody body = TargetSync.BodyOf(slot);
                 if (body != null) list.Add(body);

@@ -91,23 +91,23 @@ namespace GungeonOnline
             // At most about 200 bullets are queued per frame. Any beyond that are not sent.
             if (pending.Count > 200) return;
 
-            // 255 means no local player or companion owns the bullet.
-            if (ShotSlot(value) == 255) return; // not a player's bullet
+            // NoSlot means no local player or companion owns the bullet.
+            if (ShotSlot(value) == Protocol.NoSlot) return; // not a player's bullet
             if (__instance.GetComponent<BeamController>() != null) return; // beams are not sent
             pending.Add(__instance);
         }
 
-        /// <returns>The slot the bullet is sent under, or 255 if no local player owns it.</returns>
+        /// <returns>The slot the bullet is sent under, or NoSlot if no local player owns it.</returns>
         static int ShotSlot(GameActor owner)
         {
-            PlayerController p0 = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
-            PlayerController stolen = StandIn.Active ? StandIn.Player : null;
+            PlayerController primary = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
+            PlayerController standIn = StandIn.Active ? StandIn.Player : null;
             AIActor aiOwner = owner as AIActor;
             // A companion's bullet is credited to the player who owns the companion.
             PlayerController pc = aiOwner != null ? aiOwner.CompanionOwner : owner as PlayerController; // a companion counts
-            if (pc != null && pc == p0) return session.LocalSlot;
-            if (pc != null && pc == stolen) return StandIn.Slot;
-            return 255;
+            if (pc != null && pc == primary) return session.LocalSlot;
+            if (pc != null && pc == standIn) return StandIn.Slot;
+            return Protocol.NoSlot;
         }
 
         private static readonly FieldInfo ownerField
@@ -150,7 +150,7 @@ namespace GungeonOnline
                     || prefab == null)
                     continue;
                 int slot = ShotSlot(p.Owner);
-                if (slot != 255) SendShot(p, prefab, -1, slot != session.LocalSlot ? slot : -1);
+                if (slot != Protocol.NoSlot) SendShot(p, prefab, -1, slot != session.LocalSlot ? slot : -1);
             }
             pending.Clear();
             // The sent set is pruned only past 600 entries, and then only of destroyed or disabled
@@ -212,14 +212,14 @@ namespace GungeonOnline
             List<Vector2> positions = new List<Vector2>();
             List<float> angles = new List<float>();
             List<float> speeds = new List<float>();
-            List<Projectile> owned = null;
+            List<Projectile> dead = null;
             foreach (KeyValuePair<Projectile, Tracked> kv in ours)
             {
                 Projectile p = kv.Key;
                 if (p == null || !p.isActiveAndEnabled)
                 {
-                    if (owned == null) owned = new List<Projectile>();
-                    owned.Add(p);
+                    if (dead == null) dead = new List<Projectile>();
+                    dead.Add(p);
                     continue;
                 }
                 byte kind = BulletMotion.KindOf(p);
@@ -228,8 +228,8 @@ namespace GungeonOnline
                     kv.Value.Motion = kind;
                     motionChanged.Add(kv.Key);
                 }
-                // Motion kind 1 gets no course corrections; only its kind changes are sent.
-                if (kind == 1) continue;
+                // An orbiting bullet gets no course corrections; only its kind changes are sent.
+                if (kind == BulletMotion.Orbit) continue;
                 float angle = Mathf.Atan2(p.Direction.y, p.Direction.x) * Mathf.Rad2Deg;
                 // A correction is sent only once the heading differs from the launch angle by 6
                 // degrees or more. After that it is resent every interval, because StartAngle is
@@ -244,7 +244,7 @@ namespace GungeonOnline
                 angles.Add(angle);
                 speeds.Add(p.Speed);
             }
-            if (owned != null) foreach (Projectile p in owned) ours.Remove(p);
+            if (dead != null) foreach (Projectile p in dead) ours.Remove(p);
 
             SendMotionChanges();
 

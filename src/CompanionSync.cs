@@ -44,13 +44,13 @@ namespace GungeonOnline
         /// draw paths never meet a null entry.
         /// </summary>
         static readonly Entry[][] entries = NewEntries();
-        static readonly int[] counts = new int[4];
-        static readonly float[] receivedAt = new float[4];
-        static readonly int[] scenes = new int[4];
+        static readonly int[] counts = new int[Protocol.MaxPlayers];
+        static readonly float[] receivedAt = new float[Protocol.MaxPlayers];
+        static readonly int[] scenes = new int[Protocol.MaxPlayers];
 
         static Entry[][] NewEntries()
         {
-            var slots = new Entry[4][];
+            var slots = new Entry[Protocol.MaxPlayers][];
             for (int i = 0; i < slots.Length; i++)
             {
                 slots[i] = new Entry[MaxExtras];
@@ -61,7 +61,7 @@ namespace GungeonOnline
 
         static PetPuppet[][] NewPuppets()
         {
-            var slots = new PetPuppet[4][];
+            var slots = new PetPuppet[Protocol.MaxPlayers][];
             for (int i = 0; i < slots.Length; i++)
             {
                 slots[i] = new PetPuppet[MaxExtras];
@@ -135,7 +135,7 @@ namespace GungeonOnline
             int count = Mathf.Min(r.ReadByte(), MaxExtras);
             // The whole message is dropped here; the fields left unread don't matter because
             // nothing else is read from this message.
-            if (from < 0 || from >= 4) return;
+            if (from < 0 || from >= Protocol.MaxPlayers) return;
             for (int i = 0; i < count; i++)
             {
                 var entry = entries[from][i];
@@ -202,7 +202,7 @@ namespace GungeonOnline
         static void Draw(bool connected)
         {
             int ourScene = connected ? LevelSync.CurrentLevelCode() : 0;
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < Protocol.MaxPlayers; slot++)
             {
                 // Messages older than one second count as stale, so pets vanish shortly after a
                 // partner stops sending.

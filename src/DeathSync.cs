@@ -256,9 +256,9 @@ namespace GungeonOnline
 
         static void SendRevive(Vector2 at, bool fromBoss, int onlySlot = -1)
         {
-            // 255 means every ghost that receives it; a slot number limits the revive to that
+            // NoSlot means every ghost that receives it; a slot number limits the revive to that
             // player.
-            byte target = onlySlot < 0 ? (byte)255 : (byte)onlySlot;
+            byte target = onlySlot < 0 ? Protocol.NoSlot : (byte)onlySlot;
             session.SendReliable(MsgType.Revive, w => { w.Write(at.x); w.Write(at.y); w.Write(fromBoss); w.Write(target); });
         }
 
@@ -309,7 +309,7 @@ namespace GungeonOnline
             int onlySlot = r.ReadByte();
             if (!GameManager.HasInstance) return;
             // Reads every field first so the message is fully consumed before any early return.
-            if (onlySlot != 255 && onlySlot != session.LocalSlot) return;   // meant for someone else
+            if (onlySlot != Protocol.NoSlot && onlySlot != session.LocalSlot) return;   // meant for someone else
             var us = GameManager.Instance.PrimaryPlayer;
             if (us == null || !us.IsGhost) return;
             // A revive from a player on another level would put us at a spot of theirs.

@@ -631,7 +631,7 @@ public static class EnemySync
     static readonly HashSet<int> clearedByOthers = new HashSet<int>();
 
     /// <summary>The floor a cleared-rooms list was last sent for, per player slot.</summary>
-    static readonly Dungeon?[] clearedListSentFor = new Dungeon[4];
+    static readonly Dungeon?[] clearedListSentFor = new Dungeon[Protocol.MaxPlayers];
 
     /// <summary>
     /// On the host: tells each player who arrives on our floor which rooms are already

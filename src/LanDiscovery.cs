@@ -88,9 +88,9 @@ public class LanDiscovery
             using (var r = new BinaryReader(new MemoryStream(data, 3, data.Length - 3)))
             {
                 // Reply layout is an int, the name, then the port. The address is the sender's IP
-                // with that port. Any int other than 46 still lists the host, marked as not the
+                // with that port. Any int other than Protocol.Version still lists the host, marked as not the
                 // same version.
-                var host = new FoundHost { SameVersion = r.ReadInt32() == 46,
+                var host = new FoundHost { SameVersion = r.ReadInt32() == Protocol.Version,
                     Name = r.ReadString(),
                     Address = new IPEndPoint(from.Address, r.ReadInt32()) };
                 // Both probes can reach the same host, so a repeat from the same address and port

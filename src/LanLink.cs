@@ -57,7 +57,7 @@ namespace GungeonOnline
         private readonly int port;
         // Guest side: the single host. Host side: unused.
         private readonly IPEndPoint hostAddress;
-        private readonly Peer[] peers = new Peer[4];
+        private readonly Peer[] peers = new Peer[Protocol.MaxPlayers];
         private readonly byte[] receiveBuffer = new byte[65536];
 
         private LanLink(UdpClient udp, bool isHost, int port, IPEndPoint host)
@@ -312,7 +312,7 @@ namespace GungeonOnline
                 w.Write(Magic0);
                 w.Write(Magic1);
                 w.Write((byte)PacketKind.DiscoverReply);
-                w.Write(46);
+                w.Write(Protocol.Version);
                 w.Write(Plugin.DisplayName());
                 w.Write(port);
                 w.Flush();

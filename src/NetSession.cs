@@ -49,7 +49,7 @@ public class NetSession
     /// Every player in the lobby, by slot. Host is slot 0, guests are 1 to 3. A player's data is filled in
     /// when their hello packet arrives and cleared when they leave.
     /// </summary>
-    public readonly RemotePlayerState[] Players = new RemotePlayerState[4];
+    public readonly RemotePlayerState[] Players = new RemotePlayerState[Protocol.MaxPlayers];
 
     /// <summary>Who the packet being handled came from. -1 outside packet handling.</summary>
     public int From = -1;
@@ -72,7 +72,7 @@ public class NetSession
     private System.IO.BinaryReader? recvReaderField;
 
     /// <summary>When we last sent each guest their hello, so a guest we do not know who is still talking gets one telling them to come back.</summary>
-    private readonly float[] helloAskedAt = new float[4];
+    private readonly float[] helloAskedAt = new float[Protocol.MaxPlayers];
 
     /// <summary>Who the next Send goes to only: a slot while answering or introducing one person, -1 for everyone else.</summary>
     private int onlyTo = -1;
@@ -321,9 +321,9 @@ public class NetSession
         // rather than from the last game.
         link.OnReady = () => { Status = State.Connecting; lastReceivedAt = Time.realtimeSinceStartup; SendHello(); };
         link.OnLost = Disconnect;
-        // 255 marks an unknown slot; the receiving side of a hello rejects 255 and 0 as a guest's
+        // NoSlot marks an unknown slot; the receiving side of a hello rejects NoSlot and 0 as a guest's
         // own slot.
-        Protocol.LocalSlot = link.IsHost ? (byte)0 : (byte)255; // a joiner does not know their slot yet; the host's welcome says which one they are
+        Protocol.LocalSlot = link.IsHost ? (byte)0 : Protocol.NoSlot; // a joiner does not know their slot yet; the host's welcome says which one they are
     }
 
     private System.IO.BinaryReader recvReader => recvReaderField ??= new System.IO.BinaryReader(recvStream);
@@ -431,11 +431,11 @@ public class NetSession
                 var name = r.ReadString();
                 var ourSlot = r.ReadByte();
                 var askBack = r.ReadBoolean();
-                // Both sides must carry the same protocol number; the same 46 is written in
+                // Both sides must carry the same protocol number; the same Protocol.Version is written in
                 // SendHello.
-                if (ver != 46)
+                if (ver != Protocol.Version)
                 {
-                    Plugin.Log.LogError($"{name} runs protocol {ver}, we run {46}.");
+                    Plugin.Log.LogError($"{name} runs protocol {ver}, we run {Protocol.Version}.");
                     Disconnect(from, "version mismatch");
                     break;
                 }
@@ -484,7 +484,7 @@ public class NetSession
                 else
                 {
                     // A hello without a usable slot for us is ignored.
-                    if (ourSlot == 255 || ourSlot == 0 || ourSlot >= Players.Length)
+                    if (ourSlot == Protocol.NoSlot || ourSlot == 0 || ourSlot >= Players.Length)
                     {
                         Plugin.Log.LogWarning("Host's hello gave no slot; ignoring.");
                         break;
@@ -731,9 +731,9 @@ public class NetSession
         var myName = Plugin.DisplayName();
 
         // The host knows which number it is handing out; a guest does not until the host answers.
-        var slotForThem = Link!.IsHost ? (byte)toSlot : (byte)255;
+        var slotForThem = Link!.IsHost ? (byte)toSlot : Protocol.NoSlot;
         // A guest always sends its hello to the host, slot 0.
-        Link.Send(Link.IsHost ? toSlot : 0, Protocol.Build(MsgType.Hello, w => { w.Write(46); w.Write(myName); w.Write(slotForThem); w.Write(askBack); }), reliable: true);
+        Link.Send(Link.IsHost ? toSlot : 0, Protocol.Build(MsgType.Hello, w => { w.Write(Protocol.Version); w.Write(myName); w.Write(slotForThem); w.Write(askBack); }), reliable: true);
     }
 
     /// <summary>
@@ -1024,7 +1024,7 @@ public class NetSession
     /// <summary>One entry per body this game can send, for remembering what that body was last told.</summary>
     private static SentState[] NewSentStates()
     {
-        var s = new SentState[4];
+        var s = new SentState[Protocol.MaxPlayers];
         for (var i = 0; i < s.Length; i++)
             s[i] = new SentState();
 

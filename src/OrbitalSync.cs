@@ -17,7 +17,7 @@ namespace GungeonOnline
         /// One entry per player slot; a slot that has gone more than a second without a report has
         /// its clones removed.
         /// </summary>
-        private static readonly float[] lastReceivedAt =new float[4];
+        private static readonly float[] lastReceivedAt =new float[Protocol.MaxPlayers];
         private const float SendInterval =0.1f;
 
         private static NetSession session;
@@ -28,7 +28,7 @@ namespace GungeonOnline
 
         private static List<Shown>[] NewLists()
         {
-            var result =new List<Shown>[4];
+            var result =new List<Shown>[Protocol.MaxPlayers];
             for (int index =0; index <result.Length; index++) result[index] =new List<Shown>();
             return result;
         }

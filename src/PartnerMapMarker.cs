@@ -16,10 +16,10 @@ namespace GungeonOnline
         /// <summary>
         /// One marker per player slot; the local slot is never shown.
         /// </summary>
-        private static readonly GameObject[] markers =new GameObject[4];
-        private static readonly Minimap[] markerMaps =new Minimap[4];
-        private static readonly int[] markerIdentities =new int[4];
-        private static readonly string[] markerCustoms =new string[4];
+        private static readonly GameObject[] markers =new GameObject[Protocol.MaxPlayers];
+        private static readonly Minimap[] markerMaps =new Minimap[Protocol.MaxPlayers];
+        private static readonly int[] markerIdentities =new int[Protocol.MaxPlayers];
+        private static readonly string[] markerCustoms =new string[Protocol.MaxPlayers];
 
         private static NetSession session;
 

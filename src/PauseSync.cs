@@ -14,7 +14,7 @@ namespace GungeonOnline
         /// <summary>
         /// One flag per client slot, set from that player's Paused messages.
         /// </summary>
-        private static readonly bool[] pausedBy = new bool[4];
+        private static readonly bool[] pausedBy = new bool[Protocol.MaxPlayers];
         private static bool wePaused;
         private static bool partnerPaused;
         private static GameObject freezeKey;

@@ -42,8 +42,8 @@ namespace GungeonOnline
         /// One entry per player slot, 0 to 3, created once in Awake and reused for the whole
         /// session; the puppet loop in UpdateParts indexes them by slot directly.
         /// </summary>
-        public static readonly RemotePuppet[] Puppets = new RemotePuppet[4];
-        public static readonly PetPuppet[] Pets = new PetPuppet[4];
+        public static readonly RemotePuppet[] Puppets = new RemotePuppet[Protocol.MaxPlayers];
+        public static readonly PetPuppet[] Pets = new PetPuppet[Protocol.MaxPlayers];
 
         // Set from the command line: host or join on start, pick a character and head
         // into a run, so a build can be checked without an operator.
@@ -95,7 +95,7 @@ namespace GungeonOnline
             AllocProfiler.Init();
             // Puppets and pets must exist before anything else starts, since the session and the
             // sync parts can reach them by slot.
-            for (int i = 0; i < 4; i++) { Puppets[i] = new RemotePuppet(); Pets[i] = new PetPuppet(); }
+            for (int i = 0; i < Protocol.MaxPlayers; i++) { Puppets[i] = new RemotePuppet(); Pets[i] = new PetPuppet(); }
             // The session comes before every Init below, since each of them is handed this
             // instance.
             session = new NetSession();
@@ -553,7 +553,7 @@ namespace GungeonOnline
 
             long m26 = AllocProfiler.Begin();
             bool connected = session.Status == NetSession.State.Connected;
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < Protocol.MaxPlayers; slot++)
             {
                 RemotePlayerState s = session.Players[slot];
                 // During the loop time tube the puppet steps out of the body it

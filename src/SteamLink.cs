@@ -14,7 +14,7 @@ namespace GungeonOnline
         /// <summary>
         /// Slot 0 is the host; guests hold slots 1 to 3. An empty slot holds Nil.
         /// </summary>
-        private readonly CSteamID[] peers = new CSteamID[4];
+        private readonly CSteamID[] peers = new CSteamID[Protocol.MaxPlayers];
         private byte[] buffer = new byte[4096];
 
         public SteamLink(SteamLobby lobby)
@@ -35,7 +35,7 @@ namespace GungeonOnline
         public override void Poll()
         {
             uint size;
-            while (SteamNetworking.IsP2PPacketAvailable(out size, 0))
+            while (SteamNetworking.IsP2PPacketAvailable(out size, Protocol.Channel))
             {
                 // The buffer grows to the largest packet seen and never shrinks, so reads are
                 // never cut short.
@@ -44,7 +44,7 @@ namespace GungeonOnline
                 uint read;
                 CSteamID from;
                 // A failed read stops this poll; any remaining packets are read on the next one.
-                if (!SteamNetworking.ReadP2PPacket(buffer, size, out read, out from, 0)) break;
+                if (!SteamNetworking.ReadP2PPacket(buffer, size, out read, out from, Protocol.Channel)) break;
 
                 int slot = SlotOf(from);
                 if (slot < 0)
@@ -83,7 +83,7 @@ namespace GungeonOnline
                 if (peers[i] == CSteamID.Nil) continue;
                 // Slot -1 sends to every connected peer; otherwise only to the named slot.
                 if (slot != -1 && slot != i) continue;
-                SteamNetworking.SendP2PPacket(peers[i], data, (uint)data.Length, type, 0);
+                SteamNetworking.SendP2PPacket(peers[i], data, (uint)data.Length, type, Protocol.Channel);
             }
         }
 

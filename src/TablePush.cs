@@ -25,13 +25,13 @@ namespace GungeonOnline
         /// Indexed by player slot, one per possible lobby member; the same slot indexes gos, bodies
         /// and placed.
         /// </summary>
-        private static readonly GameObject[] gos = new GameObject[4];
-        private static readonly SpeculativeRigidbody[] bodies = new SpeculativeRigidbody[4];
+        private static readonly GameObject[] gos = new GameObject[Protocol.MaxPlayers];
+        private static readonly SpeculativeRigidbody[] bodies = new SpeculativeRigidbody[Protocol.MaxPlayers];
         /// <summary>
         /// False until a body has been snapped to its target once; a new or reactivated body is
         /// never driven by velocity from its old position.
         /// </summary>
-        private static readonly bool[] placed = new bool[4];
+        private static readonly bool[] placed = new bool[Protocol.MaxPlayers];
 
         public static void Init(NetSession netSession)
         {

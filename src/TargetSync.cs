@@ -36,10 +36,10 @@ namespace GungeonOnline
         private static NetSession session;
         private static float nextPickAt;
 
-        private static readonly GameObject[] targetGos = new GameObject[4];
-        private static readonly SpeculativeRigidbody[] targets = new SpeculativeRigidbody[4];
-        private static readonly bool[] active = new bool[4];
-        private static readonly Vector2[] centers = new Vector2[4];
+        private static readonly GameObject[] targetGos = new GameObject[Protocol.MaxPlayers];
+        private static readonly SpeculativeRigidbody[] targets = new SpeculativeRigidbody[Protocol.MaxPlayers];
+        private static readonly bool[] active = new bool[Protocol.MaxPlayers];
+        private static readonly Vector2[] centers = new Vector2[Protocol.MaxPlayers];
         /// <summary>
         /// Each enemy's current pick, as a slot or the Me or Bot sentinel.
         /// </summary>
@@ -55,14 +55,14 @@ namespace GungeonOnline
         /// </summary>
         private static List<AIActor> enemiesOut = new List<AIActor>();
 
-        // The slot an enemy is chasing, or 255 for none.
+        // The slot an enemy is chasing, or NoSlot for none.
         public static int SlotOfTarget(AIActor enemy)
         {
             // TargetRigidbody is whatever the enemy aims at, ours or the game's choice.
             SpeculativeRigidbody body = enemy != null ? enemy.TargetRigidbody : null;
             if (body == null || session == null)
             {
-                return 255;
+                return Protocol.NoSlot;
             }
             PlayerController me = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
             if (me != null && body == me.specRigidbody)
@@ -82,7 +82,7 @@ namespace GungeonOnline
                     return i;
                 }
             }
-            return 255;
+            return Protocol.NoSlot;
         }
 
         // Aims an enemy at one slot for a moment, overriding nearest-player
@@ -91,7 +91,7 @@ namespace GungeonOnline
         {
             // Slots outside 0 to 3 are dropped; the timestamp is stored even when the slot cannot
             // be resolved yet.
-            if (enemy == null || slot < 0 || slot >= 4)
+            if (enemy == null || slot < 0 || slot >= Protocol.MaxPlayers)
             {
                 return;
             }

@@ -437,7 +437,7 @@ namespace GungeonOnline
             // otherwise. With no primary player, any other player's feet count as nearer.
             Vector2 centre = body != null && body.specRigidbody != null ? body.specRigidbody.UnitCenter : (Vector2)table.transform.position;
             float dist = primary != null ? Vector2.Distance(primary.specRigidbody != null ? primary.specRigidbody.UnitBottomCenter : (Vector2)primary.transform.position, centre) : float.MaxValue;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Protocol.MaxPlayers; i++)
             {
                 Vector2 feet;
                 if (TablePush.TryGetFeet(i, out feet) && Vector2.Distance(feet, centre) < dist) return true;
