@@ -54,18 +54,18 @@ namespace GungeonOnline
 
             if (LevelSync.WaitingForHost)
             {
-                GUIStyle snap = new GUIStyle(GUI.skin.label);
-                snap.fontSize = 28;
-                snap.alignment = TextAnchor.MiddleCenter;
-                snap.normal.textColor = Color.white;
-                GUI.Label(new Rect(0f, Screen.height * 0.5f - 40f, Screen.width, 80f), LevelSync.WaitingText, snap);
+                GUIStyle waitStyle = new GUIStyle(GUI.skin.label);
+                waitStyle.fontSize = 28;
+                waitStyle.alignment = TextAnchor.MiddleCenter;
+                waitStyle.normal.textColor = Color.white;
+                GUI.Label(new Rect(0f, Screen.height * 0.5f - 40f, Screen.width, 80f), LevelSync.WaitingText, waitStyle);
             }
 
             // The window id is a fixed arbitrary number; IMGUI uses it to keep this window's drag
             // position and focus apart from other windows.
             if (Visible)
                 windowRect = GUILayout.Window(7239169, windowRect, DrawContents,
-                                              "Gungeon Online 0.122.0");
+                                              Plugin.Name + " " + Plugin.ModVersion);
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace GungeonOnline
 
             // Entry width: icon, widest health/shield row and the name, snug
             // against the right edge.
-            float width = iconSize + 4f * px + 8 * cell;
+            float width = iconSize + 4f * px + HeartsPerRow * cell;
             float areaRight = Screen.width - margin;
             float x = areaRight - width;
             float y = top;

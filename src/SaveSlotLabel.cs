@@ -34,7 +34,7 @@ namespace GungeonOnline
             MakeStyles();
 
             // The version, at the lower left, where it isn't covering anything.
-            string version = "Gungeon Online v0.122.0";
+            string version = Plugin.Name + " v" + Plugin.ModVersion;
             Vector2 vsz = small.CalcSize(new GUIContent(version));
             Rect vr = new Rect(16f, Screen.height - vsz.y - 16f, vsz.x + 8f, vsz.y + 4f);
             GUI.Label(new Rect(vr.x + 2f, vr.y + 2f, vr.width, vr.height), version, smallShadow);

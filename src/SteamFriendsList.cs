@@ -90,7 +90,7 @@ namespace GungeonOnline
             lastOnline = online;
             lastLobby = lobby.m_SteamID;
             // An empty value clears the key, so friends see no version while we're offline.
-            SteamFriends.SetRichPresence(ModKey, online ? "0.122.0" : "");
+            SteamFriends.SetRichPresence(ModKey, online ? Plugin.ModVersion : "");
             SteamFriends.SetRichPresence("connect",
                 lobby != CSteamID.Nil ? "+connect_lobby " + lobby.m_SteamID : "");   // cleared when not in a lobby
         }

@@ -128,8 +128,8 @@ namespace GungeonOnline
             CSteamID id = new CSteamID(result.m_ulSteamIDLobby);
             // Lobby data tags the mod and protocol so joiners can compare; the protocol is written
             // as text and compared as text in OnLobbyEnter.
-            SteamMatchmaking.SetLobbyData(id, "mod", "gungeononline.multiplayer");
-            SteamMatchmaking.SetLobbyData(id, "protocol", 46.ToString());
+            SteamMatchmaking.SetLobbyData(id, "mod", Plugin.Guid);
+            SteamMatchmaking.SetLobbyData(id, "protocol", Protocol.Version.ToString());
             Plugin.Log.LogInfo("Lobby created: " + id.m_SteamID);
         }
 
@@ -153,11 +153,11 @@ namespace GungeonOnline
             string protocol = SteamMatchmaking.GetLobbyData(id, "protocol");
             // The owner skips the protocol check, since it set the value itself.
             bool hosting = SteamMatchmaking.GetLobbyOwner(id) == SteamUser.GetSteamID();
-            if (!hosting && protocol != 46.ToString())
+            if (!hosting && protocol != Protocol.Version.ToString())
             {
                 Plugin.Log.LogError("Host runs a different "
-                    + "Gungeon Online" + " version (protocol " + protocol
-                    + ", ours " + 46 + "). Leaving.");
+                    + Plugin.Name + " version (protocol " + protocol
+                    + ", ours " + Protocol.Version + "). Leaving.");
                 // LobbyId was never assigned, so leaving through Steam directly keeps InLobby
                 // false without calling Leave.
                 SteamMatchmaking.LeaveLobby(id);
