@@ -142,19 +142,19 @@ public static class EnemySync
     {
         if (!Connected || a == null) return true;
 
-        RoomHandler? read = a.ParentRoom;
+        RoomHandler? room = a.ParentRoom;
         // The cache is emptied on the first call of each frame, before the null-room check, so
         // stale answers never survive past one frame.
         if (Time.frameCount != leadFrame) { leadFrame = Time.frameCount; leads.Clear(); }
-        if (read == null) return true;
-        if (!leads.TryGetValue(read, out bool yes))
+        if (room == null) return true;
+        if (!leads.TryGetValue(room, out bool leading))
         {
             // This uses the same rule as the snapshot sender in Update, so whoever sends states is
             // also the one treated as leading.
-            yes = InCharge(read) && !LowerPlayerInRoom(read);
-            leads[read] = yes;
+            leading = InCharge(room) && !LowerPlayerInRoom(room);
+            leads[room] = leading;
         }
-        return yes;
+        return leading;
     }
 
     /// <summary>
@@ -164,8 +164,7 @@ public static class EnemySync
     {
         if (a == null || a.specRigidbody == null) return;
 
-        Vector2 center0 = a.specRigidbody.UnitCenter;
-        Vector2 delta = center - center0;
+        Vector2 delta = center - a.specRigidbody.UnitCenter;
         if (delta.sqrMagnitude < 0.01f) return;
 
         a.transform.position += new Vector3(delta.x, delta.y, 0f);
@@ -575,10 +574,10 @@ public static class EnemySync
         if (me != null && !LocalIsGhost && room != null && me.CurrentRoom == room) return true;
 
         // A living stand-in player in the room puts us in charge of it too.
-        PlayerController? partner = StandIn.Active ? StandIn.Player : null;
-        return room != null && partner != null && !partner.IsGhost &&
-               partner.healthHaver != null && !partner.healthHaver.IsDead &&
-               partner.CurrentRoom == room;
+        PlayerController? standIn = StandIn.Active ? StandIn.Player : null;
+        return room != null && standIn != null && !standIn.IsGhost &&
+               standIn.healthHaver != null && !standIn.healthHaver.IsDead &&
+               standIn.CurrentRoom == room;
     }
 
     /// <summary>
@@ -776,10 +775,10 @@ public static class EnemySync
         if (!Connected || me == null || LocalIsGhost || GameManager.Instance.Dungeon == null) return;
 
         Vector2 pos = me.CenterPosition;
-        RoomHandler? my = GameManager.Instance.Dungeon.data.GetAbsoluteRoomFromPosition(
+        RoomHandler? myRoom = GameManager.Instance.Dungeon.data.GetAbsoluteRoomFromPosition(
             new IntVector2(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y)));
         // Some other room's fight.
-        if (me.CurrentRoom != __instance && my != __instance) return;
+        if (me.CurrentRoom != __instance && myRoom != __instance) return;
 
         bool boss = __instance.area != null && __instance.area.PrototypeRoomCategory == PrototypeDungeonRoom.RoomCategory.BOSS;
         if (!DeathSync.PartnerIsGhost && !boss && !session!.FightPull) return;

@@ -31,11 +31,11 @@ namespace GungeonOnline
             // type lookup per sixty frames.
             if (tries % 60 != 1) return;
 
-            var gen = AccessTools.TypeByName("ExpandTheGungeon.ExpandComponents.ExpandJungleTreeController");
-            if (gen == null) return;
+            var treeType = AccessTools.TypeByName("ExpandTheGungeon.ExpandComponents.ExpandJungleTreeController");
+            if (treeType == null) return;
             setUp = true;
 
-            foreach (var nested in gen.GetNestedTypes(BindingFlags.NonPublic | BindingFlags.Public))
+            foreach (var nested in treeType.GetNestedTypes(BindingFlags.NonPublic | BindingFlags.Public))
             {
                 // Every nested type whose name starts with "<Start>" gets patched, so each step of
                 // the tree's start-up runs seeded.
@@ -61,10 +61,10 @@ namespace GungeonOnline
             if (!Online || !GameManager.HasInstance || GameManager.Instance.CurrentRunSeed == 0) return;
 
             int seed = GameManager.Instance.CurrentRunSeed;
-            var entry = Traverse.Create(__instance).Field("<>4__this").GetValue() as Component;
+            var tree = Traverse.Create(__instance).Field("<>4__this").GetValue() as Component;
             // The tree's rounded position is mixed in so two trees on the same run get different
             // numbers; a seed of 5 with the tree at (3, 2) gives 5*31 + 3*7919 + 2 = 23914.
-            if (entry != null) { var p = entry.transform.position; seed = seed * 31 + Mathf.RoundToInt(p.x) * 7919 + Mathf.RoundToInt(p.y); }
+            if (tree != null) { var p = tree.transform.position; seed = seed * 31 + Mathf.RoundToInt(p.x) * 7919 + Mathf.RoundToInt(p.y); }
             __state = UnityEngine.Random.state;
             UnityEngine.Random.InitState(seed);
         }

@@ -132,7 +132,7 @@ namespace GungeonOnline
             string key = ourKey;
             uint hash = ourHash;
             List<string> rooms = ourRooms;
-            session.SendReliable(MsgType.FloorPrint, (BinaryWriter w) =>
+            session.SendReliable(MsgType.FloorPrint, w =>
             {
                 w.Write(key);
                 w.Write(hash);
