@@ -1136,11 +1136,11 @@ namespace GungeonOnline
         }
 
         // The action set's private lists and update methods, filled in by hand below.
-        static readonly System.Reflection.FieldInfo actionsField = AccessTools.Field(typeof(PlayerActionSet), "actions");
-        static readonly System.Reflection.FieldInfo oneAxisField = AccessTools.Field(typeof(PlayerActionSet), "oneAxisActions");
-        static readonly System.Reflection.FieldInfo twoAxisField = AccessTools.Field(typeof(PlayerActionSet), "twoAxisActions");
-        static readonly System.Reflection.MethodInfo oneAxisUpdate = AccessTools.Method(typeof(PlayerOneAxisAction), "Update");
-        static readonly System.Reflection.MethodInfo twoAxisUpdate = AccessTools.Method(typeof(PlayerTwoAxisAction), "Update");
+        static readonly FieldInfo actionsField = AccessTools.Field(typeof(PlayerActionSet), "actions");
+        static readonly FieldInfo oneAxisField = AccessTools.Field(typeof(PlayerActionSet), "oneAxisActions");
+        static readonly FieldInfo twoAxisField = AccessTools.Field(typeof(PlayerActionSet), "twoAxisActions");
+        static readonly MethodInfo oneAxisUpdate = AccessTools.Method(typeof(PlayerOneAxisAction), "Update");
+        static readonly MethodInfo twoAxisUpdate = AccessTools.Method(typeof(PlayerTwoAxisAction), "Update");
         static readonly object[] tickArgs = new object[2];
 
         public bool FillActions(PlayerActionSet __instance, ulong updateTick, float deltaTime)

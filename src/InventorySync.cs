@@ -92,10 +92,10 @@ public static class InventorySync
     {
         public int Seed;
         public string Character = "";
-        public System.Collections.Generic.List<int> GunIds = new System.Collections.Generic.List<int>();
-        public System.Collections.Generic.List<int> GunAmmo = new System.Collections.Generic.List<int>();
-        public System.Collections.Generic.List<int> Passives = new System.Collections.Generic.List<int>();
-        public System.Collections.Generic.List<int> Actives = new System.Collections.Generic.List<int>();
+        public List<int> GunIds = new List<int>();
+        public List<int> GunAmmo = new List<int>();
+        public List<int> Passives = new List<int>();
+        public List<int> Actives = new List<int>();
         public float Health, MaxHealth, Armor;
         public int Blanks;
 
@@ -126,7 +126,7 @@ public static class InventorySync
         /// </summary>
         public string Key()
         {
-            var ms = new System.IO.MemoryStream();
+            var ms = new MemoryStream();
             var w = new BinaryWriter(ms); Write(w); w.Flush();
             return System.Convert.ToBase64String(ms.ToArray());
         }

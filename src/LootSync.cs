@@ -18,7 +18,7 @@ namespace GungeonOnline
         static bool applyingRemote;
         static Dungeon floor;
 
-        public static void Init(NetSession netSession, HarmonyLib.Harmony harmony)
+        public static void Init(NetSession netSession, Harmony harmony)
         {
             session = netSession;
             harmony.PatchAll(typeof(LootSync));
