@@ -82,7 +82,7 @@ public class LanDiscovery
     private void HandleReply(byte[] data, IPEndPoint from)
     {
         // A reply shorter than 3 bytes, or without these leading bytes, is dropped.
-        if (data.Length < 3 || data[0] != 'G' || data[1] != 'O' || data[2] != 5) return;
+        if (data.Length < 3 || data[0] != LanLink.Magic0 || data[1] != LanLink.Magic1 || data[2] != (byte)LanLink.PacketKind.DiscoverReply) return;
         try
         {
             using (var r = new BinaryReader(new MemoryStream(data, 3, data.Length - 3)))

@@ -155,7 +155,7 @@ namespace GungeonOnline
             for (int i = 0; i < peers.Length; i++)
             {
                 var peer = peers[i];
-                if (peer == null || (slot != -1 && slot != i)) continue;
+                if (peer == null || (slot != Everyone && slot != i)) continue;
                 if (!reliable)
                 {
                     // The unreliable datagram is identical for every peer, so it is built once and
@@ -273,17 +273,17 @@ namespace GungeonOnline
                         peer.Early.Clear();
                     }
                     // Sequence numbers wrap at 65536, so the difference is taken as a signed
-                    // 16-bit value. For example, with NextRecvSeq 65534 and seq 2, back is 4
+                    // 16-bit value. For example, with NextRecvSeq 65534 and seq 2, ahead is 4
                     // (ahead), while seq 65530 gives -4 (already delivered).
-                    short back = (short)(seq - peer.NextRecvSeq);
+                    short ahead = (short)(seq - peer.NextRecvSeq);
                     // Too far ahead to hold: leave it unacked so the
                     // sender resends it once the gap has been filled.
-                    if (back >= ReceiveWindow) break;
+                    if (ahead >= ReceiveWindow) break;
                     // Always ack, even duplicates: the ack may have been
                     // the lost one.
                     SendRaw(Wrap(PacketKind.Ack, seq, null, epoch), from);
                     // A duplicate is acked but not delivered again.
-                    if (back < 0) break; // duplicate of delivered data
+                    if (ahead < 0) break; // duplicate of delivered data
                     var body = new byte[data.Length - 7];
                     Buffer.BlockCopy(data, 7, body, 0, body.Length);
                     // Indexing rather than Add keeps a resent copy of an early packet from

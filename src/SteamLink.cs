@@ -81,8 +81,8 @@ namespace GungeonOnline
             for (int i = 0; i < peers.Length; i++)
             {
                 if (peers[i] == CSteamID.Nil) continue;
-                // Slot -1 sends to every connected peer; otherwise only to the named slot.
-                if (slot != -1 && slot != i) continue;
+                // Everyone sends to every connected peer; otherwise only to the named slot.
+                if (slot != Everyone && slot != i) continue;
                 SteamNetworking.SendP2PPacket(peers[i], data, (uint)data.Length, type, Protocol.Channel);
             }
         }
