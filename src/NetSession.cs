@@ -74,8 +74,8 @@ public class NetSession
     /// <summary>When we last sent each guest their hello, so a guest we do not know who is still talking gets one telling them to come back.</summary>
     private readonly float[] helloAskedAt = new float[Protocol.MaxPlayers];
 
-    /// <summary>Who the next Send goes to only: a slot while answering or introducing one person, -1 for everyone else.</summary>
-    private int onlyTo = -1;
+    /// <summary>Who the next Send goes to only: a slot while answering or introducing one person, Transport.Everyone for everyone else.</summary>
+    private int onlyTo = Transport.Everyone;
 
     /// <summary>What was last sent for each body this game can send.</summary>
     private readonly SentState[] sentStates = NewSentStates();
@@ -411,12 +411,11 @@ public class NetSession
         recvStream.SetLength(0);
         recvStream.Write(data, offset + 2, length - 2);
         recvStream.Position = 0;
-        var r = recvReader;
         // The previous From is restored afterwards, so a handler that sends something that comes
         // straight back in does not leave From pointing at the wrong player.
         var prev = From;
         From = from;
-        try { Dispatch(type, r, from); }
+        try { Dispatch(type, recvReader, from); }
         catch (System.Exception e) { Plugin.Log.LogError($"Error handling {type} from player {from}: {e}"); }
         finally { From = prev; }
     }
@@ -470,7 +469,7 @@ public class NetSession
                         FloorCheck.OnConnected();
                         ModSettingsSync.OnConnected();
                     }
-                    finally { onlyTo = -1; }
+                    finally { onlyTo = Transport.Everyone; }
 
                     // SendRoster runs after onlyTo is cleared, so every guest hears about the new
                     // player.
@@ -701,7 +700,7 @@ public class NetSession
     {
         // A broadcast from the host leaves once per connected guest; counted as at least one even
         // with nobody there. Example: three guests gives 3 copies.
-        NetStats.Sent(type, packet.Length, to == -1 ? System.Math.Max(1, Link!.IsHost ? Remotes.Count : 1) : 1);
+        NetStats.Sent(type, packet.Length, to == Transport.Everyone ? System.Math.Max(1, Link!.IsHost ? Remotes.Count : 1) : 1);
         return packet;
     }
 
@@ -823,8 +822,8 @@ public class NetSession
     public void SendRosterNow() { SendRoster(); }
 
     /// <param name="player">The body to send; normally this player's own.</param>
-    /// <param name="onBreakNow">Whether that body is between floors.</param>
-    private void SendPlayerStateOf(PlayerController? player, bool onBreakNow)
+    /// <param name="onBreak">Whether that body is between floors.</param>
+    private void SendPlayerStateOf(PlayerController? player, bool onBreak)
     {
         var hasPlayer = player != null;
         var pos = hasPlayer ? player!.CenterPosition : Vector2.zero;
@@ -910,7 +909,6 @@ public class NetSession
         var rootOffset = hasPlayer ? (Vector2)player!.transform.position - feet : Vector2.zero;
         var look = PlayerLook.Read(player);
         var dead = hasPlayer && (player!.IsGhost || (player.healthHaver != null && player.healthHaver.IsDead));
-        var onBreak = onBreakNow;
 
         var hh = hasPlayer ? player!.healthHaver : null;
         var health = hh != null ? hh.GetCurrentHealth() : 0f;
@@ -946,7 +944,7 @@ public class NetSession
             | (dead ? 32 : 0) | (onBreak ? 64 : 0) | (hasPet ? 128 : 0));
         var sceneCode = Protocol.Hash(scene);
 
-        // Always goes to everyone: -1 marks a broadcast for counting.
+        // Always goes to everyone: Transport.Everyone marks a broadcast for counting.
         Link!.Send(Counted(MsgType.PlayerState, Protocol.Build(MsgType.PlayerState, w =>
         {
             w.Write(now); // the sender's clock, for ordering and timing
@@ -1010,7 +1008,7 @@ public class NetSession
                 w.Write(petFlip);
                 Protocol.WriteQ(w, petFeet);
             }
-        }), -1), reliable: false);
+        }), Transport.Everyone), reliable: false);
     }
 
     private static void WriteColor(System.IO.BinaryWriter w, Color c)
@@ -1044,7 +1042,7 @@ public class NetSession
         public float ClipAt = -100f;
     }
 
-    private void ReadPlayerState(System.IO.BinaryReader r, RemotePlayerState Remote)
+    private void ReadPlayerState(System.IO.BinaryReader r, RemotePlayerState remote)
     {
         var sent = r.ReadSingle();
 
@@ -1065,21 +1063,21 @@ public class NetSession
         var frame = r.ReadByte();
 
         // Parts missing from this packet keep the last values received.
-        var scene = Remote.Scene;
-        var identity = Remote.Identity;
-        var altCostume = Remote.AltCostume;
-        var customCharacter = Remote.CustomCharacter;
-        var health = Remote.Health;
-        var maxHealth = Remote.MaxHealth;
-        var armor = Remote.Armor;
-        var blanks = Remote.Blanks;
-        var look = Remote.Look;
-        var rootOffset = Remote.RootOffset;
-        var hasShadow = Remote.HasShadow;
-        var shadowOffset = Remote.ShadowOffset;
-        var petGuid = Remote.PetGuid;
-        var clip = Remote.Clip;
-        var petClip = Remote.PetClip;
+        var scene = remote.Scene;
+        var identity = remote.Identity;
+        var altCostume = remote.AltCostume;
+        var customCharacter = remote.CustomCharacter;
+        var health = remote.Health;
+        var maxHealth = remote.MaxHealth;
+        var armor = remote.Armor;
+        var blanks = remote.Blanks;
+        var look = remote.Look;
+        var rootOffset = remote.RootOffset;
+        var hasShadow = remote.HasShadow;
+        var shadowOffset = remote.ShadowOffset;
+        var petGuid = remote.PetGuid;
+        var clip = remote.Clip;
+        var petClip = remote.PetClip;
         if (slow)
         {
             scene = r.ReadString();
@@ -1141,50 +1139,50 @@ public class NetSession
         if (Protocol.Hash(scene) != sceneCode) return;
 
         // A new level clears the timed path so the badge does not slide from the last lobby to the new one.
-        if (scene != Remote.Scene) Remote.Motion.Clear();
-        Remote.Motion.Add(sent, feet);
-        if (scene != Remote.Scene || !hasPet) Remote.PetMotion.Clear();
-        if (hasPet) Remote.PetMotion.Add(sent, petFeet);
+        if (scene != remote.Scene) remote.Motion.Clear();
+        remote.Motion.Add(sent, feet);
+        if (scene != remote.Scene || !hasPet) remote.PetMotion.Clear();
+        if (hasPet) remote.PetMotion.Add(sent, petFeet);
 
         // A packet older than the last one in the same scene is dropped.
-        if (sent < Remote.SentAt && scene == Remote.Scene) return;
-        Remote.SentAt = sent;
-        Remote.HasPlayer = hasPlayer;
-        Remote.Scene = scene;
-        Remote.Position = position;
-        Remote.Aim = aim;
-        Remote.Identity = identity;
-        Remote.AltCostume = altCostume;
-        Remote.CustomCharacter = customCharacter;
-        Remote.Visible = shown;
-        Remote.Clip = clip;
-        Remote.Frame = frame;
-        Remote.FlipX = flipX;
-        Remote.FeetPosition = feet;
-        Remote.IsDead = dead;
-        Remote.OnBreak = onBreak;
-        Remote.Health = health;
-        Remote.MaxHealth = maxHealth;
-        Remote.Armor = armor;
-        Remote.Blanks = blanks;
-        Remote.Look = look;
-        Remote.RootOffset = rootOffset;
-        Remote.HasGun = hasGun;
-        Remote.GunId = gunId;
-        Remote.GunSpriteId = gunSpriteId;
-        Remote.GunOffset = gunOffset;
-        Remote.GunAngle = gunAngle;
-        Remote.GunFlipY = gunFlipY;
-        Remote.GunHeight = gunHeight;
-        Remote.HasShadow = hasShadow;
-        Remote.ShadowOffset = shadowOffset;
-        Remote.HasPet = hasPet;
-        Remote.PetGuid = petGuid;
-        Remote.PetClip = petClip;
-        Remote.PetFrame = petFrame;
-        Remote.PetFlipX = petFlipX;
-        Remote.PetFeet = petFeet;
-        Remote.ReceivedAt = Time.realtimeSinceStartup;
+        if (sent < remote.SentAt && scene == remote.Scene) return;
+        remote.SentAt = sent;
+        remote.HasPlayer = hasPlayer;
+        remote.Scene = scene;
+        remote.Position = position;
+        remote.Aim = aim;
+        remote.Identity = identity;
+        remote.AltCostume = altCostume;
+        remote.CustomCharacter = customCharacter;
+        remote.Visible = shown;
+        remote.Clip = clip;
+        remote.Frame = frame;
+        remote.FlipX = flipX;
+        remote.FeetPosition = feet;
+        remote.IsDead = dead;
+        remote.OnBreak = onBreak;
+        remote.Health = health;
+        remote.MaxHealth = maxHealth;
+        remote.Armor = armor;
+        remote.Blanks = blanks;
+        remote.Look = look;
+        remote.RootOffset = rootOffset;
+        remote.HasGun = hasGun;
+        remote.GunId = gunId;
+        remote.GunSpriteId = gunSpriteId;
+        remote.GunOffset = gunOffset;
+        remote.GunAngle = gunAngle;
+        remote.GunFlipY = gunFlipY;
+        remote.GunHeight = gunHeight;
+        remote.HasShadow = hasShadow;
+        remote.ShadowOffset = shadowOffset;
+        remote.HasPet = hasPet;
+        remote.PetGuid = petGuid;
+        remote.PetClip = petClip;
+        remote.PetFrame = petFrame;
+        remote.PetFlipX = petFlipX;
+        remote.PetFeet = petFeet;
+        remote.ReceivedAt = Time.realtimeSinceStartup;
     }
 
     /// <summary>Clears every badge and drops back to slot 0, for leaving a game.</summary>
