@@ -152,7 +152,7 @@ namespace GungeonOnline
             if (!GameManager.HasInstance) return;
             GameManager game = GameManager.Instance;
             string peer = session.PeerName;
-            if (game.IsFoyer || game.IsLoadingLevel) return; // no run read to restart into
+            if (game.IsFoyer || game.IsLoadingLevel) return; // no run ready to restart into
             if (OnDeathScreen)
             {
                 // Both players are on the death screen: both restart into one shared run, which
@@ -293,8 +293,8 @@ namespace GungeonOnline
         {
             get
             {
-                RemotePlayerState ours = session.Players[0];
-                return ours.HasPlayer && ours.Scene.StartsWith("tt_foyer");
+                RemotePlayerState host = session.Players[0];
+                return host.HasPlayer && host.Scene.StartsWith("tt_foyer");
             }
         }
 
