@@ -215,15 +215,6 @@ namespace GungeonOnline
             tubeFloor = GameManager.HasInstance ? GameManager.Instance.Dungeon : null;
         }
 
-        static bool IsJoiner
-        {
-            get
-            {
-                return session != null && session.Link != null && !session.Link.IsHost
-                       && session.Status == NetSession.State.Connected;
-            }
-        }
-
         // we start a loop of our own: guests play the tube too
         static void BeforeStartTube()
         {
@@ -260,7 +251,7 @@ namespace GungeonOnline
 
         static bool BeforeTriggerLoop()
         {
-            if (!IsJoiner || loopTarget < 0) return true;
+            if (!ConnectedJoiner || loopTarget < 0) return true;
             // A later TriggerLoop for the same target is swallowed, so one host loop adds exactly
             // one to our count.
             if (loopCountedFor == loopTarget) return false;   // once per loop
@@ -276,7 +267,7 @@ namespace GungeonOnline
             // TriggerLoop, but its floor load is left out because the host's level drives it.
             if (suppressLoopLoad) return false;   // the original only counts the loop
             // A guest never loads a loop of its own: the host's loop drives it.
-            if (IsJoiner) return false;
+            if (ConnectedJoiner) return false;
             if (session != null && session.Link != null && session.Link.IsHost
                 && session.Status == NetSession.State.Connected
                 && GameManager.HasInstance)
@@ -338,18 +329,18 @@ namespace GungeonOnline
                 loopGunfig = gunfigField.GetValue(null);
 
             name = null;
-            object view = gunfig;
+            object current = gunfig;
             // The walk is capped at 8 steps, so a parent chain that never reaches the root cannot
             // loop forever.
-            for (int i = 0; view != null && i < 8; i++)   // menus never nest deeply
+            for (int i = 0; current != null && i < 8; i++)   // menus never nest deeply
             {
-                if (ReferenceEquals(view, loopGunfig))
+                if (ReferenceEquals(current, loopGunfig))
                 {
                     // The name is read from the starting gunfig, not from the root it led to.
                     name = (string)nameField.GetValue(gunfig);
                     break;
                 }
-                view = parentField.GetValue(view);
+                current = parentField.GetValue(current);
             }
             // cache only once the root gunfig exists, or a menu would stay
             // unnamed forever
@@ -626,11 +617,11 @@ namespace GungeonOnline
             GameManager mgr = GameManager.HasInstance ? GameManager.Instance : null;
             bool inGame = mgr != null && mgr.PrimaryPlayer != null && !mgr.IsFoyer && mgr.Dungeon != null;
             // The loop is replayed only when the host is exactly one loop ahead and we are on a
-            // floor. Any other gap just takes the host's count at line 583.
+            // floor. Any other gap just takes the host's count below.
             if (loops == mine + 1 && inGame)
             {
                 Plugin.Log.LogInfo("Host started loop " + loops + ": looping too.");
-                if (loopTarget != loops) loopTarget = loops;
+                loopTarget = loops;
                 // count the loop without loading it a second time
                 suppressLoopLoad = true;
                 try { triggerLoop.Invoke(null, new object[] { 0f }); }
