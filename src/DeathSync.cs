@@ -376,9 +376,8 @@ namespace GungeonOnline
             Chest nearest = null;
             // Starts at 3 so only chests closer than 3 units are picked.
             float nearestDistance = 3f;
-            foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(typeof(Chest)))
+            foreach (Chest chest in UnityEngine.Object.FindObjectsOfType(typeof(Chest)))
             {
-                var chest = o as Chest;
                 if (chest == null || chest.IsOpen || chest.sprite == null) continue;
                 float d = Vector2.Distance(chest.sprite.WorldBottomCenter, at);
                 if (d < nearestDistance) { nearest = chest; nearestDistance = d; }

@@ -108,20 +108,20 @@ namespace GungeonOnline
 
         static void StandInShare(Chest chest)
         {
-            PlayerController sp = StandIn.Player;
-            if (sp == null || chest == null || sp.IsGhost || sp.healthHaver.IsDead || !standInShared.Add(chest)) return;
+            PlayerController standIn = StandIn.Player;
+            if (standIn == null || chest == null || standIn.IsGhost || standIn.healthHaver.IsDead || !standInShared.Add(chest)) return;
             if (chestMimicField != null && (bool)chestMimicField.GetValue(chest)) return;
             try
             {
                 // Each roll gets its own seeded Random from a shared source, so two rolls for one
                 // chest draw different items.
-                object contents = generateContents != null ? generateContents.Invoke(chest, new object[] { sp, 0, new System.Random(ownRandom.Next()) }) : null;
+                object contents = generateContents != null ? generateContents.Invoke(chest, new object[] { standIn, 0, new System.Random(ownRandom.Next()) }) : null;
                 List<PickupObject> list = contents as List<PickupObject>;
                 if (list == null) return;
                 foreach (PickupObject item in list)
                     if (item != null)
                     {
-                        LootEngine.GivePrefabToPlayer(item.gameObject, sp);
+                        LootEngine.GivePrefabToPlayer(item.gameObject, standIn);
                         Plugin.Log.LogInfo("Stand-in for " + StandIn.Name + " gets its own " + item.name + " from the chest.");
                     }
             }
@@ -130,7 +130,7 @@ namespace GungeonOnline
 
         static readonly FieldInfo chestMimicField = AccessTools.Field(typeof(Chest), "m_isMimic");
         static readonly HashSet<Chest> standInShared = new HashSet<Chest>();   // chests the stand-in already got its share from
-        static readonly MethodInfo generateContents = AccessTools.Method(typeof(Chest), "GenerateContents", null, null);
+        static readonly MethodInfo generateContents = AccessTools.Method(typeof(Chest), "GenerateContents");
         static readonly System.Random ownRandom = new System.Random();
 
         // Our chest, our contents: rolled for our own player.
@@ -347,9 +347,8 @@ namespace GungeonOnline
             string level = r.ReadString();
             Vector2 pos = new Vector2(r.ReadSingle(), r.ReadSingle());
             if (level != LevelSync.CurrentLevelKey()) return;
-            foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(typeof(ShopItemController)))
+            foreach (ShopItemController item in UnityEngine.Object.FindObjectsOfType(typeof(ShopItemController)))
             {
-                ShopItemController item = (ShopItemController)o;
                 if (item == null || item.Acquired) continue;
                 // Shop items are matched by place within half a unit; only the first match still
                 // in stock is sold out.
