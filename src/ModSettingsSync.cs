@@ -225,7 +225,7 @@ namespace GungeonOnline
                 return;
             }
             lastSent = sent;
-            session.SendReliable(MsgType.ModSettings, delegate(BinaryWriter w)
+            session.SendReliable(MsgType.ModSettings, w =>
             {
                 // Layout: mod count, then for each mod its name, pair count and key/value strings.
                 // OnModSettings reads them in exactly this order.
@@ -282,11 +282,11 @@ namespace GungeonOnline
                     missing.Add(modName);
                     continue;
                 }
-                int did = Apply(main, host);
-                if (did > 0)
+                int updated = Apply(main, host);
+                if (updated > 0)
                 {
                     changed.Add(modName);
-                    Plugin.Log.LogInfo(modName + ": changed " + did + " settings to match the host's (saved).");
+                    Plugin.Log.LogInfo(modName + ": changed " + updated + " settings to match the host's (saved).");
                 }
                 else
                 {

@@ -1,10 +1,3 @@
-using System;
-using System.Net.Sockets;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-
 namespace GungeonOnline {
     /// <summary>
     /// Message kinds for the co-op protocol. The byte type means at most 255 kinds fit. Values
