@@ -264,8 +264,8 @@ namespace GungeonOnline
 			var hadBot = Autopilot.Active;
 			var takeBreak = Tog(hadBot, "  Take a Break: the bot plays until you move (" + Plugin.TakeABreakKey.Value + ")", label);
 			if (takeBreak != hadBot) Autopilot.Toggle();
-			var hidBeneath = Tog(Plugin.ShowPartnerName.Value, "  Show other players' names (only on your screen)", label);
-			if (hidBeneath != Plugin.ShowPartnerName.Value) Plugin.ShowPartnerName.Value = hidBeneath;
+			var showNames = Tog(Plugin.ShowPartnerName.Value, "  Show other players' names (only on your screen)", label);
+			if (showNames != Plugin.ShowPartnerName.Value) Plugin.ShowPartnerName.Value = showNames;
 
 			// A joining player sees the host's rules as read-only; when not connected, the player
 			// edits the rules that will apply when they host.
@@ -282,8 +282,8 @@ namespace GungeonOnline
 				if (fightPull != Plugin.TeleportToFights.Value) { Plugin.TeleportToFights.Value = fightPull; session.SendRules(); }
 				var scaleForPlayers = Tog(Plugin.ScaleEnemyHealth.Value, "  Tougher enemies with more players: +" + Mathf.RoundToInt(Plugin.HealthPerExtraPlayer.Value * 100f) + "% health each (when you host)", label);
 				if (scaleForPlayers != Plugin.ScaleEnemyHealth.Value) { Plugin.ScaleEnemyHealth.Value = scaleForPlayers; session.SendRules(); }
-				var halved = Tog(Plugin.HalfMoney.Value, "  Split boss money between players (when you host)", label);
-				if (halved != Plugin.HalfMoney.Value) { Plugin.HalfMoney.Value = halved; session.SendRules(); }
+				var halfMoney = Tog(Plugin.HalfMoney.Value, "  Split boss money between players (when you host)", label);
+				if (halfMoney != Plugin.HalfMoney.Value) { Plugin.HalfMoney.Value = halfMoney; session.SendRules(); }
 			}
 
 			GUILayout.Space(12);
@@ -362,8 +362,8 @@ namespace GungeonOnline
 			}
 			if (link.IsHost)
 			{
-				var enabled = Tog(Plugin.Pvp.Value, "  PvP: players' bullets hurt each other", label);
-				if (enabled != Plugin.Pvp.Value) { Plugin.Pvp.Value = enabled; session.SendRules(); }
+				var pvp = Tog(Plugin.Pvp.Value, "  PvP: players' bullets hurt each other", label);
+				if (pvp != Plugin.Pvp.Value) { Plugin.Pvp.Value = pvp; session.SendRules(); }
 			}
 			else GUILayout.Label("PvP: " + (session.PvpEnabled ? "on" : "off") + " (the host decides)", small);
 
@@ -382,8 +382,8 @@ namespace GungeonOnline
 			{
 				GUILayout.BeginHorizontal();
 				string status;
-				if (friend.Hosting) status = "hosting" + (friend.ModVersion.Length > 0 ? " (Gungeon Online " + friend.ModVersion + ")" : "");
-				else if (friend.ModVersion.Length > 0) status = "has Gungeon Online " + friend.ModVersion;
+				if (friend.Hosting) status = "hosting" + (friend.ModVersion.Length > 0 ? " (" + Plugin.Name + " " + friend.ModVersion + ")" : "");
+				else if (friend.ModVersion.Length > 0) status = "has " + Plugin.Name + " " + friend.ModVersion;
 				else status = "playing";
 				if (friend.ModVersion.Length > 0 && friend.ModVersion != Plugin.ModVersion) status += "  - different version!";
 				GUILayout.Label(friend.Name + "  -  " + status, small);
