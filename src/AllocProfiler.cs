@@ -158,10 +158,9 @@ namespace GungeonOnline
             // and offline play run unchanged.
             if (depth > 1 || replaying || !Connected) return true;
             var a = ActorOf(__instance);
-            int id;
             // The attack has to be one of the flattened controllers, because its position in that
             // list is what crosses the wire as the index.
-            if (a == null || !EnemySync.TryGetId(a, out id) || AttacksOf(a).IndexOf(__instance as AttackBehaviorBase) < 0) return true;
+            if (a == null || !EnemySync.TryGetId(a, out _) || AttacksOf(a).IndexOf(__instance as AttackBehaviorBase) < 0) return true;
             // Skipping the original with Continue makes the speculator treat the attack as not
             // started this tick.
             if (!EnemySync.LeadsEnemy(a)) { __result = BehaviorResult.Continue; return false; } // a puppet never starts its own attacks; the lead's start arrives as a message

@@ -301,8 +301,7 @@ namespace GungeonOnline
             for (int i = 0; i < n; i++)
             {
                 int id = r.ReadInt32();
-                Projectile p = null;
-                theirs.TryGetValue(TheirKey(id), out p);
+                theirs.TryGetValue(TheirKey(id), out Projectile p);
                 // The motion record is still read with a null bullet, so the bytes are consumed
                 // and the next entry stays aligned even when the bullet is unknown or the level
                 // differs.

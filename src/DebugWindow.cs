@@ -1,4 +1,3 @@
-using System;
 using Dungeonator;
 using HarmonyLib;
 using UnityEngine;

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Reflection;
-using Dungeonator;
 using HarmonyLib;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Dungeonator;
 using HarmonyLib;
 using UnityEngine;
 

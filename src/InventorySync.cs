@@ -2,7 +2,6 @@ namespace GungeonOnline;
 
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 
 /// <summary>

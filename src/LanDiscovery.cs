@@ -2,7 +2,6 @@ namespace GungeonOnline;
 
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 

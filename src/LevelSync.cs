@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -7,7 +7,6 @@ using System.Text;
 using Dungeonator;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
 namespace GungeonOnline

@@ -1,6 +1,4 @@
-using System;
 using System.Net;
-using System.Net.Sockets;
 using BepInEx.Configuration;
 using Dungeonator;
 using HarmonyLib;

@@ -68,8 +68,7 @@ namespace GungeonOnline
             foreach (Entry e in entries)
             {
                 string name = e.Name;
-                float remote = e.Health;
-                float armor = e.Armor;
+                float health = e.Health;
                 bool ghost = e.Ghost;
                 bool bot = e.Bot;
                 tk2dSpriteDefinition look = e.Look;
@@ -110,7 +109,7 @@ namespace GungeonOnline
                     Rect r = Cell(textX, y + nameH, i, cell, px);
                     // Fill of this container: with 2.5 health, containers 0 and 1 get 1, container
                     // 2 gets 0.5 and draws half, and container 3 gets 0 and stays empty.
-                    float got = Mathf.Clamp01(remote - h);
+                    float got = Mathf.Clamp01(health - h);
                     GUI.color = Empty;
                     GUI.DrawTexture(r, heart);
                     if (got >= 0.99f)

@@ -1,5 +1,4 @@
 using Steamworks;
-using UnityEngine;
 
 namespace GungeonOnline
 {

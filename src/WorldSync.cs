@@ -474,9 +474,8 @@ namespace GungeonOnline
                 // Objects gliding to a remote position or replaying a remote kick are moving
                 // because of the other peer. Reporting them would send that motion straight back.
                 if (kv.Key == null || info.Target.HasValue || info.RemotelyKicked) continue;
-                // 0.0004 is 0.02 squared, which matches TableMoved: smaller drifts are not
-                // reported.
-                if ((Pos(kv.Key) - info.LastKnown).sqrMagnitude <= 0.0004f) continue;
+                // Drifts no longer than TableMoved are not reported.
+                if ((Pos(kv.Key) - info.LastKnown).sqrMagnitude <= TableMoved * TableMoved) continue;
                 // MovedAt and RemotePushAt both start at -1, so the first move ever always counts
                 // as "first in a while". After that, the log line appears only when the object has
                 // been still for over a second.
