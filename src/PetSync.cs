@@ -185,12 +185,12 @@ namespace GungeonOnline
 
             if (petting)
             {
-                PetPuppet spot = petOwner >= 0 ? Plugin.Pets[petOwner] : null;
+                PetPuppet pet = petOwner >= 0 ? Plugin.Pets[petOwner] : null;
                 // Moving or dodging stops the petting (after a short grace period)
                 bool moving = Time.realtimeSinceStartup - pettingSince > 0.25f &&
                               me.specRigidbody != null && me.specRigidbody.Velocity.sqrMagnitude > 0.01f;
-                bool still = spot != null && spot.IsShown &&
-                             Vector2.Distance(me.CenterPosition, spot.Center) <= StopRange &&
+                bool still = pet != null && pet.IsShown &&
+                             Vector2.Distance(me.CenterPosition, pet.Center) <= StopRange &&
                              !me.IsDodgeRolling && !moving && !me.IsInCombat;
                 if (!still)
                 {
@@ -207,15 +207,15 @@ namespace GungeonOnline
 
             int nearest = -1;
             float best = StartRange;
-            for (int p = 0; p < Plugin.Pets.Length; p++)
+            for (int slot = 0; slot < Plugin.Pets.Length; slot++)
             {
-                if (p == session.LocalSlot) continue;
-                PetPuppet spot = Plugin.Pets[p];
-                if (!spot.IsShown) continue;
-                float d = Vector2.Distance(me.CenterPosition, spot.Center);
+                if (slot == session.LocalSlot) continue;
+                PetPuppet pet = Plugin.Pets[slot];
+                if (!pet.IsShown) continue;
+                float d = Vector2.Distance(me.CenterPosition, pet.Center);
                 // <= keeps the closest pet within StartRange; a later pet at equal distance takes
                 // over.
-                if (d <= best) { nearest = p; best = d; }
+                if (d <= best) { nearest = slot; best = d; }
             }
             if (nearest < 0) return;
             // It takes an Interact press to start

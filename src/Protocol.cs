@@ -418,8 +418,8 @@ namespace GungeonOnline
             GameObject prefab = CustomCharacterSupport.PartnerPrefab(remote, out baseName);
 
             PlayerController basePlayer = prefab != null ? prefab.GetComponent<PlayerController>() : null;
-            PlayerController basePlayer2 = GameManager.Instance.PrimaryPlayer;
-            if (basePlayer == null || basePlayer2 == null || basePlayer2.sprite == null)
+            PlayerController localPlayer = GameManager.Instance.PrimaryPlayer;
+            if (basePlayer == null || localPlayer == null || localPlayer.sprite == null)
             {
                 // Logged only on the first of a run of failures, because Update retries every
                 // frame.
@@ -448,8 +448,8 @@ namespace GungeonOnline
 
             // Clone the primary player's sprite object: same transform, sheet and material,
             // so the partner renders the way we do.
-            GameObject src = basePlayer2.sprite.gameObject;
-            sprite = CloneStrippedSprite(basePlayer2.sprite, "GungeonOnline Partner");
+            GameObject src = localPlayer.sprite.gameObject;
+            sprite = CloneStrippedSprite(localPlayer.sprite, "GungeonOnline Partner");
             if (sprite == null)
             {
                 Plugin.Log.LogError("Our own player's sprite object has no tk2d sprite; can't build the partner.");
@@ -552,9 +552,8 @@ namespace GungeonOnline
             // A 6 by 6 box centred one unit above the feet, with a huge depth so any z matches.
             Bounds area = new Bounds(new Vector3(feet.x, feet.y + 1f, 0f), new Vector3(6f, 6f, 100000f));
             int n = 0;
-            foreach (var o in UnityEngine.Object.FindObjectsOfType(typeof(Renderer)))
+            foreach (Renderer r in UnityEngine.Object.FindObjectsOfType(typeof(Renderer)))
             {
-                Renderer r = (Renderer)o;
                 if (!r.enabled || !r.gameObject.activeInHierarchy) continue;
                 Bounds b = r.bounds;
                 // Renderers larger than 20 units on a side are left out of the list.
