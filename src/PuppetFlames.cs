@@ -28,8 +28,8 @@ namespace GungeonOnline
 				flames.Clear();                // they died with their parent (the body was destroyed)
 			}
 			// Any local player's effect set works: it's used as prefabs, not referenced.
-			PlayerController host = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
-			GameActorFireEffect fire = host != null && host.stats != null ? host.stats.OnFireSourceEffect : null;
+			PlayerController local = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
+			GameActorFireEffect fire = local != null && local.stats != null ? local.stats.OnFireSourceEffect : null;
 			// With no usable effect set, nothing is lit and the next frame tries again.
 			if (fire == null || fire.FlameVfx == null || fire.FlameVfx.Count == 0) return;
 
@@ -42,14 +42,14 @@ namespace GungeonOnline
 				if (prefab == null) continue;
 				// Flames spread across the full width and from the bottom up to three quarters of
 				// the height, drawn slightly in front of the body.
-				Vector3 local = new Vector3(
+				Vector3 spot = new Vector3(
 					Random.Range(b.min.x, b.max.x),
 					Random.Range(b.min.y, b.center.y + b.extents.y * 0.5f),
 					-0.1f);
 				GameObject flame = Object.Instantiate(prefab);
 				// Parenting to the body makes the flames follow it and die with it.
 				flame.transform.parent = body.transform;
-				flame.transform.localPosition = local;
+				flame.transform.localPosition = spot;
 				flames.Add(flame);
 			}
 		}

@@ -43,11 +43,11 @@ namespace GungeonOnline
 
             // The current slot, at the upper right. It only reads whatever slot
             // the game has loaded.
-            string now = "SAVE SLOT " + SaveManager.CurrentSaveSlot + (listOpen ? "  ▲" : "  ▼");
-            Vector2 sz = style.CalcSize(new GUIContent(now));
+            string slotText = "SAVE SLOT " + SaveManager.CurrentSaveSlot + (listOpen ? "  ▲" : "  ▼");
+            Vector2 sz = style.CalcSize(new GUIContent(slotText));
             Rect r = new Rect(Screen.width - sz.x - 24f, 16f, sz.x + 8f, sz.y + 4f);
-            GUI.Label(new Rect(r.x + 2f, r.y + 2f, r.width, r.height), now, shadow);
-            if (GUI.Button(r, now, style)) listOpen = !listOpen;
+            GUI.Label(new Rect(r.x + 2f, r.y + 2f, r.width, r.height), slotText, shadow);
+            if (GUI.Button(r, slotText, style)) listOpen = !listOpen;
             if (!listOpen) return;
 
             // The game's own four slots, and no more.

@@ -225,7 +225,7 @@ namespace GungeonOnline
                 int index = c;
                 int offset = c * ChunkSize;
                 int length = Math.Min(ChunkSize, packed.Length - offset);
-                session.SendReliable(MsgType.Progress, delegate(BinaryWriter w)
+                session.SendReliable(MsgType.Progress, w =>
                 {
                     w.Write(id);
                     w.Write(index);

@@ -131,7 +131,7 @@ namespace GungeonOnline
             // Unity's overloaded == treats destroyed shops as null, so this drops the bans for
             // shops left behind on an old floor.
             if (banned.Count > 0)
-                banned.RemoveWhere(delegate (BaseShopController s) { return s == null; });
+                banned.RemoveWhere(s => s == null);
         }
     }
 }

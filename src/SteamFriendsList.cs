@@ -35,9 +35,9 @@ namespace GungeonOnline
         private const float RefreshEvery = 3f;
         private static float nextRefreshAt;
         /// <summary>
-        /// null means nothing has been written yet, so the first call always writes.
+        /// False until something has been written, so the first call always writes.
         /// </summary>
-        private static string lastPresence = null; // only write what changes
+        private static bool presenceWritten; // only write what changes
         private static bool lastOnline;
         private static ulong lastLobby;
 
@@ -65,7 +65,7 @@ namespace GungeonOnline
             }
             // Hosts first, then friends running the mod, then the rest,
             // alphabetical inside each group.
-            Playing.Sort(delegate (Friend a, Friend b)
+            Playing.Sort((a, b) =>
             {
                 // Rank 0 hosting, 1 reports a version, 2 neither; e.g. a host with no version
                 // still ranks 0.
@@ -84,8 +84,8 @@ namespace GungeonOnline
             bool online = session.Link != null;
             CSteamID lobby = session.Steam != null && session.Steam.Lobby.InLobby ? session.Steam.Lobby.LobbyId : CSteamID.Nil;
             // Steam is only written when the connected state or the lobby changes.
-            if (lastPresence != null && online == lastOnline && lobby.m_SteamID == lastLobby) return;
-            lastPresence = "set";
+            if (presenceWritten && online == lastOnline && lobby.m_SteamID == lastLobby) return;
+            presenceWritten = true;
             lastOnline = online;
             lastLobby = lobby.m_SteamID;
             // An empty value clears the key, so friends see no version while we're offline.

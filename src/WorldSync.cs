@@ -142,7 +142,7 @@ namespace GungeonOnline
             float now = Time.realtimeSinceStartup;
             // Entries older than 10 s are dropped first. If 300 still remain, the oldest is
             // dropped so the list stays at 301 at most.
-            recentBreaks.RemoveAll(delegate(RecentBreak b) { return now - b.At > 10f; });
+            recentBreaks.RemoveAll(b => now - b.At > 10f);
             if (recentBreaks.Count > 300) recentBreaks.RemoveAt(0);
             recentBreaks.Add(new RecentBreak { Name = name, Pos = pos, At = now });
         }
@@ -166,7 +166,7 @@ namespace GungeonOnline
             // Don't bother our friend telling us what we told it.
             if (applyingRemote || BulletSync.RemoteBulletColliding || EnemySync.RemoteBulletHitting) return;
             string level = LevelSync.CurrentLevelKey();
-            session.SendReliable(MsgType.Break, delegate(BinaryWriter w)
+            session.SendReliable(MsgType.Break, w =>
             {
                 w.Write(level); w.Write((byte)kind); w.Write(name);
                 w.Write(pos.x); w.Write(pos.y); w.Write(direction.x); w.Write(direction.y);
@@ -190,13 +190,13 @@ namespace GungeonOnline
 
                 if (kind == Kind.Minor)
                 {
-                    MinorBreakable b = Nearest<MinorBreakable>(name, pos, delegate(MinorBreakable c) { return !c.IsBroken; });
+                    MinorBreakable b = Nearest<MinorBreakable>(name, pos, c => !c.IsBroken);
                     if (b != null) b.Break(direction);
                     else ExplainMiss<MinorBreakable>(kind, name, pos);
                 }
                 else if (kind == Kind.Major)
                 {
-                    MajorBreakable b = Nearest<MajorBreakable>(name, pos, delegate(MajorBreakable c) { return !c.IsDestroyed; });
+                    MajorBreakable b = Nearest<MajorBreakable>(name, pos, c => !c.IsDestroyed);
                     if (b != null) b.Break(direction);
                     else ExplainMiss<MajorBreakable>(kind, name, pos);
                 }
@@ -263,7 +263,7 @@ namespace GungeonOnline
             string level = LevelSync.CurrentLevelKey();
             string name = BaseName(__instance.gameObject);
             Vector2 home = info.Home;
-            session.SendReliable(MsgType.TableFlip, delegate(BinaryWriter w)
+            session.SendReliable(MsgType.TableFlip, w =>
             {
                 w.Write(level); w.Write(name); w.Write(home.x); w.Write(home.y); w.Write((int)flipDirection);
             });
@@ -302,7 +302,7 @@ namespace GungeonOnline
             Vector2 kicker = kickerRigidbody.UnitCenter;
             string level = LevelSync.CurrentLevelKey();
             string name = BaseName(__instance.gameObject);
-            session.SendReliable(MsgType.Kick, delegate(BinaryWriter w)
+            session.SendReliable(MsgType.Kick, w =>
             {
                 w.Write(level); w.Write(name);
                 w.Write(home.x); w.Write(home.y);   // which barrel, by where it stood (its identity)
@@ -387,7 +387,7 @@ namespace GungeonOnline
             if (send.Count == 0) return;
 
             string level = LevelSync.CurrentLevelKey();
-            session.SendReliable(MsgType.TablePositions, delegate(BinaryWriter w)
+            session.SendReliable(MsgType.TablePositions, w =>
             {
                 w.Write(level);
                 w.Write((ushort)send.Count);
@@ -627,7 +627,7 @@ namespace GungeonOnline
             if (moved.Count == 0) return;
 
             string level = LevelSync.CurrentLevelKey();
-            session.SendUnreliable(MsgType.TablePositions, delegate(BinaryWriter w)
+            session.SendUnreliable(MsgType.TablePositions, w =>
             {
                 w.Write(level);
                 w.Write((ushort)moved.Count);
