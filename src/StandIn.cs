@@ -91,7 +91,7 @@ namespace GungeonOnline
             // The stored position is reused only when it was on this level and the guest was alive
             // there; otherwise the body appears beside the host.
             if (last != null && last.HasPlayer && last.Scene == LevelSync.CurrentLevelKey() && !last.IsDead)
-                standAt = (last.FeetPosition + last.RootOffset);
+                standAt = last.FeetPosition + last.RootOffset;
 
             try { Spawn(characterPrefab, standAt, slot, name); }
             catch (Exception e)
@@ -194,13 +194,10 @@ namespace GungeonOnline
 
         public static bool TakeHandBack(string name, out Vector2 at)
         {
-            at = Vector2.zero;
-            Vector2 p;
             // Each stored position can be taken only once; later calls return false with at set to
             // zero.
-            if (!handedBack.TryGetValue(name, out p)) return false;
+            if (!handedBack.TryGetValue(name, out at)) return false;
             handedBack.Remove(name);
-            at = p;
             return true;
         }
 
@@ -212,10 +209,10 @@ namespace GungeonOnline
             // The fields are cleared before any teardown, so a re-entrant or repeated call finds
             // nothing left to remove.
             PlayerController who = bot;
-            Brain brain0 = brain;
+            Brain oldBrain = brain;
             bot = null;
             brain = null;
-            if (brain0 != null) { brain0.Stop("stand-in removed"); Autopilot.Remove(brain0); }
+            if (oldBrain != null) { oldBrain.Stop("stand-in removed"); Autopilot.Remove(oldBrain); }
             if (!GameManager.HasInstance) return;
             GameManager gm = GameManager.Instance;
 

@@ -46,7 +46,7 @@ namespace GungeonOnline
             Plugin.Log.LogInfo("Creating lobby...");
             // Friends-only, for up to four players.
             SteamAPICall_t call = SteamMatchmaking.CreateLobby(
-                ELobbyType.k_ELobbyTypeFriendsOnly, 4);
+                ELobbyType.k_ELobbyTypeFriendsOnly, Protocol.MaxPlayers);
             // Registers OnLobbyCreated for this call; LobbyId is not set here but in OnLobbyEnter,
             // which Steam also raises for the creator.
             lobbyCreated.Set(call, OnLobbyCreated);

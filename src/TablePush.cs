@@ -68,7 +68,7 @@ namespace GungeonOnline
         {
             PlayerController me = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
             bool running = me != null && me.specRigidbody != null
-                && PhysicsEngine.HasInstance && GameManager.Instance.IsLoadingLevel == false
+                && PhysicsEngine.HasInstance && !GameManager.Instance.IsLoadingLevel
                 && session != null && session.Status == NetSession.State.Connected;
             // The empty scene can match no partner, because wanted also requires running.
             string scene = running ? LevelSync.CurrentLevelKey() : "";
@@ -175,14 +175,14 @@ namespace GungeonOnline
 
             // Copy our own body's obstacle collider box, so the pusher has a
             // player's footprint.
-            PixelCollider body = null;
+            PixelCollider obstacle = null;
             // The first HighObstacle collider is taken; if there is none, the fixed fallback box
             // is used.
             foreach (PixelCollider pixelCollider in me.specRigidbody.PixelColliders)
             {
                 if (pixelCollider.CollisionLayer == CollisionLayer.HighObstacle)
                 {
-                    body = pixelCollider;
+                    obstacle = pixelCollider;
                     break;
                 }
             }
@@ -203,12 +203,12 @@ namespace GungeonOnline
             pc.CollisionLayer = CollisionLayer.HighObstacle;
             // Only manual colliders are copied, because their offsets and sizes are explicit pixel
             // values.
-            if (body != null && body.ColliderGenerationMode == PixelCollider.PixelColliderGeneration.Manual)
+            if (obstacle != null && obstacle.ColliderGenerationMode == PixelCollider.PixelColliderGeneration.Manual)
             {
-                pc.ManualOffsetX = body.ManualOffsetX;
-                pc.ManualOffsetY = body.ManualOffsetY;
-                pc.ManualWidth = body.ManualWidth;
-                pc.ManualHeight = body.ManualHeight;
+                pc.ManualOffsetX = obstacle.ManualOffsetX;
+                pc.ManualOffsetY = obstacle.ManualOffsetY;
+                pc.ManualWidth = obstacle.ManualWidth;
+                pc.ManualHeight = obstacle.ManualHeight;
             }
             else
             {
@@ -220,8 +220,6 @@ namespace GungeonOnline
             }
             rb.PixelColliders.Add(pc);
             rb.OnPreRigidbodyCollision += OnPreCollision;
-            // The slot is copied into a local so the closure keeps its own slot.
-            int bodySlot = slot;
             rb.OnRigidbodyCollision += data =>
             {
                 SpeculativeRigidbody other = data?.OtherRigidbody;
@@ -234,7 +232,7 @@ namespace GungeonOnline
                 }
                 // Shared by all pushers, so at most one touch line per second across every slot.
                 nextTouchLog = Time.realtimeSinceStartup + 1.0f;
-                Plugin.Log.LogInfo("Player " + (bodySlot + 1) + "'s body touched table '"
+                Plugin.Log.LogInfo("Player " + (slot + 1) + "'s body touched table '"
                     + table.name + "' (flipped " + table.IsFlipped + ", pushable "
                     + other.CanBePushed + ").");
             };
