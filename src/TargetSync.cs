@@ -105,8 +105,8 @@ namespace GungeonOnline
             }
         }
 
-        // Who the sweep chases this slot as: -2 the revival stand-in,
-        // -1 ours, else the slot's body while it is active.
+        // Who the sweep chases this slot as: Bot the revival stand-in,
+        // Me ours, else the slot's body while it is active.
         private static bool Resolve(int slot, out int want)
         {
             want = Me;
@@ -231,12 +231,12 @@ namespace GungeonOnline
             // nearer (within SwitchBias of the current distance), so an enemy
             // between two players doesn't flicker. A forced pick (a player just
             // hit the enemy) holds for ForceFor seconds.
-            RoomHandlerList(me);
+            ListRoomEnemies(me);
             foreach (AIActor enemy in enemies)
             {
                 // Companions and enemies that cannot target players keep the game's own targeting.
                 if (enemy == null || enemy.healthHaver == null || enemy.healthHaver.IsDead
-                    || enemy.CanTargetPlayers == false || enemy.CompanionOwner != null)
+                    || !enemy.CanTargetPlayers || enemy.CompanionOwner != null)
                 {
                     continue;
                 }
@@ -248,36 +248,36 @@ namespace GungeonOnline
                     continue;
                 }
                 Vector2 ePos = enemy.CenterPosition;
-                int now = chasing.TryGetValue(enemy, out int previous)
+                int held = chasing.TryGetValue(enemy, out int previous)
                     ? previous
                     : Me;
-                if (now == Bot || (now != Me && !active[now]))
+                if (held == Bot || (held != Me && !active[held]))
                 {
-                    now = Me;
+                    held = Me;
                 }
-                float nowDist = now == Me
+                float heldDist = held == Me
                     ? (meValid ? Vector2.Distance(ePos, mePos) : float.MaxValue)
-                    : Vector2.Distance(ePos, centers[now]);
-                int best = now;
-                float bestDist = nowDist;
-                if (meValid && now != Me)
+                    : Vector2.Distance(ePos, centers[held]);
+                int best = held;
+                float bestDist = heldDist;
+                if (meValid && held != Me)
                 {
-                    float biasedMe = Vector2.Distance(ePos, mePos);
-                    if (biasedMe < bestDist * SwitchBias)
+                    float meDist = Vector2.Distance(ePos, mePos);
+                    if (meDist < bestDist * SwitchBias)
                     {
                         best = Me;
-                        bestDist = biasedMe;
+                        bestDist = meDist;
                     }
                 }
                 for (int i = 0; i < targets.Length; i++)
                 {
-                    if (active[i] && i != now)
+                    if (active[i] && i != held)
                     {
                         float dist = Vector2.Distance(ePos, centers[i]);
                         // Because MaxValue times 0.8 is still huge, the second test ensures the
                         // first valid candidate is taken when nothing valid was held. Only the held
                         // target gets the bias; other candidates just have to be nearer.
-                        if (dist < (best == now ? bestDist * SwitchBias : bestDist)
+                        if (dist < (best == held ? bestDist * SwitchBias : bestDist)
                             || (bestDist == float.MaxValue && dist < bestDist))
                         {
                             best = i;
@@ -395,7 +395,7 @@ namespace GungeonOnline
             forced.Clear();
         }
 
-        private static void RoomHandlerList(PlayerController me)
+        private static void ListRoomEnemies(PlayerController me)
         {
             enemies.Clear();
             if (me.CurrentRoom != null)
