@@ -133,11 +133,11 @@ public static class TestLoadout
         // Ids outside the synergy table or pointing at null entries are dropped silently.
         foreach (int id in player.ActiveExtraSynergies)
             if (id >= 0 && id < db.synergies.Length && db.synergies[id] != null) names.Add(db.synergies[id].NameKey);
-        string now = string.Join(", ", names.ToArray());
+        string active = string.Join(", ", names.ToArray());
         // The joined names serve as the change key; the same set in the same order logs nothing.
-        if (now == lastSynergies) return;
-        lastSynergies = now;
-        Plugin.Log.LogInfo("Test: active synergies (" + names.Count + "): " + (names.Count > 0 ? now : "none")
+        if (active == lastSynergies) return;
+        lastSynergies = active;
+        Plugin.Log.LogInfo("Test: active synergies (" + names.Count + "): " + (names.Count > 0 ? active : "none")
             + "; gun " + (player.CurrentGun != null ? player.CurrentGun.EncounterNameOrDisplayName : "-"));
     }
 }

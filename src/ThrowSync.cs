@@ -108,17 +108,17 @@ public static class ThrowSync
 
         Vector3 pos = center;
         if (aim.y > 0f) pos += Vector3.up * 0.25f; // nudge upward throws
-        GameObject g = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
-        var tk2dSprite = g.GetComponent<tk2dBaseSprite>();
-        if (tk2dSprite != null) tk2dSprite.PlaceAtPositionByAnchor(pos, tk2dBaseSprite.Anchor.MiddleCenter);
+        GameObject thrown = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
+        var thrownSprite = thrown.GetComponent<tk2dBaseSprite>();
+        if (thrownSprite != null) thrownSprite.PlaceAtPositionByAnchor(pos, tk2dBaseSprite.Anchor.MiddleCenter);
         // The aim is rotated by the item's angle offset, e.g. aim (1,0) with 90 degrees becomes
         // (0,1).
         Vector2 dir = Quaternion.Euler(0f, 0f, angleFromAim) * aim;
-        DebrisObject debris = LootEngine.DropItemWithoutInstantiating(g, g.transform.position, dir, item.tossForce, false, false, true, false);
+        DebrisObject debris = LootEngine.DropItemWithoutInstantiating(thrown, thrown.transform.position, dir, item.tossForce, false, false, true, false);
         if (debris == null) return;
         // Black-hole objects are kept from falling into pits or being absorbed, so they stay in
         // play.
-        if (g.GetComponent<BlackHoleDoer>() != null) { debris.PreventFallingInPits = true; debris.PreventAbsorption = true; }
+        if (thrown.GetComponent<BlackHoleDoer>() != null) { debris.PreventFallingInPits = true; debris.PreventAbsorption = true; }
         // Upward throws get a negative height boost and a refreshed depth, to go with the 0.25
         // upward nudge given above.
         if (aim.y > 0f)
