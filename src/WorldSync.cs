@@ -215,9 +215,8 @@ namespace GungeonOnline
         {
             T nearest = null;
             float nearestDist = float.MaxValue;
-            foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(typeof(T)))
+            foreach (T c in UnityEngine.Object.FindObjectsOfType(typeof(T)))
             {
-                T c = (T)(object)o;
                 if (c == null) continue;
                 float d = Vector2.Distance(c.transform.position, pos);
                 if (d < nearestDist) { nearest = c; nearestDist = d; }
@@ -233,9 +232,8 @@ namespace GungeonOnline
             // Starting from MatchDistance means nothing 0.75 tiles away or further is ever
             // returned. A miss gives null.
             float bestDist = MatchDistance;
-            foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(typeof(T)))
+            foreach (T c in UnityEngine.Object.FindObjectsOfType(typeof(T)))
             {
-                T c = (T)(object)o;
                 if (c == null || !ok(c) || BaseName(c.gameObject) != name) continue;
                 float d = Vector2.Distance(c.transform.position, pos);
                 if (d < bestDist) { best = c; bestDist = d; }
@@ -295,8 +293,6 @@ namespace GungeonOnline
             // Kicks with no kicker body are not sent, since the replay needs a kicker.
             if (applyingRemote || !Connected || kickerRigidbody == null) return;
             TrackBarrel(__instance);
-            // The prefix/postfix pairs record IsBroken before Break runs, so only a call that
-            // actually breaks the object is sent. Break calls on already broken objects are not.
             barrels[__instance].RemotelyKicked = false;  // a fresh local kick, now
             Vector2 home = barrels[__instance].Home;
             Vector2 kicker = kickerRigidbody.UnitCenter;
@@ -395,7 +391,7 @@ namespace GungeonOnline
                 {
                     // Always the table kind. Barrels are never resent here, so only their
                     // unreliable moving updates carry their position.
-                    w.Write((byte)3);
+                    w.Write((byte)Kind.Table);
                     w.Write(BaseName(send[i].gameObject));
                     w.Write(infos[i].Home.x); w.Write(infos[i].Home.y);
                     Vector2 p = Pos(send[i]);
@@ -459,7 +455,7 @@ namespace GungeonOnline
                 if (info.RemotePushAt >= 0f && now - info.RemotePushAt < SettleTime) continue;
                 // The table only glides when it is more than 0.02 tiles from the final spot. Final
                 // is cleared either way, so it is applied once.
-                if ((Pos(kv.Key) - info.Final.Value).sqrMagnitude > 0.0004f) info.Target = info.Final;
+                if ((Pos(kv.Key) - info.Final.Value).sqrMagnitude > TableMoved * TableMoved) info.Target = info.Final;
                 info.Final = null;
             }
         }
@@ -483,7 +479,7 @@ namespace GungeonOnline
                 // Only tables are checked for pushing by another player. If someone else is closer
                 // to the table than we are, the motion is theirs: we update LastKnown so it isn't
                 // reported, and we note the time.
-                if (kind == 3 && PushedByOther(kv.Key))
+                if (kind == (byte)Kind.Table && PushedByOther(kv.Key))
                 {
                     if (firstInAWhile)
                         Plugin.Log.LogInfo("Table '" + BaseName(kv.Key.gameObject) + "' (home " + info.Home + ") is being pushed here by another player.");
@@ -493,7 +489,7 @@ namespace GungeonOnline
                 else
                 {
                     if (firstInAWhile)
-                        Plugin.Log.LogInfo((kind != 3 ? "Barrel '" : "Table '") + BaseName(kv.Key.gameObject) + "' (home " + info.Home + ") moved by us; reporting its position.");
+                        Plugin.Log.LogInfo((kind != (byte)Kind.Table ? "Barrel '" : "Table '") + BaseName(kv.Key.gameObject) + "' (home " + info.Home + ") moved by us; reporting its position.");
                     info.LastKnown = Pos(kv.Key);
                     info.MovedAt = Time.realtimeSinceStartup;
                     info.SettleSent = false;
@@ -586,10 +582,10 @@ namespace GungeonOnline
                 barrels.Clear();
                 tablesFloor = floor;
             }
-            foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(typeof(FlippableCover)))
-                TrackTable((FlippableCover)o);
-            foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(typeof(KickableObject)))
-                TrackBarrel((KickableObject)o);
+            foreach (FlippableCover table in UnityEngine.Object.FindObjectsOfType(typeof(FlippableCover)))
+                TrackTable(table);
+            foreach (KickableObject barrel in UnityEngine.Object.FindObjectsOfType(typeof(KickableObject)))
+                TrackBarrel(barrel);
         }
 
         public static void Update()
@@ -618,8 +614,8 @@ namespace GungeonOnline
 
             List<Component> moved = new List<Component>();
             List<TableInfo> infos = new List<TableInfo>();
-            List<byte> kinds = new List<byte>();   // 3 = flippable cover (table), 4 = kickable object (barrel)
-            CollectMoved(tables, 3, moved, infos, kinds);
+            List<byte> kinds = new List<byte>();   // Kind.Table = flippable cover (table), KickKind = kickable object (barrel)
+            CollectMoved(tables, (byte)Kind.Table, moved, infos, kinds);
             CollectMoved(barrels, KickKind, moved, infos, kinds);
             // The reliable settle/resync send runs on the same 0.15 s tick as moving updates, even
             // when nothing moved.
@@ -683,7 +679,7 @@ namespace GungeonOnline
                 // While another player is pushing it here, keep the latest position for when they stop;
                 // otherwise glide to it if it's noticeably off.
                 if (info.RemotePushAt >= 0f && Time.realtimeSinceStartup - info.RemotePushAt < 2f) info.Final = at;
-                else if ((Pos(t) - at).sqrMagnitude > 0.0004f) info.Target = at;
+                else if ((Pos(t) - at).sqrMagnitude > TableMoved * TableMoved) info.Target = at;
             }
         }
 
