@@ -208,7 +208,7 @@ namespace GungeonOnline
 
         // Test mode controls: L reports your state, N takes the exit (after 2 s: a guest
         // doesn't change level until it learns the host did).
-        private void TestWarpToTable()
+        private void TestControls()
         {
             if (!testMode || !GameManager.HasInstance) return;
             PlayerController me = GameManager.Instance.PrimaryPlayer;
@@ -465,7 +465,7 @@ namespace GungeonOnline
             StandIn.Update();
             AllocProfiler.End("StandIn.Update", m3);
             DifficultySync.Update();
-            TestWarpToTable();
+            TestControls();
 
             // Only while a connection is open: keep the game running when its
             // window loses focus.
