@@ -169,7 +169,7 @@ namespace GungeonOnline
         }
 
         /// <summary> Per-sender ids collide; key by (sender, id). </summary>
-        static int TheirKey(int netId) { return netId * 4 + Mathf.Clamp(session.From, 0, 3); }
+        static int TheirKey(int netId) { return netId * Protocol.MaxPlayers + Mathf.Clamp(session.From, 0, Protocol.MaxPlayers - 1); }
 
         public static void Update()
         {

@@ -176,7 +176,7 @@ namespace GungeonOnline
             // The hit record key packs room and sender slot: room 7 from slot 2 is 7*4+2 = 30.
             // Slots above 3 clamp to 3 and would share a key, so this holds for four players at
             // most.
-            partnerHitRooms.Add(roomIndex * 4 + Mathf.Clamp(session.From, 0, 3));
+            partnerHitRooms.Add(roomIndex * Protocol.MaxPlayers + Mathf.Clamp(session.From, 0, Protocol.MaxPlayers - 1));
         }
 
         // A boss a partner in the room beat without getting hit still drops its Master Round for us.
@@ -195,7 +195,7 @@ namespace GungeonOnline
             string level = LevelSync.CurrentLevelKey();
             foreach (RemotePlayerState r in session.Remotes)
                 if (r.HasPlayer && !r.IsDead && r.Scene == level && RoomAt(r.FeetPosition) == room
-                    && !partnerHitRooms.Contains(roomIndex * 4 + r.Slot)) { flawless = r; break; }
+                    && !partnerHitRooms.Contains(roomIndex * Protocol.MaxPlayers + r.Slot)) { flawless = r; break; }
             if (flawless == null) return;
             Plugin.Log.LogInfo(flawless.Name + " beat the boss without getting hit: we get the Master Round too.");
             // Clearing the flag lets the vanilla drop logic, which looks at our own player's hits,
@@ -225,7 +225,7 @@ namespace GungeonOnline
             nextGunId++;
             // Gun ids take the local slot in the low two bits: the third drop from slot 1 is 3*4+1
             // = 13, and no other slot can yield it while slots stay in 0..3.
-            return nextGunId * 4 + Mathf.Clamp(session.LocalSlot, 0, 3);
+            return nextGunId * Protocol.MaxPlayers + Mathf.Clamp(session.LocalSlot, 0, Protocol.MaxPlayers - 1);
         }
 
         // A gun one of us drops gets a copy dropped for the other; the item id and current ammo travel, not the instance.

@@ -340,7 +340,7 @@ namespace GungeonOnline
 			string status;
 			// The text assumes at most 3 remote players, so 4 in all.
 			if (session.Status == NetSession.State.Connected)
-				status = "Playing with " + session.RemoteNames() + (session.PingMs >= 0 ? "  (" + Mathf.RoundToInt(session.PingMs) + " ms)" : "") + (link.IsHost && session.Remotes.Count < 3 ? "  -  room for " + (3 - session.Remotes.Count) + " more" : "");
+				status = "Playing with " + session.RemoteNames() + (session.PingMs >= 0 ? "  (" + Mathf.RoundToInt(session.PingMs) + " ms)" : "") + (link.IsHost && session.Remotes.Count < Protocol.MaxPlayers - 1 ? "  -  room for " + (3 - session.Remotes.Count) + " more" : "");
 			else if (session.Status == NetSession.State.WaitingForPartner) status = "Waiting for a friend to join...";
 			else status = "Connecting...";
 			GUILayout.Label(status, label);

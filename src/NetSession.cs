@@ -919,7 +919,7 @@ public class NetSession
         var now = Time.realtimeSinceStartup;
 
         // The slot being sent as, or this player's own.
-        var idx = Mathf.Clamp(Protocol.SendAs >= 0 ? Protocol.SendAs : Protocol.LocalSlot, 0, 3);
+        var idx = Mathf.Clamp(Protocol.SendAs >= 0 ? Protocol.SendAs : Protocol.LocalSlot, 0, Protocol.MaxPlayers - 1);
         var sent = sentStates[idx];
 
         // The heavy rest goes out when what it says has changed and every second regardless, so most packets carry it
