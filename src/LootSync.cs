@@ -423,8 +423,7 @@ namespace GungeonOnline
             }
             else if (dm != 0 || dk != 0)
             {
-                int money = dm, keys = dk;
-                session.SendReliable(MsgType.Wallet, w => { w.Write(money); w.Write(keys); });
+                session.SendReliable(MsgType.Wallet, w => { w.Write(dm); w.Write(dk); });
             }
         }
 

@@ -73,8 +73,7 @@ namespace GungeonOnline
             if (alive != wePaused)
             {
                 wePaused = alive;
-                bool p = alive;
-                session.SendReliable(MsgType.Paused, w => w.Write(p));
+                session.SendReliable(MsgType.Paused, w => w.Write(alive));
             }
         }
 
