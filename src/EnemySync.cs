@@ -328,18 +328,7 @@ public static class EnemySync
     /// A 32-bit FNV-1a hash of the enemy's GUID, sent with each snapshot so a state
     /// for a different kind of enemy is ignored.
     /// </summary>
-    public static int KindOf(AIActor a) => KindHash(a != null ? a.EnemyGuid : null);
-
-    static int KindHash(string? guid)
-    {
-        // 2166136261 and 16777619 are the 32-bit FNV offset basis and prime. A null GUID hashes to
-        // the bare offset basis.
-        int hash = unchecked((int)2166136261);
-        if (guid != null)
-            foreach (char c in guid)
-                hash = unchecked((hash ^ c) * 16777619);
-        return hash;
-    }
+    public static int KindOf(AIActor a) => Protocol.Hash(a != null ? a.EnemyGuid : null);
 
     // ── steering a body onto the enemy's physics ─────────────────────────────
 
@@ -430,7 +419,7 @@ public static class EnemySync
                 Vector2 velocity = actors[i].specRigidbody != null ? actors[i].specRigidbody.Velocity : Vector2.zero;
                 w.Write(velocity.x);
                 w.Write(velocity.y);
-                w.Write(KindHash(actors[i].EnemyGuid));
+                w.Write(KindOf(actors[i]));
             }
         });
     }
@@ -453,7 +442,7 @@ public static class EnemySync
             int kind = r.ReadInt32();
 
             if (!byId.TryGetValue(id, out AIActor? a) || a == null || a.healthHaver == null || a.healthHaver.IsDead) continue;
-            if (KindHash(a.EnemyGuid) != kind) continue;
+            if (KindOf(a) != kind) continue;
             // A room we run ourselves only follows a sender of a lower slot.
             if (InCharge(a.ParentRoom) && session!.LocalSlot < session.From) continue;
 
